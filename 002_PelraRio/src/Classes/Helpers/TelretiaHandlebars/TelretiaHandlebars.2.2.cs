@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using System.Linq;
+using HandlebarsDotNet;
+using Newtonsoft.Json;
+using PelraRio.Common;
+using PelraRio.Common.Extensions;
+using PelraRio.Common.Helpers;
+using PelraRio.Common.Utilities;
+using PelraRio.SQL.Databases.WeighingSystem;
+
+namespace PelraRio.Classes.Helpers.TelretiaHandlebars
+{
+    public partial class TelretiaHandlebars
+    {
+        /// <summary>
+        /// Filters a standard HandlebarsDotNet iteration statement whereby each property in the IEnumerable object 
+        /// collection is greater than (>) the "value" argument
+        /// </summary>
+        /// <param name="output"></param>
+        /// <param name="options"></param>
+        /// <param name="context"></param>
+        /// <param name="arguments"></param>
+        public static void WhereGreaterThan(EncodedTextWriter output, BlockHelperOptions options, Context context, Arguments arguments)
+        {
+            // Check for errors first before iterating state collection..
+            if (arguments.Length < 3)
+            {
+                // Arguments beyond the third are never read; only the collection, property name
+                // and value are used.
+                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException(
+                    $"{{{{#Where.GreaterThan}}}} requires at least three arguments. Usage is {{{{#Where.GreaterThan data:collection propertyName:string value:dynamic}}}}");
+            }
+            // Only a null collection is rejected; an empty array passes and simply renders no
+            // items.
+            if (arguments[0] == null)
+            {
+                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.GreaterThan}}}} collection argument is null");
+            }
+            if (arguments[1] == null)
+            {
+                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.GreaterThan}}}} propertyName argument is null");
+            }
+
+            // The "as" cast yields null when the collection argument is not an object array, which
+            // gets past the null check above.
+            object[] dataSource = arguments[0] as object[]; string subjectName = arguments[1].ToString();
+            // The comparison value stays dynamic, so whether a number and a string compare is
+            // decided per item at runtime by ArgsGreaterThan.
+            dynamic expectedValue = arguments[2];
+
+            //For each index in the collection, within the dataSource, select the property identified in the passed
+            // subjectName, then determine if that property's value is greater than (>) the expectedValue dynamic..
+            // If this expression evaluates to true, the context is iterated.
+            // So, each context represents each collection item
+            IterateCollectionToTemplate(output, options, dataSource
+                .Where(subjectName, (dynamic propValue) => ArgsGreaterThan(propValue, expectedValue)));
+        }
+
+        /// <summary>
+        /// Filters a standard HandlebarsDotNet iteration statement whereby each property in the IEnumerable object 
+        /// collection is greater than or equal (>=) the "value" argument
+        /// </summary>
+        /// <param name="output"></param>
+        /// <param name="options"></param>
+        /// <param name="context"></param>
+        /// <param name="arguments"></param>
+        public static void WhereGreaterThanOrEqual(EncodedTextWriter output, BlockHelperOptions options, Context context, Arguments arguments)
+        {
+            // Check for errors first before iterating state collection..
+            if (arguments.Length < 3)
+            {
+                // Same three-argument contract as GreaterThan; this helper differs only in also
+                // keeping items whose value equals the argument.
+                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException(
+                    $"{{{{#Where.GreaterThanOrEqual}}}} requires at least three arguments. Usage is {{{{#Where.GreaterThanOrEqual data:collection propertyName:string value:dynamic}}}}");
+            }
+            // Only a null collection is rejected; an empty array passes and simply renders no
+            // items.
+            if (arguments[0] == null)
+            {
+                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.GreaterThanOrEqual}}}} collection argument is null");
+            }
+            if (arguments[1] == null)
+            {
+                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.GreaterThanOrEqual}}}} propertyName argument is null");
+            }
+
+            // The "as" cast yields null when the collection argument is not an object array, which
+            // gets past the null check above.
+            object[] dataSource = arguments[0] as object[]; string subjectName = arguments[1].ToString();
+            // The comparison value stays dynamic, so whether a number and a string compare is
+            // decided per item at runtime by ArgsGreaterThanOrEqual.
+            dynamic expectedValue = arguments[2];
+
+            //For each index in the collection, within the dataSource, select the property identified in the passed
+            // subjectName, then determine if that property's value is greater than or equal (>=) the expectedValue dynamic..
+            // If this expression evaluates to true, the context is iterated.
+            // So, each context represents each collection item
+            IterateCollectionToTemplate(output, options, dataSource
+                .Where(subjectName, (dynamic propValue) => ArgsGreaterThanOrEqual(propValue, expectedValue)));
+        }
+    }
+}

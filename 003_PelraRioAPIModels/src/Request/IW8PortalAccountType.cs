@@ -1,0 +1,12 @@
+namespace PelraRio.APIModels.Request;
+
+/// <summary>
+/// None is the zero value, so an unset account type reads as None.
+/// </summary>
+public enum IW8PortalAccountType
+{
+  None,
+  Account,
+  Vehicle,
+  Driver
+}

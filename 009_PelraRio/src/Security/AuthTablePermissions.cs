@@ -1,0 +1,18 @@
+namespace PelraRio.Security
+{
+    /// <summary>
+    /// Combinations of operations on models within a database
+    /// </summary>
+    public enum AuthTablePermissions
+    {
+        None = 0,
+        Delete = 1,
+        Write = 2,
+        Read = 4,
+        Create = 8,
+        /// <summary>
+        /// Full is all four operations combined: Delete 1 + Write 2 + Read 4 + Create 8 = 15.
+        /// </summary>
+        Full = 15  //full string of operations
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+
+namespace PelraRio.SQL.Databases.WeighingSystem
+{
+    public partial class DepartmentProjectRestrictions
+    {
+
+        /// <summary>
+        /// A link between one department and one project. Both ids are required, so a row always
+        /// names a department and a project.
+        /// </summary>
+        public int Id { get; set; }
+        public byte[] RecordVersion { get; set; }
+
+        public DateTime RecordCreated { get; set; }
+
+        public DateTime RecordEdited { get; set; }
+
+        public bool? RecordDeleted { get; set; }
+
+        public int DepartmentId { get; set; }
+
+        public int ProjectId { get; set; }
+
+        public Departments Department { get; set; }
+
+        public Projects Project { get; set; }
+    }
+}
