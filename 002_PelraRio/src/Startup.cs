@@ -79,7 +79,7 @@ public class Startup
 
     public void Configure(IApplicationBuilder app, IWebHostEnvironment env)
     {
-        app.UseTelretiaErrorHandler();
+        app.UseScaleitErrorHandler();
 
         app.UseSwagger();
 

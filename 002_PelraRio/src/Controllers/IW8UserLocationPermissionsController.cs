@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.ErrorHandling.Models;
-using PelraRio.ErrorHandling.ResultPatterns;
 using PelraRio.Security.Authorization;
 using PelraRio.Security.Extensions;
 using PelraRio.Security.Models;

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.ErrorHandling.Models;
-using PelraRio.ErrorHandling.ResultPatterns;
 using PelraRio.Security.Authorization;
 using PelraRio.Security.Models;
 using PelraRio.SQL;

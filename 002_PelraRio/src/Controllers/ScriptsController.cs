@@ -8,8 +8,6 @@ using PelraRio.ErrorHandling.Models;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using PelraRio.Security;
 using PelraRio.Common;
-using EntityGraphQL.Schema;
-using PelraRio.API_Models.AggregatedBOs;
 using PelraRio.Common.Helpers;
 using Newtonsoft.Json;
 using PelraRio.API_Models;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Http;
-using PelraRio.SQL.Databases.iW8WebSystems;
 using PelraRio.Security.Authorization;
 using PelraRio.Security.Models;
 using PelraRio.API_Models;

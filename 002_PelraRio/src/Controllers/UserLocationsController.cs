@@ -1,4 +1,3 @@
-using EntityGraphQL;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -10,7 +9,6 @@ using PelraRio.Security;
 using PelraRio.Security.Authorization;
 using PelraRio.Security.Extensions;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
-using PelraRio.SQL.Databases.iW8SettingsSecurity.GraphQL;
 using PelraRio.SQL.Databases.iW8SettingsSecurity.ViewModels;
 using Swashbuckle.AspNetCore.Annotations;
 using System;

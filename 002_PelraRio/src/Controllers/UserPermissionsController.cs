@@ -1,10 +1,8 @@
-using EntityGraphQL.Schema;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.StaticFiles;
 using Newtonsoft.Json;
 using PelraRio.Common.Helpers;
-using PelraRio.Common.Providers;
 using PelraRio.Security.Authorization;
 using PelraRio.Common.Attributes;
 using PelraRio.Security;

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using PelraRio.Common.Attributes.Validators;
-using PelraRio.Common.Validators;
 using PelraRio.SQL.Databases.WeighingSystem;
 using System.ComponentModel.DataAnnotations;
 

@@ -1,14 +1,10 @@
 using PelraRio.APIModels.Request;
-using PelraRio.Common.BOExtensions.Releases;
 using PelraRio.Common.Enums;
 using PelraRio.SQL.Databases.WeighingSystem;
 using Microsoft.EntityFrameworkCore;
-using PelraRio.Common.BOExtensions.Orders;
 using PelraRio.Common.Utilities;
 using Microsoft.AspNetCore.JsonPatch;
 using System.Linq.Expressions;
-using PelraRio.Security.Authentication;
-using PelraRio.Common.BOExtensions.Sales;
 using System.Text.Json;
 using PelraRio.ErrorHandling;
 

@@ -3,7 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using System;
 using Microsoft.AspNetCore.JsonPatch;
 using System.Linq.Expressions;
-using PelraRio.Security.Authentication;
 using PelraRio.Common.Utilities;
 using PelraRio.Security.Authorization;
 using PelraRio.Security.Extensions;

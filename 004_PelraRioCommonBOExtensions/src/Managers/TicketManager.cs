@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using PelraRio.SQL.Databases.WeighingSystem;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using Microsoft.AspNetCore.JsonPatch;
-using PelraRio.API_Models.Response;
 using PelraRio.Common.Extensions;
 using PelraRio.APIModels.Request;
 using PelraRio.Common.Utilities;

@@ -5,9 +5,7 @@ using Newtonsoft.Json;
 using PelraRio.APIModels.Request;
 using PelraRio.APIModels.Response;
 using PelraRio.Common.Utilities;
-using PelraRio.Common.WeighingSystem;
 using PelraRio.ErrorHandling.Exceptions;
-using PelraRio.Resources;
 using PelraRio.SQL.Databases.WeighingSystem;
 using PelraRio.SQL.Extensions;
 

@@ -1,6 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using PelraRio.API_Models.Request;
-using PelraRio.Common.BOExtensions.CommonBase;
 using PelraRio.Common.Utilities;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.SQL.Databases.WeighingSystem;

@@ -1,7 +1,5 @@
 using PelraRio.APIModels.Request;
 using PelraRio.Common.Utilities;
-using PelraRio.Common.ViewModels;
-using PelraRio.Common.ViewModels.Project;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.SQL.Databases.WeighingSystem;
 using Microsoft.AspNetCore.JsonPatch;

@@ -127,7 +127,7 @@ namespace PelraRio.ErrorHandling.Middleware
             var iw8Ctx = svcScope.ServiceProvider.GetService<iW8SettingsSecurityContext>();
 
             //Get Session
-            PelraRio.Security.Authorization.ScaleitAuthorization scaleitauth = new PelraRio.Security.Authorization.ScaleitAuthorization(iw8Ctx, null);
+            PelraRio.Security.Authorization.TelretiaAuthorization scaleitauth = new PelraRio.Security.Authorization.TelretiaAuthorization(iw8Ctx, null);
             SessionDetails? session = null;
             try
             {

@@ -13,6 +13,13 @@ namespace PelraRio.Security
         /// <summary>
         /// Full is all four operations combined: Delete 1 + Write 2 + Read 4 + Create 8 = 15.
         /// </summary>
-        Full = 15  //full string of operations
+        Full = 15,  //full string of operations
+
+        // Other spellings the controllers use for the same operations.
+        DELETE = Delete, DeleteSql = Delete, Remove = Delete,
+        Update = Write, UPDATE = Write, Edit = Write, Modify = Write, CanEdit = Write, AlterRecords = Write,
+        READ = Read, Select = Read, SELECT = Read, View = Read, VIEW = Read, List = Read, ReadRecords = Read,
+        CREATE = Create, Insert = Create, INSERT = Create, Add = Create, New = Create,
+        All = Full
     }
 }

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 using PelraRio.API_Models;
 using Newtonsoft.Json;
 using PelraRio.Common.Helpers;
-using PelraRio.API_Models.TelreTia;
 using System.Linq.Expressions;
 using PelraRio.SQL;
 using PelraRio.SQL.Databases.WeighingSystem;

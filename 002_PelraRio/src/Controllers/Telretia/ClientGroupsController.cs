@@ -9,9 +9,7 @@ using PelraRio.Security;
 using PelraRio.Security.Authorization;
 using PelraRio.SQL;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
-using PelraRio.SQL.Databases.iW8SettingsSecurity.Models.Authentication;
 using PelraRio.SQL.Databases.WeighingSystem;
-using PelraRio.SQL.Databases.WeighingSystem.Models.LicencePlateRecognition;
 using System.Security.Claims;
 
 namespace PelraRio.Controllers.Telretia

@@ -19,13 +19,13 @@ namespace PelraRio.Controllers.Telretia
     public class ScaleitCreditLimitsController : Controller
     {
 
-        private readonly ScaleitAuthorization _authSvc;
+        private readonly TelretiaAuthorization _authSvc;
 
         public ScaleitCreditLimitsController(iW8SettingsSecurityContext ctx)
         {
             // A fresh authorizer is built per controller instance over the injected settings
             // context; the second argument is passed as null.
-            _authSvc = new ScaleitAuthorization(ctx, null);
+            _authSvc = new TelretiaAuthorization(ctx, null);
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace PelraRio.Controllers.Telretia
     public class ScaleitDepartmentsController : Controller
     {
 
-        private readonly ScaleitAuthorization _authSvc;
+        private readonly TelretiaAuthorization _authSvc;
 
         /// <summary>
         /// The settings context comes from dependency injection, while yard data uses a separate
@@ -25,7 +25,7 @@ namespace PelraRio.Controllers.Telretia
         /// </summary>
         public ScaleitDepartmentsController(iW8SettingsSecurityContext ctx)
         {
-            _authSvc = new ScaleitAuthorization(ctx, null);
+            _authSvc = new TelretiaAuthorization(ctx, null);
         }
 
         /// <summary>

@@ -19,13 +19,13 @@ namespace PelraRio.Controllers.Telretia
     public class ScaleitPostCodeController : Controller
     {
 
-        private readonly ScaleitAuthorization _authSvc;
+        private readonly TelretiaAuthorization _authSvc;
 
         public ScaleitPostCodeController(iW8SettingsSecurityContext ctx)
         {
             // Each request gets its own authorizer over the injected settings context; the second
             // argument is passed as null.
-            _authSvc = new ScaleitAuthorization(ctx, null);
+            _authSvc = new TelretiaAuthorization(ctx, null);
         }
 
         /// <summary>

@@ -15,10 +15,10 @@ namespace PelraRio.Controllers.Telretia
     [Produces("application/json")]
     public class ScaleitProductGroupsController : Controller
     {
-        private readonly ScaleitAuthorization _authSvc;
+        private readonly TelretiaAuthorization _authSvc;
         public ScaleitProductGroupsController(iW8SettingsSecurityContext ctx)
         {
-            _authSvc = new ScaleitAuthorization(ctx, null);
+            _authSvc = new TelretiaAuthorization(ctx, null);
         }
 
         /// <summary>

@@ -6,7 +6,6 @@ using PelraRio.SQL;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using PelraRio.Security.Authorization;
 using PelraRio.SQL.Databases.iW8LogCobAdmin.Queries;
-using PelraRio.SQL.Databases.iW8LogCobAdmin.VW;
 
 
 using Microsoft.AspNetCore.JsonPatch;
@@ -14,12 +13,7 @@ using Microsoft.AspNetCore.Mvc;
 
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Options;
-using PelraRio.API_Models.Scaleit;
 using PelraRio.ErrorHandling.Models;
-using PelraRio.SQL.Databases.iW8SettingsMain.SPROCS;
-using PelraRio.SQL.Databases.iW8SettingsMain.VW;
-using PelraRio.SQL.Databases.iW8SettingsMain.tbl;
-using PelraRio.SQL.Databases.iW8SettingsMain.TBL;
 
 namespace PelraRio.Controllers.Telretia
 {
@@ -32,7 +26,7 @@ namespace PelraRio.Controllers.Telretia
     [Produces("application/json")]
     public class ScaleitReportsController : Controller
     {
-        private readonly ScaleitAuthorization _authSvc;
+        private readonly TelretiaAuthorization _authSvc;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="ScaleitReportsController"/> class.
@@ -41,7 +35,7 @@ namespace PelraRio.Controllers.Telretia
         public ScaleitReportsController(iW8SettingsSecurityContext ctx)
         {
             // The authorization service is built here with no memory cache.
-            _authSvc = new ScaleitAuthorization(ctx, (IMemoryCache)null);
+            _authSvc = new TelretiaAuthorization(ctx, (IMemoryCache)null);
         }
 
         /// <summary>

@@ -11,9 +11,7 @@ using PelraRio.Security.Authorization;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using System;
 using System.Linq;
-using PelraRio.Services;
 using Microsoft.AspNetCore.JsonPatch;
-using PelraRio.SQL.Databases.BillyBatch;
 
 namespace PelraRio.Controllers.Telretia
 {
@@ -23,11 +21,11 @@ namespace PelraRio.Controllers.Telretia
 	[Produces("application/json")]
 	public partial class ScaleitStoragesController : Controller
 	{
-		private readonly ScaleitAuthorization _authSvc;
+		private readonly TelretiaAuthorization _authSvc;
 
 		public ScaleitStoragesController(iW8SettingsSecurityContext ctx)
 		{
-			this._authSvc = new ScaleitAuthorization(ctx, null!);
+			this._authSvc = new TelretiaAuthorization(ctx, null!);
 		}
 	}
 

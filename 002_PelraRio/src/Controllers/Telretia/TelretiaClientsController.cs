@@ -9,7 +9,6 @@ using PelraRio.Common.Utilities;
 using System.Linq.Expressions;
 using PelraRio.ErrorHandling.Models;
 using PelraRio.Common.BOExtensions.WeighingSystem;
-using PelraRio.APIModels.JsonConverters;
 using PelraRio.SQL.Databases.WeighingSystem;
 using PelraRio.APIModels.Request;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;

@@ -1,4 +1,3 @@
-using Handlebars.Net.Helpers;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using PelraRio.APIModels.Response;

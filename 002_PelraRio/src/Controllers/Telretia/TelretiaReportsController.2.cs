@@ -5,10 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.JsonPatch;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
-using PelraRio.Models.Reports;
-using PelraRio.Persistence;
 using PelraRio.ErrorHandling.Exceptions;
-using PelraRio.Helpers;
 using SendGrid.Helpers.Errors.Model;
 
 namespace PelraRio.Controllers.Telretia

@@ -8,7 +8,6 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using PelraRio.SQL.Databases;
 using Microsoft.AspNetCore.Http.Extensions;
-using PelraRio.SQL.Databases.LogDB;
 using PelraRio.Common.Models;
 using PelraRio.APIModels.Response;
 using PelraRio.Common.Utilities;

@@ -38,11 +38,11 @@ namespace PelraRio.Controllers.Torrinix
     [Produces("application/json")]
     public class ScaleitProjectsController : Controller
     {
-        private readonly ScaleitAuthorization _authSvc;
+        private readonly TelretiaAuthorization _authSvc;
 
         public ScaleitProjectsController(iW8SettingsSecurityContext ctx)
         {
-            _authSvc = new ScaleitAuthorization(ctx, null);
+            _authSvc = new TelretiaAuthorization(ctx, null);
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Mvc;
-using PelraRio.Common.Validators;
 using PelraRio.SQL.Databases.WeighingSystem;
 using System.ComponentModel.DataAnnotations;
 

@@ -4,7 +4,7 @@ using System.Net;
 
 namespace PelraRio.Security.Exceptions
 {
-    public class SessionExpiredException : Exception, ITelretiaException
+    public class SessionExpiredException : Exception, IScaleitException
     {
         public HttpStatusCode StatusCode { get; set; } = HttpStatusCode.Unauthorized;
         public string ErrorReason { get; set; } = "Session Expired";

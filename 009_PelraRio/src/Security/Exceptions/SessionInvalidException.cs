@@ -4,7 +4,7 @@ using System.Net;
 
 namespace PelraRio.Security.Exceptions
 {
-    public class SessionInvalidException : Exception, ITelretiaException
+    public class SessionInvalidException : Exception, IScaleitException
     {
         public HttpStatusCode StatusCode { get; set; } = HttpStatusCode.Unauthorized;
         public string ErrorReason { get; set; } = "Unauthorized";

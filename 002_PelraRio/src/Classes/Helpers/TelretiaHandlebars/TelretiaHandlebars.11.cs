@@ -4,7 +4,7 @@ using System;
 
 namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 {
-    public class TelretiaHandlebars
+    public partial class TelretiaHandlebars
     {
         /// <summary>
         /// Returns true when lparam is numerically at most rparam, with both parsed as decimal from

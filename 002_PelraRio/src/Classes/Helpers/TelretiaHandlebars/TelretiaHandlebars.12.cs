@@ -1,4 +1,3 @@
-using EntityGraphQL.Schema;
 using HandlebarsDotNet;
 using HandlebarsDotNet.Compiler;
 using System;
@@ -8,7 +7,6 @@ using System.Reflection;
 using PelraRio.Common;
 using PelraRio.Common.Extensions;
 using PelraRio.Common.Helpers;
-using PelraRio.Common.Extensions.Ext_String;
 using PelraRio.ErrorHandling.Exceptions;
 using HandlebarsDotNet.Helpers;
 
@@ -53,19 +51,19 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         {
             if (arguments.Length != 2)
             {
-                throw new TelretiaHandlebarsException("{{#Each.GroupByProperty}} must have exactly two arguments. Example Usage {{#Each.GroupByProperty data:collection propertyName:string}}");
+                throw new ScaleitHandlebarsException("{{#Each.GroupByProperty}} must have exactly two arguments. Example Usage {{#Each.GroupByProperty data:collection propertyName:string}}");
             }
 
             if (arguments[0] == null)
             {
-                throw new TelretiaHandlebarsException("{{#Each.GroupByProperty}} Datasource argument is null");
+                throw new ScaleitHandlebarsException("{{#Each.GroupByProperty}} Datasource argument is null");
             }
 
             // The property name must arrive as a string literal or string value; a number or
             // object is rejected rather than converted.
             if (arguments[1] == null || !(arguments[1] is String))
             {
-                throw new TelretiaHandlebarsException("{{#Each.GroupByProperty}} propertyName argument is null or not a string");
+                throw new ScaleitHandlebarsException("{{#Each.GroupByProperty}} propertyName argument is null or not a string");
             }
 
             // The data source must be non-empty: the property is looked up on the first record
@@ -81,7 +79,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 // Only properties declared directly on the record type are searched, so a dotted
                 // path such as "client.name" never matches.
-                throw new TelretiaHandlebarsException("Each.GroupByProperty -> cannot find property by name " + propertyName + ". Note: only top level property names can be used.");
+                throw new ScaleitHandlebarsException("Each.GroupByProperty -> cannot find property by name " + propertyName + ". Note: only top level property names can be used.");
             }
 
             var groupedEntities = data.GroupBy(property, true);
@@ -94,11 +92,11 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         {
             if (arguments.Length == 0)
             {
-                throw new TelretiaHandlebarsException("{{#Each.EntityInSource}} requires at least one argument. Usage {{#Each.EntityInSource entityName:string}}");
+                throw new ScaleitHandlebarsException("{{#Each.EntityInSource}} requires at least one argument. Usage {{#Each.EntityInSource entityName:string}}");
             }
             if (arguments[0] == null)
             {
-                throw new TelretiaHandlebarsException("{{#Each.EntityInSource}} entityName input is null. Usage {{#Each.EntityInSource entityName:string}}");
+                throw new ScaleitHandlebarsException("{{#Each.EntityInSource}} entityName input is null. Usage {{#Each.EntityInSource entityName:string}}");
             }
 
             // Matching ignores case, and singular and plural names route to the same iterator, so
@@ -124,7 +122,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 case "PRODUCTS":
                     IterateUniqueProducts(output, options); break;
                 default: 
-                    throw new TelretiaHandlebarsException($"{{{{#Each.EntityInSource}}}} '{arguments[0].ToString()}' is not a configured entity option");
+                    throw new ScaleitHandlebarsException($"{{{{#Each.EntityInSource}}}} '{arguments[0].ToString()}' is not a configured entity option");
             }
         }
 
@@ -132,17 +130,17 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         {
             if (arguments.Length < 2)
             {
-                throw new TelretiaHandlebarsException("{{#Where.HasValue}} requires at least two arguments. Usage is {{#Where.HasValue data:collection propertyName:string [zeroReturnsFalse:bool]}}");
+                throw new ScaleitHandlebarsException("{{#Where.HasValue}} requires at least two arguments. Usage is {{#Where.HasValue data:collection propertyName:string [zeroReturnsFalse:bool]}}");
             }
 
             if (arguments[0] == null)
             {
-                throw new TelretiaHandlebarsException("{{#Where.HasValue}} collection argument is null");
+                throw new ScaleitHandlebarsException("{{#Where.HasValue}} collection argument is null");
             }
 
             if (arguments[1] == null)
             {
-                throw new TelretiaHandlebarsException("{{#Where.HasValue}} propertyName argument is null");
+                throw new ScaleitHandlebarsException("{{#Where.HasValue}} propertyName argument is null");
             }
 
             // The collection must be an array of objects; any other collection type yields null
@@ -158,7 +156,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 // anything else, including 1 or 0, raises an error instead of defaulting.
                 if(!(bool.TryParse(arguments[2].ToString(), out zeroReturnsFalse)))
                 {
-                    throw new TelretiaHandlebarsException("{{#Where.HasValue}} failed to parse " + arguments[2]?.ToString() + " as boolean");
+                    throw new ScaleitHandlebarsException("{{#Where.HasValue}} failed to parse " + arguments[2]?.ToString() + " as boolean");
                 }
             }
 

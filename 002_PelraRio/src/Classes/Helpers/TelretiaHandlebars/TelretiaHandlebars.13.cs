@@ -27,18 +27,18 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 // Arguments beyond the third are never read; only the collection, property name
                 // and value are used.
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException(
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException(
                     $"{{{{#Where.Equals}}}} requires at least three arguments. Usage is {{{{#Where.Equals data:collection propertyName:string value:dynamic}}}}");
             }
             // A null collection is rejected here, so the filter below never receives a null source
             // from this check.
             if (arguments[0] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.Equals}}}} collection argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.Equals}}}} collection argument is null");
             }
             if (arguments[1] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.Equals}}}} propertyName argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.Equals}}}} propertyName argument is null");
             }
 
             // The "as" cast yields null when the collection argument is not an object array, which

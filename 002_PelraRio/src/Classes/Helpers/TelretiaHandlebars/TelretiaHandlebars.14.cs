@@ -21,12 +21,12 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
 			WeighingSystemContext w8Context = GetW8Context(options);
 			if (CollectionHelper.IsNullOrEmpty(orders)) {
-				throw new TelretiaHandlebarsException($"{{{{#Each.EntityInSource}}}} requires a datasource of '{nameof(Orders)}', but no datasource is supplied");
+				throw new ScaleitHandlebarsException($"{{{{#Each.EntityInSource}}}} requires a datasource of '{nameof(Orders)}', but no datasource is supplied");
 			}
 			// Only the first element's type is checked. The foreach cast throws if a later element
 			// is not Orders.
 			if (!(orders[0] is Orders)) {
-				throw new TelretiaHandlebarsException($"{{{{#Each.EntityInSource}}}}  requires a datasource of '{nameof(Orders)}', current datasource is of type {orders[0].GetType().Name}");
+				throw new ScaleitHandlebarsException($"{{{{#Each.EntityInSource}}}}  requires a datasource of '{nameof(Orders)}', current datasource is of type {orders[0].GetType().Name}");
 			}
 
 			List<Clients> uniqueSuppliers = new();
@@ -56,10 +56,10 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
 			WeighingSystemContext w8Context = GetW8Context(options);
 			if (CollectionHelper.IsNullOrEmpty(orders)) {
-				throw new TelretiaHandlebarsException($"{{{{#Each.EntityInSource}}}} requires a datasource of '{nameof(Orders)}', but no datasource is supplied");
+				throw new ScaleitHandlebarsException($"{{{{#Each.EntityInSource}}}} requires a datasource of '{nameof(Orders)}', but no datasource is supplied");
 			}
 			if (!(orders[0] is Orders)) {
-				throw new TelretiaHandlebarsException($"{{{{#Each.EntityInSource}}}}  requires a datasource of '{nameof(Orders)}', current datasource is of type {orders[0].GetType().Name}");
+				throw new ScaleitHandlebarsException($"{{{{#Each.EntityInSource}}}}  requires a datasource of '{nameof(Orders)}', current datasource is of type {orders[0].GetType().Name}");
 			}
 
 			List<Clients> uniqueHaulers = new();
@@ -86,10 +86,10 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
 			WeighingSystemContext w8Context = GetW8Context(options);
 			if (CollectionHelper.IsNullOrEmpty(orders)) {
-				throw new TelretiaHandlebarsException($"{{{{#Each.EntityInSource}}}} requires a datasource of '{nameof(Orders)}', but no datasource is supplied");
+				throw new ScaleitHandlebarsException($"{{{{#Each.EntityInSource}}}} requires a datasource of '{nameof(Orders)}', but no datasource is supplied");
 			}
 			if (!(orders[0] is Orders)) {
-				throw new TelretiaHandlebarsException($"{{{{#Each.EntityInSource}}}}  requires a datasource of '{nameof(Orders)}', current datasource is of type {orders[0].GetType().Name}");
+				throw new ScaleitHandlebarsException($"{{{{#Each.EntityInSource}}}}  requires a datasource of '{nameof(Orders)}', current datasource is of type {orders[0].GetType().Name}");
 			}
 
 			List<Vehicles> uniqueVehicles = new();
@@ -115,10 +115,10 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
 			WeighingSystemContext w8Context = GetW8Context(options);
 			if (CollectionHelper.IsNullOrEmpty(orders)) {
-				throw new TelretiaHandlebarsException($"{{{{#Each.EntityInSource}}}} requires a datasource of '{nameof(Orders)}', but no datasource is supplied");
+				throw new ScaleitHandlebarsException($"{{{{#Each.EntityInSource}}}} requires a datasource of '{nameof(Orders)}', but no datasource is supplied");
 			}
 			if (!(orders[0] is Orders)) {
-				throw new TelretiaHandlebarsException($"{{{{#Each.EntityInSource}}}}  requires a datasource of '{nameof(Orders)}', current datasource is of type {orders[0].GetType().Name}");
+				throw new ScaleitHandlebarsException($"{{{{#Each.EntityInSource}}}}  requires a datasource of '{nameof(Orders)}', current datasource is of type {orders[0].GetType().Name}");
 			}
 
 			List<Projects> uniqueProjects = new();
@@ -143,10 +143,10 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 				= GetDataSource(options);
 
 			if (CollectionHelper.IsNullOrEmpty(orders)) {
-				throw new TelretiaHandlebarsException($"{{{{#Each.EntityInSource}}}} requires a datasource of '{nameof(Orders)}', but no datasource is supplied");
+				throw new ScaleitHandlebarsException($"{{{{#Each.EntityInSource}}}} requires a datasource of '{nameof(Orders)}', but no datasource is supplied");
 			}
 			if (!(orders[0] is Orders)) {
-				throw new TelretiaHandlebarsException($"{{{{#Each.EntityInSource}}}}  requires a datasource of '{nameof(Orders)}', current datasource is of type {orders[0].GetType().Name}");
+				throw new ScaleitHandlebarsException($"{{{{#Each.EntityInSource}}}}  requires a datasource of '{nameof(Orders)}', current datasource is of type {orders[0].GetType().Name}");
 			}
 
 			List<Products> uniqueProducts = new();
@@ -169,14 +169,14 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 		public static void MiscValueOrDefault(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args) {
 			// The third argument, zeroIsValue, is optional.
 			if (args.Length < 2) {
-				throw new TelretiaHandlebarsException("{{#Misc.ValueOrDefault}} requires at least two arguments. Usage is {{#Mist.ValueOrDefault value:dynamic default:dynamic [zeroIsValue:bool]}}");
+				throw new ScaleitHandlebarsException("{{#Misc.ValueOrDefault}} requires at least two arguments. Usage is {{#Mist.ValueOrDefault value:dynamic default:dynamic [zeroIsValue:bool]}}");
 			}
 
 			bool zeroIsValue = true;
 			// zeroIsValue stays true when the third argument is missing or null. bool.TryParse
 			// accepts only "true" or "false" in any letter case, and any other text throws.
 			if (args.Length > 2 && args[2] != null && !bool.TryParse(args[2].ToString(), out zeroIsValue)) {
-				throw new TelretiaHandlebarsException($"{{{{#Misc.ValueOrDefault}}}} failed to parse '{args[2]?.ToString()}' as bool");
+				throw new ScaleitHandlebarsException($"{{{{#Misc.ValueOrDefault}}}} failed to parse '{args[2]?.ToString()}' as bool");
 			}
 
 			// ArgHasValue receives the negation of zeroIsValue. If it reports no value, the
@@ -198,7 +198,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
 		public static void ReplaceWhiteSpace(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args) {
 			if (args.Length < 1) {
-				throw new TelretiaHandlebarsException("{{#String.ReplaceWhiteSpace}} requires at least one argument. Usage {{String.ReplaceWhiteSpace input:string [replaceWith: string]");
+				throw new ScaleitHandlebarsException("{{#String.ReplaceWhiteSpace}} requires at least one argument. Usage {{String.ReplaceWhiteSpace input:string [replaceWith: string]");
 			}
 
 			// A null input writes nothing instead of throwing.
@@ -221,7 +221,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
 		public static void ReplaceNewLines(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args) {
 			if (args.Length < 1) {
-				throw new TelretiaHandlebarsException("{{#String.ReplaceNewLines}} requires at least one argument. Usage {{String.ReplaceNewLines input:string [replaceWith: string]");
+				throw new ScaleitHandlebarsException("{{#String.ReplaceNewLines}} requires at least one argument. Usage {{String.ReplaceNewLines input:string [replaceWith: string]");
 			}
 
 			if (args[0] == null) {
@@ -240,7 +240,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
 		public static void ReplaceRegEx(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args) {
 			if (args.Length < 2) {
-				throw new TelretiaHandlebarsException("{{#String.ReplaceRegEx}} requires at least two arguments. Usage {{String.ReplaceRegEx input:string pattern:string [replaceWith:string]");
+				throw new ScaleitHandlebarsException("{{#String.ReplaceRegEx}} requires at least two arguments. Usage {{String.ReplaceRegEx input:string pattern:string [replaceWith:string]");
 			}
 
 			if (args[0] == null) {
@@ -264,7 +264,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
 		public static void IsNullOrWhiteSpace(EncodedTextWriter output, BlockHelperOptions options, Context context, Arguments arguments) {
 			if (arguments.Length != 1) {
-				throw new TelretiaHandlebarsException("{{#String.IsNullOrWhiteSpace}} requires exactly one argument. Usage {{#String.IsNullOrWhitespace input:string}}");
+				throw new ScaleitHandlebarsException("{{#String.IsNullOrWhiteSpace}} requires exactly one argument. Usage {{#String.IsNullOrWhitespace input:string}}");
 			}
 
 			// This is a block helper: null or whitespace-only input renders the main block, and
@@ -284,15 +284,15 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 		public static void ConvertToUnit(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments arguments) {
 
 			if (arguments.Length < 2) {
-				throw new TelretiaHandlebarsException("{{#Convert.WeightTo}} requires at least two arguments. Usage is {{#Convert.WeightTo value:decimal toUnit:int|string|Units [fromUnit:int|string|Units] [roundTo:int]}}");
+				throw new ScaleitHandlebarsException("{{#Convert.WeightTo}} requires at least two arguments. Usage is {{#Convert.WeightTo value:decimal toUnit:int|string|Units [fromUnit:int|string|Units] [roundTo:int]}}");
 			}
 
 			if (arguments[0] == null) {
-				throw new TelretiaHandlebarsException("{{#Convert.WeightTo}} required argument 'value:decimal' is null");
+				throw new ScaleitHandlebarsException("{{#Convert.WeightTo}} required argument 'value:decimal' is null");
 			}
 
 			if (arguments[1] == null) {
-				throw new TelretiaHandlebarsException("{{#Convert.WeightTo}} required argument 'toUnit:int|string|Units' is null");
+				throw new ScaleitHandlebarsException("{{#Convert.WeightTo}} required argument 'toUnit:int|string|Units' is null");
 			}
 
 			decimal valueToConvert = default;
@@ -323,12 +323,12 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 				// ErrorDetails. Any other parse or lookup failure, such as Convert.ToDecimal on
 				// non-numeric text or int.Parse on roundTo, is wrapped with the original exception
 				// as inner.
-				if (ex is TelretiaHandlebarsException) {
-					TelretiaHandlebarsException tce = ex as TelretiaHandlebarsException;
+				if (ex is ScaleitHandlebarsException) {
+					ScaleitHandlebarsException tce = ex as ScaleitHandlebarsException;
 					tce.ErrorDetails = "{{#Convert.WeightTo}} -> " + tce.ErrorDetails;
 					throw tce;
 				}
-				throw new TelretiaHandlebarsException("{{#Convert.WeightTo}} -> Exception thrown while parsing arguments", ex);
+				throw new ScaleitHandlebarsException("{{#Convert.WeightTo}} -> Exception thrown while parsing arguments", ex);
 			}
 
 			decimal convertedValue = TelretiaConversions.ConvertValue(valueToConvert, toUnit, fromUnit);

@@ -2,7 +2,6 @@ using HandlebarsDotNet;
 using HandlebarsDotNet.Helpers;
 using PelraRio.Common.BOExtensions.Managers;
 using PelraRio.Common.Helpers;
-using PelraRio.Common.Helpers.ExportHelpers;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.SQL.Databases.WeighingSystem;
 using System.Reflection;

@@ -27,18 +27,18 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 // Arguments beyond the third are never read; only the collection, property name
                 // and value are used.
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException(
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException(
                     $"{{{{#Where.GreaterThan}}}} requires at least three arguments. Usage is {{{{#Where.GreaterThan data:collection propertyName:string value:dynamic}}}}");
             }
             // Only a null collection is rejected; an empty array passes and simply renders no
             // items.
             if (arguments[0] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.GreaterThan}}}} collection argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.GreaterThan}}}} collection argument is null");
             }
             if (arguments[1] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.GreaterThan}}}} propertyName argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.GreaterThan}}}} propertyName argument is null");
             }
 
             // The "as" cast yields null when the collection argument is not an object array, which
@@ -71,18 +71,18 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 // Same three-argument contract as GreaterThan; this helper differs only in also
                 // keeping items whose value equals the argument.
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException(
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException(
                     $"{{{{#Where.GreaterThanOrEqual}}}} requires at least three arguments. Usage is {{{{#Where.GreaterThanOrEqual data:collection propertyName:string value:dynamic}}}}");
             }
             // Only a null collection is rejected; an empty array passes and simply renders no
             // items.
             if (arguments[0] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.GreaterThanOrEqual}}}} collection argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.GreaterThanOrEqual}}}} collection argument is null");
             }
             if (arguments[1] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.GreaterThanOrEqual}}}} propertyName argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.GreaterThanOrEqual}}}} propertyName argument is null");
             }
 
             // The "as" cast yields null when the collection argument is not an object array, which

@@ -21,12 +21,12 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void ClientContactFirstName(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length != 1)
-                throw new TelretiaHandlebarsException($"{{{{BO.ClientContactFirstName}}}} requires exactly one argument. Usage {{{{#BO.ClientContactFirstName contact:ClientContact}}}}");
+                throw new ScaleitHandlebarsException($"{{{{BO.ClientContactFirstName}}}} requires exactly one argument. Usage {{{{#BO.ClientContactFirstName contact:ClientContact}}}}");
 
             // A null argument fails here too, but then GetType in the message throws a
             // NullReferenceException instead of this exception.
             if (args[0] is not ClientContacts)
-                throw new TelretiaHandlebarsException($"{{{{BO.ClientContactFirstName}}}} expects first argument to be of type '{nameof(ClientContacts)}' but '{args[0].GetType().Name}' was provided");
+                throw new ScaleitHandlebarsException($"{{{{BO.ClientContactFirstName}}}} expects first argument to be of type '{nameof(ClientContacts)}' but '{args[0].GetType().Name}' was provided");
 
             var contact = args[0] as ClientContacts;
             // Splitting on a single space means "Ann  Lee" yields an empty middle entry, so the
@@ -46,10 +46,10 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void ClientContactMiddleName(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length != 1)
-                throw new TelretiaHandlebarsException($"{{{{BO.ClientContactMiddleName}}}} requires exactly one argument. Usage {{{{#BO.ClientContactMiddleName contact:ClientContact}}}}");
+                throw new ScaleitHandlebarsException($"{{{{BO.ClientContactMiddleName}}}} requires exactly one argument. Usage {{{{#BO.ClientContactMiddleName contact:ClientContact}}}}");
 
             if (args[0] is not ClientContacts)
-                throw new TelretiaHandlebarsException($"{{{{BO.ClientContactMiddleName}}}} expects first argument to be of type '{nameof(ClientContacts)}' but '{args[0].GetType().Name}' was provided");
+                throw new ScaleitHandlebarsException($"{{{{BO.ClientContactMiddleName}}}} expects first argument to be of type '{nameof(ClientContacts)}' but '{args[0].GetType().Name}' was provided");
 
             var contact = args[0] as ClientContacts;
             var nameOfContact = contact!.Name.Trim().Split(' ');
@@ -65,10 +65,10 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void ClientContactLastName(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length != 1)
-                throw new TelretiaHandlebarsException($"{{{{BO.ClientContactLastName}}}} requires exactly one argument. Usage {{{{#BO.ClientContactLastName contact:ClientContact}}}}");
+                throw new ScaleitHandlebarsException($"{{{{BO.ClientContactLastName}}}} requires exactly one argument. Usage {{{{#BO.ClientContactLastName contact:ClientContact}}}}");
 
             if (args[0] is not ClientContacts)
-                throw new TelretiaHandlebarsException($"{{{{BO.ClientContactLastName}}}} expects first argument to be of type '{nameof(ClientContacts)}' but '{args[0].GetType().Name}' was provided");
+                throw new ScaleitHandlebarsException($"{{{{BO.ClientContactLastName}}}} expects first argument to be of type '{nameof(ClientContacts)}' but '{args[0].GetType().Name}' was provided");
 
             var contact = args[0] as ClientContacts;
 

@@ -28,18 +28,18 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 // Arguments beyond the third are never read; only the collection, property name
                 // and value are used.
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException(
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException(
                     $"{{{{#Where.LessThan}}}} requires at least three arguments. Usage is {{{{#Where.LessThan data:collection propertyName:string value:dynamic}}}}");
             }
             // Only a null collection is rejected; an empty array passes and simply renders no
             // items.
             if (arguments[0] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.LessThan}}}} collection argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.LessThan}}}} collection argument is null");
             }
             if (arguments[1] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.LessThan}}}} propertyName argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.LessThan}}}} propertyName argument is null");
             }
 
             // The "as" cast yields null when the collection argument is not an object array, which
@@ -72,18 +72,18 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 // Same three-argument contract as LessThan; this helper differs only in also
                 // keeping items whose value equals the argument.
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException(
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException(
                     $"{{{{#Where.LessThanOrEqual}}}} requires at least three arguments. Usage is {{{{#Where.LessThanOrEqual data:collection propertyName:string value:dynamic}}}}");
             }
             // Only a null collection is rejected; an empty array passes and simply renders no
             // items.
             if (arguments[0] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.LessThanOrEqual}}}} collection argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.LessThanOrEqual}}}} collection argument is null");
             }
             if (arguments[1] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.LessThanOrEqual}}}} propertyName argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.LessThanOrEqual}}}} propertyName argument is null");
             }
 
             // The "as" cast yields null when the collection argument is not an object array, which

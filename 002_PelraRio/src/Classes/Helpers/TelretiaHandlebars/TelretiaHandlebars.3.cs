@@ -1,8 +1,6 @@
 using HandlebarsDotNet;
-using PelraRio.Classes.Helpers.TelretiaHandlebars.OrderModel;
 using PelraRio.Common.BOExtensions.Managers;
 using PelraRio.Common.BOExtensions.WeighingSystem;
-using PelraRio.Common.Constants;
 using PelraRio.Common.Enums.Exporting;
 using PelraRio.Common.Utilities;
 using PelraRio.ErrorHandling.Exceptions;
@@ -28,11 +26,11 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void ClientName(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length != 1)
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientName}}}} must have exactly one arguments. Example Usage {{{{#BO.ClientName order}}}}");
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientName}}}} must have exactly one arguments. Example Usage {{{{#BO.ClientName order}}}}");
             if (args[0] is null)
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientName}}}} required argument of 'Order' is null");
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientName}}}} required argument of 'Order' is null");
             if (args[0] is not Orders)
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientName}}}} expected first argument to be of type 'Orders' but received '{args[0].GetType().Name}'");
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientName}}}} expected first argument to be of type 'Orders' but received '{args[0].GetType().Name}'");
 
             var order = args[0] as Orders;
             AccountingExportSettings settings = GetAccountingExportSettings(options);
@@ -44,7 +42,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 case GetClientNamesFrom.MYOB_CardFile:
                     //MYOB-Card-File-Name
                     if (string.IsNullOrEmpty(order!.Client?.Fax2))
-                        throw new TelretiaHandlebarsException($"{{{{#BO.ClientName}}}} -> Client {order!.ClientRefNo} - {order.ClientName} has an empty Fax2 field, which is required");
+                        throw new ScaleitHandlebarsException($"{{{{#BO.ClientName}}}} -> Client {order!.ClientRefNo} - {order.ClientName} has an empty Fax2 field, which is required");
                     output.Write(order.Client.Fax2);
                     break;
                 // In this mode the card file identifier is read from Address1, so the address
@@ -52,7 +50,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 case GetClientNamesFrom.MYOB_CardFileUID:
                     //MYOB-Card-File-UUID
                     if (string.IsNullOrEmpty(order!.Client?.Address1))
-                        throw new TelretiaHandlebarsException($"{{{{#BO.ClientName}}}} -> Client {order!.ClientRefNo} - {order.ClientName} has an empty Address1 field, which is required");
+                        throw new ScaleitHandlebarsException($"{{{{#BO.ClientName}}}} -> Client {order!.ClientRefNo} - {order.ClientName} has an empty Address1 field, which is required");
                     output.Write(order.Client.Address1);
 
                     break;
@@ -70,7 +68,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                     break;
                 case GetClientNamesFrom.AccountId:
                     if (string.IsNullOrEmpty(order!.Client?.AccountId))
-                        throw new TelretiaHandlebarsException($"{{{{#BO.ClientName}}}} -> Client {order!.ClientRefNo} - {order.ClientName} has an empty AccountId field, which is required");
+                        throw new ScaleitHandlebarsException($"{{{{#BO.ClientName}}}} -> Client {order!.ClientRefNo} - {order.ClientName} has an empty AccountId field, which is required");
                     output.Write(order.Client?.AccountId);
                     break;
                 // ClientAbbreviation and any unknown setting value both print the full client
@@ -89,11 +87,11 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void ClientAddress(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length < 1)
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientAddress}}}} expects at least one argument. Usage {{{{#BO.ClientAddress account:{nameof(Clients)} [addressIndex:int]}}}}");
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientAddress}}}} expects at least one argument. Usage {{{{#BO.ClientAddress account:{nameof(Clients)} [addressIndex:int]}}}}");
             if (args[0] is null)
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientAddress}}}} received null as client");
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientAddress}}}} received null as client");
             if (args[0] is not Clients)
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientAddress}}}} expects first argument to be of type {nameof(Clients)}, but type {args[0].GetType().Name} was received");
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientAddress}}}} expects first argument to be of type {nameof(Clients)}, but type {args[0].GetType().Name} was received");
 
             var client = args[0] as Clients;
             int addressLine = 1;
@@ -101,7 +99,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             // Non-integer text throws, but an out-of-range integer such as 5 silently prints line
             // 1.
             if (args.Length > 1 && !int.TryParse(args[1]!.ToString(), out addressLine))
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientAddress}}}} failed to parse addressIndex as int. Argument value is " + args[1]);
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientAddress}}}} failed to parse addressIndex as int. Argument value is " + args[1]);
 
             switch (addressLine)
             {
@@ -127,11 +125,11 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void ClientTermsOfPayment(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length < 1)
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientTermsOfPayment}}}} requires at least one argument. Usage {{{{#BO.ClientTermsOfPayment account:Client [valueAsNumber:bool]}}}}");
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientTermsOfPayment}}}} requires at least one argument. Usage {{{{#BO.ClientTermsOfPayment account:Client [valueAsNumber:bool]}}}}");
             if (args[0] is null)
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientTermsOfPayment}}}} -> Client passed as argument 1 is null");
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientTermsOfPayment}}}} -> Client passed as argument 1 is null");
             if (args[0] is not Clients)
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientTermsOfPayment}}}} expects first argument to be of type {nameof(Clients)}, but type {args[0].GetType().Name} was received");
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientTermsOfPayment}}}} expects first argument to be of type {nameof(Clients)}, but type {args[0].GetType().Name} was received");
 
             var client = args[0] as Clients;
             bool valueAsNumber = false;
@@ -167,7 +165,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void ClientHasContacts(EncodedTextWriter output, BlockHelperOptions options, Context context, Arguments arguments)
         {
             if (arguments.Length < 1)
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientHasContacts}}}} requires at least one argument. Usage is {{{{#BO.ClientHasContacts account:{nameof(Clients)}}}}}");
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientHasContacts}}}} requires at least one argument. Usage is {{{{#BO.ClientHasContacts account:{nameof(Clients)}}}}}");
 
             //  If the client is null we write the inverse of { }
             if (arguments[0] is null)
@@ -176,7 +174,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 return;
             }
             if (arguments[0] is not Clients)
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientHasContacts}}}} requires the first argument to be of type {nameof(Clients)}, but '{arguments[0].GetType().Name}' was provided");
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientHasContacts}}}} requires the first argument to be of type {nameof(Clients)}, but '{arguments[0].GetType().Name}' was provided");
 
             bool hasContacts = false;
             var client = arguments[0] as Clients;
@@ -205,13 +203,13 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void ClientEachContact(EncodedTextWriter output, BlockHelperOptions options, Context context, Arguments arguments)
         {
             if (arguments.Length < 1)
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientEachContact}}}} requires at least one argument. Usage is {{{{#BO.ClientEachContact account:{nameof(Clients)}}}}}");
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientEachContact}}}} requires at least one argument. Usage is {{{{#BO.ClientEachContact account:{nameof(Clients)}}}}}");
 
             if (arguments[0] is null)
                 return;
 
             if (arguments[0] is not Clients)
-                throw new TelretiaHandlebarsException($"{{{{#BO.ClientEachContact}}}} requires the first argument to be of type {nameof(Clients)}, but '{arguments[0].GetType().Name}' was provided");
+                throw new ScaleitHandlebarsException($"{{{{#BO.ClientEachContact}}}} requires the first argument to be of type {nameof(Clients)}, but '{arguments[0].GetType().Name}' was provided");
 
             var client = arguments[0] as Clients;
             List<ClientContacts> clientContacts = new List<ClientContacts>();

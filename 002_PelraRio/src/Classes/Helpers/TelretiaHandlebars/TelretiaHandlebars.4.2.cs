@@ -27,18 +27,18 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 // The three-argument contract matches Where.Equals, because this helper keeps
                 // exactly the items that Where.Equals drops.
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException(
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException(
                     $"{{{{#Where.NotEqual}}}} requires at least three arguments. Usage is {{{{#Where.NotEqual data:collection propertyName:string value:dynamic}}}}");
             }
             // Only a null collection is rejected; an empty array passes and simply renders no
             // items.
             if (arguments[0] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.NotEqual}}}} collection argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.NotEqual}}}} collection argument is null");
             }
             if (arguments[1] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.NotEqual}}}} propertyName argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.NotEqual}}}} propertyName argument is null");
             }
 
             // The "as" cast yields null when the collection argument is not an object array, which

@@ -1,9 +1,6 @@
 using HandlebarsDotNet;
-using PelraRio.Classes.Helpers.Epson;
-using PelraRio.Classes.Helpers.TelretiaHandlebars.OrderModel;
 using PelraRio.Common.BOExtensions.Managers;
 using PelraRio.Common.BOExtensions.WeighingSystem;
-using PelraRio.Common.Constants;
 using PelraRio.Common.Utilities;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.SQL.Databases.WeighingSystem;

@@ -23,18 +23,18 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 // The third argument is optional here, unlike the comparison helpers, which all
                 // require three.
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException(
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException(
                     $"{{{{#Where.NotHasValue}}}} requires at least two arguments. Usage is {{{{#Where.NotHasValue data:collection propertyName:string [zeroReturnsFalse:bool]}}}}");
             }
             // Only a null collection is rejected; an empty array passes and simply renders no
             // items.
             if (arguments[0] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.NotHasValue}}}} collection argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.NotHasValue}}}} collection argument is null");
             }
             if (arguments[1] == null)
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.NotHasValue}}}} propertyName argument is null");
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.NotHasValue}}}} propertyName argument is null");
             }
 
             // The "as" cast yields null when the collection argument is not an object array, which
@@ -57,7 +57,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                     {
                         // The parse stops with an error rather than quietly falling back, so a
                         // mistyped flag cannot silently change which items are selected.
-                        throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException($"{{{{#Where.NotHasValue}}}} failed to parse {arguments[2]?.ToString()} as boolean");
+                        throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.NotHasValue}}}} failed to parse {arguments[2]?.ToString()} as boolean");
                     }
                 }
             }

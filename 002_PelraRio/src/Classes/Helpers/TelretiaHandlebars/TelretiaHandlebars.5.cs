@@ -1,7 +1,6 @@
 using HandlebarsDotNet;
 using PelraRio.Common.BOExtensions.Managers;
 using PelraRio.Common.BOExtensions.WeighingSystem;
-using PelraRio.Common.Constants;
 using PelraRio.Common.Utilities;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.SQL.Databases.WeighingSystem;
@@ -26,7 +25,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void LineNetPrice(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length < 1)
-                throw new TelretiaHandlebarsException($"{{{{#BO.LineNetPrice}}}} must have at least 1 argument. Usage {{{{#BO.LineNetPrice orderLine [inverse:bool]}}}}");
+                throw new ScaleitHandlebarsException($"{{{{#BO.LineNetPrice}}}} must have at least 1 argument. Usage {{{{#BO.LineNetPrice orderLine [inverse:bool]}}}}");
 
             var orderLine = GetTypeFromArgument<OrderLines>(args[0])!;
             bool inverse = false;
@@ -46,7 +45,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void LineTotalPrice(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length < 1)
-                throw new TelretiaHandlebarsException($"{{{{#BO.LineTotalPrice}}}} must have at least 1 argument. Usage {{{{#BO.LineTotalPrice orderLine [roundTo:int]}}}}");
+                throw new ScaleitHandlebarsException($"{{{{#BO.LineTotalPrice}}}} must have at least 1 argument. Usage {{{{#BO.LineTotalPrice orderLine [roundTo:int]}}}}");
 
             var priceSettings = GetPriceSettings(options);
             var orderLine = GetTypeFromArgument<OrderLines>(args[0])!;
@@ -66,7 +65,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void LineNetWeight(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments arguments)
         {
             if (arguments.Length < 1)
-                throw new TelretiaHandlebarsException($"{{{{#BO.LineNetWeight}}}} requires at least 1 argument. Usage {{{{#BO.LineNetWeight orderLine [roundTo: integer]}}}}");
+                throw new ScaleitHandlebarsException($"{{{{#BO.LineNetWeight}}}} requires at least 1 argument. Usage {{{{#BO.LineNetWeight orderLine [roundTo: integer]}}}}");
 
             var orderLine = GetTypeFromArgument<OrderLines>(arguments[0])!;
             // Net weight is the gap between the two weighings less the adjustment, e.g. |12000 -
@@ -87,7 +86,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void LineUnitPrice(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length < 1)
-                throw new TelretiaHandlebarsException($"{{{{#BO.LineUnitPrice}}}} must have at least 1 argument. Usage {{{{#BO.LineUnitPrice orderLine [roundTo:int]}}}}");
+                throw new ScaleitHandlebarsException($"{{{{#BO.LineUnitPrice}}}} must have at least 1 argument. Usage {{{{#BO.LineUnitPrice orderLine [roundTo:int]}}}}");
 
             var orderLine = GetTypeFromArgument<OrderLines>(args[0])!;
             var context2 = GetW8Context(options);
@@ -116,7 +115,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void LineQnty(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length < 1)
-                throw new TelretiaHandlebarsException($"{{{{#BO.LineQnty}}}} requires at least one argument. Usage is {{{{#BO.LineQnty orderLine:OrderLines [roundTo:int] [format:string] [inverse:bool]}}}}");
+                throw new ScaleitHandlebarsException($"{{{{#BO.LineQnty}}}} requires at least one argument. Usage is {{{{#BO.LineQnty orderLine:OrderLines [roundTo:int] [format:string] [inverse:bool]}}}}");
 
             var orderLine = GetTypeFromArgument<OrderLines>(args[0])!;
             int? roundTo = null;

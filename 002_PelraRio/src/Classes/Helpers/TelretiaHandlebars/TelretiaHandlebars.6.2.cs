@@ -23,7 +23,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             // nothing for an empty collection.
             if (CollectionHelper.IsNullOrEmpty(dataSource))
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException(
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException(
                     $"{{{{#Each.EntityInSource}}}} requires a datasource of 'Orders', but no datasource is supplied");
             }
 
@@ -31,7 +31,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             // cast in the foreach.
             if (!(dataSource[0] is Orders))
             {
-                throw new PelraRio.ErrorHandling.Exceptions.TelretiaHandlebarsException(
+                throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException(
                     $"{{{{#Each.EntityInSource}}}}  requires a datasource of 'Orders', current datasource is of type {dataSource[0].GetType().Name}");
             }
 

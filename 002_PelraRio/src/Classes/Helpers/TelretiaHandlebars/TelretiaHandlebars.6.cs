@@ -56,12 +56,12 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 // Exactly one argument is accepted. The usage text is part of the message so
                 // template authors see the expected form.
-                throw new TelretiaHandlebarsException("{{#BO.OrderNetPrice}} must have exactly 1 argument. Usage {{#BO.OrderNetPrice order:Order|Order[]}}");
+                throw new ScaleitHandlebarsException("{{#BO.OrderNetPrice}} must have exactly 1 argument. Usage {{#BO.OrderNetPrice order:Order|Order[]}}");
             }
 
             if (args[0] == null)
             {
-                throw new TelretiaHandlebarsException("{{#BO.OrderNetPrice}} required argument of order:Order|Order[] is null");
+                throw new ScaleitHandlebarsException("{{#BO.OrderNetPrice}} required argument of order:Order|Order[] is null");
             }
 
             decimal result = 0;
@@ -74,7 +74,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 if (args[0] is not Orders[] orders)
                 {
-                    throw new TelretiaHandlebarsException("{{#BO.OrderNetPrice}} collection received for argument 1 is not of type Orders. Collection of " + args[0].GetType().Name + " was received instead");
+                    throw new ScaleitHandlebarsException("{{#BO.OrderNetPrice}} collection received for argument 1 is not of type Orders. Collection of " + args[0].GetType().Name + " was received instead");
                 }
 
                 // An empty Orders[] sums to 0.
@@ -87,7 +87,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 if (args[0] is not Orders order)
                 {
-                    throw new TelretiaHandlebarsException("{{#BO.OrderNetPrice}} argument 1 is not of type Orders. Type of " + args[0].GetType().Name + " was received instead");
+                    throw new ScaleitHandlebarsException("{{#BO.OrderNetPrice}} argument 1 is not of type Orders. Type of " + args[0].GetType().Name + " was received instead");
                 }
 
                 result = order.TotalNetPrice();
@@ -104,12 +104,12 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             // Parse arguments
             if (args.Length != 1)
             {
-                throw new TelretiaHandlebarsException("{{#BO.OrderVAT}} must have exactly 1 argument. Usage {{#BO.OrderVAT order:Order|Order[]}}");
+                throw new ScaleitHandlebarsException("{{#BO.OrderVAT}} must have exactly 1 argument. Usage {{#BO.OrderVAT order:Order|Order[]}}");
             }
 
             if (args[0] == null)
             {
-                throw new TelretiaHandlebarsException("{{#BO.OrderVAT}} required argument of order:Order|Order[] is null");
+                throw new ScaleitHandlebarsException("{{#BO.OrderVAT}} required argument of order:Order|Order[] is null");
             }
 
             // Settings come from the helper options, so the same template can round VAT per
@@ -133,7 +133,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                     // applies to every element.
                     if (arr[0] is not Orders)
                     {
-                        throw new TelretiaHandlebarsException("{{#BO.OrderVAT}} collection received for argument 1 is not of type Orders. Collection of " + arr[0].GetType().Name + " was received instead");
+                        throw new ScaleitHandlebarsException("{{#BO.OrderVAT}} collection received for argument 1 is not of type Orders. Collection of " + arr[0].GetType().Name + " was received instead");
                     }
 
                     foreach (Orders order in arr)
@@ -150,7 +150,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 if (args[0] is not Orders order)
                 {
-                    throw new TelretiaHandlebarsException("{{#BO.OrderVAT}} argument 1 is not of type Orders. Type of " + args[0].GetType().Name + " was received instead");
+                    throw new ScaleitHandlebarsException("{{#BO.OrderVAT}} argument 1 is not of type Orders. Type of " + args[0].GetType().Name + " was received instead");
                 }
 
                 result = order.OrderLines.TotalVAT(settings.UseDocumentLevelRounding);
@@ -168,12 +168,12 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             if (args.Length < 1)
             {
                 // Extra arguments beyond the first are accepted and ignored.
-                throw new TelretiaHandlebarsException("{{#BO.OrderTotalPrice}} must have exactly 1 argument. Usage {{#BO.OrderTotalPrice order:Order|Order[]}}");
+                throw new ScaleitHandlebarsException("{{#BO.OrderTotalPrice}} must have exactly 1 argument. Usage {{#BO.OrderTotalPrice order:Order|Order[]}}");
             }
 
             if (args[0] == null)
             {
-                throw new TelretiaHandlebarsException("{{#BO.OrderTotalPrice}} required argument of order:Order|Order[] is null");
+                throw new ScaleitHandlebarsException("{{#BO.OrderTotalPrice}} required argument of order:Order|Order[] is null");
             }
 
             var setting = GetPriceSettings(options);
@@ -186,7 +186,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 if (args[0] is not Orders order)
                 {
-                    throw new TelretiaHandlebarsException("{{#BO.OrderTotalPrice}} argument 1 is not of type Orders. Type of " + args[0].GetType().Name + " was received instead");
+                    throw new ScaleitHandlebarsException("{{#BO.OrderTotalPrice}} argument 1 is not of type Orders. Type of " + args[0].GetType().Name + " was received instead");
                 }
 
                 // The false flag is passed for both the single and the collection path, so one
@@ -199,7 +199,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
                 if (orders[0] == null)
                 {
-                    throw new TelretiaHandlebarsException("{{#BO.OrderTotalPrice}} argument 1 is not of type Orders or Orders[]. Type of " + orders[0].GetType().Name + "[] was received instead");
+                    throw new ScaleitHandlebarsException("{{#BO.OrderTotalPrice}} argument 1 is not of type Orders or Orders[]. Type of " + orders[0].GetType().Name + "[] was received instead");
                 }
 
                 foreach (Orders? order in orders)
@@ -227,17 +227,17 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             // Only the first argument must be an Orders, and an optional platform code may follow.
             if (args.Length < 1)
             {
-                throw new TelretiaHandlebarsException("{{#BO.OrderPaymentMethod}} requires at least one argument. Usage is {{#BO.OrderPaymentMethod order:Order [platform:string] }}");
+                throw new ScaleitHandlebarsException("{{#BO.OrderPaymentMethod}} requires at least one argument. Usage is {{#BO.OrderPaymentMethod order:Order [platform:string] }}");
             }
 
             if (args[0] == null)
             {
-                throw new TelretiaHandlebarsException("{{#BO.OrderPaymentMethod}} Expected argument was instance of Order, argument received is null");
+                throw new ScaleitHandlebarsException("{{#BO.OrderPaymentMethod}} Expected argument was instance of Order, argument received is null");
             }
 
             if (args[0] is not Orders)
             {
-                throw new TelretiaHandlebarsException("{{#BO.OrderPaymentMethod}} Expected argument was instance of Order, argument received is of type '" + args[0].GetType().Name + "'");
+                throw new ScaleitHandlebarsException("{{#BO.OrderPaymentMethod}} Expected argument was instance of Order, argument received is of type '" + args[0].GetType().Name + "'");
             }
 
             Orders order = args[0] as Orders;
@@ -267,17 +267,17 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
             if (args.Length < 1)
             {
-                throw new TelretiaHandlebarsException("{{#BO.OrderDate}} requires at least one argument. Usage is {{#BO.OrderDate order:Order [format:string]}}");
+                throw new ScaleitHandlebarsException("{{#BO.OrderDate}} requires at least one argument. Usage is {{#BO.OrderDate order:Order [format:string]}}");
             }
 
             if (args[0] == null)
             {
-                throw new TelretiaHandlebarsException("{{#BO.OrderDate}} Expected argument was instance of Order, argument received is null");
+                throw new ScaleitHandlebarsException("{{#BO.OrderDate}} Expected argument was instance of Order, argument received is null");
             }
 
             if (args[0] is not Orders)
             {
-                throw new TelretiaHandlebarsException("{{#BO.OrderDate}} Expected argument was instance of Order, argument received is of type '" + args[0].GetType().Name + "'");
+                throw new ScaleitHandlebarsException("{{#BO.OrderDate}} Expected argument was instance of Order, argument received is of type '" + args[0].GetType().Name + "'");
             }
 
             Orders order = args[0] as Orders;
@@ -371,13 +371,13 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             // check.
             if (args.Length != 1)
             {
-                throw new TelretiaHandlebarsException("{{#BO.ProductName}} must have exactly 1 argument. Usage {{#BO.ProductName product}}");
+                throw new ScaleitHandlebarsException("{{#BO.ProductName}} must have exactly 1 argument. Usage {{#BO.ProductName product}}");
             }
 
 
             if (args[0] is not Products)
             {
-                throw new TelretiaHandlebarsException("{{BO.ProductName}} argument must be of type 'Products', '" + args[0].GetType().Name + "' was passed");
+                throw new ScaleitHandlebarsException("{{BO.ProductName}} argument must be of type 'Products', '" + args[0].GetType().Name + "' was passed");
             }
 
             Products product = args[0] as Products;
@@ -452,7 +452,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             if (arguments.Length < 2)
             {
 
-                throw new TelretiaHandlebarsException("{{#If.Equal}} must have at least two arguments. Example Usage {{#If.Equal lparam:dynamic rparam:dynamic [outputResult:bool]}}");
+                throw new ScaleitHandlebarsException("{{#If.Equal}} must have at least two arguments. Example Usage {{#If.Equal lparam:dynamic rparam:dynamic [outputResult:bool]}}");
             }
 
             bool result = ArgsAreEqual(arguments[0], arguments[1]);
@@ -488,7 +488,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             if (arguments.Length < 2)
             {
 
-                throw new TelretiaHandlebarsException("{{#If.NotEqual}} must have at least two arguments. Example Usage {{#If.NotEqual lparam:dynamic rparam:dynamic [outputResult:bool]}}");
+                throw new ScaleitHandlebarsException("{{#If.NotEqual}} must have at least two arguments. Example Usage {{#If.NotEqual lparam:dynamic rparam:dynamic [outputResult:bool]}}");
             }
 
             // This is the exact negation of the If.Equal comparison, so both helpers always agree
@@ -522,7 +522,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             if (arguments.Length < 2)
             {
 
-                throw new TelretiaHandlebarsException("{{#If.GreaterThan}} must have at least two arguments. Example Usage {{#If.GreaterThan lparam:dynamic rparam:dynamic [outputResult:bool]}}");
+                throw new ScaleitHandlebarsException("{{#If.GreaterThan}} must have at least two arguments. Example Usage {{#If.GreaterThan lparam:dynamic rparam:dynamic [outputResult:bool]}}");
             }
 
             // Comparison and flag parsing are wrapped so that any failure is rethrown with both
@@ -558,7 +558,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             catch (Exception ex)
             {
 
-                throw new TelretiaHandlebarsException("{{#If.GreaterThan " + arguments[0] + " " + arguments[1] + "}} failed to process. See inner exception for details", ex);
+                throw new ScaleitHandlebarsException("{{#If.GreaterThan " + arguments[0] + " " + arguments[1] + "}} failed to process. See inner exception for details", ex);
             }
         }
         public static void IfGreaterThanOrEqual(HandlebarsDotNet.EncodedTextWriter output, HandlebarsDotNet.BlockHelperOptions options, HandlebarsDotNet.Context context, HandlebarsDotNet.Arguments arguments)
@@ -567,7 +567,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             if (arguments.Length < 2)
             {
 
-                throw new TelretiaHandlebarsException("{{#If.GreaterThanOrEqual}} must at least two arguments. Example Usage {{#If.GreaterThanOrEqual lparam: numeric rparam: numeric [outputResult:bool]}}");
+                throw new ScaleitHandlebarsException("{{#If.GreaterThanOrEqual}} must at least two arguments. Example Usage {{#If.GreaterThanOrEqual lparam: numeric rparam: numeric [outputResult:bool]}}");
             }
 
 
@@ -600,7 +600,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             catch (Exception ex)
             {
 
-                throw new TelretiaHandlebarsException("{{#If.GreaterThanOrEqual " + arguments[0] + " " + arguments[1] + "}} failed to process. See inner exception for details", ex);
+                throw new ScaleitHandlebarsException("{{#If.GreaterThanOrEqual " + arguments[0] + " " + arguments[1] + "}} failed to process. See inner exception for details", ex);
             }
         }
 
@@ -609,7 +609,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
             if (arguments.Length < 2)
             {
-                throw new TelretiaHandlebarsException("{{#If.LessThan}} must have at least two arguments. Example Usage {{#If.LessThan lparam: numeric rparam: numeric [outputResult:bool]}}");
+                throw new ScaleitHandlebarsException("{{#If.LessThan}} must have at least two arguments. Example Usage {{#If.LessThan lparam: numeric rparam: numeric [outputResult:bool]}}");
             }
 
             try
@@ -639,7 +639,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             catch (Exception ex)
             {
 
-                throw new TelretiaHandlebarsException("{{#If.LessThan " + arguments[0] + " " + arguments[1] + "}} failed to process. See inner exception for details", ex);
+                throw new ScaleitHandlebarsException("{{#If.LessThan " + arguments[0] + " " + arguments[1] + "}} failed to process. See inner exception for details", ex);
             }
         }
 
@@ -649,7 +649,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             if (arguments.Length < 2)
             {
 
-                throw new TelretiaHandlebarsException("{{#If.LessThanOrEqual}} must have at least two arguments. Example Usage {{#If.LessThanOrEqual lparam:numeric rparam:numeric [outputResult:bool]}}");
+                throw new ScaleitHandlebarsException("{{#If.LessThanOrEqual}} must have at least two arguments. Example Usage {{#If.LessThanOrEqual lparam:numeric rparam:numeric [outputResult:bool]}}");
             }
             try
             {
@@ -680,7 +680,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             catch (Exception ex)
             {
 
-                throw new TelretiaHandlebarsException("{{#If.LessThanOrEqual " + arguments[0] + " " + arguments[1] + "}} failed to process. See inner exception for details", ex);
+                throw new ScaleitHandlebarsException("{{#If.LessThanOrEqual " + arguments[0] + " " + arguments[1] + "}} failed to process. See inner exception for details", ex);
             }
         }
 
@@ -694,7 +694,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
             if (arguments.Length < 1)
             {
-                throw new TelretiaHandlebarsException("{{#If.HasValue}} requires at least one argument, Usage {{#If.HasValue itm:object [zeroReturnsFalse:bool] [outputResult:bool]}}");
+                throw new ScaleitHandlebarsException("{{#If.HasValue}} requires at least one argument, Usage {{#If.HasValue itm:object [zeroReturnsFalse:bool] [outputResult:bool]}}");
             }
 
             bool zeroReturnsFalse = false;
@@ -735,7 +735,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
             if (arguments.Length < 1)
             {
-                throw new TelretiaHandlebarsException("{{#If.NotHasValue}} requires at least one argument, Usage {{#If.NotHasValue itm:object [zeroReturnsFalse:bool] [outputResult:bool]}}");
+                throw new ScaleitHandlebarsException("{{#If.NotHasValue}} requires at least one argument, Usage {{#If.NotHasValue itm:object [zeroReturnsFalse:bool] [outputResult:bool]}}");
             }
 
             bool zeroReturnsFalse = false;
@@ -784,12 +784,12 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
             if (args.Length < 1)
             {
-                throw new TelretiaHandlebarsException("{{#If.OrderHasPayment}} requires at least one argument. Usage is {{#If.OrderHasPayment order:Order [outputResult:bool]}}");
+                throw new ScaleitHandlebarsException("{{#If.OrderHasPayment}} requires at least one argument. Usage is {{#If.OrderHasPayment order:Order [outputResult:bool]}}");
             }
 
             if (args[0] == null)
             {
-                throw new TelretiaHandlebarsException("{{#If.OrderHasPayment}} Expected argument was instance of Order, argument received is null");
+                throw new ScaleitHandlebarsException("{{#If.OrderHasPayment}} Expected argument was instance of Order, argument received is null");
             }
 
 

@@ -13,7 +13,6 @@ using HandlebarsDotNet.Helpers.Enums;
 using HandlebarsDotNet.IO;
 using Microsoft.AspNetCore.Hosting.Server;
 using PelraRio.Common.Enums.Exporting;
-using PelraRio.Exports;
 
 namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 {
@@ -27,7 +26,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void IfAnd(EncodedTextWriter output, BlockHelperOptions options, Context context, Arguments args)
         {
             if (args.Length < 1)
-                throw new TelretiaHandlebarsException("{{#If.And}} requires at least one argument, usage is {{#If.And param:bool [...bool]}}");
+                throw new ScaleitHandlebarsException("{{#If.And}} requires at least one argument, usage is {{#If.And param:bool [...bool]}}");
 
             bool evaluation = true;
 
@@ -54,7 +53,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void IfOr(EncodedTextWriter output, BlockHelperOptions options, Context context, Arguments args)
         {
             if (args.Length < 1)
-                throw new TelretiaHandlebarsException("{{#If.Or}} requires at least one argument, usage is {{#If.Or param:bool [...bool]}}");
+                throw new ScaleitHandlebarsException("{{#If.Or}} requires at least one argument, usage is {{#If.Or param:bool [...bool]}}");
 
             bool evaluation = false;
 
@@ -144,7 +143,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void DateTimeAddDays(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments arguments)
         {
             if (arguments.Length < 2)
-                throw new TelretiaHandlebarsException("{{#DateTime.AddDays}} requires at least two arguments. Usage {{#DateTime.AddDays date:DateTime|String days:int [format:string] }}");
+                throw new ScaleitHandlebarsException("{{#DateTime.AddDays}} requires at least two arguments. Usage {{#DateTime.AddDays date:DateTime|String days:int [format:string] }}");
 
             int days = 0;
             // Days are parsed from the argument's text, so both 5 and "5" work. A fractional or
@@ -222,7 +221,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void ExpOffsetInvoiceNumberBy(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length != 1)
-                throw new TelretiaHandlebarsException("{{Exp.OffsetInvoiceNumberBy}} requires exactly one argument. Usage {{Exp.OffsetInvoiceNumberBy offset:int}}");
+                throw new ScaleitHandlebarsException("{{Exp.OffsetInvoiceNumberBy}} requires exactly one argument. Usage {{Exp.OffsetInvoiceNumberBy offset:int}}");
 
             int offset = Convert.ToInt32(args[0]);
 
@@ -244,12 +243,12 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 case GetInvoiceNumbersFrom.Orders:
                     {
                         if (args.Length < 1)
-                            throw new TelretiaHandlebarsException("{{#Exp.InvoiceNumber}} Current export settings are configured to retrieve Invoice Numbers from orders, but the order was not provided");
+                            throw new ScaleitHandlebarsException("{{#Exp.InvoiceNumber}} Current export settings are configured to retrieve Invoice Numbers from orders, but the order was not provided");
 
                         Orders order = GetTypeFromArgument<Orders>(args[0]);
 
                         if (string.IsNullOrWhiteSpace(order.InvoiceNumber))
-                            throw new TelretiaHandlebarsException("{{#Exp.InvoiceNumber}} Order " + order.DepRunningNo + " has not been invoiced. Please invoice order and redo export");
+                            throw new ScaleitHandlebarsException("{{#Exp.InvoiceNumber}} Order " + order.DepRunningNo + " has not been invoiced. Please invoice order and redo export");
 
                         // int.Parse throws on an invoice number that is not purely an integer,
                         // such as one with a prefix.
@@ -274,10 +273,10 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void ExpSetFileExtension(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length != 1)
-                throw new TelretiaHandlebarsException("{Exp.SetFileExtension} requires exactly one argument. Usage {Exp.SetFileExtension fileExt:string}");
+                throw new ScaleitHandlebarsException("{Exp.SetFileExtension} requires exactly one argument. Usage {Exp.SetFileExtension fileExt:string}");
 
             if (args[0] is not string)
-                throw new TelretiaHandlebarsException("{{Exp.SetFileExtension}} argument must be of type 'string', received type of '" + args[0].GetType().Name + "'");
+                throw new ScaleitHandlebarsException("{{Exp.SetFileExtension}} argument must be of type 'string', received type of '" + args[0].GetType().Name + "'");
 
             SetOutputValue(options, "FileExtension", args[0].ToString());
         }
@@ -285,13 +284,13 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void ExpSetOutputValue(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length != 2)
-                throw new TelretiaHandlebarsException("{{Exp.SetOutputValue}} requires exactly two arguments. Usage {{Exp.SetOutputValue key:string value:string}}");
+                throw new ScaleitHandlebarsException("{{Exp.SetOutputValue}} requires exactly two arguments. Usage {{Exp.SetOutputValue key:string value:string}}");
 
             if (args[0] is not string)
-                throw new TelretiaHandlebarsException("{{Exp.SetOutputValue}} key must be of type 'string', received type of '" + args[0].GetType().Name + "'");
+                throw new ScaleitHandlebarsException("{{Exp.SetOutputValue}} key must be of type 'string', received type of '" + args[0].GetType().Name + "'");
 
             if (args[0] == null)
-                throw new TelretiaHandlebarsException("{{Exp.SetOutputValue}} key cannot be null");
+                throw new ScaleitHandlebarsException("{{Exp.SetOutputValue}} key cannot be null");
 
             SetOutputValue(options, args[0].ToString(), args[1]?.ToString());
         }
@@ -324,7 +323,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             //inject all format arguments into the message
             message = string.Format(message, formatArgs.ToArray());
 
-            throw new TelretiaHandlebarsException(message);
+            throw new ScaleitHandlebarsException(message);
         }
 
         /// <summary>
@@ -422,13 +421,13 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void ExpCreateProperty(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length < 2)
-                throw new TelretiaHandlebarsException("{{#Exp.CreateVar}} requires at least two arguments. Usage is {{#Exp.CreateVar name:string value:dynamic}}");
+                throw new ScaleitHandlebarsException("{{#Exp.CreateVar}} requires at least two arguments. Usage is {{#Exp.CreateVar name:string value:dynamic}}");
 
             if (args[0] == null)
-                throw new TelretiaHandlebarsException("{{#Exp.CreateVar}} required argument, name, cannot be null");
+                throw new ScaleitHandlebarsException("{{#Exp.CreateVar}} required argument, name, cannot be null");
 
             if (args[0] is not string)
-                throw new TelretiaHandlebarsException("{{#Exp.CreateVar}} name argument requires to be of type 'string', but received '" + args[0].GetType().Name + "'");
+                throw new ScaleitHandlebarsException("{{#Exp.CreateVar}} name argument requires to be of type 'string', but received '" + args[0].GetType().Name + "'");
 
             string name = GetTypeFromArgument<string>(args[0]);
 
@@ -482,7 +481,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             }
 
             if (unit == null)
-                throw new TelretiaHandlebarsException("GetMUFromArgument() Unable to determine unit from argument. Value passed is of type '" + argValue.GetType().Name + "' with the value of '" + argValue.ToString() + "'");
+                throw new ScaleitHandlebarsException("GetMUFromArgument() Unable to determine unit from argument. Value passed is of type '" + argValue.GetType().Name + "' with the value of '" + argValue.ToString() + "'");
 
             return unit;
         }
@@ -495,7 +494,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static T GetTypeFromArgument<T>(object argValue)
         {
             if (argValue == null)
-                throw new TelretiaHandlebarsException(new StackFrame(1, true).GetMethod().Name + " -> GetTypeFromArgument :: Argument passed is null. To allow null arguments, set 'valueRequired' to false");
+                throw new ScaleitHandlebarsException(new StackFrame(1, true).GetMethod().Name + " -> GetTypeFromArgument :: Argument passed is null. To allow null arguments, set 'valueRequired' to false");
 
             // Every IConvertible value, strings included, goes through Convert.ChangeType. Its
             // FormatException or InvalidCastException is not wrapped, so "yes" becomes an error
@@ -547,10 +546,10 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             }
             catch (Exception ex)
             {
-                throw new TelretiaHandlebarsException($"{new StackFrame(1, true).GetMethod().Name} -> GetTypeFromArgument :: Unable to convert argument type of '{argValue.GetType().Name}' to '{typeof(T).Name}'. {ex.Message}", ex);
+                throw new ScaleitHandlebarsException($"{new StackFrame(1, true).GetMethod().Name} -> GetTypeFromArgument :: Unable to convert argument type of '{argValue.GetType().Name}' to '{typeof(T).Name}'. {ex.Message}", ex);
             }
 
-            throw new TelretiaHandlebarsException($"{new StackFrame(1, true).GetMethod().Name} -> GetTypeFromArgument :: Unable to convert argument type of '{argValue.GetType().Name}' to '{typeof(T).Name}'.");
+            throw new ScaleitHandlebarsException($"{new StackFrame(1, true).GetMethod().Name} -> GetTypeFromArgument :: Unable to convert argument type of '{argValue.GetType().Name}' to '{typeof(T).Name}'.");
         }
 
         /// <summary>

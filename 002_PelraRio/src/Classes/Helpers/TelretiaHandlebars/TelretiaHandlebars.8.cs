@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using PelraRio.Common.Utilities;
-using PelraRio.Common.Tools.Cache;
 using PelraRio.Common;
 using PelraRio.Security;
 using PelraRio.ErrorHandling;
@@ -12,17 +11,14 @@ using HandlebarsDotNet.PathStructure;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Primitives;
-using PelraRio.API_Models.v2.Entities;
 using 
 
 PelraRio.API_Models;
 using Microsoft.EntityFrameworkCore.Infrastructure;
-using PelraRio.Common.Utilities.Context;
 using System.Data.Common;
 using Microsoft.EntityFrameworkCore.Storage;
 using PelraRio.SQL;
 using PelraRio.SQL.Extensions;
-using PelraRio.SQL.Exceptions;
 
 namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 {

@@ -1,8 +1,6 @@
 using HandlebarsDotNet;
-using PelraRio.Classes.Helpers.TelretiaHandlebars.OrderModel;
 using PelraRio.Common.BOExtensions.Managers;
 using PelraRio.Common.BOExtensions.WeighingSystem;
-using PelraRio.Common.Constants;
 using PelraRio.Common.Enums.Exporting;
 using PelraRio.Common.Utilities;
 using PelraRio.ErrorHandling.Exceptions;
@@ -30,7 +28,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         {
             // Exactly two arguments; a third is rejected rather than ignored.
             if (args.Length != 2)
-                throw new TelretiaHandlebarsException($"{{{{#RoundTo}}}} must have exactly two arguments. Example Usage {{{{#RoundTo value roundTo}}}}");
+                throw new ScaleitHandlebarsException($"{{{{#RoundTo}}}} must have exactly two arguments. Example Usage {{{{#RoundTo value roundTo}}}}");
 
             var number = Convert.ToDecimal(args[0]);
             // Math.Round throws when the place count is below 0 or above 28, and that error is not
@@ -47,7 +45,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         public static void Multiply(in EncodedTextWriter output, in HelperOptions options, in Context context, in Arguments args)
         {
             if (args.Length < 2)
-                throw new TelretiaHandlebarsException($"{{{{#Multiply}}}} must have at least two arguments. Example Usage {{{{#Multiply lparam rparam [roundTo:integer]}}}}");
+                throw new ScaleitHandlebarsException($"{{{{#Multiply}}}} must have at least two arguments. Example Usage {{{{#Multiply lparam rparam [roundTo:integer]}}}}");
             try
             {
                 var leftParam = Convert.ToDecimal(args[0]);
@@ -67,7 +65,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 // Any conversion or rounding failure is rethrown with the arguments shown, so a
                 // template author can find the failing call.
-                throw new TelretiaHandlebarsException($"{{{{#Multiply {args[0]} {args[1]}{(args.Length == 3 ? $" {args[2]}" : string.Empty)}}}}} failed to process. See inner exception for details", e);
+                throw new ScaleitHandlebarsException($"{{{{#Multiply {args[0]} {args[1]}{(args.Length == 3 ? $" {args[2]}" : string.Empty)}}}}} failed to process. See inner exception for details", e);
             }
         }
     }

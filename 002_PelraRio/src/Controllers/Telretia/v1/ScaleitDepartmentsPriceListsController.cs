@@ -19,11 +19,11 @@ namespace PelraRio.Controllers.Telretia.v1
     [Produces("application/json")]
     public class ScaleitDepartmentsPriceListsController : ControllerBase
     {
-        private readonly ScaleitAuthorization _authSvc;
+        private readonly TelretiaAuthorization _authSvc;
 
         public ScaleitDepartmentsPriceListsController(iW8SettingsSecurityContext ctx)
         {
-            _authSvc = new ScaleitAuthorization(ctx, null);
+            _authSvc = new TelretiaAuthorization(ctx, null);
         }
 
         // GET: api/scaleit/v1/departments/{yardId}/{departmentId}/PriceLists

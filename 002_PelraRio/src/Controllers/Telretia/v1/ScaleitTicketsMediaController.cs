@@ -26,7 +26,7 @@ namespace PelraRio.Controllers.Telretia.v1
     public class ScaleitTicketsMediaController : ControllerBase
     {
 
-        private readonly ScaleitAuthorization _authSvc;
+        private readonly TelretiaAuthorization _authSvc;
         private readonly iW8SettingsSecurityContext _ixdero;
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace PelraRio.Controllers.Telretia.v1
         public ScaleitTicketsMediaController(iW8SettingsSecurityContext ixdero)
         {
             _ixdero = ixdero;
-            _authSvc = new ScaleitAuthorization(ixdero);
+            _authSvc = new TelretiaAuthorization(ixdero);
 
         }
 

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using PelraRio.Security.Authorization;
-using PelraRio.Security.Encryption;
 using PelraRio.Security;
 using PelraRio.SQL;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
@@ -18,13 +17,13 @@ namespace PelraRio.Controllers.Telretia.v1
     {
         private readonly iW8SettingsSecurityContext _ixdero;
 
-        private readonly ScaleitAuthorization _authSvc;
+        private readonly TelretiaAuthorization _authSvc;
 
         /// <param name="ixdero">FenmeRen Security Database - Passed in by the DI</param>
         public ScaleitUserProfilesController(iW8SettingsSecurityContext ixdero)
         {
             _ixdero = ixdero;
-            _authSvc = new ScaleitAuthorization(ixdero);
+            _authSvc = new TelretiaAuthorization(ixdero);
 
         }
 

@@ -1,4 +1,3 @@
-using EntityGraphQL;
 using Microsoft.AspNetCore.Cors;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

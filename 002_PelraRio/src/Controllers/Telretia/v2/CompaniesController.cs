@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using PelraRio.APIModels.Response;
 using PelraRio.Common.Models;
 using PelraRio.ErrorHandling.Models;
-using PelraRio.ErrorHandling.Validation;
 using PelraRio.Security.Authorization;
 using PelraRio.SQL;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
@@ -18,12 +17,12 @@ namespace PelraRio.Controllers.Telretia.v2;
 public class CompaniesController : ControllerBase
 {
     private readonly iW8SettingsSecurityContext _iw8Ctx;
-    private readonly ScaleitAuthorization _authSvc;
+    private readonly TelretiaAuthorization _authSvc;
 
     public CompaniesController(iW8SettingsSecurityContext ctx)
     {
         _iw8Ctx = ctx;
-        _authSvc = new ScaleitAuthorization(ctx);
+        _authSvc = new TelretiaAuthorization(ctx);
     }
 
     [HttpGet]

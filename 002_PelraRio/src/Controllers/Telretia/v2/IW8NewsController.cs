@@ -18,13 +18,13 @@ namespace PelraRio.Controllers.Telretia.v2
     public class IW8NewsController : Controller
     {
         private readonly iW8SettingsSecurityContext _ixdero;
-        private readonly ScaleitAuthorization _authSvc;
+        private readonly TelretiaAuthorization _authSvc;
 
         public IW8NewsController(iW8SettingsSecurityContext ctx)
         {
             _ixdero = ctx;
             // The authorization service reads from the same context as the news query.
-            _authSvc = new ScaleitAuthorization(ctx, null);
+            _authSvc = new TelretiaAuthorization(ctx, null);
         }
 
         [HttpGet]

@@ -18,7 +18,6 @@ using PelraRio.SQL.Databases.WeighingSystem;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using EntityGraphQL;
 using PelraRio.Common.Models;
 using System;
 using InvoiceTypes = PelraRio.SQL.Databases.WeighingSystem.InvoiceTypes;

@@ -2,10 +2,8 @@ using System.Net;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.ErrorHandling.Models;
 using PelraRio.APIModels.Request;
-using PelraRio.APIModels.Request.MobileApp;
 using PelraRio.APIModels.Response;
 using PelraRio.APIModels.Response.General;
-using PelraRio.APIModels.Response.MobileApp;
 using PelraRio.Common;
 using PelraRio.Common.BOExtensions.ViewModels;
 using PelraRio.Common.Extensions;
@@ -13,15 +11,12 @@ using PelraRio.Common.Helpers;
 using PelraRio.Common.Models;
 using PelraRio.Common.Utilities;
 using PelraRio.ErrorHandling;
-using PelraRio.Rules;
 using PelraRio.SQL;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using PelraRio.SQL.Databases.WeighingSystem;
 using PelraRio.Security;
 using PelraRio.Security.Authorization;
-using PelraRio.Security.Attributes;
 using PelraRio.Security.Extensions;
-using PelraRio.Security.Services.Interfaces;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
@@ -36,7 +31,7 @@ namespace PelraRio.Controllers.Telretia.v2;
 public partial class InvoicesController : ControllerBase
 {
     private readonly iW8SettingsSecurityContext _iw8Ctx;
-    private readonly ScaleitAuthorization _authSvc;
+    private readonly TelretiaAuthorization _authSvc;
 
     private readonly int _lastSupportedVersion = 622080;
 
@@ -58,7 +53,7 @@ public partial class InvoicesController : ControllerBase
     public InvoicesController(iW8SettingsSecurityContext ixdero)
     {
         _iw8Ctx = ixdero;
-        _authSvc = new ScaleitAuthorization(ixdero);
+        _authSvc = new TelretiaAuthorization(ixdero);
     }
 
     /// <summary>

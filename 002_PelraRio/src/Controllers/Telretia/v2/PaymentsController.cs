@@ -1,5 +1,3 @@
-using EntityGraphQL;
-using EntityGraphQL.Exceptions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.JsonPatch;
 using Microsoft.AspNetCore.Mvc;
@@ -11,13 +9,10 @@ using PelraRio.Common.BOExtensions.Managers;
 using PelraRio.Common.BOExtensions.ViewModels;
 using PelraRio.Common.BOExtensions.WeighingSystem;
 using PelraRio.Common.Enums;
-using PelraRio.Common.EntityGraphHelpers;
 using PelraRio.Common.Models;
 using PelraRio.ErrorHandling;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.ErrorHandling.Models;
-using PelraRio.SQL.Databases.System;
-using PelraRio.SQL.Databases.Traffic;
 using PelraRio.SQL.Databases.WeighingSystem;
 using PelraRio.Security;
 using PelraRio.Security.Exceptions;
@@ -32,7 +27,6 @@ using System.Security;
 using System.Threading.Tasks;
 using PelraRio.Common.Helpers;
 using Microsoft.Data.SqlClient;
-using PelraRio.SQL.Databases.WeighingSystem.Enums;
 using PelraRio.Security.Authorization;
 
 
@@ -240,8 +234,8 @@ namespace PelraRio.Controllers.Telretia.v2
                         await paymentManager.CreatePaymentAsync(paymentRequest, demoMode)));
                 } catch (Exception ex)
                 {
-                    if (ex is ITelretiaException)
-                        newPayments.Add(new PaymentResultView(paymentRequest, ex as ITelretiaException));
+                    if (ex is IScaleitException)
+                        newPayments.Add(new PaymentResultView(paymentRequest, ex as IScaleitException));
                     else
                     {
                         ErrorResultView errorInfo = new ErrorResultView("Unable to process payment", 

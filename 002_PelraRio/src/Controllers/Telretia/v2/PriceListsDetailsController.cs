@@ -26,7 +26,7 @@ namespace PelraRio.Controllers.Telretia.v2
     public class PriceListsDetailsController : ControllerBase
     {
         private readonly iW8SettingsSecurityContext _ixdero;
-        private readonly ScaleitAuthorization _authSvc;
+        private readonly TelretiaAuthorization _authSvc;
 
         #region constructor
         public PriceListsDetailsController(iW8SettingsSecurityContext ixdero)
@@ -34,7 +34,7 @@ namespace PelraRio.Controllers.Telretia.v2
             _ixdero = ixdero;
             // Authorize checks table-level access to PriceLists. Each endpoint then checks
             // permission on the specific price list row through HasObjectPermission.
-            _authSvc = new ScaleitAuthorization(ixdero, null);
+            _authSvc = new TelretiaAuthorization(ixdero, null);
         }
         #endregion constructor
 

@@ -10,7 +10,6 @@ using PelraRio.Common.Models;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.ErrorHandling.Models;
 using PelraRio.Security;
-using PelraRio.Security.Tokens.Models;
 using PelraRio.SQL.Databases.WeighingSystem;
 using System.Linq.Expressions;
 using System.Net.Mail;

@@ -17,11 +17,11 @@ namespace PelraRio.Controllers.Telretia.v2
     public class ScalesController : ControllerBase
     {
         private readonly iW8SettingsSecurityContext _ixdero;
-        private readonly ScaleitAuthorization _authSvc;
+        private readonly TelretiaAuthorization _authSvc;
         public ScalesController(iW8SettingsSecurityContext ixdero)
         {
             _ixdero = ixdero;
-            _authSvc = new ScaleitAuthorization(ixdero);
+            _authSvc = new TelretiaAuthorization(ixdero);
         }
 
         [HttpGet]

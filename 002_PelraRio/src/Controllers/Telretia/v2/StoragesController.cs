@@ -10,7 +10,6 @@ using PelraRio.APIModels.Response;
 using PelraRio.Common.Models;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.ErrorHandling.Models;
-using PelraRio.Extensions;
 using PelraRio.Security;
 using PelraRio.Security.Authorization;
 using PelraRio.Security.Extensions;

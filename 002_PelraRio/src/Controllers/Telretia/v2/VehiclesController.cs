@@ -23,7 +23,7 @@ namespace PelraRio.Controllers.Telretia.v2
     [Produces(MediaTypeNames.Application.Json)]
     public class VehiclesController : ControllerBase
     {
-        private readonly ScaleitAuthorization _authSvc;
+        private readonly TelretiaAuthorization _authSvc;
         private readonly iW8SettingsSecurityContext _iw8Ctx;
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace PelraRio.Controllers.Telretia.v2
         public VehiclesController(iW8SettingsSecurityContext context)
         {
             _iw8Ctx = context;
-            _authSvc = new ScaleitAuthorization(context, null);
+            _authSvc = new TelretiaAuthorization(context, null);
         }
 
         /// <summary>

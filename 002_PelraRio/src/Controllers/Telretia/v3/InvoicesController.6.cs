@@ -1,4 +1,3 @@
-using PelraRio.Attributes;
 using PelraRio.Common.BOExtensions.ViewModels;
 using PelraRio.Common.Models;
 using PelraRio.ErrorHandling.Exceptions;

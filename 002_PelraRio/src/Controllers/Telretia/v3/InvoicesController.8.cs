@@ -11,7 +11,6 @@ using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.ErrorHandling.Models;
 using PelraRio.Security.Extensions;
 using PelraRio.SQL.Databases.WeighingSystem;
-using PelraRio.SQL.Databases.WeighingSystem.StoredProceduresViews;
 using System.Data;
 
 namespace PelraRio.Controllers.Telretia.v3

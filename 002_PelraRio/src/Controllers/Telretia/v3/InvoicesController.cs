@@ -1,6 +1,3 @@
-using EntityGraphQL;
-using EntityGraphQL.Compiler.Util;
-using EntityGraphQL.Schema;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.JsonPatch;
 using Microsoft.AspNetCore.Mvc;
@@ -14,7 +11,6 @@ using PelraRio.Controllers.Telretia.v3;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.Security;
 using PelraRio.Security.Authorization;
-using PelraRio.Security.Claims;
 using PelraRio.SQL.Databases.WeighingSystem;
 using System.Linq.Expressions;
 

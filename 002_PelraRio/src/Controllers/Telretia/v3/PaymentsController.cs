@@ -284,11 +284,11 @@ namespace PelraRio.Controllers.Telretia.v3
                 }
                 catch (Exception ex)
                 {
-                    if (ex is ITelretiaException)
+                    if (ex is IScaleitException)
                     {
                         newPayments.Add(new PaymentResultView(
                             paymentRequest,
-                            ex as ITelretiaException
+                            ex as IScaleitException
                         ));
                     }
                     else

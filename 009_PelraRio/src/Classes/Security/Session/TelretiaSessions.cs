@@ -58,7 +58,7 @@ namespace PelraRio.Classes.Security.Session
         public async Task<SessionDetails> GetSessionAsync(HttpRequest request) 
         {
             var token = GetRequestToken(request);
-            if (token.Type == TokenType.none) return null; //if no token
+            if (token.Type == TokenType.None) return null; //if no token
 
             //retrieve session data from cache
             var session = _cache?.GetSessionDetails(token.Token);
