@@ -39,6 +39,7 @@ public class Startup
     {
         //* startup variable
         DBAccess.IW8ConnectionString = Configuration.GetConnectionString("iW8SettingsSecurity");
+        DatabaseProvider.UseStandIn = Configuration.GetValue<bool>("SqlServerStandIn");
 
         services.AddControllers().AddNewtonsoftJson(opt =>
         {
@@ -70,7 +71,7 @@ public class Startup
         });
 
         services.AddDbContext<iW8SettingsSecurityContext>(options =>
-                options.UseSqlServer(DBAccess.IW8ConnectionString), ServiceLifetime.Scoped, ServiceLifetime.Scoped);
+                options.UseDatabase(DBAccess.IW8ConnectionString), ServiceLifetime.Scoped, ServiceLifetime.Scoped);
 
         services.AddScoped<iW8Bundle>();
 

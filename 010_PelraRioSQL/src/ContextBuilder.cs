@@ -33,7 +33,7 @@ namespace PelraRio.SQL
             SqlConnectionStringBuilder connectionString = new(DBAccess.IW8ConnectionString);
             connectionString.MultipleActiveResultSets = allowMultipleActive;
 
-            builder.UseSqlServer(connectionString.ConnectionString);
+            builder.UseDatabase(connectionString.ConnectionString);
 
             if (disableDefaultTracking)
             {
@@ -77,7 +77,7 @@ namespace PelraRio.SQL
             try
             {
                 var builder = new DbContextOptionsBuilder<WeighingSystemContext>();
-                builder.UseSqlServer(connectionString);
+                builder.UseDatabase(connectionString);
 
                 if (disableDefaultTracking)
                 {
@@ -92,12 +92,12 @@ namespace PelraRio.SQL
             }
         }
 
-        public static System.Data.SqlClient.SqlConnection CreateW8SqlConnection(int locationId)
+        public static System.Data.Common.DbConnection CreateW8SqlConnection(int locationId)
         {
             return CreateW8SqlConection(locationId, null);
         }
 
-        public static System.Data.SqlClient.SqlConnection CreateW8SqlConection(int locationId, iW8SettingsSecurityContext? iw8Ctx)
+        public static System.Data.Common.DbConnection CreateW8SqlConection(int locationId, iW8SettingsSecurityContext? iw8Ctx)
         {
             if (iw8Ctx is null) { iw8Ctx = CreateIW8Context(); }
             // FirstOrDefault yields null for an unknown id, so the connection is built with a null
@@ -105,9 +105,9 @@ namespace PelraRio.SQL
             return CreateW8SqlConnection(iw8Ctx.IW8Locations.Where(location => location.Id == locationId).Select(location => location.ConnString!).FirstOrDefault());
         }
 
-        public static System.Data.SqlClient.SqlConnection CreateW8SqlConnection(string connectionString)
+        public static System.Data.Common.DbConnection CreateW8SqlConnection(string connectionString)
         {
-            return new System.Data.SqlClient.SqlConnection(connectionString);
+            return DatabaseProvider.CreateConnection(connectionString);
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace PelraRio.SQL
         public static string GetW8DbVersion(string connectionString)
         {
             var dbVersion = string.Empty;
-            using (var conn = new System.Data.SqlClient.SqlConnection(connectionString))
+            using (var conn = DatabaseProvider.CreateConnection(connectionString))
             {
                 conn.Open();
                 using (var cmd = conn.CreateCommand())

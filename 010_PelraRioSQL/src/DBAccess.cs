@@ -66,7 +66,7 @@ namespace PelraRio.SQL
         private void InitializeIW8Context()
         {
             var builder = new DbContextOptionsBuilder<iW8SettingsSecurityContext>();
-            builder.UseSqlServer(IW8ConnectionString);
+            builder.UseDatabase(IW8ConnectionString);
             m_IW8Ctx = new iW8SettingsSecurityContext(builder.Options);
         }
 
@@ -88,7 +88,7 @@ namespace PelraRio.SQL
         public string GetDbVersion(string connString)
         {
             var dbVersion = string.Empty;
-            using (SqlConnection conn = new SqlConnection(connString))
+            using (DbConnection conn = DatabaseProvider.CreateConnection(connString))
             {
                 conn.Open();
                 using (var cmd = conn.CreateCommand())
@@ -124,7 +124,7 @@ namespace PelraRio.SQL
             try
             {
                 var builder = new DbContextOptionsBuilder<WeighingSystemContext>();
-                builder.UseSqlServer(connectionString);
+                builder.UseDatabase(connectionString);
 
                 // These yard ids get a fixed schema version without querying the database; every
                 // other yard reads AppDBVersion, falling back to "6.13.00". Order matters only if

@@ -1,4 +1,5 @@
 using PelraRio.Security.Authorization;
+using PelraRio.SQL;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using System;
 using System.Collections.Generic;
@@ -102,7 +103,7 @@ namespace PelraRio.Security.Models.View
             List<LoginResultDepartments> depts = new List<LoginResultDepartments>();
             try
             {
-                using (var conn = new SqlConnection(location.ConnString))
+                using (var conn = DatabaseProvider.CreateConnection(location.ConnString))
                 {
                     conn.Open();
                     using (var cmd = conn.CreateCommand())

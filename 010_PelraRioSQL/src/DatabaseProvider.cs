@@ -1,0 +1,32 @@
+using System.Data.Common;
+using System.Data.SqlClient;
+using Microsoft.EntityFrameworkCore;
+using SqlServerStandIn;
+
+namespace PelraRio.SQL
+{
+    /// <summary>
+    /// Every context and raw connection of the program is made here: SQL Server, or the SQLite
+    /// stand-in (stubs/SqlServerStandIn) where the "SqlServerStandIn" setting turns it on.
+    /// </summary>
+    public static class DatabaseProvider
+    {
+        public static bool UseStandIn = false;
+
+        public static DbContextOptionsBuilder<TContext> UseDatabase<TContext>(this DbContextOptionsBuilder<TContext> builder, string connectionString) where TContext : DbContext
+        {
+            return UseStandIn ? builder.UseSqlServerStandIn(StandInConnectionString(connectionString)) : builder.UseSqlServer(connectionString);
+        }
+
+        public static DbConnection CreateConnection(string connectionString)
+        {
+            return UseStandIn ? new StandInConnection(StandInConnectionString(connectionString)) : new SqlConnection(connectionString);
+        }
+
+        // Only the file name is kept: SQLite refuses the SQL Server keywords (MultipleActiveResultSets, ...).
+        private static string StandInConnectionString(string connectionString)
+        {
+            return $"Data Source={new SqlConnectionStringBuilder(connectionString).DataSource}";
+        }
+    }
+}
