@@ -1,0 +1,17 @@
+#nullable disable
+
+using System;
+
+namespace PelraRio.SQL.Databases.iW8SettingsSecurity
+{
+    public partial class IW8UserPermissions
+    {
+        public int Id { get; set; }
+        public DateTime RecordCreated { get; set; }
+        public DateTime? RecordEdited { get; set; }
+        public bool RecordDeleted { get; set; }
+        public int UserId { get; set; }
+        [Newtonsoft.Json.JsonIgnore]
+        public IW8Users User { get; set; }
+    }
+}
