@@ -114,7 +114,7 @@ public class Startup
                 seedingRequired = true;
 
             if (seedingRequired)
-                if (!DBAccess.ExecuteSQLFromFile(@"SQLFiles\Briretro_FirstTimeSetup.sql", ctx.Database.GetDbConnection()))
+                if (!DBAccess.ExecuteSQLFromFile(@"SQLFiles/Briretro_FirstTimeSetup.sql", ctx.Database.GetDbConnection()))
                 {
                     // Dropping the half-seeded database lets the next start migrate and seed again
                     // from scratch; the throw then stops startup.

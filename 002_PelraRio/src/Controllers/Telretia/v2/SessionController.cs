@@ -44,7 +44,7 @@ namespace PelraRio.Controllers.Telretia.v2
         [ProducesResponseType(typeof(ErrorResultView), 403)]
         public async Task<IActionResult> CreateSessionAsync([FromBody] Credentials credentials)
         {
-            var authResult = await _iW8Security.AuthSvc.CreateNewSessionAsync(credentials, Request, accountType: AccountType.CUSTOMER);
+            var authResult = await _iW8Security.AuthSvc.CreateNewSessionAsync(credentials, Request, requireAccountType: AccountType.CUSTOMER);
             return StatusCode(201, authResult.Sanitize());
         }
 
@@ -57,7 +57,7 @@ namespace PelraRio.Controllers.Telretia.v2
         [HttpPost("Driver")]
         public async Task<IActionResult> CreateDriverSessionAsync([FromBody] Credentials credentials)
         {
-            var authResult = await _iW8Security.AuthSvc.CreateNewSessionAsync(credentials, Request, accountType: AccountType.DRIVER);
+            var authResult = await _iW8Security.AuthSvc.CreateNewSessionAsync(credentials, Request, requireAccountType: AccountType.DRIVER);
             return Created(string.Empty, authResult.Sanitize());
         }
 
@@ -75,7 +75,7 @@ namespace PelraRio.Controllers.Telretia.v2
         [ProducesResponseType(typeof(ErrorResultView), 403)]
         public async Task<IActionResult> CreateAsUserAsync([FromRoute] int userId)
         {
-            var authResult = _iW8Security.AuthSvc.Authorize(Request, requireEmployee: true);
+            var authResult = _iW8Security.AuthSvc.Authorize(Request);
             if (!authResult.IsTelretiaEmployee)
                 throw new InsufficientPermissionsException();
 
@@ -97,7 +97,7 @@ namespace PelraRio.Controllers.Telretia.v2
                 Username = user.Email!,
                 Password = password,
             };
-            var newAuthResult = await _iW8Security.AuthSvc.CreateNewSessionAsync(credentials, Request, sessionType: authResult.SessionType);
+            var newAuthResult = await _iW8Security.AuthSvc.CreateNewSessionAsync(credentials, Request, sessionTypeOverride: authResult.SessionType);
             return Created(string.Empty, newAuthResult.Sanitize());
         }
 
@@ -111,7 +111,7 @@ namespace PelraRio.Controllers.Telretia.v2
         [ProducesResponseType(typeof(ErrorResultView), 401)]
         public IActionResult VerifySession()
         {
-            return Ok(_iW8Security.AuthSvc.Authorize(Request, requireEmployee: true).Sanitize());
+            return Ok(_iW8Security.AuthSvc.Authorize(Request).Sanitize());
         }
     }
 }
