@@ -22,7 +22,13 @@ namespace PelraRio.Security
             _cache = memoryCache;
         }
 
-        public WeighingSystemContext CreateW8Context(int locationId, bool disableDefaultTracking = false)
+        /// <summary>
+        /// A yard has one connection string for reads and writes, so writable does not change the
+        /// context: callers pass it to say what they mean to do, and tracking follows
+        /// disableDefaultTracking alone (a patch saves through a context asked for with writable
+        /// false).
+        /// </summary>
+        public WeighingSystemContext CreateW8Context(int locationId, bool disableDefaultTracking = false, bool writable = true)
         {
             // initialise connection details
             var connString = _cache.GetConnectionString(locationId);

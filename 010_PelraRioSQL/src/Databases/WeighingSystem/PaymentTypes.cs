@@ -1,0 +1,31 @@
+namespace PelraRio.SQL.Databases.WeighingSystem
+{
+    /// <summary>
+    /// How a payment was made; stored in Payments.Type as an int. Invoices keep a set of these in
+    /// Invoices.PaymentType as one bit per value (InvoiceExtensions.SetPaymentType and
+    /// GetPaymentTypes), which works only while None is 0 and the values run from 0 without gaps,
+    /// so new members go at the end. Cash, card and check come first, in the bit order of the old
+    /// text values "Cash", "Card", "Check" and "Authorized".
+    /// </summary>
+    public enum PaymentTypes
+    {
+        None,
+        Cash,
+        CreditCard,
+        Check,
+        ManualCard,
+        ClientBalance,
+        Authorized,
+        TelretiaPay,
+        Visa,
+        MasterCard,
+        Amex,
+        DirectDebit,
+        /// <summary>
+        /// Names the export templates look for (cash and card in the QB export); orders never
+        /// report them, as their payment flags give Cash and CreditCard.
+        /// </summary>
+        Contante,
+        KreditCard
+    }
+}
