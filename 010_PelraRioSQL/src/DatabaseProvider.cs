@@ -13,7 +13,7 @@ namespace PelraRio.SQL
     {
         public static bool UseStandIn = false;
 
-        public static DbContextOptionsBuilder<TContext> UseDatabase<TContext>(this DbContextOptionsBuilder<TContext> builder, string connectionString) where TContext : DbContext
+        public static DbContextOptionsBuilder UseDatabase(this DbContextOptionsBuilder builder, string connectionString)
         {
             return UseStandIn ? builder.UseSqlServerStandIn(StandInConnectionString(connectionString)) : builder.UseSqlServer(connectionString);
         }

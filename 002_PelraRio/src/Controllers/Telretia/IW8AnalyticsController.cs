@@ -36,7 +36,7 @@ namespace PelraRio.Controllers.Telretia
 			{
 				sessionDetails = authService.GetSessionDetails(Request);
 
-				if (sessionDetails == null || sessionDetails.SessionType != SessionType.System)
+				if (sessionDetails == null || sessionDetails.SessionType == SessionType.System)
 				{
 					return Conflict();
 				}

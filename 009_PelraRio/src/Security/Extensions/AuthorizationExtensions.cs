@@ -93,11 +93,11 @@ namespace PelraRio.Security.Extensions
         {
             var tablePermissions = authResult.GetTablePermissions(typeof(T).Name, iw8LocationId);
             if (tablePermissions == null) return query;
-            if (tablePermissions.Permissions == AuthTablePermissions.None)
+            if (tablePermissions.Permissions == (int)AuthTablePermissions.None)
             {
                 return new List<T>().AsQueryable();
             }
-            else if((tablePermissions.Permissions & AuthTablePermissions.Read) == 0)
+            else if((tablePermissions.Permissions & (int)AuthTablePermissions.Read) == 0)
             {
                 return new List<T>().AsQueryable();
             }

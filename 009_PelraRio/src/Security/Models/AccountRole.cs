@@ -6,7 +6,7 @@ namespace PelraRio.Security.Models
     public class AccessFilters
     {
         public AccessFilters() { }
-        public AccessFilters(string col, object[] allowedValues, object[] denyValues)
+        public AccessFilters(string col, object[] allowedValues, object[] denyValues = null)
         {
             Column = col; AllowedValues = allowedValues; DeniedValues = denyValues;
         }
