@@ -73,7 +73,10 @@ public class StandInRowVersionInterceptor : SaveChangesInterceptor
     }
 }
 
-/// <summary>Turns the SQL Server migrations' identity columns into SQLite autoincrement keys.</summary>
+/// <summary>
+/// Turns the SQL Server migrations' identity columns into SQLite autoincrement keys, and skips column
+/// changes that only move a default value, which SQLite can't alter in place.
+/// </summary>
 public class StandInMigrationsSqlGenerator : SqliteMigrationsSqlGenerator
 {
     public StandInMigrationsSqlGenerator(MigrationsSqlGeneratorDependencies dependencies, IRelationalAnnotationProvider migrationsAnnotations)
@@ -89,6 +92,11 @@ public class StandInMigrationsSqlGenerator : SqliteMigrationsSqlGenerator
             column.ColumnType = "INTEGER";
             column["Sqlite:Autoincrement"] = true;
         }
+        operations = operations.Where(o => o is not AlterColumnOperation alter || !OnlyDefaultChanges(alter)).ToList();
         return base.Generate(operations, model, options);
     }
+
+    private static bool OnlyDefaultChanges(AlterColumnOperation alter)
+        => alter.ClrType == alter.OldColumn.ClrType && alter.ColumnType == alter.OldColumn.ColumnType
+           && alter.IsNullable == alter.OldColumn.IsNullable && alter.MaxLength == alter.OldColumn.MaxLength;
 }

@@ -24,16 +24,17 @@ public static class Program
     public static void Create(string path)
     {
         DatabaseProvider.UseStandIn = true;
-        var options = new DbContextOptionsBuilder<WeighingSystemContext>().UseDatabase($"Data Source={path}").Options;
-        using var ctx = new WeighingSystemContext(options, DbVersion, 0);
+        var options = new DbContextOptionsBuilder<WeighingSystemContext>();
+        options.UseDatabase($"Data Source={path}");
+        using var ctx = new WeighingSystemContext(options.Options, DbVersion, 0);
         ctx.Database.EnsureDeleted();
         ctx.Database.EnsureCreated();
 
         var now = DateTime.UtcNow;
         var company = new Companies { RefNo = 1, Name = "Yard company", RecordCreated = now, RecordEdited = now, RecordDeleted = false };
         ctx.Departments.Add(new Departments { RefNo = 1, Name = "Weighbridge", Company = company, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
-        var kilogram = new Units { Name = "Kilogram", Symbol = "kg", Factor = 1, RecordCreated = now, RecordEdited = now, RecordDeleted = false };
-        ctx.Units.AddRange(kilogram, new Units { Name = "Tonne", Symbol = "t", Factor = 1000, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
+        var kilogram = new Units { Name = "Kilogram", Symbol = "kg", Factor = 1, BaseFactor = 1, Category = 0, RecordCreated = now, RecordEdited = now, RecordDeleted = false };
+        ctx.Units.AddRange(kilogram, new Units { Name = "Tonne", Symbol = "t", Factor = 1000, BaseFactor = 1000, Category = 0, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
         var profile = new Profiles { Name = "Administrator", RecordCreated = now, RecordDeleted = false };
         ctx.Users.Add(new Users { Name = "admin", Password = new W8Security().Encrypt("admin"), Profile = profile, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
         ctx.SaveChanges();
