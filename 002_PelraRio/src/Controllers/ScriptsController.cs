@@ -10,7 +10,6 @@ using PelraRio.Security;
 using PelraRio.Common;
 using PelraRio.Common.Helpers;
 using Newtonsoft.Json;
-using PelraRio.API_Models;
 using PelraRio.Common.BOExtensions;
 
 namespace PelraRio.Controllers
@@ -31,7 +30,7 @@ namespace PelraRio.Controllers
         [HttpGet("{key}")]
         public async Task<ActionResult<IW8Scripts>> GetScripts(string key)
         {
-            var script = await _context.IW8Scripts.Where(m => m.ScriptKey == key && m.RecordDeleted == false).ToListAsync();
+            var script = await _context.IW8Scripts.Where(m => m.ScriptKey == key && m.RecordDeleted == false).FirstOrDefaultAsync();
              
 
             if (script == null)
