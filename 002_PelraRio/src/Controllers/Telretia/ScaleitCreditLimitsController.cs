@@ -51,7 +51,7 @@ namespace PelraRio.Controllers.Telretia
             using (var weighingSystemContext = new DBAccess().GetContext(yardid))
             {
                 //apply any filters to the query
-                var items = auth.FilterQuery(weighingSystemContext.CreditLimits, yardId: yardid);
+                var items = auth.FilterQuery(weighingSystemContext.CreditLimits, yardid);
 
                 // The query runs against the database here; any filter added after this line runs
                 // in memory instead of in SQL.

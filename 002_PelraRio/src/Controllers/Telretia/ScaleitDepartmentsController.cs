@@ -62,7 +62,7 @@ namespace PelraRio.Controllers.Telretia
                 }
 
                 //apply any filters to the query
-                List<Departments> allItems = auth.FilterQuery(items, yardId: yardId).ToList();
+                List<Departments> allItems = auth.FilterQuery(items, yardId).ToList();
 
                 // An empty list, not a 404, is returned when no department matches refNo or the
                 // caller sees none.

@@ -54,7 +54,7 @@ namespace PelraRio.Controllers.Telretia
 
                 // Projecting inside the query means only these seven columns are read, and the
                 // filter from FilterQuery stays in SQL because the Select follows it.
-                List<PostCodeSlimView> allItemsView = auth.FilterQuery(items, yardId: yardid)
+                List<PostCodeSlimView> allItemsView = auth.FilterQuery(items, yardid)
                     .Select(m => new PostCodeSlimView
                     {
                         Id = m.Id,

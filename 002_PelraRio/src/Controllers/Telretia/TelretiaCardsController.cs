@@ -42,7 +42,7 @@ namespace PelraRio.Controllers.Telretia
         {
             // Authorization runs before anything else, so a caller without rights never reaches
             // model validation or the yard database.
-            var apiSecurity = _authSvc.Authorize(Request, yardid, typeof(Cards));
+            var apiSecurity = _authSvc.Authorize(Request, yardid, typeof(Cards), AuthTablePermissions.Read);
 
             if (!ModelState.IsValid)
             {

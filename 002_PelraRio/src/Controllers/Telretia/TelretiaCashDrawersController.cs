@@ -40,7 +40,7 @@ namespace PelraRio.Controllers.Telretia
         public async Task<ActionResult<IEnumerable<CashDrawer>>> GetCashDrawer(int yardid)
         {
             // Rights are checked against the CashDrawer type before the yard database is opened.
-            var apiSecurity = _authSvc.Authorize(Request, yardid, typeof(CashDrawer));
+            var apiSecurity = _authSvc.Authorize(Request, yardid, typeof(CashDrawer), AuthTablePermissions.Read);
 
             if (!ModelState.IsValid)
             {

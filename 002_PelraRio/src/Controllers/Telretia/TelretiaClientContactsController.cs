@@ -41,7 +41,7 @@ namespace PelraRio.Controllers.Telretia
         public async Task<IActionResult> GetClientContacts(int yardid)
         {
             // Authorization comes first, so an unauthorized call never opens the yard context.
-            var apiSecurity = _authSvc.Authorize(Request, yardid, typeof(ClientContacts));
+            var apiSecurity = _authSvc.Authorize(Request, yardid, typeof(ClientContacts), AuthTablePermissions.Read);
 
             if (!ModelState.IsValid)
             {

@@ -45,7 +45,7 @@ namespace PelraRio.Controllers.Telretia
         [ProducesResponseType(typeof(ErrorResultView), Status403Forbidden)]
         public IActionResult GetClientGroups([FromRoute] int yardid, [FromQuery] string search = null, [FromQuery] bool showDeleted = true)
         {
-            var apiSecurity = _authSvc.Authorize(Request, yardid, typeof(ClientGroups));
+            var apiSecurity = _authSvc.Authorize(Request, yardid, typeof(ClientGroups), AuthTablePermissions.Read);
 
             if (!ModelState.IsValid)
             {

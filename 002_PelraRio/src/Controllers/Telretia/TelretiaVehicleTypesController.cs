@@ -36,7 +36,7 @@ namespace PelraRio.Controllers.Telretia
         {
             // Authorization is checked first, before the route value is validated or the yard's
             // database is opened.
-            var authResult = _authSvc.Authorize(Request, yardId: yardid, tableStructure: typeof(VehicleTypes), permissionToCheck: AuthTablePermissions.Read);
+            var authResult = _authSvc.Authorize(Request, locationId: yardid, table: typeof(VehicleTypes), requestedPerms: AuthTablePermissions.Read);
 
             if (!ModelState.IsValid)
             {

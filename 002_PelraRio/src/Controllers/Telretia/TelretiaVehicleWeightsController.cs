@@ -36,7 +36,7 @@ namespace PelraRio.Controllers.Telretia
         {
             // Read permission on the VehicleWeights table for this yard is checked before any data
             // access.
-            var authResult = _authSvc.Authorize(Request, yardId: yardid, tableStructure: typeof(VehicleWeights), permissionToCheck: AuthTablePermissions.Read);
+            var authResult = _authSvc.Authorize(Request, locationId: yardid, table: typeof(VehicleWeights), requestedPerms: AuthTablePermissions.Read);
 
             if (!ModelState.IsValid)
             {
