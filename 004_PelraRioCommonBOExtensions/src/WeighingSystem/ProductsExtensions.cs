@@ -215,6 +215,7 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
             }
 
             self.ReplaceAllFields(request);
+            self.RecordCreated = request.RecordCreated;
 
             return self;
         }

@@ -100,7 +100,7 @@ public class ProductsRestrictionsController : ControllerBase
                 PageNumber = page.Value,
                 PageSize = pageSize.Value,
                 TotalResults = results.Count,
-                RecordsReturned = results.Count > pageSize ? pageSize.Value : results.Count
+                RecordsReturned = results.Skip((page.Value - 1) * pageSize.Value).Take(pageSize.Value).Count()
             },
             Results = results.Skip((page.Value - 1) * pageSize.Value).Take(pageSize.Value).ToArray()
         };
