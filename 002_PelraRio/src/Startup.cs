@@ -41,7 +41,9 @@ public class Startup
         DBAccess.IW8ConnectionString = Configuration.GetConnectionString("iW8SettingsSecurity");
         DatabaseProvider.UseStandIn = Configuration.GetValue<bool>("SqlServerStandIn");
 
-        services.AddControllers().AddNewtonsoftJson(opt =>
+        // The code was written without nullable reference types: a string parameter or property
+        // without [Required] stays optional.
+        services.AddControllers(opt => opt.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true).AddNewtonsoftJson(opt =>
         {
             opt.SerializerSettings.NullValueHandling = NullValueHandling.Include;
             opt.SerializerSettings.Formatting = Formatting.Indented;

@@ -23,6 +23,13 @@ namespace PelraRio.SQL
             return UseStandIn ? new StandInConnection(StandInConnectionString(connectionString)) : new SqlConnection(connectionString);
         }
 
+        // DbParameterCollection has no AddWithValue; both providers' collections have one.
+        public static void AddWithValue(this DbParameterCollection parameters, string parameterName, object value)
+        {
+            if (parameters is SqlParameterCollection sqlParameters) sqlParameters.AddWithValue(parameterName, value);
+            else ((Microsoft.Data.Sqlite.SqliteParameterCollection)parameters).AddWithValue(parameterName, value);
+        }
+
         // Only the file name is kept: SQLite refuses the SQL Server keywords (MultipleActiveResultSets, ...).
         private static string StandInConnectionString(string connectionString)
         {

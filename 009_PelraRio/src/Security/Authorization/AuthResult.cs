@@ -478,7 +478,7 @@ public class AuthResult
         
         bool isIW8Employee = this.IsTelretiaEmployee;
 
-        if (tableName.StartsWith("ixdero"))
+        if (tableName.StartsWith("ixdero") || tableName.StartsWith("iw8"))
         {
             if (this.IW8Role == null)
                 this.IW8Role = this.CompileIW8AccountRole();
@@ -642,7 +642,7 @@ public class AuthResult
         return (tablePerms.Permissions & (int)requestedPerm) > 0;
     }
 
-    public bool HasObjectPermission(object obj, AuthTablePermissions requestedPerm, int? iw8LocationId)
+    public bool HasObjectPermission(object obj, AuthTablePermissions requestedPerm, int? iw8LocationId = null)
     {
         if (this.ApplicationToken != null && this.TokenHasObjectPermission(obj, requestedPerm, iw8LocationId))
         {

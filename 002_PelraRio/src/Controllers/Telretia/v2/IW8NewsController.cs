@@ -28,7 +28,7 @@ namespace PelraRio.Controllers.Telretia.v2
         }
 
         [HttpGet]
-        [ProducesResponseType(typeof(SearchResultsView<ScaleTicketView>), 200)]
+        [ProducesResponseType(typeof(SearchResultsView<NewsView>), 200)]
         [ProducesResponseType(typeof(ErrorResultView), 401)]
         [ProducesResponseType(typeof(ErrorResultView), 403)]
         public IActionResult GetIW8News(

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
@@ -97,7 +98,7 @@ namespace PelraRio.Controllers.Telretia.v2 {
         }
 
         private IW8LocationSummaryView GetLocationSummaryNoTickets(IW8Locations location, DateTime? startDate = null, DateTime? endDate = null, string userName = null, bool showDeleted = false) {
-            using (SqlConnection conn = new(location.ConnString)) {
+            using (DbConnection conn = DatabaseProvider.CreateConnection(location.ConnString)) {
                 if (conn.State != ConnectionState.Open)
                     conn.Open();
 
@@ -134,7 +135,7 @@ namespace PelraRio.Controllers.Telretia.v2 {
 
                 IW8LocationSummaryView resultView = null;
 
-                using (SqlCommand cmd = conn.CreateCommand()) {
+                using (DbCommand cmd = conn.CreateCommand()) {
                     cmd.CommandText = $"{cmdStr} WHERE {string.Join(" AND ", conditions)};";
                     // The 120-second timeout matches the one used for the EF path, because these
                     // scans can be large.
@@ -143,7 +144,7 @@ namespace PelraRio.Controllers.Telretia.v2 {
                     cmd.Parameters.AddWithValue("@endDate", endDate.Value);
                     if (!string.IsNullOrEmpty(userName))
                         cmd.Parameters.AddWithValue("@userName", userName.Trim());
-                    using (SqlDataReader rdr = cmd.ExecuteReader()) {
+                    using (DbDataReader rdr = cmd.ExecuteReader()) {
                         // An aggregate query always returns one row. SUM is NULL when no orders
                         // match, which reads as an empty string and becomes 0.
                         if (rdr.HasRows) {
