@@ -104,7 +104,7 @@ namespace PelraRio.SQL.Extensions
 
             try
             {
-                sqlToExec = File.ReadAllText(Directory.GetCurrentDirectory() + "/" + filePath);
+                sqlToExec = File.ReadAllText(AppContext.BaseDirectory + "/" + filePath);
             }
             catch
             {

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Mvc;
-using PelraRio.API_Models;
 using PelraRio.Common;
 using PelraRio.ErrorHandling;
 using PelraRio.ErrorHandling.Exceptions;

@@ -115,9 +115,7 @@ namespace PelraRio.Controllers.Telretia.v2
                 storageViews = await PopulateStorageAmountAsync(storageViews, w8Ctx);
 
                 results.Results = storageViews.ToArray();
-                // This overwrites the total computed before paging with the count of the current
-                // page, so with 120 matches and pageSize 50 the first page reports 50.
-                results.MetaData.TotalResults = storageViews.Count();
+                results.MetaData.RecordsReturned = storageViews.Count();
             }
 
             return Ok(results);
