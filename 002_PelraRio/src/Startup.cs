@@ -41,9 +41,7 @@ public class Startup
         DBAccess.IW8ConnectionString = Configuration.GetConnectionString("iW8SettingsSecurity");
         DatabaseProvider.UseStandIn = Configuration.GetValue<bool>("SqlServerStandIn");
 
-        // The code was written without nullable reference types: a string parameter or property
-        // without [Required] stays optional.
-        services.AddControllers(opt => opt.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true).AddNewtonsoftJson(opt =>
+        services.AddControllers().AddNewtonsoftJson(opt =>
         {
             opt.SerializerSettings.NullValueHandling = NullValueHandling.Include;
             opt.SerializerSettings.Formatting = Formatting.Indented;
