@@ -51,7 +51,7 @@ namespace PelraRio.Common.Utilities
                     }
 
                     // validate the model property exists
-                    var prop = modelProperties.FirstOrDefault(p => p.Name.ToUpper() == op.path.ToUpper());
+                    var prop = modelProperties.FirstOrDefault(p => p.Name.ToUpper() == op.path.TrimStart('/').ToUpper());
                     if (prop == null)
                     {
                         LastError = $"Invalid property name {op.path}";

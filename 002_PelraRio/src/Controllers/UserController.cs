@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Http;
 using PelraRio.Security.Authorization;
 using PelraRio.Security.Models;
-using PelraRio.API_Models;
+using PelraRio.Security.ixdeRo;
 using PelraRio.SQL.Databases.iW8SettingsSecurity.ViewModels;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using PelraRio.Common.Models;
@@ -66,8 +66,10 @@ namespace PelraRio.Controllers
                 if (user != null)
                     return true;
 
+                // The login stores passwords TelretiaEncrypter-encrypted; older rows hold plain text.
+                var encryptedPassword = new TelretiaEncrypter().Encrypt(_password);
                 query = from m in dataContext.IW8Users
-                        where m.Email == _username && m.Password == _password
+                        where m.Email == _username && (m.Password == _password || m.Password == encryptedPassword)
                         select new { m.Id, m.Email };
 
                 user = query.FirstOrDefault();
@@ -205,7 +207,7 @@ namespace PelraRio.Controllers
         }
 
         [ApiExplorerSettings(IgnoreApi = true)]
-        [HttpGet("{email:alpha}", Name = "GetUser")]
+        [HttpGet("{email}", Name = "GetUser")]
         public async Task<IActionResult> GetUser([FromRoute] string email)
         {
             var authorization = new TelretiaAuthorization(_context);
@@ -394,7 +396,7 @@ namespace PelraRio.Controllers
             return BadRequest(error); 
         }
         
-        [HttpDelete("{email:alpha}")]
+        [HttpDelete("{email}")]
         [ApiExplorerSettings(IgnoreApi = true)]
         public async Task<IActionResult> DeleteUser([FromRoute] string  email)
         {
@@ -436,7 +438,7 @@ namespace PelraRio.Controllers
         [HttpDelete("{id:int}")]
         public async Task<ActionResult> DeleteUserById([FromRoute] int id)
         {
-            return BadRequest(new ErrorResultView("Under Development"));
+            return BadRequest(new ErrorResultView("Under Development", null));
         }
 
 

@@ -10,6 +10,7 @@ using PelraRio.Security.Authorization;
 using PelraRio.Security.Extensions;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using PelraRio.SQL.Databases.iW8SettingsSecurity.ViewModels;
+using PelraRio.Security.Models.View;
 using Swashbuckle.AspNetCore.Annotations;
 using System;
 using System.Linq;
@@ -47,13 +48,13 @@ namespace PelraRio.Controllers
         /// <param name="pageSize"></param>
         /// <returns></returns>
         [HttpGet]
-        [ProducesResponseType(StatusCodes.Status200OK, Type = typeof(SearchResultsView<IW8LocationView>))]
+        [ProducesResponseType(StatusCodes.Status200OK, Type = typeof(SearchResultsView<LocationView>))]
         [ProducesResponseType(StatusCodes.Status403Forbidden, Type = typeof(ErrorResultView))]
         [ProducesResponseType(StatusCodes.Status401Unauthorized, Type = typeof(ErrorResultView))]
         [ProducesResponseType(StatusCodes.Status404NotFound, Type = typeof(ErrorResultView))]
         public IActionResult GetUserLocations([FromRoute] int userId, [FromQuery] int? companyId, [FromQuery] int page = 1, [FromQuery] int pageSize = 25)
         {
-            AuthResult authResult = _authSvc.Authorize(Request, read: true);
+            AuthResult authResult = _authSvc.Authorize(Request);
             var sessionCompanyIds = authResult.AuthedAccount.Locations.Select(opt => opt.CompanyId).ToList();
 
             // Read-only lookup, so it is not tracked. Locations and their Location rows are loaded
@@ -83,7 +84,7 @@ namespace PelraRio.Controllers
             // pass both.
             locQuery = locQuery.Filter(authResult).AsQueryable();
 
-            var result = new SearchResultsView<IW8LocationView>()
+            var result = new SearchResultsView<LocationView>()
             {
                 MetaData = new ResultsMetaView
                 {
@@ -91,7 +92,7 @@ namespace PelraRio.Controllers
                     PageSize = pageSize,
                     TotalResults = locQuery.Count(),
                 },
-                Results = locQuery.Skip((page - 1) * pageSize).Take(pageSize).Select(loc => new IW8LocationView(loc)).ToArray()
+                Results = locQuery.Skip((page - 1) * pageSize).Take(pageSize).Select(loc => new LocationView(loc)).ToArray()
             };
 
             // Set after the array is built, because the last page can hold fewer than pageSize
@@ -134,7 +135,7 @@ namespace PelraRio.Controllers
             var userLocation = _iw8Ctx.IW8UserLocations.Include(opt => opt.Location)
                                                        .Where(opt => opt.UserId == userId && opt.LocationId == locationId);
 
-            var result = userLocation.Select(userLoc => new IW8LocationView(userLoc.Location)).FirstOrDefault();
+            var result = userLocation.Select(userLoc => new LocationView(userLoc.Location)).FirstOrDefault();
 
             if (result == null)
                 throw new EntityNotFoundException($"UserId {userId} does not have access to locationId {locationId}");

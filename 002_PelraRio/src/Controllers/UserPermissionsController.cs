@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.StaticFiles;
 using Newtonsoft.Json;
 using PelraRio.Common.Helpers;
 using PelraRio.Security.Authorization;
-using PelraRio.Common.Attributes;
 using PelraRio.Security;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using PelraRio.Security.Models;
@@ -53,13 +52,14 @@ public class UserPermissionsController : Controller
             }
         }
 
-        return Ok(authResult.IW8Role);
+        return Ok(string.IsNullOrEmpty(user.IW8Permissions) ? authResult.GetDefaultIW8UserRole() : JsonConvert.DeserializeObject<AccountRole>(user.IW8Permissions));
     }
 
     [HttpPut]
     public IActionResult SetUserPermissions ([FromRoute] int userId, [FromBody] AccountRole accountRole)
     {
         var authResult = _authSvc.Authorize(Request);
+        authResult.IW8Role ??= authResult.CompileIW8AccountRole();
         if ((authResult.IW8Role.DefaultPermission & 15) != 15 || authResult.IW8Role.TableOverrides != null || authResult.IW8Role.TableOverrides?.Count == 0 )
         {
             throw new InsufficientPermissionsException("Session does not have suffecient permissions to modify IXDERO Account permissions");

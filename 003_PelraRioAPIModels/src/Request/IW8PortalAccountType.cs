@@ -8,5 +8,8 @@ public enum IW8PortalAccountType
   None,
   Account,
   Vehicle,
-  Driver
+  Driver,
+
+  // Other spellings the controllers use for the same types.
+  ACCOUNT = Account, VEHICLE = Vehicle, DRIVER = Driver
 }

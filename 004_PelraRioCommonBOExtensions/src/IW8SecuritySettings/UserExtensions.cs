@@ -8,6 +8,7 @@ using PelraRio.Security.ixdeRo;
 using PelraRio.Security.Models;
 using PelraRio.Common.Extensions;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using PelraRio.SQL.Extensions;
 

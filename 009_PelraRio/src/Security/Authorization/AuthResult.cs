@@ -398,7 +398,7 @@ public class AuthResult
     
     public AccountRole CompileW8AccountRole(string? template)
     {
-        if (this.AuthedAccount!.AccountType == AccountType.TelretiaEmployee)
+        if (this.AuthedAccount?.AccountType == AccountType.TelretiaEmployee)
             return this.GetDefaultW8RoleTemplate();
         
         if (string.IsNullOrEmpty(template))
@@ -478,7 +478,8 @@ public class AuthResult
         
         bool isIW8Employee = this.IsTelretiaEmployee;
 
-        if (tableName.StartsWith("ixdero"))
+        // The settings tables' classes are named IW8*: without a location they take the IXDERO role too.
+        if (tableName.StartsWith("ixdero") || (tableName.StartsWith("iw8") && iw8LocationId == null))
         {
             if (this.IW8Role == null)
                 this.IW8Role = this.CompileIW8AccountRole();
@@ -642,7 +643,7 @@ public class AuthResult
         return (tablePerms.Permissions & (int)requestedPerm) > 0;
     }
 
-    public bool HasObjectPermission(object obj, AuthTablePermissions requestedPerm, int? iw8LocationId)
+    public bool HasObjectPermission(object obj, AuthTablePermissions requestedPerm = AuthTablePermissions.Read, int? iw8LocationId = null)
     {
         if (this.ApplicationToken != null && this.TokenHasObjectPermission(obj, requestedPerm, iw8LocationId))
         {

@@ -7,6 +7,7 @@ using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.Common.Models;
 using PelraRio.Common.BOExtensions.IW8SecuritySettings;
 using PelraRio.SQL.Databases.iW8SettingsSecurity.ViewModels;
+using PelraRio.Security.Models.View;
 using PelraRio.Security.Authorization;
 using PelraRio.Security.Extensions;
 using PelraRio.Security;
@@ -48,7 +49,7 @@ namespace PelraRio.Controllers.Telretia.v2
 		/// <param name="page">pagination, page number</param>
 		/// <param name="pageSize">pagination, records per page </param>
 		[HttpGet]
-		[ProducesResponseType(typeof(SearchResultsView<IW8LocationView>), 200)]
+		[ProducesResponseType(typeof(SearchResultsView<LocationView>), 200)]
 		[ProducesResponseType(typeof(ErrorResultView), 403)]
 		[ProducesResponseType(typeof(ErrorResultView), 401)]
 		[ProducesResponseType(typeof(ErrorResultView), 404)]
@@ -88,7 +89,7 @@ namespace PelraRio.Controllers.Telretia.v2
 			//Apply security filter
 			res = res.Filter(authRslt).AsQueryable();
 
-			var results = new SearchResultsView<IW8LocationView>
+			var results = new SearchResultsView<LocationView>
 			{
 				MetaData = new ResultsMetaView
 				{
@@ -99,7 +100,7 @@ namespace PelraRio.Controllers.Telretia.v2
 				Results = res
 				.Skip((page - 1) * pageSize)
 				.Take(pageSize)
-				.Select(loc => new IW8LocationView(loc))
+				.Select(loc => new LocationView(loc))
 				.ToArray()
 			};
 			results.MetaData.RecordsReturned = results.Results.Length;
@@ -152,7 +153,7 @@ namespace PelraRio.Controllers.Telretia.v2
 				return NotFound(new ErrorResultView("Entity Not Found", $"UserId {userId} does not have access to locationId {locationId}"));
 
 			//Return Results
-			return Ok(new IW8LocationView(loc));
+			return Ok(new LocationView(loc));
 		}
 
 		/// <summary>

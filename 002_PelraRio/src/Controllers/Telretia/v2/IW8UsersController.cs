@@ -153,8 +153,8 @@ namespace PelraRio.Controllers.Telretia.v2
             if (_ixdero.IW8Users.Any(user => user.Email.ToUpper() == userRequest.Email.ToUpper() && user.RecordDeleted != true))
             {
                 return BadRequest(new ErrorResultView
-                    (ExceptionMessage: "Duplicate Entry",
-                    Message: $"E-Mail address {userRequest.Email} is not available"));
+                    ("Duplicate Entry",
+                    $"E-Mail address {userRequest.Email} is not available"));
             }
             else
             {
@@ -168,12 +168,12 @@ namespace PelraRio.Controllers.Telretia.v2
                             .FirstOrDefault();
                         if (locationRequest.IW8LocationId == 0)
                         {
-                            return BadRequest(new ErrorResultView("Invalid Input", Message: $"Unable to locate location with a refno of {locationRequest.IW8LocationRefNo} associated with company {locationRequest.IW8CompanyId}"));
+                            return BadRequest(new ErrorResultView("Invalid Input", $"Unable to locate location with a refno of {locationRequest.IW8LocationRefNo} associated with company {locationRequest.IW8CompanyId}"));
                         }
                     }
                     else if (locationRequest.IW8LocationId == null)
                     {
-                        return BadRequest(new ErrorResultView("Invalid / Missing Input", Message: "Location requests must have iW8LocationID or both iW8LocationRefNo and iW8CompanyId specified"));
+                        return BadRequest(new ErrorResultView("Invalid / Missing Input", "Location requests must have iW8LocationID or both iW8LocationRefNo and iW8CompanyId specified"));
                     }
                 }
                 if (authResult.IsTelretiaEmployee)
@@ -182,7 +182,7 @@ namespace PelraRio.Controllers.Telretia.v2
                     {
                         if (!_ixdero.IW8Locations.Any(location => location.Id == locationRequest.IW8LocationId))
                         {
-                            return BadRequest(new ErrorResultView("Invalid Input", Message: $"IXDERO Location Id {locationRequest.IW8LocationId} does not exist"));
+                            return BadRequest(new ErrorResultView("Invalid Input", $"IXDERO Location Id {locationRequest.IW8LocationId} does not exist"));
                         }
                     }
                 }
@@ -300,7 +300,7 @@ namespace PelraRio.Controllers.Telretia.v2
                     }
                     catch (Exception ex)
                     {
-                        return StatusCode(500, new ErrorResultView("Internal Error", Message: "Exception thrown while attempting to write changes", ExceptionDetails: ex));
+                        return StatusCode(500, new ErrorResultView("Internal Error", "Exception thrown while attempting to write changes", ex));
                     }
                     return StatusCode(201, new IW8UserView(user));
                 }
