@@ -20,12 +20,6 @@ namespace PelraRio.SQL.Databases.WeighingSystem
         Visa,
         MasterCard,
         Amex,
-        DirectDebit,
-        /// <summary>
-        /// Names the export templates look for (cash and card in the QB export); orders never
-        /// report them, as their payment flags give Cash and CreditCard.
-        /// </summary>
-        Contante,
-        KreditCard
+        DirectDebit
     }
 }

@@ -322,11 +322,11 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 // string.
                 case ("QB"):
 
-                    if (payments.Contains(PaymentTypes.Contante))
+                    if (payments.Contains(PaymentTypes.Cash))
                     {
                         return "CASH";
                     }
-                    else if (payments.Contains(PaymentTypes.KreditCard))
+                    else if (payments.Contains(PaymentTypes.CreditCard))
                     {
                         return "CARD";
                     }
@@ -338,7 +338,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
                 default:
                     // Every other platform gets all payment types as enum names joined by ", ",
-                    // for example "Contante, KreditCard". No payments gives an empty string.
+                    // for example "Cash, CreditCard". No payments gives an empty string.
                     var result = string.Join(", ", payments.Select((itm) =>
                     {
                         return itm.ToString();

@@ -338,7 +338,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
             DateTime dueDate = toDate;
 
-            switch (acctSettings.DefaultTerms)
+            switch ((TermsOfPayment)acctSettings.DefaultTerms)
             {
                 case TermsOfPayment.Net30:
                     {
@@ -383,7 +383,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
             string terms = string.Empty;
 
-            switch (acctSettings.DefaultTerms)
+            switch ((TermsOfPayment)acctSettings.DefaultTerms)
             {
                 case TermsOfPayment.Net30:
                     {

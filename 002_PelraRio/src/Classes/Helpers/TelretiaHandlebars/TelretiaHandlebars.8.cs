@@ -11,9 +11,6 @@ using HandlebarsDotNet.PathStructure;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Primitives;
-using 
-
-PelraRio.API_Models;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using System.Data.Common;
 using Microsoft.EntityFrameworkCore.Storage;
@@ -27,7 +24,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
         private static CacheManager GetCacheManager(IHelperOptions options)
         {
-            DataTemplate template = GetDataTemplate(options);
+            DataExportTemplateModel template = GetDataTemplate(options);
 
             return template.CacheManager;
         }

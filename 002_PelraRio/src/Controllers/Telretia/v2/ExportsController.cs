@@ -2,6 +2,9 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using PelraRio.APIModels.Request;
 using PelraRio.APIModels.Response;
+using PelraRio.Classes.Helpers.TelretiaHandlebars;
+using PelraRio.Common.BOExtensions.Managers;
+using PelraRio.Common.BOExtensions.WeighingSystem;
 using PelraRio.Common.Models;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.ErrorHandling.Models;
@@ -111,7 +114,7 @@ namespace PelraRio.Controllers.Telretia.v2
 
 				if (ed == null)
 					throw new EntityNotFoundException(
-						logMessage: $"Export with id ({exportId}) cannot be located");
+						$"Export with id ({exportId}) cannot be located");
 
 				exportsView = new ExportedDataView(ed);
 				// Tickets are loaded only when includeData is true; they are matched by
@@ -159,14 +162,14 @@ namespace PelraRio.Controllers.Telretia.v2
 
 				if (exportedData == null)
 					throw new EntityNotFoundException(
-						logMessage: $"Export with id ({exportId}) cannot be located");
+						$"Export with id ({exportId}) cannot be located");
 
 				// Find does not apply the auth filter, so the permission check on the single
 				// entity is done explicitly; a missing id gives not-found and a hidden one gives
 				// insufficient permissions.
 				if (!authResult.HasObjectPermission(exportedData, AuthTablePermissions.Read, yardId))
 					throw new InsufficientPermissionsException(
-						logMessage: $"User does not have Read permissions for this entity");
+						$"User does not have Read permissions for this entity");
 
 				var query = wsCtx.Orders
 					.Where(opt => opt.ExportedId == exportId)
@@ -595,14 +598,14 @@ namespace PelraRio.Controllers.Telretia.v2
 				// while a hidden one gives insufficient permissions.
 				if (filteredExports.Count() == 0)
 					throw new EntityNotFoundException(
-						logMessage: $"Export with id ({exportId}) cannot be located");
+						$"Export with id ({exportId}) cannot be located");
 
 				ExportedData export = authResult
 					.FilterQuery(filteredExports, yardId).FirstOrDefault();
 
 				if (export == null)
 					throw new InsufficientPermissionsException(
-						logMessage: "User does not have permissions to this entity");
+						"User does not have permissions to this entity");
 
 				// Undoing keeps the export row and only stamps UndoneAt in UTC, which removes it
 				// from default listings and from invoice numbering.
@@ -675,6 +678,73 @@ namespace PelraRio.Controllers.Telretia.v2
 
 			// A successful undo returns 204 with no body.
 			return NoContent();
+		}
+
+		/// <summary>
+		/// Renders the department's export template for its finished orders dated in the range
+		/// (narrowed to EntityIds when any are given) and returns the rendered file; nothing is
+		/// stored and no ticket is marked as exported.
+		/// </summary>
+		[HttpPost]
+		[Route("Data")]
+		[ProducesResponseType(typeof(FileResult), 200)]
+		[ProducesResponseType(typeof(ErrorResultView), 400)]
+		[ProducesResponseType(typeof(ErrorResultView), 404)]
+		[ProducesResponseType(typeof(ErrorResultView), 401)]
+		[ProducesResponseType(typeof(ErrorResultView), 403)]
+		public IActionResult CreateDataExport(
+			[FromRoute] int yardId,
+			[FromBody] CreateDataExportRequest exportRequest)
+		{
+			AuthResult authResult = _authSvc.Authorize(Request, yardId, typeof(ExportedData), AuthTablePermissions.Create);
+			if (!ModelState.IsValid)
+				return BadRequest(new ErrorResultView(ModelState));
+			if (exportRequest.ExportEntityType != ExportEntityType.Orders)
+				return BadRequest(new ErrorResultView("Invalid export entity type", "Only orders can be exported with a template"));
+
+			using (WeighingSystemContext wsCtx = new DBAccess().GetContext(yardId))
+			{
+				// The template is the department's app setting named by the export format, read at
+				// the department scope of its accounting export settings.
+				AppSettingsManager appSettingsManager = new AppSettingsManager(wsCtx);
+				string template = appSettingsManager.GetAppSetting(exportRequest.ExportFormatType, null, departmentId: exportRequest.DepartmentId).Value;
+				if (appSettingsManager.ErrorStatusCode == 404)
+					throw new EntityNotFoundException($"Export template ({exportRequest.ExportFormatType}) cannot be located");
+
+				List<Orders> orders = wsCtx.Orders
+					.Where(order => order.DepartmentId == exportRequest.DepartmentId && order.Status == 2 &&
+						(exportRequest.EntityIds.Count == 0 || exportRequest.EntityIds.Contains(order.Id)))
+					.Include(order => order.Client)
+					.Include(order => order.Supplier)
+					.Include(order => order.Haulier)
+					.Include(order => order.Project)
+					.Include(order => order.Vehicle)
+					.Include(order => order.OrderLines)
+						.ThenInclude(orderLine => orderLine.Product.ProductGroup)
+					.Include(order => order.OrderLines)
+						.ThenInclude(orderLine => orderLine.Product.ProductType)
+					.Include(order => order.OrderLines)
+						.ThenInclude(orderLine => orderLine.Unit)
+					.ApplyAuthFilters(authResult, yardId)
+					.AsEnumerable()
+					.Where(order => order.GetOrderDate() >= exportRequest.FromDate && order.GetOrderDate() <= exportRequest.ToDate)
+					.ToList();
+
+				if (orders.Count == 0)
+					return BadRequest(new ErrorResultView("No orders available for exporting", "There are no orders that matched the requested parameters, request aborted"));
+
+				ExportedData export = new ExportedData()
+				{
+					ExportType = exportRequest.ExportFormatType,
+					FromDate = exportRequest.FromDate,
+					ToDate = exportRequest.ToDate,
+					FirstInvoiceNumber = exportRequest.FirstInvoiceNumber,
+				};
+				DataExportResult result = TelretiaHandlebars.GenerateDataExport(template, export, orders, wsCtx);
+
+				return File(System.Text.Encoding.UTF8.GetBytes(result.FileContent), "text/plain",
+					$"{exportRequest.ExportFormatType}.{result.ExporterOutput.GetValueOrDefault("FileExtension") ?? "txt"}");
+			}
 		}
 	}
 }
