@@ -221,7 +221,9 @@ namespace PelraRio.SQL.Databases.iW8SettingsSecurity
 
                 entity.HasKey(e => e.Token);
 
-                entity.Property(e => e.Token).HasDefaultValueSql("NEWID()");
+                entity.Property(e => e.Token)
+                    .HasColumnName("Id")
+                    .HasDefaultValueSql("NEWID()");
                 entity.Property(e => e.Expires).HasColumnName("Expiration");
                 entity.Property(e => e.RecordEdited)
                     .HasColumnName("LastUpdatedTime_UTC")
@@ -234,7 +236,6 @@ namespace PelraRio.SQL.Databases.iW8SettingsSecurity
                 entity.Property(e => e.IsSuspended).HasColumnName("UserAgent");
                 entity.Property(e => e.RecordCreated).HasColumnName("Created_UTC");
                 entity.Property(e => e.CreatedByID).HasColumnName("APITokenType");
-                entity.Property(e => e.LastContact).HasColumnName("Created_Iso");
 
                 entity.HasOne(e => e.Company)
                     .WithMany()

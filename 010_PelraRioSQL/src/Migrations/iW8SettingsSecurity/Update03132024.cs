@@ -42,15 +42,15 @@ namespace PelraRio.SQL.Migrations.iW8SettingsSecurity
                 oldType: "uniqueidentifier",
                 oldDefaultValue: new Guid("9ff5f5d1-3e40-4470-8b41-9964660dc494"));
 
-            // Token and both timestamps are filled in by the server when an insert omits them.
-            // Expiration defaults to the insert time, so a caller that wants a later expiry must
-            // supply one.
+            // Id (the token) and both timestamps are filled in by the server when an insert omits
+            // them. Expiration defaults to the insert time, so a caller that wants a later expiry
+            // must supply one; NULL means the token does not expire.
             migrationBuilder.CreateTable(
                 name: "IXDERO_APITokens",
                 columns: table => new
                 {
-                    Token = table.Column<Guid>(type: "uniqueidentifier", nullable: false, defaultValueSql: "NEWID()"),
-                    Expiration = table.Column<DateTime>(type: "datetime2", nullable: false, defaultValueSql: "GETUTCDATE()"),
+                    Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false, defaultValueSql: "NEWID()"),
+                    Expiration = table.Column<DateTime>(type: "datetime2", nullable: true, defaultValueSql: "GETUTCDATE()"),
                     LastUpdatedTime_UTC = table.Column<DateTime>(type: "datetime2", nullable: false, defaultValueSql: "GETUTCDATE()"),
                     Inactive = table.Column<bool>(type: "bit", nullable: false),
                     IP = table.Column<string>(type: "nvarchar(256)", maxLength: 256, nullable: false),
@@ -58,11 +58,11 @@ namespace PelraRio.SQL.Migrations.iW8SettingsSecurity
                     Created_UTC = table.Column<DateTime>(type: "datetime2", nullable: true),
                     IW8CompanyID = table.Column<int>(type: "int", nullable: false),
                     APITokenType = table.Column<int>(type: "int", nullable: false),
-                    Created_Iso = table.Column<DateTime>(type: "datetime2", nullable: false)
+                    LastContact = table.Column<DateTime>(type: "datetime2", nullable: false)
                 },
                 constraints: table =>
                 {
-                    table.PrimaryKey("PK_IXDERO_APITokens", x => x.Token);
+                    table.PrimaryKey("PK_IXDERO_APITokens", x => x.Id);
                     // Cascade means deleting a company also deletes all of its API tokens.
                     table.ForeignKey(
                         name: "FK_iW8Companies_iW8APITokens",

@@ -46,9 +46,8 @@ namespace PelraRio.Controllers.Telretia.v2
             [FromQuery] int page=1,
             [FromQuery] int pageSize=25)
         {
-            // Every action requires a session that passed multi-factor verification before any
-            // data is read.
-            var auth = await _ixdero.AuthSvc.AuthorizeAsync(Request, requireMFA:true);
+            // Every action requires a session before any data is read.
+            var auth = await _ixdero.AuthSvc.AuthorizeAsync(Request);
 
             if (!auth.HasCompanyAccess(companyId))
                 throw new InsufficientPermissionsException();
@@ -97,7 +96,7 @@ namespace PelraRio.Controllers.Telretia.v2
             [FromRoute] Guid token,
             [FromRoute] int locationId)
         {
-            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request, requireMFA:true);
+            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request);
 
             if (!auth.HasCompanyAccess(companyId))
                 throw new InsufficientPermissionsException();
@@ -155,7 +154,7 @@ namespace PelraRio.Controllers.Telretia.v2
             [FromRoute] Guid token,
             [FromBody] AddLocationRequest locationRequest)
         {
-            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request, requireMFA:true);
+            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request);
 
             if (!auth.HasCompanyAccess(companyId))
                 throw new InsufficientPermissionsException();
@@ -202,7 +201,7 @@ namespace PelraRio.Controllers.Telretia.v2
             [FromRoute] int locationId,
             [FromBody] UpdateLocationPermissionsRequest locationRequest)
         {
-            var auth = await _ixdero.AuthSvc.AuthorizeAsync(Request, requireMFA:true);
+            var auth = await _ixdero.AuthSvc.AuthorizeAsync(Request);
 
             if (!auth.HasCompanyAccess(companyId))
                 throw new InsufficientPermissionsException();
@@ -247,7 +246,7 @@ namespace PelraRio.Controllers.Telretia.v2
             [FromRoute] Guid token,
             [FromRoute] int locationId)
         {
-            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request, requireMFA:true);
+            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request);
 
             if (!auth.HasCompanyAccess(companyId))
                 throw new InsufficientPermissionsException();

@@ -57,12 +57,11 @@ namespace PelraRio.Controllers.Telretia.v2
         )
         {
             // Authenticate and get the list of accounts allowed
-            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request, allowInvalidatedToken: true);
+            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request);
             // Only users with access to the company can access its API tokens
             if (!auth.HasCompanyAccess(companyId))
             {
-                // Every action checks company access before touching the database. Each one also
-                // passes allowInvalidatedToken: true to AuthorizeAsync.
+                // Every action checks company access before touching the database.
                 throw new InsufficientPermissionsException($"Session does not have access to company {companyId}");
             }
 
@@ -139,7 +138,7 @@ namespace PelraRio.Controllers.Telretia.v2
         )
         {
             // Authenticate and get the list of accounts allowed
-            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request, allowInvalidatedToken: true);
+            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request);
             // Check for the IXDERO admin status for the auth account
             if (auth.IsIW8Administrator == false || auth.AuthedAccount.AccountType != SQL.Databases.iW8SettingsSecurity.AccountType.PROVIDER)
             {
@@ -185,7 +184,7 @@ namespace PelraRio.Controllers.Telretia.v2
         )
         {
             // Authenticate and get the list of accounts allowed
-            var auth = await _ixdero.AuthSvc.AuthorizeAsync(Request, allowInvalidatedToken: true);
+            var auth = await _ixdero.AuthSvc.AuthorizeAsync(Request);
             // Only users with access to the company can access its API tokens
             if (!auth.HasCompanyAccess(companyId))
             {
@@ -220,7 +219,7 @@ namespace PelraRio.Controllers.Telretia.v2
         )
         {
             // Authenticate and get the list of accounts allowed
-            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request, allowInvalidatedToken: true);
+            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request);
             // Only users with access to the company can access its API tokens
             if (!auth.HasCompanyAccess(companyId))
             {
@@ -255,7 +254,7 @@ namespace PelraRio.Controllers.Telretia.v2
         )
         {
             // Authenticate and get the list of accounts allowed
-            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request, allowInvalidatedToken: true);
+            AuthResult auth = await _ixdero.AuthSvc.AuthorizeAsync(Request);
             // Only users with access to the company can access its API tokens
             if (!auth.HasCompanyAccess(companyId))
             {

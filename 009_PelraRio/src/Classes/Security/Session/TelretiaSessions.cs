@@ -83,7 +83,7 @@ namespace PelraRio.Classes.Security.Session
                     {
                         TokenDetails = token,
                         SessionAccountType = AccountType.ixdeRo_API,
-                        SessionType = SessionType.API,
+                        SessionType = SessionType.RESTClient,
                         AccountId = null,
                         Issued = dbsession.RecordCreated,
                         Expires = dbsession.Expires ?? DateTime.MaxValue,
