@@ -194,7 +194,7 @@ public class DriversController : Controller
             return StatusCode(StatusCodes.Status500InternalServerError, new ErrorResultView { ErrorReason = $"Exception Thrown, unable to save changes to database => {ex}" });
         }
 
-        return CreatedAtAction(nameof(GetIW8Drivers), new { id = iW8Drivers.Id }, new DriversView(iW8Drivers));
+        return CreatedAtAction(nameof(GetIW8Drivers), new { companyId, id = iW8Drivers.Id }, new DriversView(iW8Drivers));
     }
 
     [HttpPatch("{id}")]

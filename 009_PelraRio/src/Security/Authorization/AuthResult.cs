@@ -631,7 +631,7 @@ public class AuthResult
         return true;
     }
 
-    public bool HasTablePermission(string tableName, AuthTablePermissions requestedPerm, int? iw8LocationId)
+    public bool HasTablePermission(string tableName, AuthTablePermissions requestedPerm, int? iw8LocationId = null)
     {
         var tablePerms = GetTablePermissions(tableName, iw8LocationId);
         if (tablePerms == null)

@@ -18,7 +18,7 @@ namespace PelraRio.Security.Extensions
     public static class AuthorizationExtensions
     {
 
-        public static int SaveChanges(this DbContext context, PelraRio.Security.Authorization.AuthResult auth, int? iw8LocationId)
+        public static int SaveChanges(this DbContext context, PelraRio.Security.Authorization.AuthResult auth, int? iw8LocationId = null)
         {
             foreach (var entry in context.ChangeTracker.Entries())
             {

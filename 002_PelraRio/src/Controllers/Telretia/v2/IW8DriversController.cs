@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.JsonPatch;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using PelraRio.APIModels.Request;
+using PelraRio.APIModels.Response;
 using PelraRio.Common.Models;
 using PelraRio.Common.Utilities;
 using PelraRio.ErrorHandling.Exceptions;
@@ -54,7 +55,7 @@ namespace PelraRio.Controllers.Telretia.v2
         /// Returns an array of matching ixdeRo Driver configurations
         /// </returns>
         [HttpGet]
-        [ProducesResponseType(typeof(SearchResultsView<IW8DriverView>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(SearchResultsView<DriversView>), StatusCodes.Status200OK)]
         public async Task<IActionResult> GetDriversAsync([FromQuery] string? search = null, [FromQuery] int? companyId = null, [FromQuery] int? locationId = null, [FromQuery] int page = 1, [FromQuery] int pageSize = 50)
         {
             // Verify session has proper Roles to perform query
@@ -136,7 +137,7 @@ namespace PelraRio.Controllers.Telretia.v2
 
             iw8DriversQuery = iw8DriversQuery.Filter(authResult);
 
-            SearchResultsView<IW8DriverView> results = new SearchResultsView<IW8DriverView>()
+            SearchResultsView<DriversView> results = new SearchResultsView<DriversView>()
             {
                 MetaData = new ResultsMetaView()
                 {
@@ -146,7 +147,7 @@ namespace PelraRio.Controllers.Telretia.v2
                 }
             };
 
-            results.Results = await iw8DriversQuery.OrderBy(driver => driver.Id).Skip((page - 1) * pageSize).Take(pageSize).Select(driver => new IW8DriverView(driver)).ToArrayAsync();
+            results.Results = await iw8DriversQuery.OrderBy(driver => driver.Id).Skip((page - 1) * pageSize).Take(pageSize).Select(driver => new DriversView(driver)).ToArrayAsync();
             results.MetaData.RecordsReturned = results.Results.Length;
 
             return Ok(results);
@@ -161,7 +162,7 @@ namespace PelraRio.Controllers.Telretia.v2
         /// <param name="id">ixdeRo Driver Id</param>
         /// <returns>Returns an ixdeRo driver configurations or an error message if Id does not exist</returns>
         [HttpGet("{id}")]
-        [ProducesResponseType(typeof(IW8DriverView), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(DriversView), StatusCodes.Status200OK)]
         public async Task<IActionResult> GetDriverByIdAsync([FromRoute] int id)
         {
             // Verify session has proper Roles to perform query
@@ -187,7 +188,7 @@ namespace PelraRio.Controllers.Telretia.v2
                 }
             }
 
-            return Ok(new IW8DriverView(driver));
+            return Ok(new DriversView(driver));
         }
 
         /// <summary>
@@ -199,7 +200,7 @@ namespace PelraRio.Controllers.Telretia.v2
         /// <param name="driverRequest">ixdeRo Driver Request</param>
         /// <returns>Returns an ixdeRo driver configurations</returns>
         [HttpPost]
-        [ProducesResponseType(typeof(IW8DriverView), StatusCodes.Status201Created)]
+        [ProducesResponseType(typeof(DriversView), StatusCodes.Status201Created)]
         public async Task<IActionResult> PostIW8DriverAsync([FromBody] ModifyIW8DriverRequest driverRequest)
         {
             if (!ModelState.IsValid)
@@ -270,7 +271,7 @@ namespace PelraRio.Controllers.Telretia.v2
                         dbDriver.Locations.Add(new IW8DriverLocations
                         {
                             LocationId = requestLocationId,
-                            CompanyId = authResult.AuthedAccount.Locations.First(loc => loc.Id == requestLocationId).CompanyId,
+                            CompanyId = _iw8Bundle.DbContext.IW8Locations.Find(requestLocationId).CompanyId,
                             RecordCreated = DateTime.UtcNow,
                             RecordDeleted = false
                         });
@@ -337,7 +338,7 @@ namespace PelraRio.Controllers.Telretia.v2
 
             await _iw8Bundle.DbContext.SaveChangesAsync();
 
-            return StatusCode(StatusCodes.Status201Created, new IW8DriverView(dbDriver));
+            return StatusCode(StatusCodes.Status201Created, new DriversView(dbDriver));
         }
 
         /// <summary>
@@ -351,7 +352,7 @@ namespace PelraRio.Controllers.Telretia.v2
         /// <param name="driverRequest">Driver Request</param>
         /// <returns>Returns an ixdeRo Driver configurations</returns>
         [HttpPut("{id}")]
-        [ProducesResponseType(typeof(IW8DriverView), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(DriversView), StatusCodes.Status200OK)]
         public async Task<IActionResult> PutIW8Drivers([FromRoute] int id, [FromBody] ModifyIW8DriverRequest driverRequest)
         {
             // Verify session has proper Roles to perform request
@@ -439,7 +440,7 @@ namespace PelraRio.Controllers.Telretia.v2
                             driver.Locations.Add(new IW8DriverLocations
                             {
                                 LocationId = requestLocationId,
-                                CompanyId = authResult.AuthedAccount.Locations.First(loc => loc.Id == requestLocationId).CompanyId,
+                                CompanyId = _iw8Bundle.DbContext.IW8Locations.Find(requestLocationId).CompanyId,
                                 RecordCreated = DateTime.UtcNow,
                                 RecordDeleted = false
                             });
@@ -512,7 +513,7 @@ namespace PelraRio.Controllers.Telretia.v2
 
             await _iw8Bundle.DbContext.SaveChangesAsync();
 
-            return Ok(new IW8DriverView(driver));
+            return Ok(new DriversView(driver));
         }
 
         /// <summary>
@@ -526,7 +527,7 @@ namespace PelraRio.Controllers.Telretia.v2
         /// <param name="patchDoc">JSON-PATCH document</param>
         /// <returns>Returns an ixdeRo driver or an error message if Id does not exist</returns>
         [HttpPatch("{id}")]
-        [ProducesResponseType(typeof(IW8DriverView), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(DriversView), StatusCodes.Status200OK)]
         public async Task<IActionResult> PatchIW8Drivers([FromRoute] int id, [FromBody] JsonPatchDocument patchDoc)
         {
             // Verify session has proper Roles to perform query
@@ -569,7 +570,7 @@ namespace PelraRio.Controllers.Telretia.v2
 
             await _iw8Bundle.DbContext.SaveChangesAsync();
 
-            return Ok(new IW8DriverView(driver));
+            return Ok(new DriversView(driver));
         }
 
         /// <summary>
