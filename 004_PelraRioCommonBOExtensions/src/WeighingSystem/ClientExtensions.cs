@@ -17,7 +17,7 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
             var contact = new ClientContacts
             {
                 RecordCreated = newContact.RecordCreated ?? DateTime.UtcNow,
-                RecordDeleted = newContact.RecordDeleted,
+                RecordDeleted = newContact.RecordDeleted.GetValueOrDefault(),
                 ClientId = self.Id,
                 Name = newContact.Name,
                 Surname = newContact.Surname,

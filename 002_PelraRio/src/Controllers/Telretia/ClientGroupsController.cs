@@ -42,7 +42,7 @@ namespace PelraRio.Controllers.Telretia
             [FromQuery()] int pageSize = 25
         )
         {
-            var authResult = _authSvc.Authorize(Request, yardId: yardId, tableStructure: typeof(ClientGroups), permissionToCheck: AuthTablePermissions.Read);
+            var authResult = _authSvc.Authorize(Request, locationId: yardId, table: typeof(ClientGroups), requestedPerms: AuthTablePermissions.Read);
             if (!ModelState.IsValid) { return BadRequest(ModelState); }
 
             using (var db = new DBAccess().GetContext(yardId))

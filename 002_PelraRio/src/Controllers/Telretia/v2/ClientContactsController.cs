@@ -205,7 +205,7 @@ namespace PelraRio.Controllers.Telretia.v2
 
 
             //Get Data
-            using (var w8Ctx = ContextBuilder.CreateW8Context(yardId, writeConnection: false))
+            using (var w8Ctx = ContextBuilder.CreateW8Context(yardId, disableDefaultTracking: false))
             { 
                 //Check entity being accessed exists and check permissions on it
                 var client = w8Ctx.Clients.Include(client => client.ClientContacts)
@@ -259,7 +259,7 @@ namespace PelraRio.Controllers.Telretia.v2
             ClientContactView? response = null;
 
 
-            using (var w8Ctx = ContextBuilder.CreateW8Context(yardId, writeConnection: false))
+            using (var w8Ctx = ContextBuilder.CreateW8Context(yardId, disableDefaultTracking: false))
             { 
                 //Check entity being accessed exists and check permissions on it
                 var client = w8Ctx.Clients.Include(client => client.ClientContacts)
@@ -312,7 +312,7 @@ namespace PelraRio.Controllers.Telretia.v2
 
             // Deletion marks the contact as deleted through DeleteAsync and saves that change, so
             // the row stays and GET with showDeleted=true still lists it.
-            using (var w8Ctx = ContextBuilder.CreateW8Context(yardId, writeConnection: false))
+            using (var w8Ctx = ContextBuilder.CreateW8Context(yardId, disableDefaultTracking: false))
             { 
                 //Check entity being accessed exists and check permissions on it
                 var client = w8Ctx.Clients.Include(client => client.ClientContacts.Where(contact => contact.Id == contactId))
