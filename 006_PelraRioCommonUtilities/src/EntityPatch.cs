@@ -91,7 +91,7 @@ namespace PelraRio.Common.Utilities
         /// Copies public properties from source to dest by exact, case-sensitive name. Targets must
         /// be writable, and their type's full name must not start with "Telretia".
         /// </summary>
-        public static T CopyLikeFields<T>(T dest, object source, bool silent)
+        public static T CopyLikeFields<T>(T dest, object source, bool silent = false)
         {
             List<PropertyInfo> destProps = typeof(T).GetProperties().ToList();
             foreach (var sourceProp in source.GetType().GetProperties().ToList())
@@ -129,10 +129,10 @@ namespace PelraRio.Common.Utilities
                         {
                             destField.SetValue(dest, value);
                         }
-                        else
+                        // Reflection would store a non-nullable value type's default for a null,
+                        // so such a target is skipped and dest keeps its value.
+                        else if (!destField.PropertyType.IsValueType || Nullable.GetUnderlyingType(destField.PropertyType) != null)
                         {
-                            // Assigning null to a non-nullable value type throws, and that failure
-                            // is swallowed so dest keeps its value.
                             try
                             {
                                 destField.SetValue(dest, null);

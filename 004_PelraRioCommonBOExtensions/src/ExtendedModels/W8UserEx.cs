@@ -317,7 +317,7 @@ namespace PelraRio.Common.BOExtensions.ExtendedModels
 
         private void LoadUserSettings()
         {
-            this.UserAppSettings = _appSettings.GetUserSettings(UserId: this.Id);
+            this.UserAppSettings = _appSettings.GetUserSettings(userId: this.Id, departmentId: null);
         }
 
         /// <summary>

@@ -123,7 +123,7 @@ namespace PelraRio.Common.BOExtensions.Managers
 
 		public AppSettings? Add(
 			string settingName, object value,
-			int? companyId, int? departmentId, int? userId)
+			int? companyId = null, int? departmentId = null, int? userId = null)
 		{
 			// Value.ToString() fixes the stored text format, so passing true stores "True" while
 			// passing 1 stores "1". Readers differ in which of these they expect.
