@@ -20,7 +20,7 @@ public static class Program
         Console.WriteLine($"Yard database made: {Path.GetFullPath(path)}");
     }
 
-    /// <summary>Makes the file anew, with a company, a department, kilograms and tonnes, a product group and type, and a user "admin" (password "admin").</summary>
+    /// <summary>Makes the file anew, with a company, a department, kilograms and tonnes, a product group and type, a vehicle group, and a user "admin" (password "admin").</summary>
     public static void Create(string path)
     {
         DatabaseProvider.UseStandIn = true;
@@ -35,6 +35,7 @@ public static class Program
         ctx.Departments.Add(new Departments { RefNo = 1, Name = "Weighbridge", Company = company, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
         ctx.ProductGroups.Add(new ProductGroups { RefNo = 1, Name = "General", Company = company, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
         ctx.ProductTypes.Add(new ProductTypes { RefNo = 1, Name = "General", Company = company, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
+        ctx.VehicleGroups.Add(new VehicleGroups { RefNo = 1, Name = "General", Company = company, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
         var kilogram = new Units { Name = "Kilogram", Symbol = "kg", Factor = 1, BaseFactor = 1, Category = 0, RecordCreated = now, RecordEdited = now, RecordDeleted = false };
         ctx.Units.AddRange(kilogram, new Units { Name = "Tonne", Symbol = "t", Factor = 1000, BaseFactor = 1000, Category = 0, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
         var profile = new Profiles { Name = "Administrator", RecordCreated = now, RecordDeleted = false };

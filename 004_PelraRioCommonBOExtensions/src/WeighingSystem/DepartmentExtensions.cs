@@ -91,11 +91,11 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
                 // Only live departments of the same company count as a clash on RefNo.
                 var exists = w8Ctx.Departments.Any(opt => (opt.RefNo == request.RefNo) && (opt.CompanyId == request.CompanyId) && (opt.RecordDeleted != true));
                 if (exists)
-                    request.RefNo = w8Ctx.Departments.Max(opt => opt.RefNo);
+                    request.RefNo = w8Ctx.Departments.Max(opt => opt.RefNo) + 1;
             }
             else
             {
-                request.RefNo = w8Ctx.Departments.Max(opt => opt.RefNo);
+                request.RefNo = w8Ctx.Departments.Max(opt => opt.RefNo) + 1;
             }
 
             self = self.CopyLikeFields(request);

@@ -160,6 +160,8 @@ public static class ProjectExtensions
     /// </summary>
     public static Projects CreateFromRequest(this Projects self, ModifyProjectRequest request, WeighingSystemContext w8Ctx)
     {
+        // A new project has no stored creation time for ReplaceAllFields to keep.
+        self.RecordCreated = request.RecordCreated ?? DateTime.UtcNow;
         self.ReplaceAllFields(request, w8Ctx);
 
         return self;

@@ -123,9 +123,9 @@ namespace PelraRio.Controllers.Telretia.v2
 					throw new InsufficientPermissionsException("User does not have read permissions for this entity");
 
 				var settings = new AppSettingsManager(ctx);
-				// With useConfigurationDefault false, only a setting stored for this department is
-				// read. No configured fallback is applied.
-				var departmentType = settings.GetAppSetting("BusinessType", departmentId: department.Id, useConfigurationDefault: false);
+				// Only a setting stored for this department is read. Without one the type is 0, as
+				// in the list.
+				var departmentType = settings.GetAppSetting("BusinessType", 0, departmentId: department.Id);
 
 				response = new DepartmentView(department, (BusinessTypes)int.Parse(departmentType.Value));
 			}
@@ -289,7 +289,9 @@ namespace PelraRio.Controllers.Telretia.v2
 		public async Task<IActionResult> CalculateProcessingFee([FromRoute] int yardId, [FromRoute] int departmentId, [FromQuery] double? totalAmount = null)
 		{
 			// This endpoint needs an admin caller instead of a table-level Departments permission.
-			var authResult = await _authSvc.AuthorizeAsync(Request, yardId, requiresAdmin: true);
+			var authResult = await _authSvc.AuthorizeAsync(Request, yardId);
+			if (!authResult.IsIW8Administrator && !authResult.IsTelretiaEmployee)
+				throw new InsufficientPermissionsException("User does not have admin permissions for this yard");
 
 			// totalAmount is nullable so a missing query parameter reaches this explicit error
 			// instead of binding as 0.

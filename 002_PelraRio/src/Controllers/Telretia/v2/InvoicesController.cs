@@ -337,7 +337,7 @@ public partial class InvoicesController : ControllerBase
                 W8Token = null,
                 IW8CompanyId = yard.CompanyId,
                 IW8LocationId = yardId,
-                MerchantId = department.ScaleITPayMerchantID,
+                MerchantId = department.TelreTiaPayMerchantID,
                 InvoiceId = invoice.Id,
                 ClientId = invoice.ClientId,
                 Amount = invoice.InvoiceAmount,

@@ -182,6 +182,7 @@ namespace PelraRio.Controllers.Telretia.v2
                                 .Take(pageSize)
                                 .Select(vehicle => new VehicleView(vehicle)).ToArray()
                 };
+                vehicleSv.MetaData.RecordsReturned = vehicleSv.Results.Length;
             } 
             return Ok(vehicleSv);
         }
@@ -264,6 +265,7 @@ namespace PelraRio.Controllers.Telretia.v2
                 {
                     RecordCreated = vehicleRequest.RecordCreated ?? DateTime.UtcNow,
                     RecordEdited = vehicleRequest.RecordEdited ?? DateTime.UtcNow,
+                    RecordDeleted = false,
                     RefNo = (int)vehicleRequest.RefNo,
                     RegNo = vehicleRequest.RegNo,
                     Name = vehicleRequest.Name,
