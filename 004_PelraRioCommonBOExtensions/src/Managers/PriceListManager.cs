@@ -366,6 +366,10 @@ namespace PelraRio.Common.BOExtensions.Managers
             detail = MapDetailReferenceNumbers(detail);
             PriceListDetails detailEntity = new PriceListDetails();
             detailEntity.CopyLikeFields(detail);
+            // Missing audit fields get the same defaults PutDetail gives, so a new row is live.
+            detailEntity.RecordCreated = detail.RecordCreated ?? DateTime.UtcNow;
+            detailEntity.RecordEdited = detail.RecordEdited ?? detailEntity.RecordCreated;
+            detailEntity.RecordDeleted = detail.RecordDeleted ?? false;
             return AddDetail(detailEntity);
         }
 

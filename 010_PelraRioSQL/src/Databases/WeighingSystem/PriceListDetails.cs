@@ -25,6 +25,7 @@ namespace PelraRio.SQL.Databases.WeighingSystem {
         public decimal CostPrice           { get; set; }
 
         public Departments Department    { get; set; }
+        [Newtonsoft.Json.JsonIgnore]
         public PriceLists PriceList      { get; set; }
         public Products Product          { get; set; }
         public ProductGroups ProductGroup{ get; set; }
