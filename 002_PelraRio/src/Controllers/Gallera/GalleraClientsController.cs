@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using PelraRio.API_Models;
 using PelraRio.SQL;
 using PelraRio.SQL.Databases.WeighingSystem;
 

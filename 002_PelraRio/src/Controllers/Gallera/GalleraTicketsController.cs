@@ -280,7 +280,7 @@ namespace PelraRio.Controllers.Gallera
                         }
                         }).Where(m => m.TicketId == orders.Id).ToListAsync();
 
-                  return CreatedAtRoute("GetTickets", new { query });
+                  return CreatedAtRoute("GetGalleraTickets", new { yardid }, new { query });
             }
                
             
@@ -504,7 +504,7 @@ namespace PelraRio.Controllers.Gallera
                             }
                        }).Where(m => m.TicketId == order.Id).ToListAsync();
 
-                return CreatedAtRoute("GetTickets", new { query });
+                return CreatedAtRoute("GetGalleraTickets", new { yardid }, new { query });
             }
                 
         }

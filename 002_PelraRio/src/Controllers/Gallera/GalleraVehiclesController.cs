@@ -2,7 +2,6 @@ using PelraRio.Common;
 using PelraRio.ErrorHandling;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using PelraRio.API_Models;
 using Newtonsoft.Json;
 using PelraRio.Common.Helpers;
 using System.Linq.Expressions;
