@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using PelraRio.APIModels.Request;
 using PelraRio.APIModels.Response;
+using PelraRio.Common.BOExtensions.ViewModels;
 using PelraRio.Common.Utilities;
 using PelraRio.ErrorHandling.Models;
 using PelraRio.Security;

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using PelraRio.API_Models;
 using PelraRio.SQL.Databases.WeighingSystem;
 using PelraRio.SQL;
 using Microsoft.Extensions.Caching.Memory;

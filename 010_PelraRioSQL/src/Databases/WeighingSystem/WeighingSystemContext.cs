@@ -229,6 +229,17 @@ namespace PelraRio.SQL.Databases.WeighingSystem
                     modelBuilder.Entity(entityType.ClrType).Property("RecordVersion").IsRowVersion();
                 }
 
+                // The yard's columns have defaults: a row inserted without RecordDeleted or
+                // RecordCreated (the v1 creates) is live and dated by the database.
+                if (entityType.FindProperty("RecordDeleted")?.ClrType == typeof(bool?))
+                {
+                    modelBuilder.Entity(entityType.ClrType).Property("RecordDeleted").HasDefaultValue(false);
+                }
+                if (entityType.FindProperty("RecordCreated")?.ClrType == typeof(DateTime))
+                {
+                    modelBuilder.Entity(entityType.ClrType).Property("RecordCreated").HasDefaultValueSql("GETUTCDATE()");
+                }
+
                 // Yard tables carry triggers (an update of Orders can report two rows per order),
                 // and SQL Server refuses an OUTPUT clause on a table with triggers. Declaring one
                 // makes EF read generated values back with a separate SELECT instead. The name is
