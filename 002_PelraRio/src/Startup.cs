@@ -40,6 +40,8 @@ public class Startup
         //* startup variable
         DBAccess.IW8ConnectionString = Configuration.GetConnectionString("iW8SettingsSecurity");
         DatabaseProvider.UseStandIn = Configuration.GetValue<bool>("SqlServerStandIn");
+        Common.Helpers.EmailHelper.SendGridApiKey = Configuration["SendGrid:ApiKey"];
+        Common.Helpers.EmailHelper.SendGridHost = Configuration["SendGrid:Host"];
 
         services.AddControllers().AddNewtonsoftJson(opt =>
         {

@@ -10,6 +10,10 @@ namespace PelraRio.Common.Helpers
 
         public EmailServerConfig? Config { get; set; }
 
+        /// <summary>The SendGrid API key and host (SendGrid's own when null), set from the settings at startup.</summary>
+        public static string SendGridApiKey { get; set; }
+        public static string? SendGridHost { get; set; }
+
         #endregion
 
         #region CONSTRUCTORS
@@ -36,7 +40,7 @@ namespace PelraRio.Common.Helpers
         }
         public async Task<Response> SendEmailAsync(EmailMessage msg)
         {
-            var client = new SendGridClient("YOUR_SENDGRID_API_KEY");
+            var client = new SendGridClient(SendGridApiKey, SendGridHost);
 
             var email = new SendGridMessage()
             {

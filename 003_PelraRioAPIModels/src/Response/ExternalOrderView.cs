@@ -36,6 +36,7 @@ namespace PelraRio.APIModels.Response
             SupplierRefNo = e.SupplierRefNo;
             SupplierName = e.SupplierName;
             SupplierAddress1 = e.SupplierAddress1;
+            SupplierAddress2 = e.SupplierAddress2;
             SupplierPostNo = e.SupplierPostNo;
             SupplierPostOffice = e.SupplierPostOffice;
             SupplierPhone = e.SupplierPhone;
@@ -81,6 +82,7 @@ namespace PelraRio.APIModels.Response
             ProductName = e.ProductName;
             OrderedQuantity = e.OrderedQuantity;
             VehicleRefNo = e.VehicleRefNo;
+            VehicleRegNo = e.VehicleRegNo;
             DriverName = e.DriverName;
             TrailerNo = e.TrailerNo;
             ChamberNo = e.ChamberNo;

@@ -1,3 +1,4 @@
+using PelraRio.APIModels.Response;
 using PelraRio.Common.BOExtensions.WeighingSystem;
 using PelraRio.Common.Utilities;
 using PelraRio.SQL.Databases.WeighingSystem;
@@ -34,11 +35,11 @@ namespace PelraRio.Common.BOExtensions.ViewModels
             PaymentType = invoice.GetPaymentTypes();
             if (invoice.Client != null)
             {
-                Client = new ClientSlimView(invoice.Client);
+                Client = new ClientSlimViewV2(invoice.Client);
             }
             if (invoice.Project != null)
             {
-                Project = new ProjectSlimView(invoice.Project);
+                Project = new ProjectSlimViewV2(invoice.Project);
             }
         }
         public DateTime RecordEdited { get; set; }
@@ -50,8 +51,8 @@ namespace PelraRio.Common.BOExtensions.ViewModels
         {
             get; set;
         }
-        public ClientSlimView Client { get; set; }
-        public ProjectSlimView Project { get; set; }
+        public ClientSlimViewV2 Client { get; set; }
+        public ProjectSlimViewV2 Project { get; set; }
         public List<PaymentSlimView> Payments { get; set; }
         public List<OrderSlimView> Orders { get; set; }
     }

@@ -96,7 +96,7 @@ public static class ExternalOrderExtensions
         self.ProjectId = request.ProjectId;
         self.ClientProjectName = request.ClientProjectName;
         self.ClientProjectAddress1 = request.ClientProjectAddress1;
-        self.ClientProjectAddress2 = request.ClientProjectAddress1;
+        self.ClientProjectAddress2 = request.ClientProjectAddress2;
         self.ClientProjectPostNo = request.ClientProjectPostNo;
         self.ClientProjectPostOffice = request.ClientProjectPostOffice;
         self.ClientProjectPhone = request.ClientProjectPhone;
@@ -431,7 +431,7 @@ public static class ExternalOrderExtensions
         self.ProjectId = request.ProjectId;
         self.ClientProjectName = request.ClientProjectName;
         self.ClientProjectAddress1 = request.ClientProjectAddress1;
-        self.ClientProjectAddress2 = request.ClientProjectAddress1;
+        self.ClientProjectAddress2 = request.ClientProjectAddress2;
         self.ClientProjectPostNo = request.ClientProjectPostNo;
         self.ClientProjectPostOffice = request.ClientProjectPostOffice;
         self.ClientProjectPhone = request.ClientProjectPhone;

@@ -1,5 +1,6 @@
 using System.Collections;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using PelraRio.Common.BOExtensions.Managers;
 using PelraRio.Common.Extensions;
 using PelraRio.SQL.Databases.WeighingSystem;

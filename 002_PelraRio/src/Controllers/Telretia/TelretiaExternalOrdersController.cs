@@ -175,6 +175,7 @@ namespace PelraRio.Controllers.Telretia
                 // context, so validation sees the complete entity before anything is saved.
                 eo.CreateFromRequest(externalOrder, ctx);
                 eo.Validate(ctx);
+                ctx.ExternalOrders.Add(eo);
 
                 // The save goes through the authorization result and yard, which ties the new
                 // record to the caller's scope.

@@ -10,5 +10,6 @@ public enum ModuleState
   UpdateRequired,
   Unavailable,
   Disabled,
-  UpdatedVersionAvailable
+  UpdatedVersionAvailable,
+  Available
 }

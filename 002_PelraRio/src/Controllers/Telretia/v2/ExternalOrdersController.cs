@@ -326,7 +326,7 @@ namespace PelraRio.Controllers.Telretia.v2
         public async Task<IActionResult> AddServiceProductAsync([FromRoute] int yardId, [FromRoute] int externalOrderId,
             [FromBody] ExternalOrderServiceProduct requestDetails)
         {
-            AuthResult authResult = await _authSvc.AuthorizeAsync(Request, yardId, isPublic: true);
+            AuthResult authResult = await _authSvc.AuthorizeAsync(Request, yardId);
             ExternalOrderView? view = null;
 
             using(var w8Ctx = ContextBuilder.CreateW8Context(yardId, _ixdero, false))
@@ -358,7 +358,7 @@ namespace PelraRio.Controllers.Telretia.v2
         public async Task<IActionResult> AddServiceProductAsync([FromRoute] int yardId, [FromRoute] int externalOrderId,
             [FromRoute] int serviceLineId, [FromBody] ExternalOrderServiceProduct requestDetails)
         {
-            AuthResult authResult = await _authSvc.AuthorizeAsync(Request, yardId, isPublic: true);
+            AuthResult authResult = await _authSvc.AuthorizeAsync(Request, yardId);
             ExternalOrderView? view = null;
 
             requestDetails.Id = serviceLineId;
@@ -391,7 +391,7 @@ namespace PelraRio.Controllers.Telretia.v2
         public IActionResult DeleteServiceProduct([FromRoute] int yardId, [FromRoute] int externalOrderId,
             [FromRoute] int serviceLineId)
         {
-            AuthResult authResult = _authSvc.Authorize(Request, yardId, isPublic: true);
+            AuthResult authResult = _authSvc.Authorize(Request, yardId);
             ExternalOrderView? view = null;
 
             using (var w8Ctx = new DBAccess(_ixdero).GetContext(yardId))
