@@ -117,7 +117,7 @@ namespace PelraRio.Controllers.Torrinix
             int result = 0;
             using (var _context = new DBAccess().GetContext(yardid))
             {
-                result = _context.Products.OrderBy(m => m.Id).Select(m => m.RefNo + 1).Last();
+                result = _context.Products.OrderBy(m => m.RefNo).Select(m => m.RefNo + 1).Last();
             }
             return result;
         }
@@ -191,7 +191,7 @@ namespace PelraRio.Controllers.Torrinix
                     }
                 }
             }
-            return CreatedAtAction("GetProducts", new { id = products.Id }, products);
+            return CreatedAtAction("GetProducts", new { yardid, id = products.Id }, products);
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace PelraRio.Controllers.Torrinix
                 await _context.SaveChangesAsync();
             }
 
-            return CreatedAtAction("GetProducts", new { id = product.Id }, product);
+            return CreatedAtAction("GetProducts", new { yardid, id = product.Id }, product);
         }
 
         /// <summary>

@@ -55,6 +55,7 @@ namespace PelraRio.Controllers.Torrinix
                 if (editedDate == DateTime.MinValue)
                     editedDate = Convert.ToDateTime("1973-12-31");
                 var result = await _context.Projects
+                                    .Where(m => m.RecordCreated >= startDate && m.RecordCreated <= endDate && m.RecordDeleted == false && m.RecordEdited >= editedDate)
                                     .Select(m => new
                                     {
                                         m.Id,
@@ -69,7 +70,7 @@ namespace PelraRio.Controllers.Torrinix
                                         m.ClientId,
                                         client_name = m.Client.Name,
                                         haulerId = m.ProjectHaulierId,
-                                        hauler_name = m.ProjectHauler.Name,
+                                        hauler_name = m.ProjectHaulier.Name,
                                         m.ProductId,
                                         product_name = m.Product.Name,
                                         m.OrderedQuantity,
@@ -79,7 +80,7 @@ namespace PelraRio.Controllers.Torrinix
                                         PaymentType = string.Empty,
                                         PriceListID = (m.PriceList == null) ? string.Empty : Convert.ToString(m.PriceList.Id),
                                         PriceListName = (m.PriceList == null) ? string.Empty : m.PriceList.Name.ToString(),
-                                    }).Where(m => m.RecordCreated >= startDate && m.RecordCreated <= endDate && m.RecordDeleted == false && m.RecordEdited >= editedDate)
+                                    })
                                     .ToListAsync();
 
                 if (!string.IsNullOrEmpty(regno))
@@ -95,6 +96,7 @@ namespace PelraRio.Controllers.Torrinix
                     }
                     clientid = Convert.ToInt32(vehicleparent.ToList()[0].OwnerId);
                     var resultFilterByRegno = await _context.Projects
+                                    .Where(m => m.ClientId == clientid && m.RecordDeleted == false && m.RecordCreated >= startDate && m.RecordCreated <= endDate)
                                     .Select(m => new
                                     {
                                         m.Id,
@@ -109,7 +111,7 @@ namespace PelraRio.Controllers.Torrinix
                                         m.ClientId,
                                         client_name = m.Client.Name,
                                         haulerId = m.ProjectHaulierId,
-                                        hauler_name = m.ProjectHauler.Name,
+                                        hauler_name = m.ProjectHaulier.Name,
                                         m.ProductId,
                                         product_name = m.Product.Name,
                                         m.OrderedQuantity,
@@ -119,7 +121,7 @@ namespace PelraRio.Controllers.Torrinix
                                         PaymentType = string.Empty,
                                         PriceListID = (m.PriceList == null) ? string.Empty : Convert.ToString(m.PriceList.Id),
                                         PriceListName = (m.PriceList == null) ? string.Empty : m.PriceList.Name.ToString(),
-                                    }).Where(m => m.ClientId == clientid && m.RecordDeleted == false && m.RecordCreated >= startDate && m.RecordCreated <= endDate)
+                                    })
                                     .ToListAsync();
                     if (resultFilterByRegno == null)
                     {
@@ -130,6 +132,7 @@ namespace PelraRio.Controllers.Torrinix
                 else if (clientid != 0)
                 {
                     var resultFilterByClient = await _context.Projects
+                                    .Where(m => m.ClientId == clientid && m.RecordDeleted == false && m.RecordCreated >= startDate && m.RecordCreated <= endDate)
                                     .Select(m => new
                                     {
                                         m.Id,
@@ -144,7 +147,7 @@ namespace PelraRio.Controllers.Torrinix
                                         m.ClientId,
                                         client_name = m.Client.Name,
                                         haulerId = m.ProjectHaulierId,
-                                        hauler_name = m.ProjectHauler.Name,
+                                        hauler_name = m.ProjectHaulier.Name,
                                         m.ProductId,
                                         product_name = m.Product.Name,
                                         m.OrderedQuantity,
@@ -154,7 +157,7 @@ namespace PelraRio.Controllers.Torrinix
                                         PaymentType = ((m.Client.PayMethod == null) ? paymentype : m.Client.PayMethod.ToString()),
                                         PriceListID = (m.PriceList == null) ? string.Empty : Convert.ToString(m.PriceList.Id),
                                         PriceListName = (m.PriceList == null) ? string.Empty : m.PriceList.Name.ToString(),
-                                    }).Where(m => m.ClientId == clientid && m.RecordDeleted == false && m.RecordCreated >= startDate && m.RecordCreated <= endDate)
+                                    })
                                     .ToListAsync();
                     if (resultFilterByClient == null)
                     {
@@ -262,7 +265,7 @@ namespace PelraRio.Controllers.Torrinix
                     throw;
                 }
             }
-            return CreatedAtAction("GetProjects", new {id = projects.Id }, projects);
+            return CreatedAtAction("GetProjects", new { yardid, id = projects.Id }, projects);
         }
 
         [HttpPost("{yardid}")]
@@ -282,7 +285,7 @@ namespace PelraRio.Controllers.Torrinix
                 await _context.SaveChangesAsync();
             }
 
-            return CreatedAtAction("GetProjects", new { id = project.Id }, project);
+            return CreatedAtAction("GetProjects", new { yardid, id = project.Id }, project);
         }
 
         [HttpDelete("{yardid}/{id}")]

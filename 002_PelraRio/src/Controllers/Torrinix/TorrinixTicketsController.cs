@@ -13,12 +13,15 @@ namespace PelraRio.Controllers.Torrinix
     [FormatFilter]
     [Route("api/torrinix/v1/tickets")]
     [ApiExplorerSettings(IgnoreApi = true)]
-    public class TorrinixTicketsController : Controller
+    public partial class TorrinixTicketsController : Controller
     {
 
         public TorrinixTicketsController()
         {
         }
+        // Left out of the build (see README): GetTickets and PostOrders read another weighing model
+        // (Dispatch, Commodities, Locations, Orders.Environment); PutTicket stands fuller in .5 (Update).
+#if TORRINIX_FOREIGN_MODEL
         [HttpGet("{yardid}", Name = "GetTickets")]
         public async Task<IActionResult> GetTickets(int yardid, [FromQuery] string regno, [FromQuery] int[] status, [FromQuery] int ticket, [FromQuery] DateTime startDate, [FromQuery] DateTime endDate, [FromQuery] DateTime editedDate)
         {
@@ -182,6 +185,7 @@ namespace PelraRio.Controllers.Torrinix
                 return Ok(Json(new { message = "updated" }));
             }
         }
+#endif
 
         [HttpDelete("{yardid}")]
         public async Task<IActionResult> DeleteAll(int yardid)

@@ -206,7 +206,7 @@ namespace PelraRio.Controllers.Torrinix
                 _context.Vehicles.Add(vehicle);
                 await _context.SaveChangesAsync();
             }
-            return CreatedAtAction("GetTorrinixVehiclesQuery", new { id = vehicle.Id }, vehicle);
+            return CreatedAtAction("GetTorrinixVehiclesQuery", new { yardid, id = vehicle.Id }, vehicle);
         }
         #endregion
 
@@ -269,7 +269,7 @@ namespace PelraRio.Controllers.Torrinix
                     }
                 }
             }
-            return CreatedAtAction("GetTorrinixVehiclesQuery", new { id = vehicle.Id }, vehicle);
+            return CreatedAtAction("GetTorrinixVehiclesQuery", new { yardid, id = vehicle.Id }, vehicle);
 
         }
 

@@ -27,7 +27,8 @@ namespace PelraRio.SQL.Databases.WeighingSystem
         SandSilo,
         Bitumen,
         Oil,
-        Emulsion
+        Emulsion,
+        Own
     }
 
     public partial class Products {

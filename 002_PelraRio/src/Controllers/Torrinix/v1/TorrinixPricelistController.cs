@@ -147,7 +147,7 @@ namespace PelraRio.Controllers.Torrinix.v1
                     }
                 }
 
-                return CreatedAtAction("GetPricelist", new { pricelists = _context.PriceLists.Select(pl => new
+                return CreatedAtAction("GetPricelist", new { yardid }, new { pricelists = _context.PriceLists.Select(pl => new
                 {
                     pl.Id,
                     pl.RecordCreated,
@@ -281,7 +281,7 @@ namespace PelraRio.Controllers.Torrinix.v1
                     }
                 }
 
-                return CreatedAtAction("GetPricelist", new
+                return CreatedAtAction("GetPricelist", new { yardid }, new
                 {
                     pricelists = _context.PriceLists.Select(pl => new
                 {
@@ -374,7 +374,7 @@ namespace PelraRio.Controllers.Torrinix.v1
                 await _context.SaveChangesAsync();
             }
 
-            return CreatedAtAction("GetPricelist", new { id = pricelists.Id }, pricelists);
+            return CreatedAtAction("GetPricelist", new { yardid, id = pricelists.Id }, pricelists);
         }
 
         /// <summary>
