@@ -5,6 +5,15 @@ namespace PelraRio.Common.Extensions
     public static class StringExtensions
     {
         /// <summary>
+        /// Escapes the text for a SQL string literal by doubling its single quotes: "O'Neil" gives
+        /// "O''Neil".
+        /// </summary>
+        public static string SqlEncode(this string self)
+        {
+            return self.Replace("'", "''");
+        }
+
+        /// <summary>
         /// Parses the text as an int, returning defaultValue when it is null or not a number.
         /// For example "12".ToInt(0) gives 12 and "abc".ToInt(0) gives 0.
         /// </summary>

@@ -6,6 +6,8 @@ using PelraRio.APIModels.Response;
 using PelraRio.Common.Attributes;
 using PelraRio.Security;
 using PelraRio.SQL;
+using PelraRio.SQL.Databases.WeighingSystem;
+using PelraRio.Common.Extensions;
 using PelraRio.APIModels.Request;
 using Microsoft.Net.Http.Headers;
 using HandlebarsDotNet.Helpers;

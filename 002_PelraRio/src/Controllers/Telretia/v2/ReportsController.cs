@@ -10,15 +10,10 @@ using PelraRio.APIModels.Request;
 using Newtonsoft.Json;
 using Microsoft.Extensions.Primitives;
 using Microsoft.AspNetCore.JsonPatch;
-using static PelraRio.Security.CustomAuthAttributes;
 using Microsoft.AspNetCore.Cors;
-using static PelraRio.Utilities.CustomUtilities;
 using System.Linq.Expressions;
 using PelraRio.Security;
 using Microsoft.OpenApi.Writers;
-using static PelraRio.ErrorHandling.RxCustomException;
-using static PelraRio.Common.Utilities.CustomUtilities;
-using static PelraRio.Helpers.Barcode39;
 using PelraRio.Common.BOExtensions;
 using PelraRio.Common.Helpers;
 
