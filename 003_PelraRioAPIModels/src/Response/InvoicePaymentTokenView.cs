@@ -1,4 +1,5 @@
 using PelraRio.APIModels.Request;
+using PelraRio.Common.Extensions;
 using PelraRio.Security.WeighingSystem;
 
 namespace PelraRio.APIModels.Response

@@ -11,5 +11,7 @@ public enum ModuleState
   Unavailable,
   Disabled,
   UpdatedVersionAvailable,
-  Available
+  Available,
+  UpgradedDatabase,
+  Ok = Ready
 }

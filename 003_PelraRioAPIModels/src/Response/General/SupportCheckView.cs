@@ -12,4 +12,5 @@ public class SupportCheckView
     public string Message { get; set; }
     public string RequiredVersion { get; set; }
     public string LocationVersion { get; set; }
+    public ActionEndpointView ActionData { get; set; }
 }

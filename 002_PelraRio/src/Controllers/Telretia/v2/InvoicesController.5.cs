@@ -39,8 +39,7 @@ namespace PelraRio.Controllers.Telretia.v2
         [ProducesResponseType(typeof(ErrorHandling.Models.ErrorResultView), StatusCodes.Status401Unauthorized)]
         public IActionResult GetNextInvoiceNo([FromRoute]int yardId)
         {
-            // requestAllowsInactive lets this lookup work for a yard that is not active.
-            _authSvc.Authorize(Request, yardId, requestAllowsInactive: true);
+            _authSvc.Authorize(Request, yardId, true);
 
             long nextInv = 1;
             using (var w8Ctx = ContextBuilder.CreateW8Context(yardId))
@@ -302,7 +301,7 @@ namespace PelraRio.Controllers.Telretia.v2
         /// client, project, PO or quote fields according to request.Type. Other types leave those
         /// fields null.
         /// </summary>
-        private Invoices CreateInvoice(CreateW8InvoiceRequest request, IGrouping<int?, Orders> orders, long invoiceNumber, int refNo, object groupedObject, PriceCalculationSettings priceSettings)
+        private Invoices CreateInvoice<TKey>(CreateW8InvoiceRequest request, IGrouping<TKey, Orders> orders, long invoiceNumber, int refNo, object groupedObject, PriceCalculationSettings priceSettings)
         {
             var invoice = new Invoices
             {
@@ -332,14 +331,14 @@ namespace PelraRio.Controllers.Telretia.v2
 
             if (request.Type == InvoiceTypes.Client)
             {
-                invoice.ClientId = orders.Key;
+                invoice.ClientId = orders.Key as int?;
                 // If groupedObject is not a Clients instance, ClientName stays null while ClientId
                 // still takes the group key.
                 invoice.ClientName = (groupedObject as Clients)?.Name;
             }
             else if (request.Type == InvoiceTypes.Project)
             {
-                invoice.ProjectId = orders.Key;
+                invoice.ProjectId = orders.Key as int?;
                 invoice.ProjectName = (groupedObject as Projects)?.Name;
             }
             else if (request.Type == InvoiceTypes.ProjectPO)
@@ -351,7 +350,7 @@ namespace PelraRio.Controllers.Telretia.v2
                 var exOrder = (groupedObject as ExternalOrders);
                 // When no ExternalOrders object is passed, the group key is taken as the external
                 // order id, and the client and project fields stay null.
-                invoice.ExternalOrderId = exOrder != null ? exOrder.Id : orders.Key;
+                invoice.ExternalOrderId = exOrder != null ? exOrder.Id : orders.Key as int?;
                 invoice.ClientName = exOrder?.ClientName;
                 invoice.ClientId = exOrder?.ClientId;
                 invoice.ProjectName = exOrder?.ClientProjectName;
@@ -365,7 +364,7 @@ namespace PelraRio.Controllers.Telretia.v2
         /// lastUsed lets a caller that hands out several numbers in a row skip the MAX query while
         /// the next number is still free.
         /// </summary>
-        private long GetNextInvoiceNumber(WeighingSystemContext w8Ctx, long? lastUsed)
+        private long GetNextInvoiceNumber(WeighingSystemContext w8Ctx, long? lastUsed = null)
         {
             //If the invoice number is just numbers, we can return the max === Much faster than executing through the EF on large DB's
             if (lastUsed.HasValue)

@@ -145,6 +145,8 @@ namespace PelraRio.Controllers.Telretia.v2
             }
             else
             {
+                // Here totalVat is the VAT base of the orders before this one, built up below.
+                totalVat = 0;
                 foreach (Orders order in orders)
                 {
                     subTotalVat = 0;
@@ -270,7 +272,7 @@ namespace PelraRio.Controllers.Telretia.v2
             // Authorize
             AuthResult authResult = _authSvc.Authorize(Request, yardId, true);
 
-            using WeighingSystemContext w8Ctx = ContextBuilder.CreateW8Context(yardId, true);
+            using WeighingSystemContext w8Ctx = ContextBuilder.CreateW8Context(yardId);
 
             SupportCheckView targetSupport = TargetDBSupported(w8Ctx);
 

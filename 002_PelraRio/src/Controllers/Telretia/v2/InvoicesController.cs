@@ -74,7 +74,7 @@ public partial class InvoicesController : ControllerBase
         var authResult = _authSvc.Authorize(Request, yardId);
         SearchResultsView<InvoiceCollectionView> returnResults = null;
 
-        using (var _w8Context = ContextBuilder.CreateW8Context(yardId, isReadOnly: true))
+        using (var _w8Context = ContextBuilder.CreateW8Context(yardId, disableDefaultTracking: true))
         {
             // Every endpoint checks the yard database version first and answers 409 with the check
             // result when it is not supported.
@@ -246,7 +246,7 @@ public partial class InvoicesController : ControllerBase
         var authResult = _authSvc.Authorize(Request, yardId);
         InvoiceView results = default;
 
-        using (var _w8Context = ContextBuilder.CreateW8Context(yardId, isReadOnly: true))
+        using (var _w8Context = ContextBuilder.CreateW8Context(yardId, disableDefaultTracking: true))
         {
             var supportCheckResult = TargetDBSupported(_w8Context);
             if (supportCheckResult.IsSupported != true)
@@ -309,7 +309,7 @@ public partial class InvoicesController : ControllerBase
         // null.
         yard = _iw8Ctx.IW8Locations.Find(new object[] { yardId });
 
-        using (var _w8Context = ContextBuilder.CreateW8Context(yardId, isReadOnly: true))
+        using (var _w8Context = ContextBuilder.CreateW8Context(yardId, disableDefaultTracking: true))
         {
             var supportCheckResult = TargetDBSupported(_w8Context);
             if (supportCheckResult.IsSupported != true)
