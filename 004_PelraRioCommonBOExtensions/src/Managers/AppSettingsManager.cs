@@ -22,7 +22,7 @@ namespace PelraRio.Common.BOExtensions.Managers
 
 		public List<AppSettings> GetBulkAppSettings(
 			List<BulkAppSettingRequest> settings,
-			int? companyId, int? departmentId, int? userId)
+			int? companyId = null, int? departmentId = null, int? userId = null)
 		{
 			//Converts all keys to uppercase for easier comparison
 			List<string> keyNames = settings.Select(s => s.KeyName.ToUpper()).ToList();

@@ -1,3 +1,4 @@
+using PelraRio.APIModels.Response;
 using PelraRio.Common.BOExtensions.Managers;
 using PelraRio.Common.BOExtensions.WeighingSystem;
 using PelraRio.SQL.Databases.WeighingSystem;
@@ -20,23 +21,23 @@ namespace PelraRio.Common.BOExtensions.ViewModels
             }
             if (o.Client != null)
             {
-                Client = new ClientSlimView(o.Client);
+                Client = new ClientSlimViewV2(o.Client);
             }
             if (o.Project != null)
             {
-                ClientProject = new ProjectClientSlimView(o.Project);
+                ClientProject = new ProjectSlimViewV2(o.Project);
             }
             if (o.Haulier != null)
             {
-                Hauler = new ClientSlimView(o.Haulier);
+                Hauler = new ClientSlimViewV2(o.Haulier);
             }
             if (o.Supplier != null)
             {
-                Supplier = new ClientSlimView(o.Supplier);
+                Supplier = new ClientSlimViewV2(o.Supplier);
             }
             if (o.SupplierProject != null)
             {
-                SupplierProject = new ProjectSupplierSlimView(o.SupplierProject);
+                SupplierProject = new ProjectSlimViewV2(o.SupplierProject);
             }
             if (o.Vehicle != null)
             {
@@ -63,12 +64,12 @@ namespace PelraRio.Common.BOExtensions.ViewModels
             TicketTotal = o.TotalPrice(priceSettings);
         }
 
-        public ClientSlimView Client { get; set; }
-        public ClientSlimView Hauler { get; set; }
-        public ClientSlimView Supplier { get; set; }
+        public ClientSlimViewV2 Client { get; set; }
+        public ClientSlimViewV2 Hauler { get; set; }
+        public ClientSlimViewV2 Supplier { get; set; }
         public VehicleSlimView Vehicle { get; set; }
-        public ProjectClientSlimView ClientProject { get; set; }
-        public ProjectSupplierSlimView SupplierProject { get; set; }
+        public ProjectSlimViewV2 ClientProject { get; set; }
+        public ProjectSlimViewV2 SupplierProject { get; set; }
         public ICollection<OrderLineSlimViewV3> OrderLines { get; set; }
     }
 }

@@ -10,5 +10,15 @@ namespace PelraRio.Common.Extensions
             if (!self.Contains(value))
                 self.Add(value);
         }
+
+        /// <summary>
+        /// Adds each item to a collection that has no AddRange of its own, such as an entity's
+        /// navigation collection.
+        /// </summary>
+        public static void AddRange<T>(this ICollection<T> self, IEnumerable<T> items)
+        {
+            foreach (T item in items)
+                self.Add(item);
+        }
     }
 }

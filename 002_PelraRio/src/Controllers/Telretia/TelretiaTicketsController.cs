@@ -12,9 +12,7 @@ using PelraRio.Common.Models;
 using PelraRio.APIModels.Response;
 using PelraRio.Common.Utilities;
 using Newtonsoft.Json;
-using static PelraRio.Common.Helpers.EntityHelpers;
 using PelraRio.Security.Authorization;
-using PelraRio.Common.Enums.dbEnums;
 using PelraRio.Common.BOExtensions;
 using PelraRio.Common.BOExtensions.WeighingSystem;
 using PelraRio.ErrorHandling.Exceptions;
@@ -25,7 +23,7 @@ using PelraRio.APIModels.Request;
 using PelraRio.Common.BOExtensions.Managers;
 
 using ErrorResult = PelraRio.ErrorHandling.Models.ErrorResultView;
-using StatusCodes = PelraRio.Common.Enums.dbEnums.StatusCodes;
+using StatusCodes = PelraRio.SQL.Databases.WeighingSystem.OrderStatuses;
 
 namespace PelraRio.Controllers.Telretia
 {
@@ -576,7 +574,7 @@ namespace PelraRio.Controllers.Telretia
                 ctx.SaveChanges();
             }
 
-            return StatusCode((int)HttpStatusCode.Created, new OrdersView(newOrder));
+            return StatusCode((int)HttpStatusCode.Created, new Common.BOExtensions.ViewModels.OrderView(newOrder));
         }
 
         [HttpPost("{yardid}")]
@@ -1222,7 +1220,7 @@ namespace PelraRio.Controllers.Telretia
         [ProducesResponseType(typeof(ErrorResult), (int)HttpStatusCode.Forbidden)]
         public IActionResult Delete(int yardid, [FromBody] Orders order)
         {
-            AuthResult authedUser = _authSvc.Authorize(Request, yardid, ignoreSU: true);
+            AuthResult authedUser = _authSvc.Authorize(Request, yardid);
 
             if (yardid == 0)
             {

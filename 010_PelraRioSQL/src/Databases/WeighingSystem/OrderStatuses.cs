@@ -7,6 +7,7 @@ namespace PelraRio.SQL.Databases.WeighingSystem
     /// </summary>
     public enum OrderStatuses
     {
-        CASH = 2
+        CASH = 2,
+        FINISHED = CASH
     }
 }

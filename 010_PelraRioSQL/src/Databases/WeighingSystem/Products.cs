@@ -27,7 +27,9 @@ namespace PelraRio.SQL.Databases.WeighingSystem
         SandSilo,
         Bitumen,
         Oil,
-        Emulsion
+        Emulsion,
+        // The pricing code's name for a product of the yard's own goods, priced by its weight.
+        Own = Standard
     }
 
     public partial class Products {

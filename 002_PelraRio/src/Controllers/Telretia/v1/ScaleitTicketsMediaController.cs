@@ -190,8 +190,8 @@ namespace PelraRio.Controllers.Telretia.v1
 
                     // Database write failures are returned as a 500 with details of the exception,
                     // instead of letting the exception propagate.
-                    return StatusCode(500, new ErrorResultView(title: "Internal Error", message: "Exception thrown while attempting to write changes to database",
-                        exception: e)
+                    return StatusCode(500, new ErrorResultView("Internal Error", "Exception thrown while attempting to write changes to database",
+                        e)
                         );
                 }
             }
