@@ -89,7 +89,8 @@ namespace PelraRio.Common.Utilities
 
         /// <summary>
         /// Copies public properties from source to dest by exact, case-sensitive name. Targets must
-        /// be writable, and their type's full name must not start with "Telretia".
+        /// be writable, and their type's full name must not start with "PelraRio": the program's
+        /// own entity, view and enum types, so loaded navigations are never overwritten.
         /// </summary>
         public static T CopyLikeFields<T>(T dest, object source, bool silent = false)
         {
@@ -98,7 +99,7 @@ namespace PelraRio.Common.Utilities
             {
                 // Type mismatches are not checked here. SetValue throws for incompatible types,
                 // and silent is not consulted.
-                var destField = destProps.FirstOrDefault(opt => opt.Name == sourceProp.Name && opt.CanWrite && !opt.PropertyType.FullName.StartsWith("Telretia"));
+                var destField = destProps.FirstOrDefault(opt => opt.Name == sourceProp.Name && opt.CanWrite && !opt.PropertyType.FullName.StartsWith("PelraRio"));
                 if (destField is not null)
                 {
                     bool isEnumerable = false;

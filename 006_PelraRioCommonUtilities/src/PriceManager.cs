@@ -45,11 +45,13 @@ namespace PelraRio.Common.Utilities
         {
             // The line is loaded untracked, so changes made here, such as a defaulted
             // PriceStructure, are not saved by the context.
-            orderline = _ctx.OrderLines.AsNoTracking()
+            orderline = _ctx.OrderLines.AsNoTrackingWithIdentityResolution()
                 .Include(opt => opt.Product.Unit)
                 .Include(opt => opt.Product.Unit2)
                 .Include(opt => opt.Order.ProductLimit)
                 .Include(opt => opt.Order.Department)
+                // The percentage surcharge formula sums the order's other lines.
+                .Include(opt => opt.Order.OrderLines)
                 .FirstOrDefault(opt => opt.Id == orderLineId);
             // On a missing id, the previous order line and pricing functions stay in place.
             if (orderline == null)
@@ -307,6 +309,8 @@ namespace PelraRio.Common.Utilities
                 if (output.Item1)
                 {
                     PriceDetail.Method = PricingMethod.ManualPrice;
+                    // The line keeps its manual unit price, not the product's.
+                    PriceDetail.ProductUnitPrice = orderline.ProductUnitPrice.GetValueOrDefault();
                 }
             }
             if (output.Item1)

@@ -32,7 +32,7 @@ public static class Program
 
         var now = DateTime.UtcNow;
         var company = new Companies { RefNo = 1, Name = "Yard company", RecordCreated = now, RecordEdited = now, RecordDeleted = false };
-        ctx.Departments.Add(new Departments { RefNo = 1, Name = "Weighbridge", Company = company, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
+        ctx.Departments.Add(new Departments { RefNo = 1, Name = "Weighbridge", LastRunningNo = 0, Company = company, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
         ctx.ProductGroups.Add(new ProductGroups { RefNo = 1, Name = "General", Company = company, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
         ctx.ProductTypes.Add(new ProductTypes { RefNo = 1, Name = "General", Company = company, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
         ctx.ClientGroups.Add(new ClientGroups { RefNo = 1, Name = "General", Company = company, RecordCreated = now, RecordEdited = now, RecordDeleted = false });

@@ -487,6 +487,7 @@ namespace PelraRio.Controllers.Telretia
                         ProductCategory = product.Category,
                         ProductRefNo = product.RefNo,
                         ProductUnitPrice = unitCon.PriceToDefaultMU((decimal)product.UnitPrice, product.Unit),
+                        CalcFormula = product.CalcFormulaId,
                         WheighingNo = 1,
                         AdjustmentWeight = 0,
                         BaseAmount = 0,
@@ -523,6 +524,7 @@ namespace PelraRio.Controllers.Telretia
                             ProductCategory = prod.Category,
                             ProductRefNo = prod.RefNo,
                             ProductUnitPrice = unitCon.PriceToDefaultMU((decimal)prod.UnitPrice, prod.Unit),
+                            CalcFormula = prod.CalcFormulaId,
                             WheighingNo = (olIndex + 1),
                             AdjustmentWeight = 0,
                             BaseAmount = 0,
@@ -901,6 +903,7 @@ namespace PelraRio.Controllers.Telretia
 
                 orders.RecordCreated = orders.RecordCreated == DateTime.MinValue ? DateTime.UtcNow : orders.RecordCreated;
                 orders.Dfd = orders.Dfd ?? false;
+                orders.RecordDeleted = orders.RecordDeleted ?? false;
 
                 var olIndex = 1; //WheighingNo must be 1 or higher
                 foreach (var ol in orders.OrderLines)
@@ -1185,6 +1188,9 @@ namespace PelraRio.Controllers.Telretia
                         ol.RecordCreated = origOl.RecordCreated;
                         ol.RecordEdited = ol.RecordEdited == DateTime.MinValue ? DateTime.UtcNow : ol.RecordEdited;
 
+                        var weightDif = Math.Abs((ol.S1Weight ?? 0) - (ol.S2Weight ?? 0));
+                        ol.BaseAmount = weightDif * ol.ProductUnitPrice;
+
                         try
                         {
                             EntityPatch.CopyLikeFields<OrderLines>(origOl, ol, false);
@@ -1197,9 +1203,6 @@ namespace PelraRio.Controllers.Telretia
                                 ex
                             ));
                         }
-
-                        var weightDif = Math.Abs((ol.S1Weight ?? 0) - (ol.S2Weight ?? 0));
-                        ol.BaseAmount = weightDif * ol.ProductUnitPrice;
                     }
                 }
 

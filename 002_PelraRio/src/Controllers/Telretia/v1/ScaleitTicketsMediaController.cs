@@ -80,7 +80,7 @@ namespace PelraRio.Controllers.Telretia.v1
 
                 // Media rows link to an order through a text RelateId, so the numeric order id is
                 // compared as a string. RelateType is upper-cased before the comparison.
-                var queryableMedia = signlarContext.Media.Where(opt => opt.RelateType.ToUpper() == "Weighing" && opt.RelateId == orderId.ToString());
+                var queryableMedia = signlarContext.Media.Where(opt => opt.RelateType.ToUpper() == "WEIGHING" && opt.RelateId == orderId.ToString());
 
                 if (!showDeleted)
                 {
@@ -165,7 +165,7 @@ namespace PelraRio.Controllers.Telretia.v1
 
                 // The file name is matched case-insensitively as a substring of any of the four
                 // media slots. If several rows match, FirstOrDefault picks just one of them.
-                response = signlarContext.Media.Where(opt => opt.RelateType.ToUpper() == "Weighing" && opt.RelateId == orderId.ToString()
+                response = signlarContext.Media.Where(opt => opt.RelateType.ToUpper() == "WEIGHING" && opt.RelateId == orderId.ToString()
                         && (opt.Media1.ToUpper().Contains(fileName.ToUpper())
                         || opt.Media2.ToUpper().Contains(fileName.ToUpper())
                         || opt.Media3.ToUpper().Contains(fileName.ToUpper())
