@@ -12,9 +12,7 @@ using PelraRio.Common.Models;
 using PelraRio.APIModels.Response;
 using PelraRio.Common.Utilities;
 using Newtonsoft.Json;
-using static PelraRio.Common.Helpers.EntityHelpers;
 using PelraRio.Security.Authorization;
-using PelraRio.Common.Enums.dbEnums;
 using PelraRio.Common.BOExtensions;
 using PelraRio.Common.BOExtensions.WeighingSystem;
 using PelraRio.ErrorHandling.Exceptions;
@@ -25,7 +23,7 @@ using PelraRio.APIModels.Request;
 using PelraRio.Common.BOExtensions.Managers;
 
 using ErrorResult = PelraRio.ErrorHandling.Models.ErrorResultView;
-using StatusCodes = PelraRio.Common.Enums.dbEnums.StatusCodes;
+using StatusCodes = PelraRio.SQL.Databases.WeighingSystem.OrderStatuses;
 
 namespace PelraRio.Controllers.Telretia
 {
@@ -489,6 +487,7 @@ namespace PelraRio.Controllers.Telretia
                         ProductCategory = product.Category,
                         ProductRefNo = product.RefNo,
                         ProductUnitPrice = unitCon.PriceToDefaultMU((decimal)product.UnitPrice, product.Unit),
+                        CalcFormula = product.CalcFormulaId,
                         WheighingNo = 1,
                         AdjustmentWeight = 0,
                         BaseAmount = 0,
@@ -525,6 +524,7 @@ namespace PelraRio.Controllers.Telretia
                             ProductCategory = prod.Category,
                             ProductRefNo = prod.RefNo,
                             ProductUnitPrice = unitCon.PriceToDefaultMU((decimal)prod.UnitPrice, prod.Unit),
+                            CalcFormula = prod.CalcFormulaId,
                             WheighingNo = (olIndex + 1),
                             AdjustmentWeight = 0,
                             BaseAmount = 0,
@@ -576,7 +576,7 @@ namespace PelraRio.Controllers.Telretia
                 ctx.SaveChanges();
             }
 
-            return StatusCode((int)HttpStatusCode.Created, new OrdersView(newOrder));
+            return StatusCode((int)HttpStatusCode.Created, new Common.BOExtensions.ViewModels.OrderView(newOrder));
         }
 
         [HttpPost("{yardid}")]
@@ -903,6 +903,7 @@ namespace PelraRio.Controllers.Telretia
 
                 orders.RecordCreated = orders.RecordCreated == DateTime.MinValue ? DateTime.UtcNow : orders.RecordCreated;
                 orders.Dfd = orders.Dfd ?? false;
+                orders.RecordDeleted = orders.RecordDeleted ?? false;
 
                 var olIndex = 1; //WheighingNo must be 1 or higher
                 foreach (var ol in orders.OrderLines)
@@ -1187,6 +1188,9 @@ namespace PelraRio.Controllers.Telretia
                         ol.RecordCreated = origOl.RecordCreated;
                         ol.RecordEdited = ol.RecordEdited == DateTime.MinValue ? DateTime.UtcNow : ol.RecordEdited;
 
+                        var weightDif = Math.Abs((ol.S1Weight ?? 0) - (ol.S2Weight ?? 0));
+                        ol.BaseAmount = weightDif * ol.ProductUnitPrice;
+
                         try
                         {
                             EntityPatch.CopyLikeFields<OrderLines>(origOl, ol, false);
@@ -1199,9 +1203,6 @@ namespace PelraRio.Controllers.Telretia
                                 ex
                             ));
                         }
-
-                        var weightDif = Math.Abs((ol.S1Weight ?? 0) - (ol.S2Weight ?? 0));
-                        ol.BaseAmount = weightDif * ol.ProductUnitPrice;
                     }
                 }
 
@@ -1222,7 +1223,7 @@ namespace PelraRio.Controllers.Telretia
         [ProducesResponseType(typeof(ErrorResult), (int)HttpStatusCode.Forbidden)]
         public IActionResult Delete(int yardid, [FromBody] Orders order)
         {
-            AuthResult authedUser = _authSvc.Authorize(Request, yardid, ignoreSU: true);
+            AuthResult authedUser = _authSvc.Authorize(Request, yardid);
 
             if (yardid == 0)
             {

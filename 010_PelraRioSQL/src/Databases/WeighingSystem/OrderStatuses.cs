@@ -8,6 +8,7 @@ namespace PelraRio.SQL.Databases.WeighingSystem
     public enum OrderStatuses
     {
         CASH = 2,
-        ClosedAndWeighed = CASH
+        ClosedAndWeighed = CASH,
+        FINISHED = CASH
     }
 }

@@ -28,7 +28,8 @@ namespace PelraRio.SQL.Databases.WeighingSystem
         Bitumen,
         Oil,
         Emulsion,
-        Own
+        // The pricing code's name for a product of the yard's own goods, priced by its weight.
+        Own = Standard
     }
 
     public partial class Products {
