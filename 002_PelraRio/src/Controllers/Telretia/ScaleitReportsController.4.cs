@@ -2,23 +2,17 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
-using PelraRio.BackgroundServices.Periodicals;
 using PelraRio.Common;
 using PelraRio.Common.BOExtensions;
 using PelraRio.Common.Helpers.Graphql;
 using PelraRio.Common.Utilities;
 using PelraRio.ErrorHandling.Exceptions;
-using PelraRio.ErrorHandling.Exceptions.Scaleit;
 using PelraRio.NotEntities;
 using PelraRio.NotEntities.Scaleit;
-using PelraRio.SQL.Databases.AppDefinition;
-using PelraRio.SQL.Databases.DocSystem;
 using PelraRio.SQL.Databases.WeighingSystem;
 using System.Data;
 using System.Data.SqlClient;
-using ExternalXMLRepresentation = PelraRio.SQL.Databases.WeighingSystem.ExternalXMLRepresentation;
 using Orders = PelraRio.SQL.Databases.WeighingSystem.Orders;
-using ProcessType = PelraRio.SQL.Databases.WeighingSystem.ProcessType;
 
 namespace PelraRio.Controllers.Telretia
 {
@@ -29,7 +23,7 @@ namespace PelraRio.Controllers.Telretia
     [ApiExplorerSettings(GroupName = "ScaleitV1")]
     [Produces("application/json")]
     [FormatFilter]
-    public class ScaleitReportsController : Controller
+    public partial class ScaleitReportsController : Controller
     {
         #region Get Api Methods
 
@@ -170,7 +164,7 @@ namespace PelraRio.Controllers.Telretia
 
                 // Converts stored unit prices for the report, using the same database context as
                 // the query.
-                ScaleitConversions conversions = new ScaleitConversions(appSecurityCon.Context);
+                TelretiaConversions conversions = new TelretiaConversions(appSecurityCon.Context);
 
                 // Builds one report row from an order and one of its lines. An order with several
                 // lines therefore appears once per line.
@@ -235,9 +229,7 @@ namespace PelraRio.Controllers.Telretia
                 // The cutoff is taken from server local time at query time. The inner join drops
                 // any line whose OrderId matches no order.
                 var results = appSecurityCon.Context.OrderLines
-                   .Include(ol => ol.User)
                    .Include(ol => ol.Product)
-                   .Include(ol => ol.Vehicle)
                    .Where(r => r.RecordDeleted != true && r.RecordCreated >= DateTime.Now.AddMonths(-3))
                    .Join(
                        appSecurityCon.Context.Orders,
@@ -248,8 +240,9 @@ namespace PelraRio.Controllers.Telretia
                            orderLines = ol,
                            order = o
                        })
+                   .AsEnumerable()
                    .Select(p => createReportRow(p.order, p.orderLines))
-                   .OrderByDescending(row => row.Id).ToSeekable2(null, graphArgs.QueryData, appSecurityCon.Context, null, reverseOrder: true);
+                   .OrderByDescending(row => row.Id).AsQueryable().ToSeekable2(null, graphArgs.QueryData, appSecurityCon.Context, null, reverseOrder: true);
 
                 // The paged result is returned as-is in a 200 response.
                 return Ok(results);
@@ -259,6 +252,7 @@ namespace PelraRio.Controllers.Telretia
         }
         #endregion
 
+#if SCALEIT_FOREIGN_MODEL
         #region OrdersInProgress
         /// <summary>
         /// Gets orders in progress
@@ -313,7 +307,9 @@ namespace PelraRio.Controllers.Telretia
 
         }
         #endregion
+#endif
 
+#if SCALEIT_FOREIGN_MODEL
         #region  Connected Devices
         /// <summary>
         /// Gets Connected Devices Report
@@ -341,6 +337,7 @@ namespace PelraRio.Controllers.Telretia
             });
         }
         #endregion
+#endif
 
         #region  Duplication Error
         /// <summary>
@@ -370,6 +367,7 @@ namespace PelraRio.Controllers.Telretia
         }
         #endregion
 
+#if SCALEIT_FOREIGN_MODEL
         #region  Failed Orders  WeighingError
         /// <summary>
         /// Gets Failed Orders Weigjhing Report
@@ -399,7 +397,9 @@ namespace PelraRio.Controllers.Telretia
             });
         }
         #endregion
+#endif
 
+#if SCALEIT_FOREIGN_MODEL
         #region  Queue Errors 
         /// <summary>
         /// Gets Queue Errors Weighing Report
@@ -427,6 +427,7 @@ namespace PelraRio.Controllers.Telretia
             });
         }
         #endregion
+#endif
 
         #endregion
     }
