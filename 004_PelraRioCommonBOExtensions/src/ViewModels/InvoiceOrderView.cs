@@ -1,3 +1,4 @@
+using PelraRio.APIModels.Response;
 using PelraRio.Common.BOExtensions.Managers;
 using PelraRio.Common.BOExtensions.WeighingSystem;
 using PelraRio.SQL.Databases.WeighingSystem;
@@ -32,22 +33,22 @@ namespace PelraRio.Common.BOExtensions.ViewModels
             {
                 // Uses the loaded client row when present; otherwise builds the client from the
                 // name and address copies on the ticket.
-                Client = new ClientSlimView(o.Client);
+                Client = new ClientSlimViewV2(o.Client);
             }
             else if (o.ClientId != null)
             {
-                Client = new ClientSlimView(o, ClientType.Client);
+                Client = new ClientSlimViewV2(o, ClientType.Client);
             }
             if (o.Project != null)
             {
-                Project = new ProjectSlimView(o.Project);
+                Project = new ProjectSlimViewV2(o.Project);
             }
         }
         public int TicketId { get; set; }
         public int TicketNumber { get; set; }
         public decimal? TicketAmount { get; set; }
         public DateTime TicketDate { get; set; }
-        public ClientSlimView Client { get; set; }
-        public ProjectSlimView Project { get; set; }
+        public ClientSlimViewV2 Client { get; set; }
+        public ProjectSlimViewV2 Project { get; set; }
     }
 }

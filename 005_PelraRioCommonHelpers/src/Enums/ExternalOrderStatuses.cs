@@ -9,6 +9,11 @@ namespace PelraRio.Common.Enums
     {
         Active = 0,
         Cancelled = 4,
-        Expired = 5
+        Expired = 5,
+
+        // The v3 invoice order search leaves out the same three states under these names.
+        Initialized = Active,
+        RejectedNoNotification = Cancelled,
+        AwaitingConfirmation = Expired
     }
 }

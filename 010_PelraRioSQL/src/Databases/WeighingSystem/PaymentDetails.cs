@@ -22,6 +22,10 @@ namespace PelraRio.SQL.Databases.WeighingSystem
         public decimal Amount            { get; set; }
         public PaymentDetailsType Type  { get; set; }
         public string HostName          { get; set; }
+        /// <summary>
+        /// The allocation's state; only "Complete" ones count toward an invoice's paid balance.
+        /// </summary>
+        public string State             { get; set; }
 
         public Payments Payment     { get; set; }
         public Orders Order         { get; set; }

@@ -11,6 +11,7 @@ using PelraRio.Classes.Helpers;
 using PelraRio.Common;
 using PelraRio.Common.BOExtensions.Managers;
 using PelraRio.Common.BOExtensions.WeighingSystem;
+using PelraRio.Common.Enums;
 using PelraRio.Common.Extensions;
 using PelraRio.Common.Helpers;
 using PelraRio.ErrorHandling.Exceptions;
@@ -28,7 +29,7 @@ namespace PelraRio.Controllers.Telretia.v3
         [ProducesErrorResponseType(typeof(ErrorResultView))]
         public async Task<IActionResult> DeleteInvoiceAsync([FromRoute] int locationId, [FromRoute] int id, [FromQuery] bool refundAllPayments, [FromQuery] bool demoMode)
         {
-            var authRes = await _ixdero.AuthSvc.AuthorizeAsync(Request, locationId, userRequired: true);
+            var authRes = await _ixdero.AuthSvc.AuthorizeAsync(Request, locationId, true);
 
             using var w8Ctx = _ixdero.CreateW8Context(locationId);
             
@@ -95,7 +96,7 @@ namespace PelraRio.Controllers.Telretia.v3
         [ProducesErrorResponseType(typeof(ErrorResultView))]
         public IActionResult GetNextInvoiceNo([FromRoute] int locationId)
         {
-            var authRes = _ixdero.AuthSvc.Authorize(Request, locationId, userRequired: true);
+            var authRes = _ixdero.AuthSvc.Authorize(Request, locationId, true);
 
             // The initial 1 is always overwritten by GetNextInvoiceNumber once the support check
             // passes.
@@ -139,7 +140,7 @@ namespace PelraRio.Controllers.Telretia.v3
                 .Include(order => order.OrderLines)
                 .Include(order => order.Project)
                 .Include(order => order.Zone)
-                .Where(order => order.RecordDeleted == false && order.Status == (int)iW8ContractStatuses.Complete);
+                .Where(order => order.RecordDeleted == false && order.Status == (int)OrderStatuses.ClosedAndWeighed);
 
             // This early return skips the unpaid and uninvoiced filter, which is why it comes
             // before that filter.
@@ -163,9 +164,9 @@ namespace PelraRio.Controllers.Telretia.v3
                 var quoteExOrderIds = w8Ctx.ExternalOrders
                     .Where(exorder => exorder.RecordCreated >= fromDate && exorder.RecordCreated <= toDate &&
                                       exorder.RecordDeleted != true && 
-                                      (iW8ExternalOrderStatuses)exorder.Processed != iW8ExternalOrderStatuses.AwaitingConfirmation &&
-                                      (iW8ExternalOrderStatuses)exorder.Processed != iW8ExternalOrderStatuses.RejectedNoNotification &&
-                                      (iW8ExternalOrderStatuses)exorder.Processed != iW8ExternalOrderStatuses.Initialized &&
+                                      (ExternalOrderStatuses)exorder.Processed != ExternalOrderStatuses.AwaitingConfirmation &&
+                                      (ExternalOrderStatuses)exorder.Processed != ExternalOrderStatuses.RejectedNoNotification &&
+                                      (ExternalOrderStatuses)exorder.Processed != ExternalOrderStatuses.Initialized &&
                                       exorder.RecordType == "5")
                     .Select(exorder => exorder.Id).ToList();
 
@@ -179,9 +180,9 @@ namespace PelraRio.Controllers.Telretia.v3
                 var externalOrderIds = w8Ctx.ExternalOrders
                     .Where(exorder => exorder.RecordCreated >= fromDate && exorder.RecordCreated <= toDate &&
                                       exorder.RecordDeleted != true &&  
-                                      (iW8ExternalOrderStatuses)exorder.Processed != iW8ExternalOrderStatuses.AwaitingConfirmation &&
-                                      (iW8ExternalOrderStatuses)exorder.Processed != iW8ExternalOrderStatuses.RejectedNoNotification &&
-                                      (iW8ExternalOrderStatuses)exorder.Processed != iW8ExternalOrderStatuses.Initialized &&
+                                      (ExternalOrderStatuses)exorder.Processed != ExternalOrderStatuses.AwaitingConfirmation &&
+                                      (ExternalOrderStatuses)exorder.Processed != ExternalOrderStatuses.RejectedNoNotification &&
+                                      (ExternalOrderStatuses)exorder.Processed != ExternalOrderStatuses.Initialized &&
                                       exorder.RecordType != "5")
                     .Select(exorder => exorder.Id).ToList();
                 
@@ -235,7 +236,7 @@ namespace PelraRio.Controllers.Telretia.v3
                 .Include(order => order.OrderLines)
                 .Include(order => order.Project)
                 .Include(order => order.Zone)
-                .Where(order => order.RecordDeleted == false && order.Status == (int)iW8ContractStatuses.Complete &&
+                .Where(order => order.RecordDeleted == false && order.Status == (int)OrderStatuses.ClosedAndWeighed &&
                                 // Only query orders which haven't been paid for and have not been invoiced
                                 (order.Payment == null || order.Payment == false) &&
                                 (order.PaymentCheck == null || order.PaymentCheck == false) &&

@@ -20,7 +20,6 @@ using PelraRio.Security.Authorization;
 using PelraRio.SQL;
 using PelraRio.SQL.Databases.WeighingSystem;
 using PelraRio.SQL.Extensions;
-using static PelraRio.Security.Policy.TelretiaPolicy;
 
 namespace PelraRio.Controllers.Telretia.v3;
 
@@ -30,7 +29,7 @@ public partial class InvoicesController : ControllerBase
     /// Builds an unsaved invoice for one group of orders. It always starts as Unpaid, and its
     /// amount is the total of the group's orders under the given price settings.
     /// </summary>
-    private Invoices CreateInvoice(CreateInvoiceRequest request, IGrouping<int?, Orders> orders, long invoiceNumber,
+    private Invoices CreateInvoice<TKey>(CreateInvoiceRequest request, IGrouping<TKey, Orders> orders, long invoiceNumber,
         int refNo, object groupedObject, PriceCalculationSettings priceSettings)
     {
         var newInvoice = new Invoices
@@ -59,7 +58,7 @@ public partial class InvoicesController : ControllerBase
         };
 
         // Set Payment Type
-        newInvoice.SetPaymentType();
+        newInvoice.SetPaymentType(new PaymentTypes[1]);
 
         // Set client Info for invoice
         if (orders.Any(order => order.ClientId.HasValue))
@@ -109,7 +108,7 @@ public partial class InvoicesController : ControllerBase
             // grouping key is taken as the external order id. Its client and project fill only
             // fields that the orders left empty.
             var exOrder = groupedObject as ExternalOrders;
-            newInvoice.ExternalOrderId = exOrder?.Id ?? orders.Key;
+            newInvoice.ExternalOrderId = exOrder?.Id ?? orders.Key as int?;
             newInvoice.ClientName ??= exOrder?.ClientName;
             newInvoice.ClientId ??= exOrder?.ClientId;
             newInvoice.ProjectName ??= exOrder?.ClientProjectName;
@@ -123,7 +122,7 @@ public partial class InvoicesController : ControllerBase
     /// We don't need to handle duplicates as the Invoice Number and RefNo are a unique concatenation value.
     /// If duplicates are attempted to save it will fail and be sent to the try catch block with an instructional message.
     /// </summary>
-    private long GetNextInvoiceNumber(WeighingSystemContext w8Ctx, long? lastUsed)
+    private long GetNextInvoiceNumber(WeighingSystemContext w8Ctx, long? lastUsed = null)
     {
         // If user provided a number and there is not an Invoice Number with that value just use that
         if (lastUsed.HasValue)
@@ -359,14 +358,14 @@ public partial class InvoicesController : ControllerBase
         if (w8Ctx.NumericDbVersion < _minSupportedVersion)
         {
             modSupport.IsSupported = false;
-            modSupport.ModuleState = ModuleState.Blocked;
+            modSupport.ModuleState = ModuleState.Unavailable;
             modSupport.Message =
                 "Target Weighing System version does not meet the minimum required version of 6.22.08. Please use V2 for invoice management";
         }
         else
         {
             modSupport.IsSupported = true;
-            modSupport.ModuleState = ModuleState.Live;
+            modSupport.ModuleState = ModuleState.Ok;
         }
 
         return modSupport;

@@ -8,10 +8,6 @@ using PelraRio.SQL.Databases.WeighingSystem;
 
 namespace PelraRio.Controllers.Telretia.v3;
 
-[ApiController]
-[Route("api/telretia/v3/{locationId}/[controller]")]
-[Produces("application/json")]
-[ApiExplorerSettings(GroupName = "Beta_V3")]
 public partial class InvoicesController : ControllerBase
 {
     /// <summary>

@@ -12,10 +12,6 @@ namespace PelraRio.Controllers.Telretia.v3;
 /// <summary>
 /// Controller for Invoice Endpoints
 /// </summary>
-[ApiController]
-[Route("api/telretia/v3/{locationId}/[controller]")]
-[Produces("application/json")]
-[ApiExplorerSettings(GroupName = "Beta_V3")]
 public partial class InvoicesController : ControllerBase
 {
     /// <summary>
@@ -81,7 +77,7 @@ public partial class InvoicesController : ControllerBase
             if (authUser.IsPortalAccount)
             {
                 // CheckAccess
-                var accountSettings = authUser.AuthedAccount.Account.UserSettings.FirstOrDefault();
+                var accountSettings = ((SQL.Databases.iW8SettingsSecurity.IW8Users)authUser.AuthedAccount.Account).UserSettings.FirstOrDefault();
                 // A portal account tied to a customer is locked to that client's invoices. The
                 // clientId parameter is cleared so a caller cannot widen or change the scope
                 // through it.
@@ -173,8 +169,8 @@ public partial class InvoicesController : ControllerBase
                 // The client and project checks guard against missing links. The invoice number is
                 // compared without upper-casing, so letters in it only match when the stored text
                 // is already upper case.
-                invoices = invoices.Where(invoice => invoice.Client is not null && invoice.Client.Name.ToUpper().Contains(search) ||
-                                                     invoice.Project is not null && invoice.Project.Name.ToUpper().Contains(search) ||
+                invoices = invoices.Where(invoice => invoice.Client != null && invoice.Client.Name.ToUpper().Contains(search) ||
+                                                     invoice.Project != null && invoice.Project.Name.ToUpper().Contains(search) ||
                                                      invoice.InvoiceNumber.Contains(search));
             }
 

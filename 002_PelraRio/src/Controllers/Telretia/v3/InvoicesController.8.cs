@@ -40,11 +40,11 @@ namespace PelraRio.Controllers.Telretia.v3
         /// <response code="400">If the invoice number is already in use</response>
         [HttpPost]
         [Consumes("application/json", "application/xml")]
-        [ProducesResponseType(StatusCodes.Status201Created, Type = typeof(ApiCreatedResponse))]
+        [ProducesResponseType(StatusCodes.Status201Created, Type = typeof(SearchResultsView<InvoiceView>))]
         [ProducesResponseType(StatusCodes.Status204NoContent)]
-        [ProducesResponseType(StatusCodes.Status400BadRequest, Type = typeof(ApiErrorResponse))]
+        [ProducesResponseType(StatusCodes.Status400BadRequest, Type = typeof(ErrorResultView))]
         [ProducesResponseType(StatusCodes.Status401Unauthorized)]
-        [ProducesResponseType(StatusCodes.Status500InternalServerError, Type = typeof(ApiErrorResponse))]
+        [ProducesResponseType(StatusCodes.Status500InternalServerError, Type = typeof(ErrorResultView))]
         public async Task<IActionResult> CreateInvoice([FromBody] CreateInvoiceRequest invoiceRequest, [FromRoute] int locationId)
         {
 

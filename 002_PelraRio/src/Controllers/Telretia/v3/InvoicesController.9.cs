@@ -21,17 +21,13 @@ using System.Threading.Tasks;
 
 namespace PelraRio.Controllers.Telretia.v3
 {
-    [ApiController]
-    [Route("api/telretia/v3/{locationId}/[controller]")]
-    [Produces("application/json")]
-    [ApiExplorerSettings(GroupName = "Beta_V3")]
     public partial class InvoicesController : ControllerBase
     {
         /// <summary>
         /// Lists invoiced orders for one site as a single page: all matches are returned, so page
         /// size, total and returned count are the same number.
         /// </summary>
-        [HttpGet]
+        [HttpGet("SearchOrders")]
         public async Task<IActionResult> GetAll(int locationId, [FromQuery] int? departmentId, [FromQuery] DateTime? fromDate, [FromQuery] DateTime? toDate, [FromQuery] List<int> entityIds, [FromQuery] string invoiceNumber)
         {
             var authResult = await this._ixdero.AuthSvc.AuthorizeAsync(this.Request, locationId: locationId, true);
@@ -81,7 +77,7 @@ namespace PelraRio.Controllers.Telretia.v3
 
                     var invoice = await w8Context.Invoices.FirstOrDefaultAsync(inv => inv.InvoiceNumber == invoiceNumber && inv.RecordDeleted != true);
 
-                    if (!_authResult.HasObjectPermission(invoice, AuthTablePermissions.Read, locationId: locationId))
+                    if (!_authResult.HasObjectPermission(invoice, AuthTablePermissions.Read, locationId))
                     {
                         _authResult = null;
 

@@ -26,6 +26,10 @@ public partial class InvoicesController : ControllerBase
 
 	public InvoicesController(iW8Bundle ixdero) => _ixdero = ixdero;
 
+	// Left out of the build (see README): these three and SearchOrdersAsync call services the
+	// iW8Bundle lacks (InvoiceSvc, ClientSvc, OrderSvc, Search); the fuller inline copies stand in
+	// .6 (GET ""), .5 (GET {id}), .8 (POST) and .9 (GET SearchOrders).
+#if INVOICES_V3_SERVICES
 	[HttpGet]
 	[ProducesResponseType(typeof(SearchResultsView<InvoiceSlimView>), 200)]
 	[ProducesErrorResponseType(typeof(ErrorHandling.Models.ErrorResultView))]
@@ -93,6 +97,7 @@ public partial class InvoicesController : ControllerBase
 
 		return Ok(result);
 	}
+#endif
 	[HttpPatch("{id}")]
 	[ProducesResponseType(typeof(SearchResultsView<InvoiceView>), 200)]
 	[ProducesErrorResponseType(typeof(ErrorHandling.Models.ErrorResultView))]
@@ -150,6 +155,7 @@ public partial class InvoicesController : ControllerBase
 
 	}
 
+#if INVOICES_V3_SERVICES
 	// Free search for orders to link with invoice
 	[HttpGet("SearchOrders")]
 	[ProducesResponseType(typeof(SearchResultsView<InvoiceOrderView>), 200)]
@@ -173,4 +179,5 @@ public partial class InvoicesController : ControllerBase
 		// the halving presumably keeps later size arithmetic from overflowing.
 		return Ok(SearchResultsView<InvoiceOrderView>.Create(result, 1, int.MaxValue / 2 - 1));
 	}
+#endif
 }

@@ -1,0 +1,147 @@
+using System.Net;
+using static System.Net.HttpStatusCode;
+using System.Net.Http.Json;
+using Newtonsoft.Json.Linq;
+using PelraRio.SQL;
+using PelraRio.SQL.Databases.WeighingSystem;
+
+namespace PelraRio.Tests;
+
+/// <summary>v3 invoices: list, get, create, patch, delete with refunds, order searches, next number, support check, invoice payments.</summary>
+public class InvoicesV3Tests : IClassFixture<QuotesApp>
+{
+    private const string Url = "/api/telretia/v3/1/Invoices";
+    private const string Range = "departmentId=1&fromDate=2024-03-01&toDate=2024-03-31";
+    private static readonly DateTime Day = new(2024, 3, 10);
+    private static int _ticketNo = 9000;
+    private readonly QuotesApp _app;
+
+    public InvoicesV3Tests(QuotesApp app) => _app = app;
+
+    private static async Task<JToken> Json(HttpResponseMessage response, HttpStatusCode status)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == status, $"{response.StatusCode}: {body}");
+        return body.Length == 0 ? JValue.CreateNull() : JToken.Parse(body);
+    }
+
+    private static T Yard<T>(Func<WeighingSystemContext, T> work)
+    {
+        using var ctx = ContextBuilder.CreateW8Context(1);
+        var result = work(ctx);
+        ctx.SaveChanges();
+        return result;
+    }
+
+    private static int Client(string name) => Yard(ctx => ctx.Clients.Add(new Clients { Name = name, RefNo = 300 + ctx.Clients.Count(), CompanyId = 1,
+        ClientGroupId = ctx.ClientGroups.First().Id, RecordCreated = Day, RecordEdited = Day, RecordDeleted = false }).Entity).Id;
+
+    /// <summary>A finished ticket of department 1 with its client's name copied on it and one line per net amount, no VAT.</summary>
+    private static int Ticket(int? clientId, int? externalOrderId, params decimal[] amounts) => Yard(ctx =>
+    {
+        var order = new Orders { DepartmentId = 1, DepRunningNo = ++_ticketNo, Status = 2, S1DateTime = Day, S2DateTime = Day, RecordCreated = Day, RecordEdited = Day,
+            RecordDeleted = false, ClientId = clientId, ClientName = ctx.Clients.Find(clientId)?.Name, ExternalOrderId = externalOrderId };
+        foreach (var amount in amounts)
+            order.OrderLines.Add(new OrderLines { BaseAmount = amount, RecordCreated = Day, RecordEdited = Day, RecordDeleted = false });
+        return ctx.Orders.Add(order).Entity;
+    }).Id;
+
+    private static async Task<JArray> Create(HttpClient client, object request) => (JArray)(await Json(await client.PostAsJsonAsync(Url, request), Created))["results"]!;
+
+    [Fact]
+    public async Task Creates_client_invoices_then_lists_gets_and_numbers_them()
+    {
+        var admin = await _app.LoginAsync();
+        int a = Client("V3 A"), b = Client("V3 B");
+        int a1 = Ticket(a, null, 100m), a2 = Ticket(a, null, 30m, 20m), b1 = Ticket(b, null, 200m);
+        var next = (long)(await Json(await admin.GetAsync($"{Url}/NextInvoiceNumber"), OK))["result"]!;
+
+        var open = await Json(await admin.GetAsync($"{Url}/SearchOrders?{Range}"), OK);
+        Assert.Superset(new HashSet<int> { a1, a2, b1 }, open["results"]!.Select(o => (int)o["ticketId"]!).ToHashSet());
+        var group = (await Json(await admin.GetAsync($"{Url}/SearchOrders/client?{Range}&includeTickets=true&entityIds={a}"), OK))["results"]!.Single();
+        Assert.Equal(("V3 A", 2, 150m), ((string)group["groupObjectName"]!, (int)group["numberOfTickets"]!, (decimal)group["ticketTotalPrice"]!));
+
+        var invoices = await Create(admin, new { DepartmentId = 1, Type = 2, ClientIds = new[] { a, b }, DueDate = Day.AddDays(30), FromDate = Day.AddDays(-1), ToDate = Day.AddDays(1) });
+        var byClient = invoices.ToDictionary(inv => (string)inv["clientName"]!);
+        Assert.Equal((150m, 200m), ((decimal)byClient["V3 A"]["invoiceAmount"]!, (decimal)byClient["V3 B"]["invoiceAmount"]!));
+        Assert.Equal(new[] { next, next + 1 }, invoices.Select(inv => (long)inv["invoiceNumber"]!).Order());
+        Assert.Empty((await Json(await admin.GetAsync($"{Url}/SearchOrders?{Range}&entityIds={a1}"), OK))["results"]!);
+
+        var idA = (int)byClient["V3 A"]["id"]!;
+        var one = await Json(await admin.GetAsync($"{Url}/{idA}"), OK);
+        Assert.Equal(new[] { a1, a2 }, one["orders"]!.Select(o => (int)o["id"]!).Order());
+        var list = await Json(await admin.GetAsync($"{Url}?clientId={b}"), OK);
+        Assert.Equal("V3 B", (string)list["results"]!.Single()["clientName"]!);
+        var byNumber = await Json(await admin.GetAsync($"{Url}/SearchOrders?invoiceNumber={byClient["V3 B"]["invoiceNumber"]}"), OK);
+        Assert.Equal(b1, (int)byNumber["results"]!.Single()["ticketId"]!);
+
+        await Json(await admin.GetAsync($"{Url}/99999"), NotFound);
+        await Json(await admin.PostAsJsonAsync(Url, new { DepartmentId = 1, Type = 2, ClientIds = new[] { a }, DueDate = Day }), BadRequest);
+        await Json(await admin.GetAsync($"{Url}/SearchOrders/Vehicle?{Range}"), NotFound);
+        await Json(await admin.GetAsync($"{Url}/SearchOrders?departmentId=1"), BadRequest);
+    }
+
+    [Fact]
+    public async Task Invoicing_a_quote_mails_its_client()
+    {
+        var admin = await _app.LoginAsync();
+        var quote = Yard(ctx => ctx.ExternalOrders.Add(new ExternalOrders { OrderNo = "Q-77", RecordType = "5", ClientName = "V3 Quote",
+            ClientEmail = "v3quote@example.com", Processed = ExternalOrderStatus.HasTicket, RecordCreated = Day, RecordEdited = Day, RecordDeleted = false }).Entity).Id;
+        int t = Ticket(null, quote, 75m);
+
+        var invoice = (await Create(admin, new { DepartmentId = 1, Type = 6, ExternalOrderIds = new[] { quote }, DueDate = Day, FromDate = Day, ToDate = Day })).Single();
+        Assert.Equal((75m, "V3 Quote"), ((decimal)invoice["invoiceAmount"]!, (string)invoice["clientName"]!));
+        Assert.Equal((string)invoice["invoiceNumber"]!, Yard(ctx => ctx.Orders.Find(t)!.InvoiceNumber));
+        Assert.Equal(ExternalOrderStatus.Processed, Yard(ctx => ctx.ExternalOrders.Find(quote)!.Processed));
+        Assert.Contains(_app.ReadMails(), mail => mail.ToString().Contains("v3quote@example.com") && ((string)mail["subject"]!).Contains("Q-77"));
+    }
+
+    [Fact]
+    public async Task Patch_then_delete_refuses_a_paid_invoice_until_its_payments_are_refunded()
+    {
+        var admin = await _app.LoginAsync();
+        int c = Client("V3 Paid"), t = Ticket(c, null, 40m);
+        var invoice = (await Create(admin, new { DepartmentId = 1, Type = 1, OrderIds = new[] { t }, DueDate = Day }))[0];
+        int id = (int)invoice["id"]!;
+
+        var patched = await Json(await admin.PatchAsJsonAsync($"{Url}/{id}", new { Remarks = "call first", DueDate = Day.AddDays(5) }), OK);
+        Assert.Equal(("call first", Day.AddDays(5)), ((string)patched["remarks"]!, (DateTime)patched["dueDate"]!));
+        await Json(await admin.PatchAsJsonAsync($"{Url}/99999", new { Remarks = "x" }), NotFound);
+
+        var payment = Yard(ctx => ctx.Payments.Add(new Payments { ClientId = c, PaymentDateTime = Day, Value = 40m, Type = PaymentTypes.Cash, RecordCreated = Day, RecordEdited = Day,
+            RecordDeleted = false, PaymentDetails = new List<PaymentDetails> { new() { ClientID = c, InvoiceID = id, OrderID = t, Amount = 40m, State = "Complete",
+                RecordCreated = Day, RecordEdited = Day } } }).Entity).Id;
+        var payments = await Json(await admin.GetAsync($"{Url}/{id}/Payments"), OK);
+        Assert.Equal((payment, 40m), ((int)payments["results"]!.Single()["id"]!, (decimal)payments["results"]![0]!["amount"]!));
+        await Json(await admin.GetAsync($"{Url}/99999/Payments"), NotFound);
+
+        await Json(await admin.DeleteAsync($"{Url}/{id}"), BadRequest);
+        Assert.False(Yard(ctx => ctx.Invoices.Find(id)!.RecordDeleted));
+
+        await Json(await admin.DeleteAsync($"{Url}/{id}?refundAllPayments=true"), NoContent);
+        Assert.True(Yard(ctx => ctx.Invoices.Find(id)!.RecordDeleted));
+        Assert.Null(Yard(ctx => ctx.Orders.Find(t)!.InvoiceNumber));
+        Assert.True(Yard(ctx => ctx.Payments.Any(p => p.RefundForID == payment)));
+        await Json(await admin.DeleteAsync($"{Url}/99999"), NotFound);
+    }
+
+    [Fact]
+    public async Task An_older_yard_database_is_refused_and_the_support_check_says_why()
+    {
+        var admin = await _app.LoginAsync();
+        Assert.True((bool)(await Json(await admin.GetAsync($"{Url}/SupportCheck"), OK))["isSupported"]!);
+        Yard(ctx => ctx.AppSettings.Single(s => s.Name == "AppDBVersion").Value = "6.21.01");
+        try
+        {
+            Assert.False((bool)(await Json(await admin.GetAsync($"{Url}/SupportCheck"), OK))["isSupported"]!);
+            Assert.NotEqual(OK, (await admin.GetAsync(Url)).StatusCode);
+            Assert.NotEqual(OK, (await admin.GetAsync($"{Url}/NextInvoiceNumber")).StatusCode);
+        }
+        finally
+        {
+            Yard(ctx => ctx.AppSettings.Single(s => s.Name == "AppDBVersion").Value = "6.22.08");
+        }
+        await Json(await admin.GetAsync($"/api/telretia/v3/999/Invoices/SupportCheck"), NotFound);
+        await Json(await _app.CreateClient().GetAsync(Url), Unauthorized);
+    }
+}
