@@ -598,7 +598,7 @@ namespace PelraRio.Common.BOExtensions.Managers
                 paymentDetails.ForEach(pd => pd.HostName = _httpContext.Headers["origin"]);
                 paymentGrandTotal -= paymentDetails.Sum(pd => pd.Amount);
                 
-                paymentWrapper.PaymentDetails.AddRange(paymentDetails);
+                paymentDetails.ForEach(paymentWrapper.PaymentDetails.Add);
             }
             
             _w8Ctx.Payments.Add(paymentWrapper);

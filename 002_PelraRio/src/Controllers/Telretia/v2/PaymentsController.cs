@@ -22,7 +22,6 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlTypes;
 using System.Linq;
-using System.Linq.Dynamic.Core;
 using System.Security;
 using System.Threading.Tasks;
 using PelraRio.Common.Helpers;
@@ -64,7 +63,7 @@ namespace PelraRio.Controllers.Telretia.v2
             {
                 var payments = w8Ctx.Payments.Include(payment => payment.PaymentDetails).AsQueryable();
                 //start building the payment list
-                if (paymentType.HasValue) payments = payments.Where(payment => payment.Type == (int)paymentType.Value);
+                if (paymentType.HasValue) payments = payments.Where(payment => payment.Type == paymentType.Value);
                 if (startDate.HasValue) payments = payments.Where(payment => payment.PaymentDateTime >= startDate.Value);
                 if (endDate.HasValue) payments = payments.Where(payment => payment.PaymentDateTime <= endDate.Value);
 
@@ -160,7 +159,7 @@ namespace PelraRio.Controllers.Telretia.v2
             {
                 var payments = w8Ctx.Payments.Include(payment => payment.PaymentDetails).Where(payment => payment.RefundForID == paymentId);
                 //start building the payment list
-                if (paymentType.HasValue) payments = payments.Where(payment => payment.Type == (int)paymentType.Value);
+                if (paymentType.HasValue) payments = payments.Where(payment => payment.Type == paymentType.Value);
                 if (startDate.HasValue) payments = payments.Where(payment => payment.PaymentDateTime >= startDate.Value);
                 if (endDate.HasValue) payments = payments.Where(payment => payment.PaymentDateTime <= endDate.Value);
 

@@ -58,7 +58,7 @@ namespace PelraRio.Controllers.Telretia.v3
 
                 if (paymentType != null)
                 {
-                    queryPaymentList = queryPaymentList.Where(payment => payment.Type == (int)paymentType);
+                    queryPaymentList = queryPaymentList.Where(payment => payment.Type == paymentType);
                 }
 
                 if (startDate != null)
@@ -181,7 +181,7 @@ namespace PelraRio.Controllers.Telretia.v3
 
                 if (paymentType != null)
                 {
-                    queryRefundList = queryRefundList.Where(payment => payment.Type == (int)paymentType);
+                    queryRefundList = queryRefundList.Where(payment => payment.Type == paymentType);
                 }
 
                 if (startDate != null)
