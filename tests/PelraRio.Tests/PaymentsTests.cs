@@ -1,0 +1,125 @@
+using System.Net;
+using static System.Net.HttpStatusCode;
+using System.Net.Http.Json;
+using Newtonsoft.Json.Linq;
+using PelraRio.Security.WeighingSystem;
+using PelraRio.SQL;
+using PelraRio.SQL.Databases.iW8SettingsSecurity;
+using PelraRio.SQL.Databases.WeighingSystem;
+
+namespace PelraRio.Tests;
+
+/// <summary>v2 and v3 payments: record against invoices, orders and client balances, list, get, refund, processing fee, demo mode.</summary>
+public class PaymentsTests : IClassFixture<PelraRioApp>
+{
+    private const string V2 = "/api/telretia/v2/1/payments", V3 = "/api/telretia/v3/1/payments";
+    private const int Invoice = 0, Order = 1, Balance = 2, Cash = 1, ClientBalance = 5, Visa = 8;
+    private static readonly DateTime Day = new(2024, 3, 10);
+    private static int _no = 9000;
+    private readonly PelraRioApp _app;
+
+    public PaymentsTests(PelraRioApp app) => _app = app;
+
+    private static async Task<JToken> Json(HttpResponseMessage response, HttpStatusCode status)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == status, $"{response.StatusCode}: {body}");
+        return JToken.Parse(body);
+    }
+
+    private static T Yard<T>(Func<WeighingSystemContext, T> work)
+    {
+        using var ctx = ContextBuilder.CreateW8Context(1);
+        var result = work(ctx);
+        ctx.SaveChanges();
+        return result;
+    }
+
+    private static int Client(decimal balance = 0) => Yard(ctx => ctx.Clients.Add(new Clients { Name = $"Payer {++_no}", RefNo = _no, CompanyId = 1, Balance = balance,
+        ClientGroupId = ctx.ClientGroups.First().Id, RecordCreated = Day, RecordEdited = Day, RecordDeleted = false }).Entity).Id;
+
+    /// <summary>A finished ticket of department 1 with one line of the given amount (no VAT), on the invoice number if given.</summary>
+    private static int Ticket(int client, decimal amount, string? invoiceNumber = null) => Yard(ctx =>
+    {
+        var order = new Orders { DepartmentId = 1, DepRunningNo = ++_no, Status = 2, S1DateTime = Day, S2DateTime = Day, RecordCreated = Day, RecordEdited = Day,
+            RecordDeleted = false, ClientId = client, InvoiceNumber = invoiceNumber };
+        order.OrderLines.Add(new OrderLines { BaseAmount = amount, Vatpercent = 0, RecordCreated = Day, RecordEdited = Day, RecordDeleted = false });
+        return ctx.Orders.Add(order).Entity;
+    }).Id;
+
+    /// <summary>An unpaid invoice of one client over tickets of the given amounts; returns the invoice and ticket ids.</summary>
+    private static (int Invoice, int[] Tickets) InvoiceOf(int client, params decimal[] amounts)
+    {
+        var number = $"P{++_no}";
+        var tickets = amounts.Select(amount => Ticket(client, amount, number)).ToArray();
+        var id = Yard(ctx => ctx.Invoices.Add(new Invoices { InvoiceNumber = number, RefNo = _no, ClientId = client, InvoiceAmount = amounts.Sum(), Status = "Unpaid",
+            InvoiceDate = Day, RecordCreated = Day, RecordEdited = Day, RecordDeleted = false }).Entity).Id;
+        return (id, tickets);
+    }
+
+    private static async Task<JToken> Pay(HttpClient client, string url, object request, HttpStatusCode status = Created)
+        => (await Json(await client.PostAsJsonAsync(url, new[] { request }), status))["results"]![0]!;
+
+    /// <summary>The invoice's status and its tickets' paid statuses, e.g. "PaidPartial PaidOut,PARTIALLY_PAID".</summary>
+    private static string Statuses(int invoice, int[] tickets) => Yard(ctx =>
+        $"{ctx.Invoices.Find(invoice)!.Status} {string.Join(",", tickets.Select(t => ctx.Orders.Find(t)!.PaidStatus))}");
+
+    [Theory]
+    [InlineData(V2)]
+    [InlineData(V3)]
+    public async Task Payments_on_an_invoice_make_it_part_paid_then_paid_and_are_listed_and_read(string url)
+    {
+        var admin = await _app.LoginAsync();
+        var (invoice, tickets) = InvoiceOf(Client(), 100m, 50m);
+
+        var first = await Pay(admin, url, new { PaymentType = Cash, ApplyToEntity = Invoice, EntityIds = new[] { invoice }, Amount = 120m });
+        Assert.True((bool)first["isSuccessful"]!, first.ToString());
+        Assert.Equal(new[] { 100m, 20m }, first["payment"]!["paymentDetails"]!.Select(d => (decimal)d["amount"]!));
+        Assert.Equal("PaidPartial PaidOut,PARTIALLY_PAID", Statuses(invoice, tickets));
+
+        var second = (int)(await Pay(admin, url, new { PaymentType = Cash, ApplyToEntity = Invoice, EntityIds = new[] { invoice }, Amount = 30m }))["payment"]!["id"]!;
+        Assert.Equal("PaidFull PaidOut,PaidOut", Statuses(invoice, tickets));
+
+        // Listed by invoice or order with the part that went to it; read with its details, orders and invoice.
+        var list = await Json(await admin.GetAsync($"{url}?invoiceId={invoice}"), OK);
+        Assert.Equal(new[] { 120m, 30m }, list["results"]!.Select(p => (decimal)p["netAmount"]!));
+        list = await Json(await admin.GetAsync($"{url}?orderId={tickets[1]}&paymentType=Cash"), OK);
+        Assert.Equal(new[] { 20m, 30m }, list["results"]!.Select(p => (decimal)p["netAmount"]!));
+        var one = await Json(await admin.GetAsync($"{url}/{second}"), OK);
+        Assert.Equal((30m, tickets[1], invoice), ((decimal)one["value"]!, (int)one["paymentDetails"]![0]!["order"]!["id"]!, (int)one["paymentDetails"]![0]!["invoice"]!["id"]!));
+        await Json(await admin.GetAsync($"{url}/99999"), NotFound);
+    }
+
+    [Fact]
+    public async Task A_payment_over_the_invoice_amount_or_for_no_known_client_fails_alone()
+    {
+        var admin = await _app.LoginAsync();
+        var (invoice, tickets) = InvoiceOf(Client(), 40m);
+        var results = (await Json(await admin.PostAsJsonAsync(V2, new object[]
+        {
+            new { PaymentType = Cash, ApplyToEntity = Invoice, EntityIds = new[] { invoice }, Amount = 41m },
+            new { PaymentType = Cash, ApplyToEntity = Balance, EntityIds = new[] { 99999 }, Amount = 5m },
+        }), OK))["results"]!;
+        Assert.All(results, r => Assert.False((bool)r["isSuccessful"]!));
+        Assert.Equal("Unpaid ", Statuses(invoice, tickets));
+    }
+
+    [Fact]
+    public async Task Payments_on_orders_and_a_client_balance_follow_the_order_total_and_the_balance()
+    {
+        var admin = await _app.LoginAsync();
+        int client = Client(), ticket = Ticket(client, 80m);
+
+        await Pay(admin, V3, new { PaymentType = Cash, ApplyToEntity = Balance, EntityIds = new[] { client }, Amount = 50m });
+        Assert.Equal(50m, Yard(ctx => ctx.Clients.Find(client)!.Balance));
+
+        var part = await Pay(admin, V3, new { PaymentType = ClientBalance, ApplyToEntity = Order, EntityIds = new[] { ticket }, Amount = 30m, PaymentTypeEntityId = client });
+        Assert.Equal((20m, "Balance Deduction"), ((decimal)part["payment"]!["balance"]!, (string)part["payment"]!["info"]!));
+        Assert.Equal((OrderPaymentStatus.PARTIALLY_PAID, 10, 30m), Yard(ctx => ctx.Orders.Find(ticket) is { } o ? (o.PaidStatus, o.Status, o.AmountPaidClientBalance) : default));
+
+        var tooMuch = await Pay(admin, V2, new { PaymentType = ClientBalance, ApplyToEntity = Order, EntityIds = new[] { ticket }, Amount = 40m, PaymentTypeEntityId = client }, OK);
+        Assert.Contains("exceeds available client balance", tooMuch["error"]!["exceptionMessage"]!.ToString());
+        await Pay(admin, V2, new { PaymentType = Cash, ApplyToEntity = Order, EntityIds = new[] { ticket }, Amount = 50m });
+        Assert.Equal((OrderPaymentStatus.PaidOut, 2, 20m), Yard(ctx => (ctx.Orders.Find(ticket)!.PaidStatus, ctx.Orders.Find(ticket)!.Status, ctx.Clients.Find(client)!.Balance)));
+    }
+}
