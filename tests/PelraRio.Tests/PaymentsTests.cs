@@ -2,7 +2,6 @@ using System.Net;
 using static System.Net.HttpStatusCode;
 using System.Net.Http.Json;
 using Newtonsoft.Json.Linq;
-using PelraRio.Security.WeighingSystem;
 using PelraRio.SQL;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using PelraRio.SQL.Databases.WeighingSystem;
@@ -38,7 +37,7 @@ public class PaymentsTests : IClassFixture<PelraRioApp>
     private static int Client(decimal balance = 0) => Yard(ctx => ctx.Clients.Add(new Clients { Name = $"Payer {++_no}", RefNo = _no, CompanyId = 1, Balance = balance,
         ClientGroupId = ctx.ClientGroups.First().Id, RecordCreated = Day, RecordEdited = Day, RecordDeleted = false }).Entity).Id;
 
-    /// <summary>A finished ticket of department 1 with one line of the given amount (no VAT), on the invoice number if given.</summary>
+    /// <summary>A finished ticket of department 1 with one line of the given amount, on the invoice number if given.</summary>
     private static int Ticket(int client, decimal amount, string? invoiceNumber = null) => Yard(ctx =>
     {
         var order = new Orders { DepartmentId = 1, DepRunningNo = ++_no, Status = 2, S1DateTime = Day, S2DateTime = Day, RecordCreated = Day, RecordEdited = Day,
@@ -87,7 +86,7 @@ public class PaymentsTests : IClassFixture<PelraRioApp>
         Assert.Equal(new[] { 20m, 30m }, list["results"]!.Select(p => (decimal)p["netAmount"]!));
         var one = await Json(await admin.GetAsync($"{url}/{second}"), OK);
         Assert.Equal((30m, tickets[1], invoice), ((decimal)one["value"]!, (int)one["paymentDetails"]![0]!["order"]!["id"]!, (int)one["paymentDetails"]![0]!["invoice"]!["id"]!));
-        await Json(await admin.GetAsync($"{url}/99999"), NotFound);
+        await Json(await admin.GetAsync($"{url}/0"), NotFound);
     }
 
     [Fact]
@@ -121,5 +120,97 @@ public class PaymentsTests : IClassFixture<PelraRioApp>
         Assert.Contains("exceeds available client balance", tooMuch["error"]!["exceptionMessage"]!.ToString());
         await Pay(admin, V2, new { PaymentType = Cash, ApplyToEntity = Order, EntityIds = new[] { ticket }, Amount = 50m });
         Assert.Equal((OrderPaymentStatus.PaidOut, 2, 20m), Yard(ctx => (ctx.Orders.Find(ticket)!.PaidStatus, ctx.Orders.Find(ticket)!.Status, ctx.Clients.Find(client)!.Balance)));
+    }
+
+    private static async Task<JArray> Refund(HttpClient client, string url, int payment, object request, HttpStatusCode status = OK)
+        => (JArray)(await Json(await client.PostAsJsonAsync($"{url}/{payment}/Refund", new[] { request }), status))["results"]!;
+
+    [Theory]
+    [InlineData(V2)]
+    [InlineData(V3)]
+    public async Task Refunding_an_invoice_payment_puts_the_invoice_and_tickets_back_and_lists_the_refund(string url)
+    {
+        var admin = await _app.LoginAsync();
+        var (invoice, tickets) = InvoiceOf(Client(), 100m, 50m);
+        var first = (int)(await Pay(admin, url, new { PaymentType = Cash, ApplyToEntity = Invoice, EntityIds = new[] { invoice }, Amount = 120m }))["payment"]!["id"]!;
+        await Pay(admin, url, new { PaymentType = Cash, ApplyToEntity = Invoice, EntityIds = new[] { invoice }, Amount = 30m });
+
+        await Json(await admin.PostAsJsonAsync($"{url}/{first}/Refund", new[] { new { EntityType = Invoice, EntityId = invoice, Amount = 121m } }), BadRequest);
+        var refund = Assert.Single(await Refund(admin, url, first, new { EntityType = Invoice, EntityId = invoice, UpdateOrderPaidStatus = true }));
+        Assert.Equal((-120m, first), ((decimal)refund["payment"]!["value"]!, (int)refund["payment"]!["refundForID"]!));
+        Assert.Equal("PaidPartial UNPAID,PARTIALLY_PAID", Statuses(invoice, tickets));
+        Assert.Empty(await Refund(admin, url, first, new { EntityType = Invoice, EntityId = invoice }));
+
+        var refunds = await Json(await admin.GetAsync($"{url}/{first}/Refunds?invoiceId={invoice}"), OK);
+        Assert.Equal(-120m, (decimal)Assert.Single(refunds["results"]!)["netAmount"]!);
+        await Json(await admin.PostAsJsonAsync($"{url}/{first}/Refund", new[] { new { PaymentId = first + 1, EntityType = Invoice, EntityId = invoice } }), BadRequest);
+    }
+
+    [Fact]
+    public async Task Refunds_of_an_order_part_and_of_a_whole_payment_return_client_balance()
+    {
+        var admin = await _app.LoginAsync();
+        int client = Client(100m), ticket = Ticket(client, 80m);
+        var paid = (int)(await Pay(admin, V3, new { PaymentType = ClientBalance, ApplyToEntity = Order, EntityIds = new[] { ticket }, Amount = 80m, PaymentTypeEntityId = client }))["payment"]!["id"]!;
+        Assert.Equal((OrderPaymentStatus.PaidOut, 20m), Yard(ctx => (ctx.Orders.Find(ticket)!.PaidStatus, ctx.Clients.Find(client)!.Balance)));
+
+        // Paid statuses are left alone unless the request asks for them (UpdateOrderPaidStatus defaults to false).
+        await Refund(admin, V3, paid, new { EntityType = Order, EntityId = ticket, Amount = 30m });
+        Assert.Equal((OrderPaymentStatus.PaidOut, 50m), Yard(ctx => (ctx.Orders.Find(ticket)!.PaidStatus, ctx.Clients.Find(client)!.Balance)));
+
+        // The rest of the payment, named by its own id.
+        var rest = Assert.Single(await Refund(admin, V2, paid, new { EntityType = Balance, EntityId = paid, UpdateOrderPaidStatus = true }));
+        Assert.Equal(-50m, (decimal)rest["payment"]!["value"]!);
+        Assert.Equal((OrderPaymentStatus.UNPAID, 100m), Yard(ctx => (ctx.Orders.Find(ticket)!.PaidStatus, ctx.Clients.Find(client)!.Balance)));
+    }
+
+    [Fact]
+    public async Task Processing_fee_needs_no_session_and_card_payments_on_invoices_carry_it()
+    {
+        var dept = Yard(ctx => ctx.Departments.Add(new Departments { RefNo = 60, Name = "Card fees", CompanyId = 1,
+            CardProcessingFeeType = ProcessingFeeType.FlatPlusPercentage, CardProcessingFee = 2.9m, CardProcessingFlatFee = 0.3m }).Entity).Id;
+        var anonymous = _app.CreateClient();
+        var fee = await Json(await anonymous.GetAsync($"{V3}/TelretiaPay/ProcessingFee?chargeAmount=10&departmentId={dept}"), OK);
+        Assert.Equal((10m, 0.59m, 10.59m), ((decimal)fee["netAmount"]!, (decimal)fee["processingFee"]!, (decimal)fee["totalAmount"]!));
+        await Json(await anonymous.GetAsync($"{V2}/TelretiaPay/ProcessingFee?chargeAmount=10"), BadRequest);
+        await Json(await anonymous.GetAsync($"{V2}/TelretiaPay/ProcessingFee?chargeAmount=10&departmentId=999"), NotFound);
+
+        var admin = await _app.LoginAsync();
+        var (invoice, tickets) = InvoiceOf(Client(), 10m);
+        var noDept = await Pay(admin, V2, new { PaymentType = Visa, ApplyToEntity = Invoice, EntityIds = new[] { invoice }, Amount = 10m }, OK);
+        Assert.Contains("Unable to locate department", noDept["error"]!.ToString());
+        var card = (await Pay(admin, V2, new { PaymentType = Visa, ApplyToEntity = Invoice, EntityIds = new[] { invoice }, Amount = 10m, DepartmentId = dept }))["payment"]!;
+        Assert.Equal((10.59m, 0.59m, 10m), ((decimal)card["value"]!, (decimal)card["processingFee"]!, (decimal)card["netAmount"]!));
+        Assert.Equal("PaidFull PaidOut", Statuses(invoice, tickets));
+    }
+
+    [Fact]
+    public async Task Demo_mode_is_for_employees_only()
+    {
+        int yard;
+        using (var ctx = ContextBuilder.CreateIW8Context())
+        {
+            // A yard of another company on the same yard database, so its user is no employee.
+            var location = new IW8Locations { Company = new IW8Companies { Name = "Payers Ltd" }, Name = "Payers yard", RefNo = 9, ConnString = $"Data Source={_app.YardDatabase}" };
+            const string role = "{\"PermissionName\":\"Admin\",\"DefaultPermission\":15}";
+            var user = new IW8Users { Email = "cashier@payers.test", Password = "pw", IW8Permissions = role };
+            ctx.AddRange(location, user);
+            ctx.SaveChanges();
+            ctx.IW8UserLocations.Add(new IW8UserLocations { UserId = user.Id, LocationId = location.Id, AccountPermissions = role });
+            ctx.SaveChanges();
+            yard = location.Id;
+        }
+        var cashier = _app.CreateClient();
+        var session = await cashier.PostAsJsonAsync("/api/telretia/v2/Session", new { Username = "cashier@payers.test", Password = "pw" });
+        cashier.DefaultRequestHeaders.Add("Authorization", $"Bearer {(await PelraRioApp.ReadAsync(session))["sessionKey"]}");
+        int client = Client(), ticket = Ticket(client, 10m);
+        var request = new[] { new { PaymentType = Cash, ApplyToEntity = Order, EntityIds = new[] { ticket }, Amount = 4m } };
+
+        foreach (var version in new[] { "v2", "v3" })
+            await Json(await cashier.PostAsJsonAsync($"/api/telretia/{version}/{yard}/payments?demoMode=true", request), Unauthorized);
+        await Json(await cashier.PostAsJsonAsync($"/api/telretia/v3/{yard}/payments", request), Created);
+        var admin = await _app.LoginAsync();
+        await Json(await admin.PostAsJsonAsync($"{V2}?demoMode=true", request), Created);
+        Assert.Equal(8m, Yard(ctx => ctx.PaymentDetails.Where(pd => pd.OrderID == ticket).Sum(pd => pd.Amount)));
     }
 }

@@ -440,8 +440,9 @@ namespace PelraRio.Common.BOExtensions.Managers
             };
 
             var IDsToRefund = paymentToBeRefunded.PaymentDetails
-                .Where(pd => pd.InvoiceID == refundRequest.EntityId)
+                .Where(pd => pd.OrderID != null)
                 .Select(pd => pd.OrderID.Value)
+                .Distinct()
                 .ToList();
 
             foreach (var orderId in IDsToRefund)
@@ -460,7 +461,7 @@ namespace PelraRio.Common.BOExtensions.Managers
                     ClientID = paymentToBeRefunded.ClientId ?? 0,
                     UserID = 0,
                     OrderID = orderId,
-                    InvoiceID = refundRequest.EntityId.Value,
+                    InvoiceID = paymentToBeRefunded.PaymentDetails.First(pd => pd.OrderID == orderId).InvoiceID,
                     Amount = orderRefundableAmount * -1,
                     Type = PaymentDetailsType.Refund,
                     HostName = _httpContext?.Headers["origin"]
@@ -505,6 +506,14 @@ namespace PelraRio.Common.BOExtensions.Managers
                 throw new InvalidInputException(
                     $"Payment amount ${paymentRequest.Amount} exceeds the total balance of requested invoices of ${invoices.Sum(inv => inv.InvoiceAmount)}");
             
+            if (IsCardPayment(paymentRequest.PaymentType) || paymentRequest.PaymentType == PaymentTypes.TelretiaPay)
+            {
+                department = await _w8Ctx.Departments.FindAsync(paymentRequest.DepartmentId);
+
+                if (department == null)
+                    throw new InvalidInputException($"Unable to locate department by id {paymentRequest.DepartmentId}");
+            }
+
             if (paymentRequest.PaymentType == PaymentTypes.ClientBalance)
                 ValidateClientBalanceDeduction(paymentRequest);
             else if (_auth.IsPortalAccount)

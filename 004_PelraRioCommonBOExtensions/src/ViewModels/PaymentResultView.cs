@@ -23,7 +23,7 @@ namespace PelraRio.Common.BOExtensions.ViewModels
         }
 
         public PaymentResultView(CreatePaymentRequest request, IScaleitException ex)
-            : this(request, new ErrorResultView(ex.ErrorReason, ex.ErrorDetails)) { }
+            : this(request, new ErrorResultView(ex.ErrorReason, ex.ErrorDetails, ex as System.Exception)) { }
 
         public PaymentResultView(CreatePaymentRequest request, ErrorResultView error)
         {
