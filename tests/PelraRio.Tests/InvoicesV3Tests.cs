@@ -112,7 +112,7 @@ public class InvoicesV3Tests : IClassFixture<QuotesApp>
             RecordDeleted = false, PaymentDetails = new List<PaymentDetails> { new() { ClientID = c, InvoiceID = id, OrderID = t, Amount = 40m, State = "Complete",
                 RecordCreated = Day, RecordEdited = Day } } }).Entity).Id;
         var payments = await Json(await admin.GetAsync($"{Url}/{id}/Payments"), OK);
-        Assert.Equal((payment, 40m), ((int)payments["results"]!.Single()["id"]!, (decimal)payments["results"]![0]!["amount"]!));
+        Assert.Equal((payment, 40m), ((int)payments["results"]!.Single()["id"]!, (decimal)payments["results"]![0]!["netAmount"]!));
         await Json(await admin.GetAsync($"{Url}/99999/Payments"), NotFound);
 
         await Json(await admin.DeleteAsync($"{Url}/{id}"), BadRequest);

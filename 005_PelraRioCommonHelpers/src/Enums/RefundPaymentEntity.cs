@@ -1,13 +1,14 @@
 namespace PelraRio.Common.Enums
 {
     /// <summary>
-    /// What a refund request refunds: every payment of an order or an invoice, or one payment.
+    /// What a refund request's EntityId names: an invoice or an order whose payments are refunded,
+    /// or a single payment. INVOICE is another name for Invoice.
     /// </summary>
     public enum RefundPaymentEntity
     {
-        Order = 1,
-        Invoice = 2,
-        INVOICE = Invoice,
-        Payment = 3
+        Invoice,
+        Order,
+        Payment,
+        INVOICE = Invoice
     }
 }
