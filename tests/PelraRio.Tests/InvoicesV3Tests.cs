@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using Newtonsoft.Json.Linq;
 using PelraRio.SQL;
 using PelraRio.SQL.Databases.WeighingSystem;
+using PelraRio.SQL.Databases.iW8SettingsSecurity;
 
 namespace PelraRio.Tests;
 
@@ -143,5 +144,23 @@ public class InvoicesV3Tests : IClassFixture<QuotesApp>
         }
         await Json(await admin.GetAsync($"/api/telretia/v3/999/Invoices/SupportCheck"), NotFound);
         await Json(await _app.CreateClient().GetAsync(Url), Unauthorized);
+    }
+
+    [Fact]
+    public async Task The_invoice_list_refuses_a_role_without_read_on_invoices()
+    {
+        using (var ctx = ContextBuilder.CreateIW8Context())
+        {
+            var user = new IW8Users { Email = "noread@yard.test", Password = "pw", RecordCreated = DateTime.UtcNow };
+            ctx.IW8Users.Add(user);
+            ctx.SaveChanges();
+            ctx.IW8UserLocations.Add(new IW8UserLocations { UserId = user.Id, LocationId = 1, RecordCreated = DateTime.UtcNow,
+                AccountPermissions = "{\"PermissionName\":\"No reading\",\"DefaultPermission\":11}" });
+            ctx.SaveChanges();
+        }
+        var client = _app.CreateClient();
+        var session = await Json(await client.PostAsJsonAsync("/api/telretia/v2/Session", new { Username = "noread@yard.test", Password = "pw" }), Created);
+        client.DefaultRequestHeaders.Add("Authorization", $"Bearer {session["sessionKey"]}");
+        await Json(await client.GetAsync(Url), Forbidden);
     }
 }
