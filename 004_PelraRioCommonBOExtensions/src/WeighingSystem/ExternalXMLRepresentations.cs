@@ -4,6 +4,7 @@ using PelraRio.NotEntities.Scaleit;
 using PelraRio.SQL.Databases.WeighingSystem;
 using System;
 using System.Linq;
+using System.Linq.Expressions;
 
 namespace PelraRio.Common.BOExtensions
 {
@@ -40,14 +41,7 @@ namespace PelraRio.Common.BOExtensions
         /// </summary>
         public static PagedApiResponse<RecordPayload<IncomingSiteApproved>> GetIncomingSiteApproved(GraphArgs graphArgs, WeighingSystemContext ctx)
         {
-            return Lines(ctx).Where(p => p.Order.FinishedDateTime != null && p.Order.Direction == true)
-                .Select(p => new IncomingSiteApproved
-                {
-                    Id = p.Order.Id, DepRunningNo = p.Order.DepRunningNo, VehicleRegNo = p.Order.VehicleRegNo, ClientName = p.Order.ClientName, SupplierName = p.Order.SupplierName,
-                    ProductName = p.Line.ProductName, FinishedDateTime = p.Order.FinishedDateTime, S1Weight = p.Line.S1Weight, ManualS1 = p.Line.ManualS1,
-                    S2Weight = p.Line.S2Weight, ManualS2 = p.Line.ManualS2, NetWeight = NetWeight(p.Line)
-                })
-                .ToSeekable2(null, graphArgs?.QueryData, ctx, null, reverseOrder: true);
+            return LineReport<IncomingSiteApproved>(graphArgs, ctx, p => p.Order.FinishedDateTime != null && p.Order.Direction == true);
         }
 
         /// <summary>
@@ -55,14 +49,7 @@ namespace PelraRio.Common.BOExtensions
         /// </summary>
         public static PagedApiResponse<RecordPayload<OutgoingSiteApproved>> OutGoingSiteApproved(GraphArgs graphArgs, WeighingSystemContext ctx)
         {
-            return Lines(ctx).Where(p => p.Order.FinishedDateTime != null && p.Order.Direction != true)
-                .Select(p => new OutgoingSiteApproved
-                {
-                    Id = p.Order.Id, DepRunningNo = p.Order.DepRunningNo, VehicleRegNo = p.Order.VehicleRegNo, ClientName = p.Order.ClientName, SupplierName = p.Order.SupplierName,
-                    ProductName = p.Line.ProductName, FinishedDateTime = p.Order.FinishedDateTime, S1Weight = p.Line.S1Weight, ManualS1 = p.Line.ManualS1,
-                    S2Weight = p.Line.S2Weight, ManualS2 = p.Line.ManualS2, NetWeight = NetWeight(p.Line)
-                })
-                .ToSeekable2(null, graphArgs?.QueryData, ctx, null, reverseOrder: true);
+            return LineReport<OutgoingSiteApproved>(graphArgs, ctx, p => p.Order.FinishedDateTime != null && p.Order.Direction != true);
         }
 
         /// <summary>
@@ -70,14 +57,7 @@ namespace PelraRio.Common.BOExtensions
         /// </summary>
         public static PagedApiResponse<RecordPayload<ManualWeightReport>> ManualWeightReport(GraphArgs graphArgs, WeighingSystemContext ctx)
         {
-            return Lines(ctx).Where(p => p.Line.ManualS1 == true || p.Line.ManualS2 == true)
-                .Select(p => new ManualWeightReport
-                {
-                    Id = p.Order.Id, DepRunningNo = p.Order.DepRunningNo, VehicleRegNo = p.Order.VehicleRegNo, ClientName = p.Order.ClientName, SupplierName = p.Order.SupplierName,
-                    ProductName = p.Line.ProductName, FinishedDateTime = p.Order.FinishedDateTime, S1Weight = p.Line.S1Weight, ManualS1 = p.Line.ManualS1,
-                    S2Weight = p.Line.S2Weight, ManualS2 = p.Line.ManualS2, NetWeight = NetWeight(p.Line)
-                })
-                .ToSeekable2(null, graphArgs?.QueryData, ctx, null, reverseOrder: true);
+            return LineReport<ManualWeightReport>(graphArgs, ctx, p => p.Line.ManualS1 == true || p.Line.ManualS2 == true);
         }
 
         /// <summary>
@@ -85,8 +65,17 @@ namespace PelraRio.Common.BOExtensions
         /// </summary>
         public static PagedApiResponse<RecordPayload<DuplicationWeighingReport>> DuplicationWeighing(GraphArgs graphArgs, WeighingSystemContext ctx)
         {
-            return Lines(ctx).Where(p => p.Line.DuplicateBarCode == true)
-                .Select(p => new DuplicationWeighingReport
+            return LineReport<DuplicationWeighingReport>(graphArgs, ctx, p => p.Line.DuplicateBarCode == true);
+        }
+
+        /// <summary>
+        /// One page of the ticket lines the filter keeps, as rows of the report type.
+        /// </summary>
+        private static PagedApiResponse<RecordPayload<T>> LineReport<T>(GraphArgs graphArgs, WeighingSystemContext ctx, Expression<Func<TicketLine, bool>> filter)
+            where T : TicketLineReport, new()
+        {
+            return Lines(ctx).Where(filter)
+                .Select(p => new T
                 {
                     Id = p.Order.Id, DepRunningNo = p.Order.DepRunningNo, VehicleRegNo = p.Order.VehicleRegNo, ClientName = p.Order.ClientName, SupplierName = p.Order.SupplierName,
                     ProductName = p.Line.ProductName, FinishedDateTime = p.Order.FinishedDateTime, S1Weight = p.Line.S1Weight, ManualS1 = p.Line.ManualS1,

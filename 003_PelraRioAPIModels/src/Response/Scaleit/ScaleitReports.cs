@@ -25,9 +25,9 @@ namespace PelraRio.NotEntities.Scaleit
     }
 
     /// <summary>
-    /// One line of a finished ticket weighed in (Orders.Direction set).
+    /// One ticket line, as the site reports below list it.
     /// </summary>
-    public class IncomingSiteApproved
+    public class TicketLineReport
     {
         public int Id { get; set; }
         public int? DepRunningNo { get; set; }
@@ -41,62 +41,33 @@ namespace PelraRio.NotEntities.Scaleit
         public decimal? S2Weight { get; set; }
         public bool? ManualS2 { get; set; }
         public decimal NetWeight { get; set; }
+    }
+
+    /// <summary>
+    /// One line of a finished ticket weighed in (Orders.Direction set).
+    /// </summary>
+    public class IncomingSiteApproved : TicketLineReport
+    {
     }
 
     /// <summary>
     /// One line of a finished ticket weighed out (Orders.Direction not set).
     /// </summary>
-    public class OutgoingSiteApproved
+    public class OutgoingSiteApproved : TicketLineReport
     {
-        public int Id { get; set; }
-        public int? DepRunningNo { get; set; }
-        public string VehicleRegNo { get; set; }
-        public string ClientName { get; set; }
-        public string SupplierName { get; set; }
-        public string ProductName { get; set; }
-        public DateTime? FinishedDateTime { get; set; }
-        public decimal? S1Weight { get; set; }
-        public bool? ManualS1 { get; set; }
-        public decimal? S2Weight { get; set; }
-        public bool? ManualS2 { get; set; }
-        public decimal NetWeight { get; set; }
     }
 
     /// <summary>
     /// One ticket line with a weight keyed in by hand (ManualS1 or ManualS2).
     /// </summary>
-    public class ManualWeightReport
+    public class ManualWeightReport : TicketLineReport
     {
-        public int Id { get; set; }
-        public int? DepRunningNo { get; set; }
-        public string VehicleRegNo { get; set; }
-        public string ClientName { get; set; }
-        public string SupplierName { get; set; }
-        public string ProductName { get; set; }
-        public DateTime? FinishedDateTime { get; set; }
-        public decimal? S1Weight { get; set; }
-        public bool? ManualS1 { get; set; }
-        public decimal? S2Weight { get; set; }
-        public bool? ManualS2 { get; set; }
-        public decimal NetWeight { get; set; }
     }
 
     /// <summary>
     /// One ticket line the weighing system marked as a duplicate (DuplicateBarCode).
     /// </summary>
-    public class DuplicationWeighingReport
+    public class DuplicationWeighingReport : TicketLineReport
     {
-        public int Id { get; set; }
-        public int? DepRunningNo { get; set; }
-        public string VehicleRegNo { get; set; }
-        public string ClientName { get; set; }
-        public string SupplierName { get; set; }
-        public string ProductName { get; set; }
-        public DateTime? FinishedDateTime { get; set; }
-        public decimal? S1Weight { get; set; }
-        public bool? ManualS1 { get; set; }
-        public decimal? S2Weight { get; set; }
-        public bool? ManualS2 { get; set; }
-        public decimal NetWeight { get; set; }
     }
 }
