@@ -8,6 +8,8 @@ using Newtonsoft.Json.Linq;
 using PelraRio.SQL;
 using PelraRio.SQL.Databases.WeighingSystem;
 
+using static PelraRio.Tests.PelraRioApp;
+
 namespace PelraRio.Tests;
 
 /// <summary>The program with the SendGrid stand-in started in-process; its mails land in Mails.</summary>
@@ -41,21 +43,6 @@ public class ExternalOrdersTests : IClassFixture<QuotesApp>
     private readonly QuotesApp _app;
 
     public ExternalOrdersTests(QuotesApp app) => _app = app;
-
-    private static async Task<JToken> Json(HttpResponseMessage response, HttpStatusCode status)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == status, $"{response.StatusCode}: {body}");
-        return body.Length == 0 ? JValue.CreateNull() : JToken.Parse(body);
-    }
-
-    private static T Yard<T>(Func<WeighingSystemContext, T> work)
-    {
-        using var ctx = ContextBuilder.CreateW8Context(1);
-        var result = work(ctx);
-        ctx.SaveChanges();
-        return result;
-    }
 
     private static async Task<JToken> Get(HttpClient client, string url) => await Json(await client.GetAsync(url), OK);
 

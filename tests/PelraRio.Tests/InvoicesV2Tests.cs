@@ -6,6 +6,8 @@ using PelraRio.Security.WeighingSystem;
 using PelraRio.SQL;
 using PelraRio.SQL.Databases.WeighingSystem;
 
+using static PelraRio.Tests.PelraRioApp;
+
 namespace PelraRio.Tests;
 
 /// <summary>v2 invoices: search, get, create from finished tickets, patch, delete, order searches and groups, support check, pay token.</summary>
@@ -18,21 +20,6 @@ public class InvoicesV2Tests : IClassFixture<QuotesApp>
     private readonly QuotesApp _app;
 
     public InvoicesV2Tests(QuotesApp app) => _app = app;
-
-    private static async Task<JToken> Json(HttpResponseMessage response, HttpStatusCode status)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == status, $"{response.StatusCode}: {body}");
-        return body.Length == 0 ? JValue.CreateNull() : JToken.Parse(body);
-    }
-
-    private static T Yard<T>(Func<WeighingSystemContext, T> work)
-    {
-        using var ctx = ContextBuilder.CreateW8Context(1);
-        var result = work(ctx);
-        ctx.SaveChanges();
-        return result;
-    }
 
     private static int Client(string name) => Yard(ctx => ctx.Clients.Add(new Clients { Name = name, RefNo = 200 + ctx.Clients.Count(), CompanyId = 1,
         ClientGroupId = ctx.ClientGroups.First().Id, RecordCreated = Day, RecordEdited = Day, RecordDeleted = false }).Entity).Id;

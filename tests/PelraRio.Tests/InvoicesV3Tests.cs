@@ -6,6 +6,8 @@ using PelraRio.SQL;
 using PelraRio.SQL.Databases.WeighingSystem;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 
+using static PelraRio.Tests.PelraRioApp;
+
 namespace PelraRio.Tests;
 
 /// <summary>v3 invoices: list, get, create, patch, delete with refunds, order searches, next number, support check, invoice payments.</summary>
@@ -18,21 +20,6 @@ public class InvoicesV3Tests : IClassFixture<QuotesApp>
     private readonly QuotesApp _app;
 
     public InvoicesV3Tests(QuotesApp app) => _app = app;
-
-    private static async Task<JToken> Json(HttpResponseMessage response, HttpStatusCode status)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == status, $"{response.StatusCode}: {body}");
-        return body.Length == 0 ? JValue.CreateNull() : JToken.Parse(body);
-    }
-
-    private static T Yard<T>(Func<WeighingSystemContext, T> work)
-    {
-        using var ctx = ContextBuilder.CreateW8Context(1);
-        var result = work(ctx);
-        ctx.SaveChanges();
-        return result;
-    }
 
     private static int Client(string name) => Yard(ctx => ctx.Clients.Add(new Clients { Name = name, RefNo = 300 + ctx.Clients.Count(), CompanyId = 1,
         ClientGroupId = ctx.ClientGroups.First().Id, RecordCreated = Day, RecordEdited = Day, RecordDeleted = false }).Entity).Id;

@@ -6,6 +6,8 @@ using PelraRio.SQL;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using PelraRio.SQL.Databases.WeighingSystem;
 
+using static PelraRio.Tests.PelraRioApp;
+
 namespace PelraRio.Tests;
 
 /// <summary>v2 and v3 payments: record against invoices, orders and client balances, list, get, refund, processing fee, demo mode.</summary>
@@ -18,21 +20,6 @@ public class PaymentsTests : IClassFixture<PelraRioApp>
     private readonly PelraRioApp _app;
 
     public PaymentsTests(PelraRioApp app) => _app = app;
-
-    private static async Task<JToken> Json(HttpResponseMessage response, HttpStatusCode status)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == status, $"{response.StatusCode}: {body}");
-        return JToken.Parse(body);
-    }
-
-    private static T Yard<T>(Func<WeighingSystemContext, T> work)
-    {
-        using var ctx = ContextBuilder.CreateW8Context(1);
-        var result = work(ctx);
-        ctx.SaveChanges();
-        return result;
-    }
 
     private static int Client(decimal balance = 0) => Yard(ctx => ctx.Clients.Add(new Clients { Name = $"Payer {++_no}", RefNo = _no, CompanyId = 1, Balance = balance,
         ClientGroupId = ctx.ClientGroups.First().Id, RecordCreated = Day, RecordEdited = Day, RecordDeleted = false }).Entity).Id;

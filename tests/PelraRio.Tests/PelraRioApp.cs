@@ -5,7 +5,9 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Newtonsoft.Json.Linq;
+using System.Net;
 using PelraRio.SQL;
+using PelraRio.SQL.Databases.WeighingSystem;
 
 // DBAccess keeps the settings connection string in a static field: one program at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -59,4 +61,21 @@ public class PelraRioApp : WebApplicationFactory<Program>
 
     public static async Task<JToken> ReadAsync(HttpResponseMessage response)
         => JToken.Parse(await response.Content.ReadAsStringAsync());
+
+    /// <summary>Asserts the status (the body tells why when it differs) and returns the JSON body, null when empty.</summary>
+    public static async Task<JToken> Json(HttpResponseMessage response, HttpStatusCode status)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == status, $"{response.StatusCode}: {body}");
+        return body.Length == 0 ? JValue.CreateNull() : JToken.Parse(body);
+    }
+
+    /// <summary>Works on yard 1's database and saves what the work changed.</summary>
+    public static T Yard<T>(Func<WeighingSystemContext, T> work)
+    {
+        using var ctx = ContextBuilder.CreateW8Context(1);
+        var result = work(ctx);
+        ctx.SaveChanges();
+        return result;
+    }
 }

@@ -6,6 +6,8 @@ using PelraRio.SQL;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using PelraRio.SQL.Databases.WeighingSystem;
 
+using static PelraRio.Tests.PelraRioApp;
+
 namespace PelraRio.Tests;
 
 /// <summary>v2 projects (types, restrictions, cards), departments with the processing-fee calculator, vehicles and groups.</summary>
@@ -15,21 +17,6 @@ public class ProjectsDepartmentsVehiclesTests : IClassFixture<PelraRioApp>
     private readonly PelraRioApp _app;
 
     public ProjectsDepartmentsVehiclesTests(PelraRioApp app) => _app = app;
-
-    private static async Task<JToken> Json(HttpResponseMessage response, HttpStatusCode status)
-    {
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == status, $"{response.StatusCode}: {body}");
-        return body.Length == 0 ? JValue.CreateNull() : JToken.Parse(body);
-    }
-
-    private static T Yard<T>(Func<WeighingSystemContext, T> work)
-    {
-        using var ctx = ContextBuilder.CreateW8Context(1);
-        var result = work(ctx);
-        ctx.SaveChanges();
-        return result;
-    }
 
     private static async Task<JToken> Get(HttpClient client, string url) => await Json(await client.GetAsync(url), OK);
 
