@@ -21,12 +21,12 @@ public class ExportsTests : IClassFixture<PelraRioApp>
         var now = DateTime.UtcNow;
         var group = ctx.ClientGroups.FirstOrDefault() ?? new ClientGroups { RefNo = 1, Name = "Group", CompanyId = 1, RecordCreated = now, RecordEdited = now };
         var client = new Clients { RefNo = 100 + ctx.Clients.Count(), Name = clientName, CompanyId = 1, ClientGroup = group, Exportable = exportable, RecordCreated = now, RecordEdited = now };
-        var product = ctx.Products.FirstOrDefault() ?? new Products { RefNo = 1, Name = "Gravel", CompanyId = 1, UnitId = 1, Exportable = true, RecordCreated = now, RecordEdited = now };
+        var product = ctx.Products.FirstOrDefault() ?? new Products { RefNo = 1, Name = "Gravel", CompanyId = 1, UnitId = 2, Exportable = true, RecordCreated = now, RecordEdited = now };
         var orders = lines.Select(line => new Orders
         {
             DepartmentId = 1, Status = 2, Client = client, ClientName = clientName, VehicleRegNo = "AB123", DeliveryDate = day, S1DateTime = day,
             RecordCreated = now, RecordEdited = now, RecordDeleted = false,
-            OrderLines = new List<OrderLines> { new() { Product = product, ProductName = product.Name, UnitId = 1, S1Weight = line.s1, S2Weight = line.s2,
+            OrderLines = new List<OrderLines> { new() { Product = product, ProductName = product.Name, UnitId = 2, S1Weight = line.s1, S2Weight = line.s2,
                 ProductUnitPrice = line.price, BaseAmount = Math.Abs(line.s2 - line.s1) * line.price, Vatpercent = 10 } }
         }).ToList();
         ctx.Orders.AddRange(orders);

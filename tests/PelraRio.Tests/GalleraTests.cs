@@ -38,7 +38,7 @@ public class GalleraTests : IClassFixture<PelraRioApp>
         var fleet = new VehicleGroups { RefNo = 1, Name = "Fleet", CompanyId = 1, RecordCreated = now, RecordEdited = now };
         var names = new[] { "Alpha", "Beta", "Gamma" };
         var clients = names.Select((n, i) => new Clients { RefNo = i + 1, Name = $"Client {n}", CompanyId = 1, ClientGroup = group, RecordCreated = now.AddDays(i - 10), RecordEdited = now, RecordDeleted = false }).ToArray();
-        var products = names.Append("Ticket").Select((n, i) => new Products { RefNo = i + 1, Name = $"Product {n}", CompanyId = 1, UnitId = 1, RecordCreated = now.AddDays(i - 10), RecordEdited = now, RecordDeleted = false }).ToArray();
+        var products = names.Append("Ticket").Select((n, i) => new Products { RefNo = i + 1, Name = $"Product {n}", CompanyId = 1, UnitId = 2, RecordCreated = now.AddDays(i - 10), RecordEdited = now, RecordDeleted = false }).ToArray();
         var projects = names.Select((n, i) => new Projects { RefNo = i + 1, Name = $"Project {n}", Client = clients[i], RecordCreated = now.AddDays(i - 10), RecordEdited = now, RecordDeleted = false }).ToArray();
         var vehicles = names.Select((n, i) => new Vehicles { RefNo = i + 1, RegNo = $"GA0{i + 1}", Name = $"Lorry {n}", CompanyId = 1, VehicleGroup = fleet, RecordCreated = now.AddDays(i - 10), RecordEdited = now, RecordDeleted = false }).ToArray();
         vehicles[0].Owner = clients[0];
@@ -99,7 +99,7 @@ public class GalleraTests : IClassFixture<PelraRioApp>
         Assert.Equal(new[] { "Project Alpha" }, Names(await ListAsync("projects/1?regno=GA01")));
         Assert.Equal(NotFound, (await _app.CreateClient().GetAsync($"{Api}/projects/1?regno=GA02")).StatusCode);
         var vehicle = (await ListAsync("vehicles/1?regno=GA03"))[0]!;
-        Assert.Equal((9000m, "1"), ((decimal)vehicle["tareWeight"]!, vehicle["unitID"]!.ToString()));
+        Assert.Equal((9000m, "2"), ((decimal)vehicle["tareWeight"]!, vehicle["unitID"]!.ToString()));
     }
 
     [Fact]
@@ -111,7 +111,7 @@ public class GalleraTests : IClassFixture<PelraRioApp>
         Assert.Equal(NotFound, (await _app.CreateClient().GetAsync($"{Api}/orders/1?regno=NONE")).StatusCode);
     }
 
-    private static object Line(int id, decimal s1, decimal s2, int unit = 2) => new { Id = id, ProductId = _product, UnitId = unit, S1Weight = s1, S2Weight = s2 };
+    private static object Line(int id, decimal s1, decimal s2, int unit = 1) => new { Id = id, ProductId = _product, UnitId = unit, S1Weight = s1, S2Weight = s2 };
 
     [Fact]
     public async Task Tickets_are_made_and_updated_in_the_yards_unit_and_read_back()
@@ -125,9 +125,9 @@ public class GalleraTests : IClassFixture<PelraRioApp>
             externalOrder = order.Id;
         }
         var client = _app.CreateClient();
-        // Weighed in tonnes (unit 2), kept in the yard's kilograms (AppDBUnit 1).
+        // Weighed in tonnes (unit 1), kept in the yard's kilograms (AppDBUnit 2).
         var post = await client.PostAsJsonAsync($"{Api}/tickets/1", new { ClientId = _client, VehicleRegNo = "GT01", Status = 1, S1DateTime = DateTime.Now,
-            OrderLines = new[] { Line(0, 2.5m, 1m), Line(0, 700m, 300m, unit: 1) } });
+            OrderLines = new[] { Line(0, 2.5m, 1m), Line(0, 700m, 300m, unit: 2) } });
         Assert.Equal(Created, post.StatusCode);
         Assert.EndsWith($"{Api}/tickets/1", post.Headers.Location!.ToString());
         var created = (JArray)(await PelraRioApp.ReadAsync(post))["query"]!;

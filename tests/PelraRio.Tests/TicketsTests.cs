@@ -28,8 +28,8 @@ public class TicketsTests : IClassFixture<PelraRioApp>
         var refNo = ++_refNo;
         Products Product(string name, int unitId, decimal price) => new() { RefNo = refNo, Name = $"{name} {refNo}", CompanyId = 1, UnitId = unitId, UnitPrice = price,
             CalcFormulaId = 0, ProductGroupId = 1, RecordCreated = now, RecordEdited = now, RecordDeleted = false };
-        var perTonne = Product("t", 2, 40);
-        var perKg = Product("kg", 1, 0.02m);
+        var perTonne = Product("t", 1, 40);
+        var perKg = Product("kg", 2, 0.02m);
         var list = new PriceLists { RefNo = refNo, Name = $"List {refNo}", CompanyId = 1, RecordCreated = now, RecordEdited = now, RecordDeleted = false };
         list.PriceListDetails.Add(new PriceListDetails { Product = perTonne, Value = 50, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
         var client = new Clients { RefNo = refNo, Name = $"Client {refNo}", CompanyId = 1, PriceList = list, ClientGroupId = 1, RecordCreated = now, RecordEdited = now, RecordDeleted = false };
@@ -126,7 +126,6 @@ public class TicketsTests : IClassFixture<PelraRioApp>
         {
             var now = DateTime.UtcNow;
             // Without a known scale the weights are in pounds, unit 8 of the weighing system.
-            if (ctx.Units.Find(8) == null) ctx.Units.Add(new Units { Id = 8, Name = "Pound", Symbol = "lb", Factor = 1, BaseFactor = 0.45359237m, Category = 0, RecordCreated = now, RecordEdited = now });
             ctx.Vehicles.Add(new Vehicles { RefNo = rows.client, RegNo = regNo, CompanyId = 1, VehicleGroupId = 1, RecordCreated = now, RecordEdited = now, RecordDeleted = false });
             ctx.PriceLists.Find(rows.list)!.PriceStructure = "4";
             ctx.SaveChanges();
@@ -182,7 +181,7 @@ public class TicketsTests : IClassFixture<PelraRioApp>
             ctx.Departments.Find(1)!.PriceList = list;
             ctx.Products.Find(rows.perKg)!.ProductGroupId = null;
             // A surcharge product: a percentage (2) of the ticket's own-goods lines.
-            ctx.Products.Add(surcharge = new Products { RefNo = rows.list, Name = "Surcharge", Category = 1, CalcFormulaId = 9, UnitPrice = 2, CompanyId = 1, UnitId = 1,
+            ctx.Products.Add(surcharge = new Products { RefNo = rows.list, Name = "Surcharge", Category = 1, CalcFormulaId = 9, UnitPrice = 2, CompanyId = 1, UnitId = 2,
                 RecordCreated = now, RecordEdited = now, RecordDeleted = false });
             ctx.SaveChanges();
         }

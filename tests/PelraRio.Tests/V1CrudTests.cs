@@ -69,13 +69,13 @@ public class V1CrudTests : IClassFixture<PelraRioApp>
         var admin = await _app.LoginAsync();
         // A yard without products has no highest number: the code's own error.
         await Json(admin.GetAsync($"{Products}/nextrefno"), BadRequest);
-        var a = (int)(await Post(admin, Products, new { Name = "Gravel", RefNo = 300, UnitId = 1 }))["id"]!;
+        var a = (int)(await Post(admin, Products, new { Name = "Gravel", RefNo = 300, UnitId = 2 }))["id"]!;
         Assert.Equal(301, await NextRefNo(admin, Products));
         var b = await Post(admin, Products, new { Name = "Sand", UnitId = 1 });
         Assert.Equal(301, (int)b["refNo"]!);
         Assert.Equal("Kilogram", (await Json(admin.GetAsync($"{Products}?productid={a}"), OK))[0]!["unitName"]!.ToString());
 
-        await Json(Send(admin, HttpMethod.Put, Products, new { Id = a, Name = "Gravel 2", RefNo = 300, UnitId = 1 }), Created);
+        await Json(Send(admin, HttpMethod.Put, Products, new { Id = a, Name = "Gravel 2", RefNo = 300, UnitId = 2 }), Created);
         await Json(Send(admin, HttpMethod.Delete, Products, new { Id = (int)b["id"]! }), OK);
         var list = await Json(admin.GetAsync(Products), OK);
         Assert.Equal(new[] { a }, Ids(list));

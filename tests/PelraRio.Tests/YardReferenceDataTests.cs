@@ -25,7 +25,7 @@ public class YardReferenceDataTests : IClassFixture<PelraRioApp>
 
     private async Task<int> PostProductAsync(HttpClient client, int refNo, string name)
     {
-        var response = await client.PostAsJsonAsync($"{Yard}/Products", new { RefNo = refNo, Name = name, UnitId = 1, UnitPrice = 5 });
+        var response = await client.PostAsJsonAsync($"{Yard}/Products", new { RefNo = refNo, Name = name, UnitId = 2, UnitPrice = 5 });
         Assert.Equal(HttpStatusCode.Created, response.StatusCode);
         return (int)(await PelraRioApp.ReadAsync(response))["id"]!;
     }
@@ -35,10 +35,10 @@ public class YardReferenceDataTests : IClassFixture<PelraRioApp>
     {
         var client = await _app.LoginAsync();
         var page2 = await GetAsync(client, $"{Yard}/Units?page=2&pageSize=1");
-        Assert.Equal(2, (int)page2["metaData"]!["totalResults"]!);
+        Assert.Equal(8, (int)page2["metaData"]!["totalResults"]!);
         Assert.Equal(1, (int)page2["metaData"]!["recordsReturned"]!);
-        Assert.Equal("Tonne", page2["results"]![0]!["name"]!.ToString());
-        Assert.Equal("kg", (await GetAsync(client, $"{Yard}/Units/1"))["symbol"]!.ToString());
+        Assert.Equal("Kilogram", page2["results"]![0]!["name"]!.ToString());
+        Assert.Equal("lb", (await GetAsync(client, $"{Yard}/Units/8"))["symbol"]!.ToString());
 
         Assert.Equal("General", (await GetAsync(client, $"{Yard}/Products/Groups"))["results"]![0]!["name"]!.ToString());
         Assert.Equal(1, (int)(await GetAsync(client, $"{Yard}/Products/Groups/1"))["refNo"]!);
@@ -59,9 +59,9 @@ public class YardReferenceDataTests : IClassFixture<PelraRioApp>
         Assert.Equal(1, (int)product["productGroupId"]!);
         Assert.True((DateTime)product["recordCreated"]! > DateTime.UtcNow.AddMinutes(-5));
 
-        var put = await client.PutAsJsonAsync($"{Yard}/Products/{id}", new { RefNo = 100, Name = "Gravel 20mm", UnitId = 2, UnitPrice = 7 });
+        var put = await client.PutAsJsonAsync($"{Yard}/Products/{id}", new { RefNo = 100, Name = "Gravel 20mm", UnitId = 1, UnitPrice = 7 });
         Assert.Equal(HttpStatusCode.OK, put.StatusCode);
-        Assert.Equal(2, (int)(await PelraRioApp.ReadAsync(put))["unitId"]!);
+        Assert.Equal(1, (int)(await PelraRioApp.ReadAsync(put))["unitId"]!);
 
         var patch = await client.PatchAsync($"{Yard}/Products/{id}",
             new StringContent("[{\"op\":\"replace\",\"path\":\"/Name\",\"value\":\"Sand\"}]", Encoding.UTF8, "application/json-patch+json"));
