@@ -113,22 +113,52 @@ public class APITokensTests : IClassFixture<PelraRioApp>
         Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"{locations}/{yards[1]}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"{locations}/{yards[1]}/Permissions")).StatusCode);
         Assert.Equal(yards[0], (int)Assert.Single((await PelraRioApp.ReadAsync(await admin.GetAsync(locations)))["results"]!)["id"]!);
+
+        // A yard granted without a role reads the default role.
+        Assert.Equal(HttpStatusCode.Created, (await admin.PostAsJsonAsync(locations, new { IW8LocationID = yards[2] })).StatusCode);
+        Assert.Equal(15, (int)(await PelraRioApp.ReadAsync(await admin.GetAsync($"{locations}/{yards[2]}/Permissions")))["defaultPermission"]!);
+    }
+
+    [Fact]
+    public async Task A_reader_of_the_company_does_not_change_a_token_s_yards()
+    {
+        var admin = await _app.LoginAsync();
+        var (company, yards) = NewCompany("Token Chalk", 2);
+        var token = await IssueAsync(admin, company, new object[] { new { IW8LocationID = yards[0], AccountPermissions = Role(4) } });
+        var locations = $"/api/telretia/v2/IW8Companies/{company}/APITokens/{token}/Locations";
+        using (var ctx = ContextBuilder.CreateIW8Context())
+        {
+            ctx.IW8Users.Add(new IW8Users
+            {
+                Email = "reader@chalk.test", Password = "pw", IW8Permissions = "{\"PermissionName\":\"Reader\",\"DefaultPermission\":4}", RecordCreated = DateTime.UtcNow,
+                UserSettings = new List<IW8UserSettings> { new() { RecordCreated = DateTime.UtcNow } },
+                Locations = new List<IW8UserLocations> { new() { LocationId = yards[0], RecordCreated = DateTime.UtcNow } },
+            });
+            ctx.SaveChanges();
+        }
+        var reader = await _app.LoginAsync("reader@chalk.test", "pw");
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await reader.PostAsJsonAsync(locations, new { IW8LocationID = yards[1], AccountPermissions = Role(15) })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await reader.PutAsJsonAsync($"{locations}/{yards[0]}", new { AccountPermissions = Role(15) })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await reader.DeleteAsync($"{locations}/{yards[0]}")).StatusCode);
     }
 
     [Fact]
     public async Task A_token_reaches_its_granted_yards_with_their_role_and_no_other_yard()
     {
         var admin = await _app.LoginAsync();
-        var (company, yards) = NewCompany("Token Gravel", 3);
+        var (company, yards) = NewCompany("Token Gravel", 4);
         var token = await IssueAsync(admin, company, new object[]
         {
             new { IW8LocationID = yards[0], AccountPermissions = Role(4) },
             new { IW8LocationID = yards[1], AccountPermissions = Role(2) },
+            new { IW8LocationID = yards[3] },
         });
 
         Assert.Equal(HttpStatusCode.OK, await CallYardAsync(token, yards[0]));
         Assert.Equal(HttpStatusCode.Forbidden, await CallYardAsync(token, yards[1]));
         Assert.Equal(HttpStatusCode.Forbidden, await CallYardAsync(token, yards[2]));
+        Assert.Equal(HttpStatusCode.OK, await CallYardAsync(token, yards[3]));
         Assert.Equal(HttpStatusCode.Forbidden, await CallYardAsync(token, 1));
         Assert.Equal(HttpStatusCode.Unauthorized, await CallYardAsync(Guid.NewGuid().ToString(), yards[0]));
 

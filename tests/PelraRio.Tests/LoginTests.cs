@@ -25,6 +25,14 @@ public class LoginTests : IClassFixture<PelraRioApp>
         var client = await _app.LoginAsync();
         var verify = await PelraRioApp.ReadAsync(await client.GetAsync("/api/telretia/v2/Session/Verify"));
         Assert.Equal(PelraRioApp.Admin, verify["account"]!["email"]!.ToString());
+
+        // An API token verifies too.
+        var issued = await client.PostAsJsonAsync("/api/telretia/v2/IW8Companies/1/APITokens", new { Name = "Verify", IW8Locations = new[] { new { IW8LocationID = 1 } } });
+        var token = (await PelraRioApp.ReadAsync(issued))["token"]!.ToString();
+        var tokenClient = _app.CreateClient();
+        tokenClient.DefaultRequestHeaders.Add("X-API-TOKEN", token);
+        var tokenVerify = await PelraRioApp.Json(await tokenClient.GetAsync("/api/telretia/v2/Session/Verify"), HttpStatusCode.OK);
+        Assert.Equal(token, tokenVerify["sessionKey"]!.ToString());
     }
 
     [Fact]

@@ -5,11 +5,11 @@ namespace PelraRio.Common.Extensions
     public static class ObjectExtensions
     {
         /// <summary>
-        /// Serializes the object to JSON with Newtonsoft's default settings.
+        /// Serializes the object to JSON with Newtonsoft's default settings; null stays null.
         /// </summary>
         public static string ToJSON(this object self)
         {
-            return JsonConvert.SerializeObject(self);
+            return self == null ? null : JsonConvert.SerializeObject(self);
         }
     }
 }

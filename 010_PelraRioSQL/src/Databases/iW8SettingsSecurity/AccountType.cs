@@ -22,6 +22,7 @@ namespace PelraRio.SQL.Databases.iW8SettingsSecurity
         APIToken = 3,
         API = 3,
         ixdeRo_API = 3,
+        MobileTokenUser = 3,
 
         Application = 4,
 
@@ -35,8 +36,6 @@ namespace PelraRio.SQL.Databases.iW8SettingsSecurity
         PortalAccount = 6,
         customer = 6,
 
-        TelretiaEmployee = 7,
-
-        MobileTokenUser = 8
+        TelretiaEmployee = 7
     }
 }

@@ -160,8 +160,8 @@ namespace PelraRio.Controllers.Telretia.v2
                 throw new InsufficientPermissionsException();
 
             // Company access alone is enough to read, but changing a token's locations also
-            // requires an administrative account type.
-            if (auth.AuthedAccount.AccountType != AccountType.IW8Admin)
+            // requires a user session with administrative rights.
+            if (!auth.IsIW8Administrator || auth.AuthedAccount.AccountType != AccountType.IW8Admin)
                 throw new InsufficientPermissionsException("Request must be completed using a user session with ixdeRo Administrative privileges");
 
 
@@ -206,7 +206,7 @@ namespace PelraRio.Controllers.Telretia.v2
             if (!auth.HasCompanyAccess(companyId))
                 throw new InsufficientPermissionsException();
 
-            if (auth.AuthedAccount.AccountType != AccountType.IW8Admin)
+            if (!auth.IsIW8Administrator || auth.AuthedAccount.AccountType != AccountType.IW8Admin)
                 throw new InsufficientPermissionsException("Request must be completed using a user session with ixdeRo Administrative privileges");
 
             var dbToken = await _ixdero.DbContext.IW8APITokens
@@ -251,7 +251,7 @@ namespace PelraRio.Controllers.Telretia.v2
             if (!auth.HasCompanyAccess(companyId))
                 throw new InsufficientPermissionsException();
 
-            if (auth.AuthedAccount.AccountType != AccountType.IW8Admin)
+            if (!auth.IsIW8Administrator || auth.AuthedAccount.AccountType != AccountType.IW8Admin)
                 throw new InsufficientPermissionsException("Request must be completed using a user session with ixdeRo Administrative privileges");
 
 
