@@ -38,13 +38,6 @@ public class InvoicesV2Tests : IClassFixture<QuotesApp>
 
     private static async Task<JArray> Create(HttpClient client, object request) => (JArray)(await Json(await client.PostAsJsonAsync(Url, request), Created))["results"]!;
 
-    private static void Setting(string name, string value) => Yard(ctx =>
-    {
-        var row = ctx.AppSettings.FirstOrDefault(s => s.Name == name && s.DepartmentId == 1)
-                  ?? ctx.AppSettings.Add(new AppSettings { Name = name, DepartmentId = 1, RecordCreated = Day, RecordEdited = Day }).Entity;
-        return row.Value = value;
-    });
-
     [Fact]
     public async Task Invoices_two_clients_tickets_with_their_totals_numbers_and_lists_them()
     {
@@ -65,6 +58,8 @@ public class InvoicesV2Tests : IClassFixture<QuotesApp>
         var found = await Json(await admin.GetAsync($"{Url}?clientId={b}"), OK);
         Assert.Equal(b1, Yard(ctx => ctx.Orders.Single(o => o.InvoiceNumber == (string)found["results"]![0]!["invoiceNumber"]!).Id));
         Assert.Equal("Invoice B", (string)found["results"]![0]!["client"]!["name"]!);
+        var byNumber = await Json(await admin.GetAsync($"{Url}/SearchOrders?invoiceNumber={byClient["Invoice B"]["invoiceNumber"]}"), OK);
+        Assert.Equal(b1, (int)byNumber["results"]!.Single()["ticketId"]!);
         await Json(await admin.GetAsync($"{Url}/99999"), NotFound);
 
         // Invoiced tickets are no longer offered for invoicing.
@@ -98,6 +93,7 @@ public class InvoicesV2Tests : IClassFixture<QuotesApp>
 
         var paid = await Json(await admin.PatchAsJsonAsync($"{Url}/{id}", new { Status = "paid", PaymentType = "card", Remarks = "settled" }), OK);
         Assert.Equal(("Paid", "settled", "Card"), ((string)paid["status"]!, (string)paid["remarks"]!, Yard(ctx => ctx.Invoices.Find(id)!.PaymentType)));
+        Assert.Equal(new[] { PaymentTypes.CreditCard }, paid["paymentType"]!.Select(t => (PaymentTypes)(int)t));
         Assert.NotNull((DateTime?)paid["completedDate"]);
         await Json(await admin.PatchAsJsonAsync($"{Url}/{id}", new { Status = "unpaid" }), Conflict);
 

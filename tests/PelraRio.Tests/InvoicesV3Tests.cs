@@ -96,9 +96,9 @@ public class InvoicesV3Tests : IClassFixture<QuotesApp>
         Assert.Equal(("call first", Day.AddDays(5)), ((string)patched["remarks"]!, (DateTime)patched["dueDate"]!));
         await Json(await admin.PatchAsJsonAsync($"{Url}/99999", new { Remarks = "x" }), NotFound);
 
-        var payment = Yard(ctx => ctx.Payments.Add(new Payments { ClientId = c, PaymentDateTime = Day, Value = 40m, Type = PaymentTypes.Cash, RecordCreated = Day, RecordEdited = Day,
-            RecordDeleted = false, PaymentDetails = new List<PaymentDetails> { new() { ClientID = c, InvoiceID = id, OrderID = t, Amount = 40m, State = "Complete",
-                RecordCreated = Day, RecordEdited = Day } } }).Entity).Id;
+        var paid = await Json(await admin.PostAsJsonAsync("/api/telretia/v3/1/payments", new[] { new { PaymentType = PaymentTypes.Cash, ApplyToEntity = 0, EntityIds = new[] { id }, Amount = 40m } }), Created);
+        var payment = (int)paid["results"]![0]!["payment"]!["id"]!;
+        Assert.Equal(new[] { PaymentTypes.Cash }, (await Json(await admin.GetAsync($"{Url}/{id}"), OK))["paymentType"]!.Select(t => (PaymentTypes)(int)t));
         var payments = await Json(await admin.GetAsync($"{Url}/{id}/Payments"), OK);
         Assert.Equal((payment, 40m), ((int)payments["results"]!.Single()["id"]!, (decimal)payments["results"]![0]!["netAmount"]!));
         await Json(await admin.GetAsync($"{Url}/99999/Payments"), NotFound);
@@ -111,6 +111,35 @@ public class InvoicesV3Tests : IClassFixture<QuotesApp>
         Assert.Null(Yard(ctx => ctx.Orders.Find(t)!.InvoiceNumber));
         Assert.True(Yard(ctx => ctx.Payments.Any(p => p.RefundForID == payment)));
         await Json(await admin.DeleteAsync($"{Url}/99999"), NotFound);
+    }
+
+    [Theory]
+    // The department settings mean what they mean in v2: threshold 1000 at 10 %, tickets with VAT
+    // bases 800 and 700 give 0 + 50 on the part above it (0), or 80 + 20 up to it (1).
+    [InlineData(0, "0", 0, 50)]
+    [InlineData(0, "1", 0, 50)]
+    [InlineData(1, "0", 80, 20)]
+    [InlineData(1, "1", 80, 20)]
+    public async Task Surtax_is_split_across_the_invoice_tickets(int type, string documentRounding, decimal first, decimal second)
+    {
+        var admin = await _app.LoginAsync();
+        Setting("DepartmentSurtaxType", $"{type}");
+        Setting("DepartmentSurtaxThreshold", "1000");
+        Setting("DepartmentSurtaxRate", "10");
+        Setting("UseDocumentLevelRounding", documentRounding);
+        try
+        {
+            int c = Client("V3 Surtax"), t1 = Ticket(c, null, 800m), t2 = Ticket(c, null, 700m);
+            Yard(ctx => { ctx.OrderLines.Where(l => l.OrderId == t1 || l.OrderId == t2).ToList().ForEach(l => l.Vatpercent = 10); return 0; });
+            var invoice = (await Create(admin, new { DepartmentId = 1, Type = 2, ClientIds = new[] { c }, RecalculateSurtaxOnInvoice = true,
+                DueDate = Day.AddDays(30), FromDate = Day.AddDays(-1), ToDate = Day.AddDays(1) })).Single();
+            Assert.Equal((first, second), Yard(ctx => (ctx.Orders.Find(t1)!.Surtax, ctx.Orders.Find(t2)!.Surtax)));
+            Assert.Equal(1650m + first + second, (decimal)invoice["invoiceAmount"]!);
+        }
+        finally
+        {
+            Setting("DepartmentSurtaxRate", "0");
+        }
     }
 
     [Fact]

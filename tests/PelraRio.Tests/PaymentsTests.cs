@@ -94,7 +94,9 @@ public class PaymentsTests : IClassFixture<PelraRioApp>
     public async Task Payments_on_orders_and_a_client_balance_follow_the_order_total_and_the_balance()
     {
         var admin = await _app.LoginAsync();
-        int client = Client(), ticket = Ticket(client, 80m);
+        // A client made through the API without a balance starts at 0.
+        int client = (int)(await Json(await admin.PostAsJsonAsync("/api/telretia/v2/1/Clients", new { Name = "Payer by API", CompanyId = 1 }), Created))["id"]!;
+        int ticket = Ticket(client, 80m);
 
         await Pay(admin, V3, new { PaymentType = Cash, ApplyToEntity = Balance, EntityIds = new[] { client }, Amount = 50m });
         Assert.Equal(50m, Yard(ctx => ctx.Clients.Find(client)!.Balance));
@@ -120,7 +122,7 @@ public class PaymentsTests : IClassFixture<PelraRioApp>
         var admin = await _app.LoginAsync();
         var (invoice, tickets) = InvoiceOf(Client(), 100m, 50m);
         var first = (int)(await Pay(admin, url, new { PaymentType = Cash, ApplyToEntity = Invoice, EntityIds = new[] { invoice }, Amount = 120m }))["payment"]!["id"]!;
-        await Pay(admin, url, new { PaymentType = Cash, ApplyToEntity = Invoice, EntityIds = new[] { invoice }, Amount = 30m });
+        var second = (int)(await Pay(admin, url, new { PaymentType = Cash, ApplyToEntity = Invoice, EntityIds = new[] { invoice }, Amount = 30m }))["payment"]!["id"]!;
 
         await Json(await admin.PostAsJsonAsync($"{url}/{first}/Refund", new[] { new { EntityType = Invoice, EntityId = invoice, Amount = 121m } }), BadRequest);
         var refund = Assert.Single(await Refund(admin, url, first, new { EntityType = Invoice, EntityId = invoice, UpdateOrderPaidStatus = true }));
@@ -131,6 +133,10 @@ public class PaymentsTests : IClassFixture<PelraRioApp>
         var refunds = await Json(await admin.GetAsync($"{url}/{first}/Refunds?invoiceId={invoice}"), OK);
         Assert.Equal(-120m, (decimal)Assert.Single(refunds["results"]!)["netAmount"]!);
         await Json(await admin.PostAsJsonAsync($"{url}/{first}/Refund", new[] { new { PaymentId = first + 1, EntityType = Invoice, EntityId = invoice } }), BadRequest);
+
+        // Refunded in full, the invoice has no payment balance left and is deleted without refundAllPayments.
+        await Refund(admin, url, second, new { EntityType = Invoice, EntityId = invoice });
+        await Json(await admin.DeleteAsync($"/api/telretia/v3/1/Invoices/{invoice}"), NoContent);
     }
 
     [Fact]

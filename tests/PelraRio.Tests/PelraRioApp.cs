@@ -78,4 +78,12 @@ public class PelraRioApp : WebApplicationFactory<Program>
         ctx.SaveChanges();
         return result;
     }
+
+    /// <summary>Sets an app setting of department 1 in yard 1's database, adding it when missing.</summary>
+    public static void Setting(string name, string value) => Yard(ctx =>
+    {
+        var row = ctx.AppSettings.FirstOrDefault(s => s.Name == name && s.DepartmentId == 1)
+                  ?? ctx.AppSettings.Add(new AppSettings { Name = name, DepartmentId = 1, RecordCreated = DateTime.UtcNow, RecordEdited = DateTime.UtcNow }).Entity;
+        return row.Value = value;
+    });
 }

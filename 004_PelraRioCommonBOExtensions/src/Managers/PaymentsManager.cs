@@ -219,7 +219,8 @@ namespace PelraRio.Common.BOExtensions.Managers
                             InvoiceID = refundRequest.EntityId.Value,
                             Amount = orderRefundableAmount * -1,
                             Type = PaymentDetailsType.Refund,
-                            HostName = _httpContext?.Headers["origin"]
+                            HostName = _httpContext?.Headers["origin"],
+                            State = "Complete"
                         });
 
                         refundAmount -= orderRefundableAmount;
@@ -369,7 +370,8 @@ namespace PelraRio.Common.BOExtensions.Managers
                                 InvoiceID = payment.PaymentDetails.Where(pd => pd.InvoiceID != null && pd.OrderID == refundRequest.EntityId).Select(pd => pd.InvoiceID).FirstOrDefault(),
                                 Amount = paymentAmount * -1,
                                 Type = PaymentDetailsType.Refund,
-                                HostName = _httpContext?.Headers["origin"]
+                                HostName = _httpContext?.Headers["origin"],
+                                State = "Complete"
                             }
                         }
                     };
@@ -464,7 +466,8 @@ namespace PelraRio.Common.BOExtensions.Managers
                     InvoiceID = paymentToBeRefunded.PaymentDetails.First(pd => pd.OrderID == orderId).InvoiceID,
                     Amount = orderRefundableAmount * -1,
                     Type = PaymentDetailsType.Refund,
-                    HostName = _httpContext?.Headers["origin"]
+                    HostName = _httpContext?.Headers["origin"],
+                    State = "Complete"
                 });
                 
                 refundAmount -= orderRefundableAmount;
@@ -734,7 +737,8 @@ namespace PelraRio.Common.BOExtensions.Managers
                     InvoiceID = null,
                     Amount = orderPaymentAmount,
                     Type = PaymentDetailsType.Payment,
-                    HostName = _httpContext?.Headers["origin"]
+                    HostName = _httpContext?.Headers["origin"],
+                    State = "Complete"
                 });
                 
                 if (paymentGrandTotal == 0)

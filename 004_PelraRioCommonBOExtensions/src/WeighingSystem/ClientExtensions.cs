@@ -127,6 +127,7 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
             self.Status ??= 1;
             self.ClientGroupFlag ??= false;
             self.RecordDeleted ??= false;
+            self.Balance ??= 0;
 
             // post code id takes precedence over post code text field.
             // if both provided, assume the text matches and overwrite the text field

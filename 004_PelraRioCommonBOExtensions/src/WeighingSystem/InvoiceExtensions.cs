@@ -110,7 +110,8 @@ public static class InvoiceExtensions
                 InvoiceID = self.Id,
                 ClientID = self.ClientId.GetValueOrDefault(),
                 OrderID = order.Id,
-                Amount = restPaymentAmount < orderAmount ? restPaymentAmount : orderAmount
+                Amount = restPaymentAmount < orderAmount ? restPaymentAmount : orderAmount,
+                State = "Complete"
             };
 
             restPaymentAmount -= paymentDetail.Amount;
@@ -193,10 +194,10 @@ public static class InvoiceExtensions
         for (var index = 0; index < paymentTypes.Length; index++)
             try
             {
-                // A packed string's last character matches enum value 0 and each higher value
-                // reads one character further left. An index outside a shorter string throws and
-                // is swallowed, so that type counts as unused.
-                if (bitArrayString.ElementAt(paymentTypes.Length - paymentTypes[index] - 1) == '1')
+                // A packed string's last character matches enum value 1 (None has no bit) and each
+                // higher value reads one character further left. An index outside a shorter string
+                // throws and is swallowed, so that type counts as unused.
+                if (bitArrayString.ElementAt(bitArrayString.Length - paymentTypes[index]) == '1')
                     usedPaymentTypes.Add((PaymentTypes)paymentTypes[index]);
             }
             catch

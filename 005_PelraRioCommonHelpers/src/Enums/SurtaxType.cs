@@ -8,7 +8,7 @@ namespace PelraRio.Common.Enums.Pricing
     {
         TaxOnOrder,
         TaxOnInvoice,
-        OFFSET,
-        APPLIED_ABSOLUTE
+        OFFSET = TaxOnOrder,
+        APPLIED_ABSOLUTE = TaxOnInvoice
     }
 }

@@ -54,10 +54,17 @@ namespace PelraRio.Controllers.Telretia.v2
                     return Conflict(supportCheck);
                 }
 
+                var dbOrders = BuildOrderQuery(context, InvoiceTypes.AllOrders, departmentId, fromDate, toDate, invoiceNumber);
+                if (!departmentId.HasValue)
+                {
+                    // When searching by invoice number alone, the department comes from the first
+                    // matching order.
+                    departmentId = dbOrders.Select(order => order.DepartmentId).FirstOrDefault();
+                }
+
                 var priceSettingsMgr = new AppSettingsManager(context);
                 var priceSettings = priceSettingsMgr.GetPriceCalcSettings(departmentId.Value, false);
 
-                var dbOrders = BuildOrderQuery(context, InvoiceTypes.AllOrders, departmentId, fromDate, toDate, invoiceNumber);
                 // A null or empty entityIds list leaves the query unnarrowed.
                 if (!CollectionHelper.IsNullOrEmpty(entityIds))
                 {

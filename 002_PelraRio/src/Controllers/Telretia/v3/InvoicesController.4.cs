@@ -200,6 +200,8 @@ public partial class InvoicesController : ControllerBase
 
         if (!useDocumentLevelRounding)
         {
+            // Here runningNetTotal is the net total of the orders before this one, built up below.
+            runningNetTotal = 0.0m;
             foreach (var order in orders)
             {
                 orderNetTotal = 0.0m;
