@@ -79,6 +79,7 @@ public class CompaniesLocationsScalesTests : IClassFixture<PelraRioApp>
         var client = await _app.LoginAsync();
         var own = await GetAsync(client, Locations);
         Assert.Equal("Yard 1", Assert.Single(own["results"]!)["name"]!.ToString());
+        Assert.Equal(1, (int)own["metaData"]!["recordsReturned"]!);
         var all = await GetAsync(client, $"{Locations}?showAll=true&search=sand");
         Assert.Equal(new[] { "Sand North", "Sand South" }, all["results"]!.Select(location => location["name"]!.ToString()));
 

@@ -144,7 +144,9 @@ public class DriversTests : IClassFixture<PelraRioApp>
         var link = new { W8_VehicleID = vehicle, IXDERO_LocationID = 1 };
 
         await Is(NoContent, admin.PostAsJsonAsync(uri, link));
-        var listed = (await OkAsync(admin, uri))["results"]![0]!;
+        var list = await OkAsync(admin, uri);
+        Assert.Equal(1, (int)list["metaData"]!["recordsReturned"]!);
+        var listed = list["results"]![0]!;
         Assert.Equal("DR05", listed["vehicle"]!["regNo"]!.ToString());
         Assert.Equal("Yard 1", listed["location"]!["name"]!.ToString());
         Assert.Equal(1, (int)(await OkAsync(admin, $"/api/1/Drivers/{id}/Locations"))["metaData"]!["totalResults"]!);

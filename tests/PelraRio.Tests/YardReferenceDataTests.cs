@@ -40,9 +40,13 @@ public class YardReferenceDataTests : IClassFixture<PelraRioApp>
         Assert.Equal("Tonne", page2["results"]![0]!["name"]!.ToString());
         Assert.Equal("kg", (await GetAsync(client, $"{Yard}/Units/1"))["symbol"]!.ToString());
 
-        Assert.Equal("General", (await GetAsync(client, $"{Yard}/Products/Groups"))["results"]![0]!["name"]!.ToString());
+        var groups = await GetAsync(client, $"{Yard}/Products/Groups");
+        Assert.Equal("General", groups["results"]![0]!["name"]!.ToString());
+        Assert.Equal(groups["results"]!.Count(), (int)groups["metaData"]!["recordsReturned"]!);
         Assert.Equal(1, (int)(await GetAsync(client, $"{Yard}/Products/Groups/1"))["refNo"]!);
-        Assert.Equal("General", (await GetAsync(client, $"{Yard}/Products/Types"))["results"]![0]!["name"]!.ToString());
+        var types = await GetAsync(client, $"{Yard}/Products/Types");
+        Assert.Equal("General", types["results"]![0]!["name"]!.ToString());
+        Assert.Equal(types["results"]!.Count(), (int)types["metaData"]!["recordsReturned"]!);
         Assert.Equal(1, (int)(await GetAsync(client, $"{Yard}/Products/Types/1"))["refNo"]!);
 
         foreach (var url in new[] { "Units/99", "Products/Groups/99", "Products/Types/99", "Products/9999", "PostCodes/9999" })
@@ -138,6 +142,7 @@ public class YardReferenceDataTests : IClassFixture<PelraRioApp>
         var codes = await GetAsync(client, $"{Yard}/PostCodes?search=high");
         Assert.Equal("Highlands", codes["results"]![0]!["regionName"]!.ToString());
         Assert.Single(codes["results"]!);
+        Assert.Equal(1, (int)codes["metaData"]!["recordsReturned"]!);
         Assert.Equal("IV1", (await GetAsync(client, $"{Yard}/PostCodes/{codes["results"]![0]!["id"]}"))["postCode"]!.ToString());
 
         var settings = await GetAsync(client, "/api/telretia/v2/appsettings/1");
@@ -150,7 +155,9 @@ public class YardReferenceDataTests : IClassFixture<PelraRioApp>
         Assert.Single(await GetAsync(client, "/api/telretia/v2/Cards/1?departmentId=1"));
         Assert.Empty(await GetAsync(client, "/api/telretia/v2/Cards/1?departmentId=2"));
 
-        Assert.Equal("Yard company", (await GetAsync(client, "/api/scaleit/v2/1/Companies?search=yard"))["results"]![0]!["name"]!.ToString());
+        var companies = await GetAsync(client, "/api/scaleit/v2/1/Companies?search=yard");
+        Assert.Equal("Yard company", companies["results"]![0]!["name"]!.ToString());
+        Assert.Equal(1, (int)companies["metaData"]!["recordsReturned"]!);
         Assert.Empty((await GetAsync(client, "/api/scaleit/v2/1/Companies?search=nothing"))["results"]!);
     }
 

@@ -7,7 +7,21 @@ namespace PelraRio.Common.Models
     {
         public ResultsMetaView MetaData { get; set; }
 
-        public T[] Results { get; set; }
+        private T[] _results;
+
+        /// <summary>
+        /// The page; setting it counts it into MetaData.RecordsReturned when MetaData is set.
+        /// </summary>
+        public T[] Results
+        {
+            get => _results;
+            set
+            {
+                _results = value;
+                if (MetaData != null)
+                    MetaData.RecordsReturned = value?.Length ?? 0;
+            }
+        }
 
         /// <summary>
         /// Counts the query, then takes page (starting at 1) of pageSize results.
