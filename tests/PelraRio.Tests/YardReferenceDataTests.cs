@@ -115,6 +115,7 @@ public class YardReferenceDataTests : IClassFixture<PelraRioApp>
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"{url}/Departments/1")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.DeleteAsync($"{url}/Departments/1")).StatusCode);
         Assert.Empty((await GetAsync(client, url))["results"]!);
+        Assert.Contains((await GetAsync(client, $"{Yard}/Products?departmentId=1&pageSize=500"))["results"]!, p => (int)p["id"]! == id);
 
         // Paging past the last restriction returns none and says so.
         var past = await GetAsync(client, $"{url}?showDeleted=true&page=2&pageSize=1");

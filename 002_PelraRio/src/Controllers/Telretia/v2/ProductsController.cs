@@ -146,7 +146,7 @@ namespace PelraRio.Controllers.Telretia.v2
         {
           // The restricted ids are loaded into memory first and then used as an exclusion list.
           // Restrictions with a null ProductId are skipped, so they exclude nothing.
-          var restrictedProductIds = db.DepartmentProductRestrictions.Where(opt => opt.DepartmentId == departmentId && opt.ProductId != null).Select(opt => opt.ProductId.Value).ToList();
+          var restrictedProductIds = db.DepartmentProductRestrictions.Where(opt => opt.DepartmentId == departmentId && opt.ProductId != null && opt.RecordDeleted != true).Select(opt => opt.ProductId.Value).ToList();
           dbResults = dbResults.Where(opt => !restrictedProductIds.Contains(opt.Id));
         }
 
