@@ -120,15 +120,16 @@ public class StoragesTests : IClassFixture<PelraRioApp>, IDisposable
         AddHistory(id, History(new DateTime(2024, 5, 9), null, amountOut: 1));
         AddTicket(id, new DateTime(2024, 5, 2, 8, 0, 0), true, 600, 100);
         AddTicket(id, new DateTime(2024, 5, 3, 8, 0, 0), false, 100, 300);
+        AddTicket(id, new DateTime(2024, 5, 5, 10, 0, 0), true, 140, 100);    // on the as-of day: counted and listed
         AddTicket(id, new DateTime(2024, 4, 30), true, 1000, 0);
         AddTicket(id, new DateTime(2024, 5, 10), true, 1000, 0);
 
         var storage = await GetAsync(await _app.LoginAsync(), $"{V2}/{id}?asOfDate=2024-05-05&includeTicketHistory=true");
         Assert.Equal("HIST", storage["name"]!.ToString());
-        AssertStock(storage, 510, 200, 310);
+        AssertStock(storage, 550, 200, 350);
         Assert.Equal(new DateTime(2024, 5, 1), (DateTime)Assert.Single(storage["adjustmentHistory"]!)["documentDate"]!);
         var tickets = storage["ticketHistory"]!.OrderBy(ticket => (DateTime)ticket["ticketDate"]!).ToList();
-        Assert.Equal(new[] { ("IN", 500m, "Weighbridge"), ("OUT", 200m, "Weighbridge") },
+        Assert.Equal(new[] { ("IN", 500m, "Weighbridge"), ("OUT", 200m, "Weighbridge"), ("IN", 40m, "Weighbridge") },
             tickets.Select(ticket => (ticket["direction"]!.ToString(), (decimal)ticket["amount"]!, ticket["departmentName"]!.ToString())));
         Assert.Equal((int)tickets[0]["ticketNumber"]! + 1, (int)tickets[1]["ticketNumber"]!);
     }

@@ -167,10 +167,11 @@ namespace PelraRio.Controllers.Telretia.v2
                 storageView = new StorageWithHistoryView(record);
 
                 // With no asOfDate the cut-off is tomorrow, so everything up to and including
-                // today is counted.
-                if (includeAdjustmentHistory) await PopulateStorageAmountAsync(storageView, w8Ctx, asOfDate ?? DateTime.Now.AddDays(1));
-                // Ticket history uses the same cut-off as the stock totals so the two agree.
-                if (includeTicketHistory) storageView = await GetStorageTicketHistory(storageView, w8Ctx, asOfDate ?? DateTime.Now.AddDays(1));
+                // today is counted. Both queries end at 23:59:59 of that day, as the stock
+                // functions count it, so the ticket history and the stock totals agree.
+                var endOfDay = (asOfDate ?? DateTime.Now.AddDays(1)).Date.AddDays(1).AddSeconds(-1);
+                if (includeAdjustmentHistory) await PopulateStorageAmountAsync(storageView, w8Ctx, endOfDay);
+                if (includeTicketHistory) storageView = await GetStorageTicketHistory(storageView, w8Ctx, endOfDay);
             }
 
             return Ok(storageView);
