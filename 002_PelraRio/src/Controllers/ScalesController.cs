@@ -74,7 +74,7 @@ namespace PelraRio.Controllers
 
             if (!string.IsNullOrEmpty(scaleid))
             {
-                scales = scales.Where(m => m.ScaleId.ToString() == scaleid);
+                scales = scales.Where(m => m.ScaleId == scaleid);
             }
 
             if (page != null && pageSize != null)
