@@ -184,7 +184,7 @@ namespace PelraRio.Common.Utilities
             // today wins, and null means no list price applies.
             if (Configuration.UseAdvancedPriceLists && projectId != null)
             {
-                List<int?> advPriceListIds = _ctx.ClientsProjectsPriceLists.Where(opt => opt.ProjectId == projectId && opt.DepartmentId == departmentId).Select(opt => opt.PriceListId).ToList();
+                List<int?> advPriceListIds = _ctx.ClientsProjectsPriceLists.Where(opt => opt.ProjectId == projectId && opt.DepartmentId == departmentId && opt.RecordDeleted == false).Select(opt => opt.PriceListId).ToList();
                 if (advPriceListIds.Count > 0)
                 {
                     // Descending on the nullable ids ranks product-specific rows above group rows,
@@ -228,7 +228,7 @@ namespace PelraRio.Common.Utilities
             }
             if (Configuration.UseAdvancedPriceLists && clientId != null)
             {
-                List<int?> advPriceListIds = _ctx.ClientsProjectsPriceLists.Where(opt => opt.ClientId == clientId && opt.DepartmentId == departmentId).Select(opt => opt.PriceListId).ToList();
+                List<int?> advPriceListIds = _ctx.ClientsProjectsPriceLists.Where(opt => opt.ClientId == clientId && opt.DepartmentId == departmentId && opt.RecordDeleted == false).Select(opt => opt.PriceListId).ToList();
                 if (advPriceListIds.Count > 0)
                 {
                     var item = productPriceListDetails.Where(opt => advPriceListIds.Contains(opt.PriceListId) && (opt.DepartmentId == departmentId || opt.DepartmentId == null)).OrderByDescending(opt => opt.ProductId).ThenByDescending(opt => opt.ProductGroupId).ThenByDescending(opt => opt.DepartmentId).FirstOrDefault();

@@ -175,21 +175,28 @@ public class PriceListsTests : IClassFixture<PelraRioApp>
     {
         var rows = await StartAsync();
         var first = (int)(await PostList(new { Name = "First", CompanyId = 1 }))["id"]!;
-        var second = (int)(await PostList(new { Name = "Second", CompanyId = 1 }))["id"]!;
+        var second = (int)(await PostList(new { Name = "Second", CompanyId = 1, Details = new[] { new { ProductId = rows.product, Value = 7 } } }))["id"]!;
         var (ownerId, ownerKey, otherKey) = owner == "Clients" ? (rows.client, "clientId", "projectId") : (rows.project, "projectId", "clientId");
         var url = $"/api/telretia/v1/{owner}/1/{ownerId}/PriceLists";
+        // Department 1 uses advanced price lists (setting "1"); Price() is the amount of a v1 ticket of the owner with 10000 kg of the product.
+        PelraRioApp.Yard(ctx => ctx.AppSettings.Any(s => s.Name == "UseAdvancedPriceLists") ? null
+            : ctx.AppSettings.Add(new AppSettings { Name = "UseAdvancedPriceLists", Value = "1", DepartmentId = 1, RecordCreated = DateTime.UtcNow, RecordEdited = DateTime.UtcNow }));
+        async Task<decimal> Price() => (decimal)(await Read(_c.PostAsJsonAsync("/api/telretia/v1/tickets/1", new Dictionary<string, object> { ["DepartmentId"] = 1, [ownerKey] = ownerId,
+            ["OrderLines"] = new[] { new { ProductId = rows.product, S1Weight = 0, S2Weight = 10000, CalcFormula = 0, ManualUp = false } } }), Created))["ticketDetails"]![0]!["netPrice"]!;
 
         // The client or project comes from the route, whatever the body says.
         var added = await Read(_c.PostAsJsonAsync($"{url}/1", new { PriceListId = first, ClientId = 5, ProjectId = 5 }), Created);
         Assert.Equal((ownerId, JTokenType.Null), ((int)added[ownerKey]!, added[otherKey]!.Type));
         Assert.Equal(BadRequest, await Code(_c.PostAsJsonAsync($"{url}/1", new { PriceListId = second })));
         Assert.Equal(second, (int)(await Read(_c.PutAsJsonAsync($"{url}/1", new { PriceListId = second }), Created))["priceListId"]!);
+        Assert.Equal(70m, await Price()); // the linked list's 7 a tonne
         Assert.Equal(BadRequest, await Code(_c.PutAsJsonAsync($"{url}/1", new { PriceListId = 9999 })));
         var listed = (await Get(url)).Single();
         Assert.Equal(("Second", "Weighbridge"), (listed["priceList"]!["name"]!.ToString(), listed["department"]!["name"]!.ToString()));
 
         Assert.Equal(NoContent, await Code(_c.DeleteAsync($"{url}/1")));
         Assert.Empty(await Get(url));
+        Assert.Equal(0m, await Price()); // the product's own price
         Assert.Equal(NotFound, await Code(_c.DeleteAsync($"{url}/1")));
         Assert.Equal(NotFound, await Code(_c.PostAsJsonAsync($"{url}/99", new { PriceListId = first })));
     }
@@ -216,5 +223,6 @@ public class PriceListsTests : IClassFixture<PelraRioApp>
         Assert.Equal(second, (int)(await Read(_c.PutAsJsonAsync(url, new { ClientId = rows.client, PriceListId = second }), OK)).Single()["priceListId"]!);
         Assert.Equal(rows.client, (int)(await Read(_c.DeleteAsync($"{url}?clientRefNo={rows.refNo}"), OK)).Single()["clientId"]!);
         Assert.Empty(await Get($"{url}?clientId={rows.client}"));
+        Assert.Equal(0, Total(await Get($"{url}?clientId={rows.client}&page=1&pageSize=5")));
     }
 }

@@ -72,6 +72,9 @@ public class TicketsTests : IClassFixture<PelraRioApp>
         // 50 a tonne from the client's list is 0.05 a kilogram: 12000 kg cost 600; 5000 kg at 0.02 less 10% cost 90.
         Assert.Equal(new[] { 0.05m, 600m, 0.02m, 90m }, ticket["ticketDetails"]!.SelectMany(l => new[] { (decimal)l["productUnitPrice"]!, (decimal)l["netPrice"]! }));
         Assert.Equal(690m, (decimal)ticket["ticketNetPrice"]!);
+        // Without a list the product's 40 a tonne is 0.04 a kilogram: 12000 kg cost 480.
+        var own = (await Ticket(2, null, Line(rows.perTonne, 0, 12000)))["ticketDetails"]![0]!;
+        Assert.Equal((0.04m, 480m), ((decimal)own["productUnitPrice"]!, (decimal)own["netPrice"]!));
 
         Assert.Equal(BadRequest, await Code(_c.PostAsJsonAsync(V1, new { DepartmentId = 1, OrderLines = new[] { Line(9999, 1, 2) } })));
     }
@@ -87,6 +90,7 @@ public class TicketsTests : IClassFixture<PelraRioApp>
         // Finished tickets only, unless statuses are asked for; newest first.
         Assert.Equal(new[] { finished }, await Ids(""));
         Assert.Equal(new[] { open, finished }, await Ids("&status=1&status=2"));
+        Assert.Equal(new[] { open }, await Ids("&status=1&status=2&limit=1"));
         Assert.Equal(new[] { open }, await Ids($"&status=1&ticket={open}"));
 
         var page = await Get($"{V1}?clientid={rows.client}&status=1&status=2&page=2&pageSize=1&altResponse=true");
@@ -132,11 +136,14 @@ public class TicketsTests : IClassFixture<PelraRioApp>
             runningNo = ctx.Departments.Find(1)!.LastRunningNo!.Value;
         }
 
-        var ticket = await Read(_c.PostAsJsonAsync($"{V1}/mobile", new { ClientId = rows.client, VehicleRegNo = regNo.ToLower(), ProductId = rows.perKg, S1Weight = 0, S2Weight = 2000 }), Created);
+        var ticket = await Read(_c.PostAsJsonAsync($"{V1}/mobile", new { ClientId = rows.client, VehicleRegNo = regNo.ToLower(), ProductId = rows.perKg, S1Weight = 4000, S2Weight = 2000 }), Created);
         var line = ticket["orderLines"]![0]!;
-        // 2000 lb are 907.18474 kg; at 0.02 a kilogram, 18.1436948.
+        // 4000 lb and 2000 lb are 1814.36948 kg and 907.18474 kg; the net 907.18474 kg at 0.02 a kilogram, 18.1436948.
         Assert.Equal((1, runningNo + 1, "4", regNo, rows.client), ((int)ticket["departmentId"]!, (int)ticket["depRunningNo"]!, ticket["priceStructure"]!.ToString(), ticket["vehicle"]!["regNo"]!.ToString(), (int)ticket["client"]!["id"]!));
-        Assert.Equal((907.18474m, 18.1437m), ((decimal)line["s2Weight"]!, Math.Round((decimal)line["baseAmount"]!, 4)));
+        Assert.Equal((1814.36948m, 907.18474m, 18.1437m), ((decimal)line["s1Weight"]!, (decimal)line["s2Weight"]!, Math.Round((decimal)line["baseAmount"]!, 4)));
+        // Sent as order lines, the weights are converted alike.
+        var listed = await Read(_c.PostAsJsonAsync($"{V1}/mobile", new { VehicleRegNo = regNo, OrderLines = new[] { new { ProductId = rows.perKg } }, S1Weight = 4000, S2Weight = 2000 }), Created);
+        Assert.Equal(1814.36948m, (decimal)listed["orderLines"]![0]!["s1Weight"]!);
 
         Assert.Equal(BadRequest, await Code(_c.PostAsJsonAsync($"{V1}/mobile", new { VehicleRegNo = "none", ProductId = rows.perKg })));
     }

@@ -172,7 +172,6 @@ namespace PelraRio.Controllers.Telretia
                 }
 
                 if (ticket != 0) { data = data.Where(t => t.Id == ticket); }
-                if (limit != 0) { data = data.Take(limit); }
 
                 if (!string.IsNullOrEmpty(order))
                     switch (order.ToLower())
@@ -190,6 +189,7 @@ namespace PelraRio.Controllers.Telretia
                     }
 
                 data = reverse ? data.OrderBy(opt => opt.RecordCreated) : data.OrderByDescending(opt => opt.RecordCreated);
+                if (limit != 0) { data = data.Take(limit); }
 
                 //Filter to see what this user has access to
                 List<Orders> results = authedUser.FilterQuery(data, yardid).ToList();
@@ -494,7 +494,7 @@ namespace PelraRio.Controllers.Telretia
                         Vatpercent = lineTaxExempt ? 0.0m : product.Vatpercent,
                         UnitId = product.UnitId,
                         S1DateTime = order.S1DateTime,
-                        S1Weight = order.S1Weight ?? default,
+                        S1Weight = unitCon.WeightToDefaultMU(order.S1Weight ?? default, unit),
                         S2DateTime = order.S2DateTime,
                         S2Weight = unitCon.WeightToDefaultMU(order.S2Weight ?? default, unit),
                         M3stk = order.M3stk,
@@ -531,7 +531,7 @@ namespace PelraRio.Controllers.Telretia
                             Vatpercent = lineTaxExempt ? 0.0m : prod.Vatpercent,
                             UnitId = prod.UnitId,
                             S1DateTime = order.S1DateTime,
-                            S1Weight = order.S1Weight,
+                            S1Weight = unitCon.WeightToDefaultMU(order.S1Weight ?? default, unit),
                             S2DateTime = order.S2DateTime,
                             S2Weight = unitCon.WeightToDefaultMU(order.S2Weight ?? default, unit),
                             M3stk = order.M3stk,
@@ -554,7 +554,7 @@ namespace PelraRio.Controllers.Telretia
                 ctx.Orders.Add(newOrder);
                 ctx.SaveChanges(authedUser, yardid);
 
-                var priceMgr = new PriceManager(ctx, GetPriceManagerSettings(ctx, (Int32)order.DepartmentId));
+                var priceMgr = new PriceManager(ctx, new AppSettingsManager(ctx).GetPriceManagerSettings((Int32)order.DepartmentId));
 
                 foreach (var ol in newOrder.OrderLines)
                 {
@@ -906,6 +906,7 @@ namespace PelraRio.Controllers.Telretia
                 orders.RecordDeleted = orders.RecordDeleted ?? false;
 
                 var olIndex = 1; //WheighingNo must be 1 or higher
+                var unitCon = new TelretiaConversions(ctx);
                 foreach (var ol in orders.OrderLines)
                 {
                     if (ol.Id != 0) ol.Id = 0; // just in case the id is inside of the Create request.
@@ -918,7 +919,7 @@ namespace PelraRio.Controllers.Telretia
                         ));
                     }
 
-                    var product = ctx.Products.SingleOrDefault(p => p.Id == ol.ProductId);
+                    var product = ctx.Products.Include(opt => opt.Unit).SingleOrDefault(p => p.Id == ol.ProductId);
 
                     if (product == null)
                     {
@@ -933,7 +934,7 @@ namespace PelraRio.Controllers.Telretia
                     ol.ProductRefNo = product.RefNo;
                     ol.ProductName = product.Name;
                     ol.ProductCategory = product.Category;
-                    ol.ProductUnitPrice = product.UnitPrice;
+                    ol.ProductUnitPrice = unitCon.PriceToDefaultMU(product.UnitPrice, product.Unit);
                     ol.UnitId = product.UnitId;
                     ol.S1DateTime = ol.S1DateTime ?? DateTime.UtcNow;
                     ol.WheighingNo = olIndex;
@@ -967,7 +968,7 @@ namespace PelraRio.Controllers.Telretia
                 }
 
                 //Calculate pricing for all orderLines after the order has been saved
-                var ProdCost = new PriceManager(ctx, GetPriceManagerSettings(ctx, orders.DepartmentId));
+                var ProdCost = new PriceManager(ctx, new AppSettingsManager(ctx).GetPriceManagerSettings(orders.DepartmentId));
                 var productsOl = orders.OrderLines.Where(opt => opt.BaseAmount == null);
 
                 foreach (var ol in productsOl)
@@ -1245,29 +1246,6 @@ namespace PelraRio.Controllers.Telretia
 
                 return Ok(entity);
             }
-        }
-
-        private PriceManagerSettings GetPriceManagerSettings(WeighingSystemContext w8Ctx, Int32 departmentId)
-        {
-            var amMgr = new AppSettingsManager(w8Ctx);
-            var appsettingsreqs = new List<BulkAppSettingRequest>(){
-                new BulkAppSettingRequest("ProductMinTotalExcludesTax",false),
-                new BulkAppSettingRequest("MinimumTicketCharge",0),
-                new BulkAppSettingRequest("AllowNegativeNetWeights",false),
-                new BulkAppSettingRequest("BusinessType",0),
-                new BulkAppSettingRequest("UseAdvancedPriceLists",false),
-            };
-
-            var appsettings = amMgr.GetBulkAppSettings(appsettingsreqs, departmentId: Convert.ToInt32(departmentId));
-
-            return new PriceManagerSettings()
-            {
-                ProductMinTotalExcludesTax = bool.Parse(appsettings.FindByName("ProductMinTotalExcludesTax").Value),
-                MinimumTicketCharge = decimal.Parse(appsettings.FindByName("MinimumTicketCharge").Value),
-                AllowNegativeNetWeights = bool.Parse(appsettings.FindByName("AllowNegativeNetWeights").Value),
-                BusinessType = (Common.Enums.General.BusinessTypes)int.Parse(appsettings.FindByName("BusinessType").Value),
-                UseAdvancedPriceLists = bool.Parse(appsettings.FindByName("UseAdvancedPriceLists").Value),
-            };
         }
 
 

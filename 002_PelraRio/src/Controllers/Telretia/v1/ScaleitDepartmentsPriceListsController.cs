@@ -141,6 +141,11 @@ namespace PelraRio.Controllers.Telretia.v1
                     query = query.Where(opt => opt.ClientId == clientId);
                 }
 
+                if (showDeleted is null or false)
+                {
+                    query = query.Where(opt => opt.RecordDeleted == false);
+                }
+
                 if (page.HasValue && pageSize.HasValue)
                 {
                     results.MetaData.TotalResults = query.Count();
@@ -149,11 +154,6 @@ namespace PelraRio.Controllers.Telretia.v1
                     results.MetaData.RecordsReturned = query.Count();
                 }
                 
-                if (showDeleted is null or false)
-                {
-                    query = query.Where(opt => opt.RecordDeleted == false);
-                }
-
                 var dbResults = authResult.FilterQuery(query, yardId).ToList();
 
                 dbResults.ForEach(dbModel => priceListViews.Add(new AdvancedPriceListView(dbModel)));
