@@ -1248,6 +1248,29 @@ namespace PelraRio.Controllers.Telretia
             }
         }
 
+        private PriceManagerSettings GetPriceManagerSettings(WeighingSystemContext w8Ctx, Int32 departmentId)
+        {
+            var amMgr = new AppSettingsManager(w8Ctx);
+            var appsettingsreqs = new List<BulkAppSettingRequest>(){
+                new BulkAppSettingRequest("ProductMinTotalExcludesTax",false),
+                new BulkAppSettingRequest("MinimumTicketCharge",0),
+                new BulkAppSettingRequest("AllowNegativeNetWeights",false),
+                new BulkAppSettingRequest("BusinessType",0),
+                new BulkAppSettingRequest("UseAdvancedPriceLists",false),
+            };
+
+            var appsettings = amMgr.GetBulkAppSettings(appsettingsreqs, departmentId: Convert.ToInt32(departmentId));
+
+            return new PriceManagerSettings()
+            {
+                ProductMinTotalExcludesTax = bool.Parse(appsettings.FindByName("ProductMinTotalExcludesTax").Value),
+                MinimumTicketCharge = decimal.Parse(appsettings.FindByName("MinimumTicketCharge").Value),
+                AllowNegativeNetWeights = bool.Parse(appsettings.FindByName("AllowNegativeNetWeights").Value),
+                BusinessType = (Common.Enums.General.BusinessTypes)int.Parse(appsettings.FindByName("BusinessType").Value),
+                UseAdvancedPriceLists = bool.Parse(appsettings.FindByName("UseAdvancedPriceLists").Value),
+            };
+        }
+
 
     }
 }
