@@ -179,8 +179,7 @@ public class PriceListsTests : IClassFixture<PelraRioApp>
         var (ownerId, ownerKey, otherKey) = owner == "Clients" ? (rows.client, "clientId", "projectId") : (rows.project, "projectId", "clientId");
         var url = $"/api/telretia/v1/{owner}/1/{ownerId}/PriceLists";
         // Department 1 uses advanced price lists (setting "1"); Price() is the amount of a v1 ticket of the owner with 10000 kg of the product.
-        PelraRioApp.Yard(ctx => ctx.AppSettings.Any(s => s.Name == "UseAdvancedPriceLists") ? null
-            : ctx.AppSettings.Add(new AppSettings { Name = "UseAdvancedPriceLists", Value = "1", DepartmentId = 1, RecordCreated = DateTime.UtcNow, RecordEdited = DateTime.UtcNow }));
+        PelraRioApp.Setting("UseAdvancedPriceLists", "1");
         async Task<decimal> Price() => (decimal)(await Read(_c.PostAsJsonAsync("/api/telretia/v1/tickets/1", new Dictionary<string, object> { ["DepartmentId"] = 1, [ownerKey] = ownerId,
             ["OrderLines"] = new[] { new { ProductId = rows.product, S1Weight = 0, S2Weight = 10000, CalcFormula = 0, ManualUp = false } } }), Created))["ticketDetails"]![0]!["netPrice"]!;
 

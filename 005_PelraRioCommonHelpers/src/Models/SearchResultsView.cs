@@ -36,8 +36,7 @@ namespace PelraRio.Common.Models
                 {
                     PageNumber = page,
                     PageSize = pageSize,
-                    TotalResults = query.Count(),
-                    RecordsReturned = results.Length
+                    TotalResults = query.Count()
                 },
                 Results = results
             };
