@@ -55,6 +55,11 @@ public class InvoicesV2Tests : IClassFixture<QuotesApp>
         var idA = (int)byClient["Invoice A"]["id"]!;
         var one = await Json(await admin.GetAsync($"{Url}/{idA}"), OK);
         Assert.Equal(new[] { a1, a2 }, one["orders"]!.Select(o => (int)o["id"]!).Order());
+        // Made without a payment type, the invoice reads as Other; a part paid by Visa adds Visa.
+        Assert.Equal(new[] { PaymentTypes.Other }, one["paymentType"]!.Select(t => (PaymentTypes)(int)t));
+        await Json(await admin.PostAsJsonAsync("/api/telretia/v2/1/payments", new[] { new { PaymentType = "Visa", ApplyToEntity = 0, EntityIds = new[] { idA }, Amount = 10m, DepartmentId = 1 } }), Created);
+        var paid = await Json(await admin.GetAsync($"{Url}/{idA}"), OK);
+        Assert.Equal(new[] { PaymentTypes.Other, PaymentTypes.Visa }, paid["paymentType"]!.Select(t => (PaymentTypes)(int)t));
         var found = await Json(await admin.GetAsync($"{Url}?clientId={b}"), OK);
         Assert.Equal(b1, Yard(ctx => ctx.Orders.Single(o => o.InvoiceNumber == (string)found["results"]![0]!["invoiceNumber"]!).Id));
         Assert.Equal("Invoice B", (string)found["results"]![0]!["client"]!["name"]!);

@@ -14,7 +14,7 @@ namespace PelraRio.Tests;
 public class PaymentsTests : IClassFixture<PelraRioApp>
 {
     private const string V2 = "/api/telretia/v2/1/payments", V3 = "/api/telretia/v3/1/payments";
-    private const int Invoice = 0, Order = 1, Balance = 2, Cash = 1, ClientBalance = 5, Visa = 8;
+    private const int Invoice = 0, Order = 1, Balance = 2, Cash = 1, ClientBalance = 5, Visa = 9;
     private static readonly DateTime Day = new(2024, 3, 10);
     private static int _no = 9000;
     private readonly PelraRioApp _app;

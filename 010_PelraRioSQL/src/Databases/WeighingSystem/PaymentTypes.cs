@@ -5,7 +5,8 @@ namespace PelraRio.SQL.Databases.WeighingSystem
     /// Invoices.PaymentType as one bit per value (InvoiceExtensions.SetPaymentType and
     /// GetPaymentTypes), which works only while None is 0 and the values run from 0 without gaps,
     /// so new members go at the end. Cash, card and check come first, in the bit order of the old
-    /// text values "Cash", "Card", "Check" and "Authorized".
+    /// text values "Cash", "Card", "Check", "Authorized" and "Other" (8, what a v2 invoice made
+    /// without a payment type stores).
     /// </summary>
     public enum PaymentTypes
     {
@@ -17,6 +18,7 @@ namespace PelraRio.SQL.Databases.WeighingSystem
         ClientBalance,
         Authorized,
         TelretiaPay,
+        Other,
         Visa,
         MasterCard,
         Amex,
