@@ -53,9 +53,13 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                     else
                     {
                         // Find checks entities already tracked by the context before querying the
-                        // database; if no row matches it returns null, and that null is added to
+                        // database; if no row matches it returns null, and nothing is added to
                         // the list.
-                        clients.Add(W8dbCtxt.Clients.Find(order.ClientId));
+                        var foundClient = W8dbCtxt.Clients.Find(order.ClientId);
+                        if (foundClient != null)
+                        {
+                            clients.Add(foundClient);
+                        }
                     }                    
                 }
             }
