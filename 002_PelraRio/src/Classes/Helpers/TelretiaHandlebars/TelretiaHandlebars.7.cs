@@ -532,7 +532,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                         if (destArrayType.FullName == argArrayType.FullName)
                             return (T)methodInfo.Invoke(argValue, null);
 
-                        object[] tmpArgArray = (object[])methodInfo.Invoke(argValue, null);
+                        object[] tmpArgArray = ((System.Collections.IEnumerable)methodInfo.Invoke(argValue, null)).Cast<object>().ToArray();
                         Array array = Array.CreateInstance(destArrayType, tmpArgArray.Length);
 
                         for (int i = 0; i < tmpArgArray.Length; i++)
