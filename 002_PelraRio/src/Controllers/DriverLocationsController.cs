@@ -206,6 +206,9 @@ namespace PelraRio.Controllers
             // the CompanyId stored below equal to the location's own company.
             if (location.CompanyId != companyId) return BadRequest(new ErrorHandling.Models.ErrorResultView("Invalid Request", $"Requested location does not belong to company {companyId}"));
 
+            // An existing access row for this driver and location is kept as it is.
+            if (_context.IW8DriverLocations.Any(dloc => dloc.DriverId == driverId && dloc.LocationId == locationId)) return NoContent();
+
             // RecordCreated and RecordEdited are set in UTC. CompanyId comes from the route, and
             // it matches the location because of the check above.
             _context.IW8DriverLocations.Add(new IW8DriverLocations
