@@ -70,11 +70,13 @@ namespace PelraRio.Controllers
             // one task per location on this page. Every task reads from its own context.
             foreach (var locationVehicleGroup in allowedDriverLocations.GroupBy(d => d.ixdeRo_LocationID))
             {
+                var locationView = new IW8LocationView(_context.IW8Locations.Find(locationVehicleGroup.Key));
+                var groupContext = new DBAccess(_context).GetContext(locationVehicleGroup.Key);
                 parallelTasks.Add(Task.Run(() =>
                 {
                     var resultList = new List<IW8DriverVehicleView>();
                     var w8VehicleIds = locationVehicleGroup.Select(loc => loc.W8_VehicleID).ToList();
-                    using (var wsContext = new DBAccess(_context).GetContext(locationVehicleGroup.Key))
+                    using (var wsContext = groupContext)
                     {
                         // An assignment whose vehicle no longer exists in the location database
                         // produces no row. A page can therefore hold fewer results than pageSize
@@ -85,7 +87,7 @@ namespace PelraRio.Controllers
                             resultList.Add(new IW8DriverVehicleView()
                             {
                                 LocationId = locationVehicleGroup.Key,
-                                Location = new IW8LocationView(_context.IW8Locations.Find(locationVehicleGroup.Key)),
+                                Location = locationView,
                                 VehicleId = vehicle.Id,
                                 Vehicle = new DriverVehicleView(vehicle)
                             });
