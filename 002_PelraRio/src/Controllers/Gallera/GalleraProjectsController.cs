@@ -96,7 +96,7 @@ namespace PelraRio.Controllers.Gallera
                            m.ProductId,
                            product_name = m.Product.Name,
                            m.OrderedQuantity
-                       }).Where(m => m.ClientId == clientid && m.RecordCreated >= startDate && m.RecordCreated <= endDate
+                       }).Where(m => m.ClientId == clientid && m.RecordCreated >= startDate && m.RecordCreated <= endDate && m.RecordDeleted == false
                        ).ToListAsync();
                 }
                 else if (clientid != 0)
@@ -117,7 +117,7 @@ namespace PelraRio.Controllers.Gallera
                         product_name = m.Product.Name,
                         m.OrderedQuantity
 
-                    }).Where(m => m.ClientId == clientid && m.RecordCreated >= startDate && m.RecordCreated <= endDate).ToListAsync();
+                    }).Where(m => m.ClientId == clientid && m.RecordCreated >= startDate && m.RecordCreated <= endDate && m.RecordDeleted == false).ToListAsync();
                 }
 
                 if (!string.IsNullOrEmpty(search))
