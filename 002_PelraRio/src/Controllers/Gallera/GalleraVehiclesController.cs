@@ -82,18 +82,18 @@ namespace PelraRio.Controllers.Gallera
                                 searchDate = searchDate.AddDays(-3650);
                             var orders = _context.Orders.Where(or => or.RecordCreated >= searchDate).GroupBy(o => o.VehicleId);
                             var tops = orders.Select(vi => new { RegNo = vi.Key, count = vi.Count() }).OrderByDescending(or => or.count).ToList();
-                            // A limit of 0 means no limit. The same limit is applied again below
-                            // to the joined rows, which can be more than one per vehicle.
+                            // A limit of 0 means no limit. The limit counts vehicles here, and is
+                            // not applied again below to the joined rows.
                             if (limit != 0)
                                 tops = tops.Take(limit).ToList();
                             var temp = tops.Select(i => i.RegNo).ToList();
                             // The group key is the order's VehicleId and is matched against the
-                            // vehicle Id. The rows keep their join order, not their order count.
-                            x = x.Where(v => temp.Contains(v.Id)).ToList();
+                            // vehicle Id. The rows are ranked by their vehicle's order count.
+                            x = x.Where(v => temp.Contains(v.Id)).OrderBy(v => temp.IndexOf(v.Id)).ToList();
                             break;
                     }
                 }
-                if (limit != 0)
+                if (limit != 0 && order?.ToLower() != "top")
                 {
                     x = x.Take(limit).ToList();
                 }
