@@ -89,13 +89,15 @@ namespace PelraRio.Controllers
             if (defaultCompanyId == null || defaultCompanyId == 0 || !dbUser.Companies.Any(comp => comp.CompanyId == defaultCompanyId))
             {
                 defaultCompanyId = dbUser.Companies.FirstOrDefault()?.CompanyId;
-                dbUser.UserSettings.FirstOrDefault().DefaultCompanyId = defaultCompanyId;
+                if (dbUser.UserSettings.FirstOrDefault() != null)
+                    dbUser.UserSettings.FirstOrDefault().DefaultCompanyId = defaultCompanyId;
             }
             int? defaultLocationId = dbUser.UserSettings.FirstOrDefault()?.DefaultLocationId;
             if (defaultLocationId == null || defaultLocationId == 0 || !locations.Any(loc => loc.Id == defaultLocationId))
             {
                 defaultLocationId = locations.FirstOrDefault()?.Id;
-                dbUser.UserSettings.FirstOrDefault().DefaultLocationId = defaultLocationId;
+                if (dbUser.UserSettings.FirstOrDefault() != null)
+                    dbUser.UserSettings.FirstOrDefault().DefaultLocationId = defaultLocationId;
             }
 
             IW8Companies dbComp = dbUser.Companies.FirstOrDefault(c => c.CompanyId == defaultCompanyId)?.Company;
