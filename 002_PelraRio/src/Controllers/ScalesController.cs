@@ -153,7 +153,7 @@ namespace PelraRio.Controllers
                 return BadRequest();
             }
 
-            var currScale = _context.IW8Scales.FirstOrDefault(m => m.ScaleId == scaleidEnc);
+            var currScale = _context.IW8Scales.FirstOrDefault(m => m.ScaleId == scaleidEnc && m.CompanyId == companyId);
 
             if (currScale != null)
             {
@@ -249,14 +249,21 @@ namespace PelraRio.Controllers
             return Ok();
         }
         [HttpDelete("{id}")]
-        public async Task<IActionResult> DeleteIW8Scales([FromRoute] string id)
+        public async Task<IActionResult> DeleteIW8Scales([FromRoute] int companyId, [FromRoute] string id)
         {
+            var authed = _authSvc.Authorize(Request);
+            var account = authed.AuthedAccount;
+            var location = account?.Locations.FirstOrDefault(opt => opt.CompanyId == companyId);
+
+            if (location == null)
+                throw new InsufficientPermissionsException("You do not have permission to view this entity");
+
             if (!ModelState.IsValid)
             {
                 return BadRequest(ModelState);
             }
 
-            var iW8Scales = await _context.IW8Scales.SingleOrDefaultAsync(m => m.ScaleId == id);
+            var iW8Scales = await _context.IW8Scales.SingleOrDefaultAsync(m => m.ScaleId == id && m.CompanyId == companyId);
             if (iW8Scales == null)
             {
                 return NotFound();
