@@ -71,6 +71,7 @@ namespace PelraRio.Controllers
                 {
                     //just update what is needed
                     result.RecordEdited = DateTime.UtcNow;
+                    result.RecordDeleted = false;
                     result.Script = script;
                 }
 
