@@ -45,7 +45,7 @@ namespace PelraRio.Controllers.Telretia
                                         WSO_END_DATE_TIME = joined.order.DateTimeCompleted.Date,
                                         WSO_IS_DISPATCHED = joined.order.IsDispatched,
 
-                                        SITES_ID = queryParameters.SiteId,
+                                        SITES_ID = joined.order.SitesId,
                                         SITES_NAME = joined.order.SitesName,
                                         SITES_CODE = joined.order.SitesCode,
 
@@ -53,7 +53,7 @@ namespace PelraRio.Controllers.Telretia
                                         SITE_PROGRAM_TYPES_CODE = joined.order.SiteProgramTypesCode,
                                         SITE_PROGRAM_TYPES_NAME = joined.order.SiteProgramTypesName,
 
-                                        ASSET_TYPES_ID = Convert.ToInt32(line.AssetRequisition.AssetType.Code),
+                                        ASSET_TYPES_ID = line != null ? Convert.ToInt32(line.AssetRequisition.AssetType.Code) : 0,
                                         ASSET_TYPES_NAME = line.AssetRequisition.AssetType.Name,
                                         ASSET_TYPES_CODE = line.AssetRequisition.AssetType.Code,
 
@@ -321,7 +321,7 @@ namespace PelraRio.Controllers.Telretia
                             WSO_END_DATE_TIME = orders.DateTimeCompleted,
                             WSO_IS_DISPATCHED = orders.IsDispatched,
 
-                            SITES_ID = queryParameters.SiteId,
+                            SITES_ID = orders.SitesId,
                             SITES_NAME = orders.SitesName,
                             SITES_CODE = orders.SitesCode,
 
@@ -726,7 +726,7 @@ namespace PelraRio.Controllers.Telretia
                         WSO_START_DATE_TIME = joined.orders.DateTimeOrder.Date,
                         WSO_END_DATE_TIME = joined.orders.DateTimeCompleted.Date,
 
-                        ASSET_TYPES_ID = Convert.ToInt32(line.AssetRequisition.AssetType.Code),
+                        ASSET_TYPES_ID = line != null ? Convert.ToInt32(line.AssetRequisition.AssetType.Code) : 0,
                         ASSET_TYPES_CODE = line.AssetRequisition.AssetType.Code,
                         ASSET_TYPES_NAME = line.AssetRequisition.AssetType.Name,
 
@@ -795,7 +795,7 @@ namespace PelraRio.Controllers.Telretia
                         NAVISION_COMPANIES_ID = queryParameters.NavisionCompaniesid,
                         ADDRESS = "",
 
-                        WSC_ID = line.Id,
+                        WSC_ID = (int?)line.Id,
 
                         EXTERNAL_HAULIER_ID = joined.orders.HaulierInhaulGlobalPartiesId,
                         EXTERNAL_HAULIER_CODE = joined.orders.HaulierInhaulGlobalPartiesCode,
