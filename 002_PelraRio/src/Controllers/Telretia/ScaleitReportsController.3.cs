@@ -44,6 +44,8 @@ namespace PelraRio.Controllers.Telretia
                 var query = from t in systemDataMng.Database.Tickets
                             where t.TicketID != 0
                             select t;
+                var callerCompanyId = User.GetCompanyId().Value;
+                query = query.Where(t => t.CompanyId == callerCompanyId);
                 if (searchModel.companyId != 0)
                 {
                     query = query.Where(t => t.CompanyId == searchModel.companyId);
