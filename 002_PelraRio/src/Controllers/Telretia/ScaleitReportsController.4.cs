@@ -271,12 +271,11 @@ namespace PelraRio.Controllers.Telretia
             {
                 ApplicationSecurityContext appSecurityCon = new ApplicationSecurityContext(base.HttpContext);
 
-                // Only open, non-deleted orders that already have a FinishedDateTime are listed.
-                // Because of that filter, the FinishedDateTime null check below never yields null
-                // here.
+                // Only open, non-deleted orders are listed. Orders without a FinishedDateTime
+                // are included, so the FinishedDateTime null check below may yield null.
                 var orders = appSecurityCon.Context.Orders
                    .Include(u => u.User)
-                   .Where(o => o.RecordDeleted != true && o.Status == OrderStatuses.Open && o.FinishedDateTime != null)
+                   .Where(o => o.RecordDeleted != true && o.Status == OrderStatuses.Open)
                    .Select(o => new OrdersInProgressReport
                    {
                        Id = o.Id,
@@ -380,17 +379,16 @@ namespace PelraRio.Controllers.Telretia
         [ProducesResponseType(typeof(PagedApiResponse<RecordPayload<FailedWeighingsReport>>), 401)]
         [ProducesResponseType(typeof(PagedApiResponse<RecordPayload<FailedWeighingsReport>>), 403)]
         [ProducesResponseType(typeof(PagedApiResponse<RecordPayload<FailedWeighingsReport>>), 500)]
-        public async Task<IActionResult> GetFailedOrdersReport(GraphArgs graphArgs)
+        public async Task<IActionResult> GetFailedOrdersReport([FromBody] GraphArgs graphArgs)
         {
-            // This parameter has no [FromBody], so on this Controller it binds from query string
-            // or form values rather than from the JSON body.
+            // This parameter binds from the JSON body, as on the other report endpoints.
             return await Task.Run(() =>
             {
                 ApplicationSecurityContext appSecurityCon = new ApplicationSecurityContext(base.HttpContext);
 
 
-                // Failed weighing rows come from the representation helper, bound from the
-                // non-body arguments described above.
+                // Failed weighing rows come from the representation helper, with the request's
+                // paging arguments.
                 var res = Ok(ExternalXMLRepresentations.FailedOrdersError(graphArgs, appSecurityCon.Context));
 
                 return res;
