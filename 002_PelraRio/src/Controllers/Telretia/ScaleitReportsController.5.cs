@@ -207,6 +207,7 @@ namespace PelraRio.Controllers.Telretia
             // Each group's tickets list is rebuilt by scanning the whole result again, so cost
             // grows with tickets times clients.
             var reportList = reportTicketsList
+                .Where(m => m.ClientId != null)
                 .GroupBy(m => m.ClientId)
                 .Select(cgr => new
                 {
