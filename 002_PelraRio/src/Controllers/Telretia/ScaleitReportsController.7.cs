@@ -32,7 +32,7 @@ namespace PelraRio.Controllers.Telretia
     [Route("api/scaleit/v1/reports")]
     [FormatFilter]
     [ApiExplorerSettings(GroupName = "ScaleitV1")]
-    public class ScaleitReportsController : Controller
+    public partial class ScaleitReportsController : Controller
     {
         [HttpGet]
         [Route("ticketsbydate/{date}")]
