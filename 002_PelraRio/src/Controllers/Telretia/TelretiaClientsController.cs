@@ -41,9 +41,8 @@ namespace PelraRio.Controllers.Telretia
         private int NextRefNo(int yardId, WeighingSystemContext _context)
         {
             // Takes the highest RefNo in this context's Clients table and adds one, e.g. a maximum
-            // of 120 gives 121. Max over an empty table of non-nullable ints throws rather than
-            // returning 0, so there must be at least one client.
-            return _context.Clients.Max(m => m.RefNo) + 1;
+            // of 120 gives 121. A yard with no clients gets 1.
+            return (_context.Clients.Max(m => (int?)m.RefNo) ?? 0) + 1;
         }
 
         /// <summary>
@@ -328,9 +327,9 @@ namespace PelraRio.Controllers.Telretia
 
             using (var _context = new DBAccess().GetContext(yardid))
             {
-                // Same rule as NextRefNo: highest existing RefNo plus one, and this throws when
-                // the yard has no clients. Deleted clients still count toward the maximum.
-                next = _context.Clients.Max(m => m.RefNo) + 1;
+                // Same rule as NextRefNo: highest existing RefNo plus one, and a yard with no
+                // clients gets 1. Deleted clients still count toward the maximum.
+                next = (_context.Clients.Max(m => (int?)m.RefNo) ?? 0) + 1;
             }
 
             return next;
@@ -371,7 +370,7 @@ namespace PelraRio.Controllers.Telretia
                     });
                 }
 
-                var client = _context.Clients.FirstOrDefault(account => account.Id == clientRequest.Id);
+                var client = authResult.FilterQuery(_context.Clients.Where(account => account.Id == clientRequest.Id), yardid).FirstOrDefault();
 
                 if (client == null)
                 {
@@ -464,7 +463,7 @@ namespace PelraRio.Controllers.Telretia
             {
                 // Only the Id of the posted ClientView is used; all other fields in the body are
                 // ignored.
-                var client = await _context.Clients.SingleOrDefaultAsync(m => m.Id == clients.Id);
+                var client = authResult.FilterQuery(_context.Clients.Where(m => m.Id == clients.Id), yardid).SingleOrDefault();
                 if (client == null)
                 {
                     throw new EntityNotFoundException();
