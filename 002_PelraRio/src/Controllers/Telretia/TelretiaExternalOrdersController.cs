@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
 
 using System.Linq;
 using System.Net;
@@ -101,6 +102,8 @@ namespace PelraRio.Controllers.Telretia
                 }
             }
 
+            query = authResult.FilterQuery(query.Include(m => m.Project), yardid);
+
             // A limit of 0, which is also the value when the parameter is left out, means no
             // limit.
             if (limit != 0)
@@ -110,10 +113,10 @@ namespace PelraRio.Controllers.Telretia
                 query = query.Take(limit);
             }
 
-            // FilterQuery is applied after Take, so the caller's permission filter can return
-            // fewer rows than the limit. Null columns are projected as empty strings or 0 so every
+            // FilterQuery is applied before Take, so the limit counts only rows the caller is
+            // permitted to see. Null columns are projected as empty strings or 0 so every
             // JSON field always has a value.
-            IQueryable<dynamic> orders = authResult.FilterQuery(query, yardid).Select(m =>
+            IQueryable<dynamic> orders = query.Select(m =>
             new
             {
                 OrderID = m.Id,
@@ -122,9 +125,9 @@ namespace PelraRio.Controllers.Telretia
                 m.RecordCreated,
                 ClientName = m.ClientName == null ? string.Empty : m.ClientName,
                 ClientId = m.ClientId == null ? 0 : m.ClientId,
-                DriverName = m.Vehicle.Name == null ? string.Empty : m.Vehicle.Name,
+                DriverName = m.DriverName == null ? string.Empty : m.DriverName,
                 LicensePlate = m.VehicleRegNo == null ? string.Empty : m.VehicleRegNo,
-                ProjectName = m.Project.Name == null ? string.Empty : m.Project.Name,
+                ProjectName = m.Project == null || m.Project.Name == null ? string.Empty : m.Project.Name,
                 ProjectId = m.ProjectId == null ? 0 : m.ProjectId,
                 ProductName = m.ProductName == null ? string.Empty : m.ProductName,
                 ProductID = m.ProductId == null ? 0 : m.ProductId,
