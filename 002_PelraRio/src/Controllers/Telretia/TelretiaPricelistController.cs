@@ -36,8 +36,8 @@ namespace PelraRio.Controllers.Telretia
 
         private int NextRefNo(int yardId, WeighingSystemContext _context)
         {
-            return (from m in _context.PriceLists
-                    select m.RefNo).Max() + 1;
+            return ((from m in _context.PriceLists
+                    select (int?)m.RefNo).Max() ?? 0) + 1;
         }
 
         /// <summary>
@@ -79,6 +79,21 @@ namespace PelraRio.Controllers.Telretia
                 if (pricelistid != 0)
                 {
                     pricelists = pricelists.Where(m => m.Id == pricelistid);
+                }
+
+                if (!string.IsNullOrEmpty(name))
+                {
+                    pricelists = pricelists.Where(m => m.Name == name);
+                }
+
+                if (clientid != 0)
+                {
+                    pricelists = pricelists.Where(m => _context.Clients.Any(c => c.Id == clientid && c.PriceListId == m.Id));
+                }
+
+                if (projectid != 0)
+                {
+                    pricelists = pricelists.Where(m => _context.Projects.Any(p => p.Id == projectid && p.PriceListId == m.Id));
                 }
                 
                 if (departmentId.HasValue)
@@ -147,8 +162,8 @@ namespace PelraRio.Controllers.Telretia
             
             using (WeighingSystemContext _context = new DBAccess().GetContext(yardid))
             {
-                var nextrefno = (from m in _context.PriceLists
-                        select m.RefNo).Max() + 1;
+                var nextrefno = ((from m in _context.PriceLists
+                        select (int?)m.RefNo).Max() ?? 0) + 1;
                 return Ok(nextrefno);
             }
         }
