@@ -67,8 +67,8 @@ public class V1CrudTests : IClassFixture<PelraRioApp>
     public async Task Products_are_numbered_created_listed_updated_and_deleted()
     {
         var admin = await _app.LoginAsync();
-        // A yard without products has no highest number: the code's own error.
-        await Json(admin.GetAsync($"{Products}/nextrefno"), BadRequest);
+        // A yard without products starts at 1.
+        Assert.Equal(1, await NextRefNo(admin, Products));
         var a = (int)(await Post(admin, Products, new { Name = "Gravel", RefNo = 300, UnitId = 2 }))["id"]!;
         Assert.Equal(301, await NextRefNo(admin, Products));
         var b = await Post(admin, Products, new { Name = "Sand", UnitId = 1 });

@@ -37,7 +37,7 @@ namespace PelraRio.Controllers.Telretia
         {
             // The next reference number is the highest RefNo plus one, deleted rows included. For
             // example, a maximum of 57 gives 58.
-            return _context.Products.Max(m => m.RefNo) + 1;
+            return (_context.Products.Max(m => (int?)m.RefNo) ?? 0) + 1;
         }
 
         /// <summary>
@@ -271,7 +271,7 @@ namespace PelraRio.Controllers.Telretia
             {
                 // This uses the same rule as NextRefNo: the highest RefNo, deleted rows included,
                 // plus one.
-                return Ok(_context.Products.Max(m => m.RefNo) + 1);
+                return Ok((_context.Products.Max(m => (int?)m.RefNo) ?? 0) + 1);
             }
         }
 
