@@ -33,7 +33,9 @@ namespace PelraRio.Controllers.Telretia
            join c in _context.ViewTelretiaCustomers on t.Custid equals c.Custid
            where t.Ticketdate.Date >= startDate.Date &&
                  t.Ticketdate.Date <= endDate.Date &&
-                 (clientid == 0 || t.Custid == clientid)
+                 (clientid == 0 || t.Custid == clientid) &&
+                 t.Yardid == yardid &&
+                 (departmentId == null || t.Ticketdeptid == departmentId)
            select new
            {
             // The query is materialised with ToList, so the grouping below runs in memory over
