@@ -41,9 +41,9 @@ public class TelretiaVehiclesController : Controller
     }
     /// <summary>
     /// Adds one to the highest RefNo held in this yard's database, so a highest value of 41 gives
-    /// 42. An empty Vehicles table makes Max throw instead of returning a number.
+    /// 42. An empty Vehicles table gives 1.
     /// </summary>
-    private int NextRefNo(WeighingSystemContext _context) => _context.Vehicles.Max(m => m.RefNo) + 1;
+    private int NextRefNo(WeighingSystemContext _context) => (_context.Vehicles.Max(m => (int?)m.RefNo) ?? 0) + 1;
     
     /// <summary>
     /// Get Vehicles
@@ -122,9 +122,10 @@ public class TelretiaVehiclesController : Controller
                             // The ids go into a local list so that EF Core can turn the Contains
                             // call into an IN clause against Vehicles.
                             List<int?> temp = qe.Select(i => i.RegNo).ToList();
-                            // This keeps only vehicles whose Id is among the ranked ids. The Where
-                            // does not reorder the vehicles by their order count.
-                            vehicleQuery = vehicleQuery.Where(v => temp.Contains(v.Id));
+                            // This keeps only vehicles whose Id is among the ranked ids and sorts
+                            // them by their order count within the date range, busiest first.
+                            vehicleQuery = vehicleQuery.Where(v => temp.Contains(v.Id))
+                                .OrderByDescending(v => _context.Orders.Count(o => o.VehicleId == v.Id && o.RecordCreated >= searchDate));
                         
                             break;
                     }
@@ -171,8 +172,8 @@ public class TelretiaVehiclesController : Controller
         var auth = _authSvc.Authorize(Request, yardid, true);
         using (var _context = new DBAccess().GetContext(yardid))
         {
-            // Uses the same max-plus-one rule as NextRefNo. An empty table throws here as well.
-            var refno = _context.Vehicles.Max(m => m.RefNo) + 1;
+            // Uses the same max-plus-one rule as NextRefNo. An empty table gives 1 here as well.
+            var refno = (_context.Vehicles.Max(m => (int?)m.RefNo) ?? 0) + 1;
             return Ok(refno);
         }
     }    
