@@ -440,8 +440,9 @@ namespace PelraRio.Controllers.Telretia.v2
 				}
 
 				// Without a requested first invoice number, numbering continues from the highest
-				// FirstInvoiceNumber among exports not undone, plus one; e.g. a maximum of 40
-				// gives 41. With no such exports it starts at 1.
+				// LastInvoiceNumber among exports not undone, which is stored one past that
+				// export's last number; e.g. a maximum of 41 gives 41. With no such exports it
+				// starts at 1.
 				int? firstInvoice = exportRequest.FirstInvoiceNumber;
 				if (firstInvoice == null)
 				{
@@ -451,7 +452,7 @@ namespace PelraRio.Controllers.Telretia.v2
 					{
 						firstInvoice =	wsCtx.ExportedData
 										.Where(export => export.UndoneAt.HasValue == false)
-										.Max(export => export.FirstInvoiceNumber) + 1;
+										.Max(export => export.LastInvoiceNumber);
 					}
 					else
 					{
