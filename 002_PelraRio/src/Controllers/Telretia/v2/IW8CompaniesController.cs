@@ -70,7 +70,7 @@ namespace PelraRio.Controllers.Telretia.v2
                 // account is expected to be an IW8Users row; any other account type makes this
                 // cast yield null.
                 var sessionUserId = (authorizedAccount.AuthedAccount.Account as IW8Users).Id;
-                var userCompsQuery = this._ixdero.IW8UserCompanies.Include(userCompany => userCompany.Company).Where(userCompany => userCompany.UserId == sessionUserId);
+                var userCompsQuery = this._ixdero.IW8UserCompanies.Include(userCompany => userCompany.Company).Where(userCompany => userCompany.UserId == sessionUserId && userCompany.RecordDeleted == false && userCompany.Company.RecordDeleted != true);
 
                 if (!string.IsNullOrEmpty(search))
                 {
