@@ -154,7 +154,7 @@ namespace PelraRio.Controllers.Telretia.v2
         public async Task<IActionResult> DeleteExternalApplicationAsync([FromRoute] int companyId, [FromRoute] Guid applicationId)
         {
             AuthResult authResult = await _iw8Bundle.AuthSvc.AuthorizeAsync(Request);
-            if (!authResult.HasCompanyAccess(companyId))
+            if (!authResult.HasCompanyAccess(companyId) || !authResult.IsIW8Administrator)
                 throw new InsufficientPermissionsException();
 
             IW8ExternalApplication externalApp = await _iw8Bundle.DbContext.IW8ExternalApplications.FirstOrDefaultAsync(app => app.IW8CompanyID == companyId && app.Id == applicationId);
