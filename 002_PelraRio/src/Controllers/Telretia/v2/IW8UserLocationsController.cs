@@ -57,6 +57,9 @@ namespace PelraRio.Controllers.Telretia.v2
 		{
 			var authRslt = _authSvc.Authorize(Request);
 
+			if (!authRslt.IsIW8Administrator && !authRslt.IsTelretiaEmployee)
+				throw new InsufficientPermissionsException("Authenticated session must have an IXDERO Administrative permissions to complete this request");
+
 			//Query database
 			var usr = _iw8Ctx.IW8Users
 					.AsNoTracking()
