@@ -248,6 +248,7 @@ namespace PelraRio.Controllers.Telretia.v2
                 List<int> companiesConnected = _ixdero.IW8Locations
                     .Where(location => requestLocationIds.Contains(location.Id))
                     .Select(location => location.CompanyId)
+                    .Distinct()
                     .ToList();
 
                 foreach (int add in companiesConnected)
@@ -410,7 +411,7 @@ namespace PelraRio.Controllers.Telretia.v2
         [ProducesResponseType(typeof(ErrorResultView), 404)]
         public async Task<IActionResult> DeleteIW8UserAsync([FromRoute] int userId)
         {
-            AuthResult authResult = await _authSvc.AuthorizeAsync(Request, null, typeof(IW8Users), AuthTablePermissions.INSERT);
+            AuthResult authResult = await _authSvc.AuthorizeAsync(Request, null, typeof(IW8Users), AuthTablePermissions.DELETE);
 
             IW8Users? user = _ixdero.IW8Users
                 .Include(user => user.Locations)
@@ -487,12 +488,13 @@ namespace PelraRio.Controllers.Telretia.v2
             }
             else if (authResult.AuthedAccount.AccountType == AccountType.ADMIN)
             {
-                IW8Locations authedLocation = authResult.AuthedAccount.Locations.Single();
+                List<int> authedLocationIds = authResult.AuthedAccount.Locations.Select(location => location.Id).ToList();
 
-                if (user.Locations.Any(userLoc => userLoc.LocationId == authedLocation.Id))
+                if (!user.Locations.Any(userLoc => authedLocationIds.Contains(userLoc.LocationId)))
                 {
-                    user.UpdatePassword(passwordRequest.newPassword);
+                    return StatusCode(403, authResult.SanitizeWithError(HttpStatusCode.Forbidden, "Session does not have access to entity"));
                 }
+                user.UpdatePassword(passwordRequest.newPassword);
             }
             else
             {
