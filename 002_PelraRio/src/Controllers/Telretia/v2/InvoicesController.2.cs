@@ -102,6 +102,7 @@ namespace PelraRio.Controllers.Telretia.v2
             // orders this caller may access.
             matchingOrders = matchingOrders.ApplyAuthFilters(authResult, yardId);
             List<Invoices> newInvoices = new List<Invoices>();
+            List<EmailMessage> emailNotifications = new List<EmailMessage>();
 
             #endregion
 
@@ -266,7 +267,6 @@ namespace PelraRio.Controllers.Telretia.v2
                         .ToList()
                         .GroupBy(order => order.ExternalOrderId);
 
-                    List<EmailMessage> emailNotifications = new List<EmailMessage>();
                     foreach (IGrouping<int?, Orders> group in externalOrderGroupedOrders)
                     {
                         if (invoiceRequest.RecalculateSurtaxOnInvoice == true
@@ -309,35 +309,6 @@ namespace PelraRio.Controllers.Telretia.v2
                         targetOrder.Processed = ExternalOrderStatus.Invoiced;
                     }
 
-                    // Emails go out before SaveChanges, so customers are notified even if the
-                    // later save fails.
-                    if(emailNotifications.Count > 0)
-                    {
-                        List<Task> emailTasks = new List<Task>();
-                        EmailHelper emailHelper = new EmailHelper();
-
-                        // yardName is null when the account has no location matching yardId.
-                        string? yardName = authResult.AuthedAccount.Locations.FirstOrDefault(loc => loc.Id == yardId)?.Name;
-                        emailHelper.SetDisplayName(yardName);
-
-                        foreach (EmailMessage email in emailNotifications)
-                        {
-                            try
-                            {
-                                emailTasks.Add(emailHelper.SendEmailAsync(email));
-                            }
-                            catch (Exception)
-                            {
-                                continue;
-                            }
-                        }
-
-                        // This blocks until every send finishes. A send that faults inside its
-                        // task rethrows here as an AggregateException; the try/catch above only
-                        // covers exceptions thrown while starting the send.
-                        Task.WaitAll(emailTasks.ToArray());
-                    }
-
                     break;
 
                 default:
@@ -354,6 +325,40 @@ namespace PelraRio.Controllers.Telretia.v2
 
             //Commit all the changes to the database:
             context.SaveChanges();
+
+            // Emails go out only after SaveChanges succeeds, so customers are notified only
+            // about invoices that were stored.
+            if(emailNotifications.Count > 0)
+            {
+                List<Task> emailTasks = new List<Task>();
+                EmailHelper emailHelper = new EmailHelper();
+
+                // yardName is null when the account has no location matching yardId.
+                string? yardName = authResult.AuthedAccount.Locations.FirstOrDefault(loc => loc.Id == yardId)?.Name;
+                emailHelper.SetDisplayName(yardName);
+
+                foreach (EmailMessage email in emailNotifications)
+                {
+                    try
+                    {
+                        emailTasks.Add(emailHelper.SendEmailAsync(email));
+                    }
+                    catch (Exception)
+                    {
+                        continue;
+                    }
+                }
+
+                // This blocks until every send finishes. A send that faults inside its
+                // task surfaces here as an AggregateException and does not affect the result.
+                try
+                {
+                    Task.WaitAll(emailTasks.ToArray());
+                }
+                catch (AggregateException)
+                {
+                }
+            }
 
             // All created invoices are returned as one page, so PageSize, TotalResults and
             // RecordsReturned are equal.
