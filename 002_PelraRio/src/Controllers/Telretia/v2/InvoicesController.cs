@@ -331,6 +331,10 @@ public partial class InvoicesController : ControllerBase
             // The merchant comes from the department of the first order on the invoice. An invoice
             // with no orders gives a null department.
             var department = _w8Context.Orders.Include(order => order.Department).Where(order => order.InvoiceNumber == invoice.InvoiceNumber).AsNoTracking().Select(order => order.Department).FirstOrDefault();
+            if (department == null)
+            {
+                throw new EntityNotFoundException($"Unable to locate a department for invoice {id}");
+            }
             
             CreatePaymentTokenRequest request = new()
             {
