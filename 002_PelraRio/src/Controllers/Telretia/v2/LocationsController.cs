@@ -128,7 +128,7 @@ namespace PelraRio.Controllers.Telretia.v2 {
                 conditions.Add("_order.Status = 2");
 
                 if (!showDeleted)
-                    conditions.Add($"_order.RecordDeleted != 1");
+                    conditions.Add($"(_order.RecordDeleted IS NULL OR _order.RecordDeleted != 1)");
 
                 if (!string.IsNullOrEmpty(userName))
                     conditions.Add($"_order.UserID = (SELECT TOP(1) ID FROM Users WHERE Name = @userName AND RecordDeleted <> 1)");
