@@ -290,47 +290,58 @@ namespace PelraRio.Controllers.Telretia.v2
                 AppSettingsManager appSettings = new AppSettingsManager(w8Ctx);
                 foreach (CreatePaymentRefundRequest refundRequest in refundRequests)
                 {
-                    List<Payments> refundPayments = await paymentManager.ProcessRefundRequestAsync(refundRequest, demoMode);
-                    //now need to update the paid status of any refunded orders/invoices
-                    List<int> affectedOrderIds = refundPayments.SelectMany(payment => payment.PaymentDetails).Where(pd => pd.OrderID != null).Select(pd => pd.OrderID.Value).Distinct().ToList();
-                    List<int> affectedInvoiceIds = refundPayments.SelectMany(payment => payment.PaymentDetails).Where(pd => pd.InvoiceID != null).Select(pd => pd.InvoiceID.Value).Distinct().ToList();
-
-                    using (IDbContextTransaction sqlTransaction = w8Ctx.Database.BeginTransaction())
+                    try
                     {
-                        //save changes from manager (without making changes yet)
-                        w8Ctx.Payments.AddRange(refundPayments);
-                        await w8Ctx.SaveChangesAsync();
-                        //NOTE: By refunding a payment, we are deciding to change the truth of data contained in TelreTia 1.0, so WE'LL have to mirror the changes in 1.0 (when the caller specifies they'd like to do so)
-                        if (refundRequest.UpdateOrderPaidStatus == true)
+                        List<Payments> refundPayments = await paymentManager.ProcessRefundRequestAsync(refundRequest, demoMode);
+                        //now need to update the paid status of any refunded orders/invoices
+                        List<int> affectedOrderIds = refundPayments.SelectMany(payment => payment.PaymentDetails).Where(pd => pd.OrderID != null).Select(pd => pd.OrderID.Value).Distinct().ToList();
+                        List<int> affectedInvoiceIds = refundPayments.SelectMany(payment => payment.PaymentDetails).Where(pd => pd.InvoiceID != null).Select(pd => pd.InvoiceID.Value).Distinct().ToList();
+
+                        using (IDbContextTransaction sqlTransaction = w8Ctx.Database.BeginTransaction())
                         {
-                            List<Orders> affectedOrders = w8Ctx.Orders.Include(order => order.OrderLines).Include(order => order.Project).Where(order => affectedOrderIds.Contains(order.Id)).ToList();
-                            //update referenced orders
-                            if (affectedOrderIds.Count > 0)
-                                if (refundRequest.UpdateOrderPaidStatus == true)
-                                    foreach (Orders order in affectedOrders) order.UpdatePaymentStatus(w8Ctx, true, appSettings.GetPriceCalcSettings(order.DepartmentId, true));
+                            //save changes from manager (without making changes yet)
+                            w8Ctx.Payments.AddRange(refundPayments);
+                            await w8Ctx.SaveChangesAsync();
+                            //NOTE: By refunding a payment, we are deciding to change the truth of data contained in TelreTia 1.0, so WE'LL have to mirror the changes in 1.0 (when the caller specifies they'd like to do so)
+                            if (refundRequest.UpdateOrderPaidStatus == true)
+                            {
+                                List<Orders> affectedOrders = w8Ctx.Orders.Include(order => order.OrderLines).Include(order => order.Project).Where(order => affectedOrderIds.Contains(order.Id)).ToList();
+                                //update referenced orders
+                                if (affectedOrderIds.Count > 0)
+                                    if (refundRequest.UpdateOrderPaidStatus == true)
+                                        foreach (Orders order in affectedOrders) order.UpdatePaymentStatus(w8Ctx, true, appSettings.GetPriceCalcSettings(order.DepartmentId, true));
 
 
-                            //same for invoices
-                            if (affectedInvoiceIds.Count > 0)
-                                if (refundRequest.UpdateOrderPaidStatus == true)
-                                {
-                                    List<Invoices> affectedInvoices = w8Ctx.Invoices.Where(invoice => affectedInvoiceIds.Contains(invoice.Id)).ToList();
-                                    foreach (Invoices invoice in affectedInvoices) await invoice.UpdatePaymentStatusAsync(w8Ctx);
-                                }
+                                //same for invoices
+                                if (affectedInvoiceIds.Count > 0)
+                                    if (refundRequest.UpdateOrderPaidStatus == true)
+                                    {
+                                        List<Invoices> affectedInvoices = w8Ctx.Invoices.Where(invoice => affectedInvoiceIds.Contains(invoice.Id)).ToList();
+                                        foreach (Invoices invoice in affectedInvoices) await invoice.UpdatePaymentStatusAsync(w8Ctx);
+                                    }
+                            }
+
+                            //save changes
+                            w8Ctx.SaveChanges();
+
+                            //now can commit transaction
+                            sqlTransaction.Commit();
+
+                            //interesting side note, the finalize process for orders/invoices could cause the status for the refunded payment to change in the database,
+                            //but the refundPayments list we pass back wouldn't be updated with the new databse statuses since thats a 1.0 thing. Rather than calling a 
+                            //get request for the the refund IDs created, we are just going to tell the caller the payment went through if we made it this far. 
+                            //That simplifies the implementation and should be OK since we're in a successful SQL Transaction block
+                            //caller needs to be in charge of periodically re-querying to make sure nothing has changed status wise (if successful in 1.0...)
+                            paymentResults.AddRange(refundPayments.Select(refund => new PaymentResultView(refund)));
                         }
-
-                        //save changes
-                        w8Ctx.SaveChanges();
-
-                        //now can commit transaction
-                        sqlTransaction.Commit();
-
-                        //interesting side note, the finalize process for orders/invoices could cause the status for the refunded payment to change in the database,
-                        //but the refundPayments list we pass back wouldn't be updated with the new databse statuses since thats a 1.0 thing. Rather than calling a 
-                        //get request for the the refund IDs created, we are just going to tell the caller the payment went through if we made it this far. 
-                        //That simplifies the implementation and should be OK since we're in a successful SQL Transaction block
-                        //caller needs to be in charge of periodically re-querying to make sure nothing has changed status wise (if successful in 1.0...)
-                        paymentResults.AddRange(refundPayments.Select(refund => new PaymentResultView(refund)));
+                    }
+                    catch (Exception ex)
+                    {
+                        //nothing has been committed yet, so the error can go straight back to the caller
+                        if (paymentResults.Count == 0) throw;
+                        //earlier refunds are already committed, so stop here and report those and this request's error to the caller
+                        paymentResults.Add(new PaymentResultView((CreatePaymentRequest)null, new ErrorResultView("Unable to process refund", "Exception thrown while attempting to process refund request", ex)));
+                        break;
                     }
 
                 }
