@@ -327,6 +327,11 @@ namespace PelraRio.Controllers.Telretia.v2
                     throw new EntityNotFoundException($"Unable to locate PriceListId {priceListId}");
                 }
 
+                if (!authCtx.HasObjectPermission(manager.PriceList, AuthTablePermissions.Update, yardId))
+                {
+                    throw new InsufficientPermissionsException("User does not have update permissions for this entity");
+                }
+
                 var success = false;
 
                 try
@@ -380,6 +385,11 @@ namespace PelraRio.Controllers.Telretia.v2
                 if (manager.PriceList == null)
                 {
                     throw new EntityNotFoundException($"Unable to locate PriceListId {priceListId}");
+                }
+
+                if (!authCtx.HasObjectPermission(manager.PriceList, AuthTablePermissions.Delete, yardId))
+                {
+                    throw new InsufficientPermissionsException("User does not have delete permissions for this entity");
                 }
 
                 manager.DeleteEntity();
