@@ -120,7 +120,7 @@ namespace PelraRio.Controllers.Telretia.v2
                 };
 
                 //convert into a view model before returning to the client
-                results.Results = await details.Skip((page.Value - 1) * pageSize.Value).Take(pageSize.Value).Select(detail => new PriceListDetailView(detail)).ToArrayAsync();
+                results.Results = await details.OrderBy(opt => opt.Id).Skip((page.Value - 1) * pageSize.Value).Take(pageSize.Value).Select(detail => new PriceListDetailView(detail)).ToArrayAsync();
                 // TotalResults counts every filtered row before Skip/Take, while RecordsReturned
                 // counts only this page. For example, with 120 rows and a pageSize of 50, page 3
                 // skips 100 rows and returns 20, and any later page returns 0.
