@@ -49,10 +49,10 @@ public class ReportsController : ControllerBase
 
             case "product":
                 // Tickets are flattened to one row per order line and kept only where the line's
-                // ProductId equals the first filter id, so a ticket with two matching lines
-                // appears twice in its group. TicketCount therefore counts distinct TicketId
-                // values rather than rows.
-                return ticketList.SelectMany(opt => opt.OrderLines!, (opt, orderLine) => new { opt, orderLine }).Where(g => g.orderLine.ProductId == objectId).Select(g => g.opt).GroupBy(opt => opt.ProductName).Select(ticket => new ReportGroupingView
+                // ProductId equals the first filter id, then repeated tickets are dropped so a
+                // ticket with two matching lines appears once in its group. TicketCount counts
+                // distinct TicketId values.
+                return ticketList.SelectMany(opt => opt.OrderLines!, (opt, orderLine) => new { opt, orderLine }).Where(g => g.orderLine.ProductId == objectId).Select(g => g.opt).Distinct().GroupBy(opt => opt.ProductName).Select(ticket => new ReportGroupingView
                 {
                     ObjectType = grouping[groupIndex].ToLower(),
                     ObjectId = ticket.Select(g => g.OrderLines!.Select(l => l.ProductId).FirstOrDefault()).FirstOrDefault(),
@@ -70,7 +70,7 @@ public class ReportsController : ControllerBase
 
             case "productgroup":
                 // Works the same way as the product case, but filters and groups by product group.
-                return ticketList.SelectMany(opt => opt.OrderLines!, (opt, orderLine) => new { opt, orderLine }).Where(g => g.orderLine.ProductGroupId == objectId).Select(g => g.opt).GroupBy(opt => opt.ProductGroupName).Select(ticket => new ReportGroupingView
+                return ticketList.SelectMany(opt => opt.OrderLines!, (opt, orderLine) => new { opt, orderLine }).Where(g => g.orderLine.ProductGroupId == objectId).Select(g => g.opt).Distinct().GroupBy(opt => opt.ProductGroupName).Select(ticket => new ReportGroupingView
                 {
                     ObjectType = grouping[groupIndex].ToLower(),
                     ObjectId = ticket.Select(g => g.OrderLines!.Select(l => l.ProductGroupId).FirstOrDefault()).FirstOrDefault(),
@@ -88,7 +88,7 @@ public class ReportsController : ControllerBase
 
             case "producttype":
                 // Works the same way as the product case, but filters and groups by product type.
-                return ticketList.SelectMany(opt => opt.OrderLines!, (opt, orderLine) => new { opt, orderLine }).Where(g => g.orderLine.ProductTypeId == objectId).Select(g => g.opt).GroupBy(opt => opt.ProductTypeName).Select(ticket => new ReportGroupingView
+                return ticketList.SelectMany(opt => opt.OrderLines!, (opt, orderLine) => new { opt, orderLine }).Where(g => g.orderLine.ProductTypeId == objectId).Select(g => g.opt).Distinct().GroupBy(opt => opt.ProductTypeName).Select(ticket => new ReportGroupingView
                 {
                     ObjectType = grouping[groupIndex].ToLower(),
                     ObjectId = ticket.Select(g => g.OrderLines!.Select(l => l.ProductTypeId).FirstOrDefault()).FirstOrDefault(),
@@ -125,7 +125,7 @@ public class ReportsController : ControllerBase
             case "day":
                 // DayOfYear ignores the year, so day 32 matches February 1 of any year in the
                 // list. ObjectName shows the date of the group's first ticket.
-                return ticketList.Where(opt => opt.RecordCreated?.DayOfYear == objectId.Value).GroupBy(opt => opt.RecordCreated?.DayOfYear).Select(ticket => new ReportGroupingView
+                return ticketList.Where(opt => objectId == null || opt.RecordCreated?.DayOfYear == objectId).GroupBy(opt => opt.RecordCreated?.DayOfYear).Select(ticket => new ReportGroupingView
                 {
                     ObjectType = grouping[groupIndex].ToLower(),
                     ObjectId = ticket.Key,
@@ -145,7 +145,7 @@ public class ReportsController : ControllerBase
                 // Month ignores the year, so month 3 gathers March tickets from every year
                 // present. ObjectName shows the full date of the group's first ticket, not a month
                 // label.
-                return ticketList.Where(opt => opt.RecordCreated?.Month == objectId.Value).GroupBy(opt => opt.RecordCreated?.Month).Select(ticket => new ReportGroupingView
+                return ticketList.Where(opt => objectId == null || opt.RecordCreated?.Month == objectId).GroupBy(opt => opt.RecordCreated?.Month).Select(ticket => new ReportGroupingView
                 {
                     ObjectType = grouping[groupIndex].ToLower(),
                     ObjectId = ticket.Key,
