@@ -93,10 +93,11 @@ namespace PelraRio.Controllers.Telretia.v2
 				if (iW8CompanyId == null)
 				{
 					//	Thus we need to ensure that we set the proper company id in iW8CompanyIds, because we intercepted it using our logic
-					iW8CompanyIds = new List<int> { iW8Locations.FirstOrDefault(loc => loc.Id == iW8LocationId).CompanyId };
+					var requestedLocation = iW8Locations.FirstOrDefault(loc => loc.Id == iW8LocationId) ?? _ixdero.Set<IW8Locations>().FirstOrDefault(loc => loc.Id == iW8LocationId);
+					iW8CompanyIds = requestedLocation == null ? new List<int>() : new List<int> { requestedLocation.CompanyId };
 
 					//	Swap to a list containing only the requested location
-					iW8Locations = new List<IW8Locations> { iW8Locations.FirstOrDefault(loc => loc.Id == iW8LocationId) };
+					iW8Locations = requestedLocation == null ? new List<IW8Locations>() : new List<IW8Locations> { requestedLocation };
 				}
 			}
 
@@ -122,6 +123,11 @@ namespace PelraRio.Controllers.Telretia.v2
 				// After the permission check, the user filter narrows to the requested user alone.
 				// Administrators and employees may request a user outside the listed locations.
 				iW8UserIds = new List<int> { iW8UserId.Value };
+			}
+			else if (!authResult.IsTelretiaEmployee && !authResult.IsIW8Administrator && authResult.AuthedAccount?.Account is IW8Users sessionUser)
+			{
+				//	Ordinary users only see their own user level scripts
+				iW8UserIds = new List<int> { sessionUser.Id };
 			}
 
 			// Every key starts with "adv", so "adv-portal..." keys also match the plain prefix.
