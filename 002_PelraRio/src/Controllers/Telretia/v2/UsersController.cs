@@ -210,6 +210,7 @@ namespace PelraRio.Controllers.Telretia.v2 {
                 appMgr.Add("AllowCTCIDPrinting", user.AllowCTCIDPrinting, null, null, dbUser.Id);
                 appMgr.Add("SimpleTabletMode", user.SimpleTabletMode, null, null, dbUser.Id);
 
+                user.Password = null;
                 return StatusCode(201, user);
             }
         }
