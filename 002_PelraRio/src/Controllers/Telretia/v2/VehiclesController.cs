@@ -361,7 +361,7 @@ namespace PelraRio.Controllers.Telretia.v2
                 }
 
 
-                vehicle.RefNo = (int)vehicleRequest.RefNo;
+                vehicle.RefNo = vehicleRequest.RefNo ?? vehicle.RefNo;
                 vehicle.RegNo = vehicleRequest.RegNo;
                 vehicle.Name = vehicleRequest.Name;
                 vehicle.Email = vehicleRequest.Email;
