@@ -80,7 +80,7 @@ namespace PelraRio.Controllers.Telretia.v3
                 // Offset is pageSize * (page - 1), so page 3 with pageSize 50 skips 100 payments
                 // and takes up to 50. Page and pageSize are not checked here; a page of 0 or below
                 // gives a negative skip.
-                response.Results = await queryableResult.Skip(pageSize * (page - 1)).Take(pageSize).Select(payment => new PaymentSlimView(payment, PaymentEntity.Invoice, invoiceId)).ToArrayAsync();
+                response.Results = await queryableResult.OrderBy(payment => payment.Id).Skip(pageSize * (page - 1)).Take(pageSize).Select(payment => new PaymentSlimView(payment, PaymentEntity.Invoice, invoiceId)).ToArrayAsync();
 
                 response.MetaData.RecordsReturned = response.Results.Length;
             }
