@@ -48,10 +48,9 @@ public partial class InvoicesController : ControllerBase
         }
 
 
-        // Settings are loaded for the caller's location from the auth result, not the locationId
-        // route value, so pricing follows the user's location even if the route names a different
-        // one.
-        PriceCalculationSettings calcSettings = await PriceCalculationSettings.GetInstance(Int32.Parse(currentUser.LocationId));
+        // Settings are loaded for the locationId route value, so pricing follows the location the
+        // invoice is created for.
+        PriceCalculationSettings calcSettings = await PriceCalculationSettings.GetInstance(locationId);
         // A null Orders list becomes an empty list, so the loop below may run zero times and the
         // call still returns 204.
         List<Invoices> newInvoices = calcSettings.GroupCalculatableEventsIntoInvoices((List<Orders>?)invoiceRequest.Orders ?? new(), RoundingSetting.All);
