@@ -104,6 +104,7 @@ namespace PelraRio.Controllers.Telretia.v3
 
 
                 var invoices = new List<Invoices>();
+                var emailMessages = new List<EmailMessage>();
                 switch (invoiceRequest.Type)
                 {
                     /// Standard Invoice - Get all orders that fit the query. Generate 1 invoice per order...
@@ -240,7 +241,6 @@ namespace PelraRio.Controllers.Telretia.v3
                         // The query is filtered to orders with ExternalOrderId, so every group key
                         // is non-null.
                         var orderGroupingsByExernalOrders = ordersByExternalOrders.GroupBy(order => order.ExternalOrderId);
-                        var emailMessages = new List<EmailMessage>();
                         foreach (var externalOrderGroup in orderGroupingsByExernalOrders)
                         {
                             // get all orders under current external order
@@ -276,29 +276,6 @@ namespace PelraRio.Controllers.Telretia.v3
                             externalOrder.Processed = ExternalOrderStatus.Processed;
                         }
 
-                        if (emailMessages.Count > 0)
-                        {
-                            var tasks = new List<Task>();
-                            var emailHelper = new EmailHelper();
-                            // The sender display name comes from the authenticated account's
-                            // location, or else from the API token's location; it may stay null if
-                            // neither is found.
-                            emailHelper.SetDisplayName(authRes.AuthedAccount?.Locations.FirstOrDefault(l => l.Id == locationId)?.Name ?? _ixdero.DbContext.IW8Locations.Find(authRes.ApplicationToken?.IW8LocationId)?.Name);
-                            foreach (var email in emailMessages)
-                            {
-                                try
-                                {
-                                    tasks.Add(emailHelper.SendEmailAsync(email));
-                                }
-                                catch { } // we don't want to hold up the reply with failed email.
-                            };
-                            // Email sends start inside the try, so only a synchronous throw from
-                            // SendEmailAsync is swallowed; a faulted send task still makes
-                            // Task.WhenAll rethrow here, before SaveChangesAsync runs, so no
-                            // invoices are stored.
-                            await Task.WhenAll(tasks);
-                        }
-
                         break;
                 }
 
@@ -306,6 +283,34 @@ namespace PelraRio.Controllers.Telretia.v3
                 // SaveChangesAsync, so they are stored together or not at all.
                 weighingsystemContext.Invoices.AddRange(invoices);
                 await weighingsystemContext.SaveChangesAsync();
+
+                // Emails go out only after SaveChangesAsync succeeds, so customers are notified only
+                // about invoices that were stored.
+                if (emailMessages.Count > 0)
+                {
+                    var tasks = new List<Task>();
+                    var emailHelper = new EmailHelper();
+                    // The sender display name comes from the authenticated account's
+                    // location, or else from the API token's location; it may stay null if
+                    // neither is found.
+                    emailHelper.SetDisplayName(authRes.AuthedAccount?.Locations.FirstOrDefault(l => l.Id == locationId)?.Name ?? _ixdero.DbContext.IW8Locations.Find(authRes.ApplicationToken?.IW8LocationId)?.Name);
+                    foreach (var email in emailMessages)
+                    {
+                        try
+                        {
+                            tasks.Add(emailHelper.SendEmailAsync(email));
+                        }
+                        catch { } // we don't want to hold up the reply with failed email.
+                    };
+                    // Email sends start inside the try, so a synchronous throw from
+                    // SendEmailAsync is swallowed; a faulted send task is swallowed here
+                    // too, so the stored invoices are still returned.
+                    try
+                    {
+                        await Task.WhenAll(tasks);
+                    }
+                    catch { } // we don't want to hold up the reply with failed email.
+                }
 
                 var invoiceViews = new SearchResultsView<InvoiceView>()
                 {
