@@ -53,12 +53,25 @@ namespace PelraRio.Controllers.Telretia.v3
 
                 // An invoice-number search may come without a department, so the department of the
                 // first matching order is used to pick price settings. If nothing matches,
-                // departmentId stays null and .Value below throws.
+                // an empty result is returned.
                 if (!departmentId.HasValue)
                 {
                     var sampleOrder = await orderQuery.FirstOrDefaultAsync();
 
                     departmentId = sampleOrder?.DepartmentId;
+
+                    if (!departmentId.HasValue)
+                        return this.Ok(new SearchResultsView<InvoiceOrderView>()
+                        {
+                            MetaData = new ResultsMetaView()
+                            {
+                                PageNumber = 1,
+                                PageSize = 0,
+                                TotalResults = 0,
+                                RecordsReturned = 0
+                            },
+                            Results = Array.Empty<InvoiceOrderView>()
+                        });
                 }
 
                 var priceSettings = new AppSettingsManager(w8Context)
