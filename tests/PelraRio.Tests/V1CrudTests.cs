@@ -113,7 +113,7 @@ public class V1CrudTests : IClassFixture<PelraRioApp>
         int clientId;
         using (var ctx = ContextBuilder.CreateW8Context(1))
         {
-            // Client 1 is numbered like no client (ClientId > 1), so the test's client comes second.
+            // The yard's first client is Cash; the test's client comes second.
             ctx.Clients.AddRange(new Clients { RefNo = 1, Name = "Cash", CompanyId = 1, ClientGroupId = 1 }, new Clients { RefNo = 2, Name = "Builder", CompanyId = 1, ClientGroupId = 1 });
             ctx.SaveChanges();
             clientId = ctx.Clients.Max(c => c.Id);

@@ -100,7 +100,7 @@ namespace PelraRio.Controllers.Torrinix
             // Takes the highest RefNo over every project in the yard, deleted ones included, so a
             // number is never reused. This is a different sequence from the per-client numbering
             // in PostProjects.
-            return _context.Projects.Max(m => m.RefNo) + 1;
+            return (_context.Projects.Max(m => (int?)m.RefNo) ?? 0) + 1;
         }
 
         private bool ProjectExists(int id, WeighingSystemContext _context)
@@ -272,7 +272,7 @@ namespace PelraRio.Controllers.Torrinix
             {
                 // Same rule as NextRefNo: the highest RefNo in the yard plus one, computed at
                 // request time and not reserved, so two callers can receive the same number.
-                return Ok(context.Projects.Max(m => m.RefNo) + 1);
+                return Ok((context.Projects.Max(m => (int?)m.RefNo) ?? 0) + 1);
             }
         }
 
@@ -408,7 +408,7 @@ namespace PelraRio.Controllers.Torrinix
                 {
                     // Reference numbers run per client: the highest RefNo among that client's
                     // projects plus one. A client's first project gets 0 + 1 = 1.
-                    if ((project.ClientId ?? 0) > 1) //Client was specified
+                    if ((project.ClientId ?? 0) > 0) //Client was specified
                     {
                         project.RefNo = _context.Projects.Where(proj => proj.ClientId == project.ClientId)
                                                          .OrderByDescending(proj => proj.RefNo)
