@@ -134,18 +134,17 @@ namespace PelraRio.Controllers.Torrinix
                     clients.CompanyId = cOriginal.CompanyId;
                     clients.RecordDeleted = false;
                     clients.RecordEdited = DateTime.Now;
-                    clients.ClientGroupId = 1;
-                    clients.ClientGroupFlag = false;
-                    clients.Status = 1;
-                    clients.LocationsOff = false;
-                    clients.UniqueFlag = false;
-                    clients.IncludeTransport = false;
-                    clients.Exportable = true;
-                    clients.AutoAddScheduledProducts = false;
-                    clients.CommercialAccount = false;
-                    clients.Dltype = 0;
-                    clients.PayMethod = 1;
-                    clients.TermsOfPayment = 0;
+                    clients.ClientGroupId = cOriginal.ClientGroupId;
+                    clients.ClientGroupFlag = cOriginal.ClientGroupFlag;
+                    clients.Status = cOriginal.Status;
+                    clients.LocationsOff = cOriginal.LocationsOff;
+                    clients.UniqueFlag = cOriginal.UniqueFlag;
+                    clients.IncludeTransport = cOriginal.IncludeTransport;
+                    clients.AutoAddScheduledProducts = cOriginal.AutoAddScheduledProducts;
+                    clients.CommercialAccount = cOriginal.CommercialAccount;
+                    clients.Dltype = cOriginal.Dltype;
+                    clients.PayMethod = cOriginal.PayMethod;
+                    clients.TermsOfPayment = cOriginal.TermsOfPayment;
                     clients.Exportable = cOriginal.Exportable;
                 }
 
