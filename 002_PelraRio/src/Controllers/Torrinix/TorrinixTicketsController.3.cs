@@ -34,6 +34,7 @@ namespace PelraRio.Controllers.Torrinix
                     if (orders.ClientId != null)
                     {
                         var client = context.Clients.SingleOrDefault(c => (Int32?)c.Id == orders.ClientId);
+                        if (client == null) return BadRequest();
 
                         orders.ClientRefNo = client.RefNo;
                         orders.ClientName = client.Name;
@@ -46,6 +47,7 @@ namespace PelraRio.Controllers.Torrinix
                     if (orders.ProjectId != null)
                     {
                         var project = context.Projects.SingleOrDefault(p => (Int32?)p.Id == orders.ProjectId);
+                        if (project == null) return BadRequest();
 
                         orders.ProjectRefNo = project.RefNo;
                         orders.ProjectName = project.Name;
@@ -55,6 +57,7 @@ namespace PelraRio.Controllers.Torrinix
                     if (orders.HaulierId != null)
                     {
                         var haul = context.Clients.SingleOrDefault(c => (Int32?)c.Id == orders.HaulierId);
+                        if (haul == null) return BadRequest();
 
                         orders.HaulerAddress1 = haul.Address1;
                         orders.HaulerName = haul.Name;
@@ -64,6 +67,7 @@ namespace PelraRio.Controllers.Torrinix
                     if (orders.VehicleId != null)
                     {
                         var vehicle = context.Vehicles.SingleOrDefault(v => (Int32?)v.Id == orders.VehicleId);
+                        if (vehicle == null) return BadRequest();
 
                         orders.VehicleRefNo = vehicle.RefNo;
                     }
@@ -71,6 +75,7 @@ namespace PelraRio.Controllers.Torrinix
                 foreach (var ol in orders.OrderLines)
                 {
                     var product = context.Products.SingleOrDefault(p => ol.ProductId == p.Id);
+                    if (product == null) return BadRequest();
 
                     ol.ProductCategory = product.Category;
                     ol.ProductName = product.Name;
@@ -82,7 +87,7 @@ namespace PelraRio.Controllers.Torrinix
                     ol.Vatpercent = product.Vatpercent;
                     ol.UnitId = product.UnitId;
                 }
-                var depRunningNo = context.Orders.OrderByDescending(o => o.DepRunningNo).Where(o => o.DepartmentId == 1).FirstOrDefault().DepRunningNo;
+                var depRunningNo = context.Orders.OrderByDescending(o => o.DepRunningNo).Where(o => o.DepartmentId == 1).FirstOrDefault()?.DepRunningNo ?? 0;
 
                 orders.DepRunningNo = depRunningNo + 1;
                 orders.RecordCreated = DateTime.Now;
@@ -127,8 +132,8 @@ namespace PelraRio.Controllers.Torrinix
                             NetWeight = Math.Abs(Convert.ToDecimal(m.OrderLines.S2Weight - m.OrderLines.S1Weight - m.OrderLines.AdjustmentWeight)),
                             NetPrice = m.OrderLines.DiscountValue == 0
                                 ? Math.Abs(Convert.ToDecimal(m.OrderLines.S2Weight - m.OrderLines.S1Weight - m.OrderLines.AdjustmentWeight)) * m.OrderLines.ProductUnitPrice * (1 + m.OrderLines.Vatpercent / 100)
-                                : Math.Abs(Convert.ToDecimal(m.OrderLines.S2Weight - m.OrderLines.S1Weight - m.OrderLines.AdjustmentWeight)) * m.OrderLines.ProductUnitPrice
-                                  - Math.Abs(Convert.ToDecimal(m.OrderLines.S2Weight - m.OrderLines.S1Weight - m.OrderLines.AdjustmentWeight)) * m.OrderLines.ProductUnitPrice / 100 * m.OrderLines.DiscountValue * (1 + m.OrderLines.Vatpercent / 100),
+                                : (Math.Abs(Convert.ToDecimal(m.OrderLines.S2Weight - m.OrderLines.S1Weight - m.OrderLines.AdjustmentWeight)) * m.OrderLines.ProductUnitPrice
+                                  - Math.Abs(Convert.ToDecimal(m.OrderLines.S2Weight - m.OrderLines.S1Weight - m.OrderLines.AdjustmentWeight)) * m.OrderLines.ProductUnitPrice / 100 * m.OrderLines.DiscountValue) * (1 + m.OrderLines.Vatpercent / 100),
                         }
                     })
                     .Where(m => m.TicketId == orders.Id)
