@@ -29,7 +29,7 @@ namespace PelraRio.Controllers.Torrinix
     [Route("api/torrinix/v1/tickets")]
     [FormatFilter]
     [ApiExplorerSettings(IgnoreApi = true)]
-    public class TorrinixTicketsController : Controller
+    public partial class TorrinixTicketsController : Controller
     {
 
         /// <summary>
