@@ -34,6 +34,7 @@ namespace PelraRio.Controllers.Torrinix
                 if (order.ClientId != 0 && order.ClientId != null)
                 {
                     var getClient = ctx.Clients.SingleOrDefault(c => c.Id == order.ClientId);
+                    if (getClient == null) return BadRequest();
                     order.ClientRefNo = getClient.RefNo;
                     order.ClientName = getClient.Name;
                     order.ClientAddress1 = getClient.Address1;
@@ -46,6 +47,7 @@ namespace PelraRio.Controllers.Torrinix
                 if (order.ProjectId != 0 && order.ProjectId != null)
                 {
                     var getProject = ctx.Projects.SingleOrDefault(p => p.Id == order.ProjectId);
+                    if (getProject == null) return BadRequest();
                     order.ProjectRefNo = getProject.RefNo;
                     order.ProjectName = getProject.Name;
                 }
@@ -54,6 +56,7 @@ namespace PelraRio.Controllers.Torrinix
                 if (order.HaulierId != 0 && order.HaulierId != null)
                 {
                     var getClientHaulier = ctx.Clients.SingleOrDefault(c => c.Id == order.HaulierId);
+                    if (getClientHaulier == null) return BadRequest();
                     order.HaulerAddress1 = getClientHaulier.Address1;
                     order.HaulerName = getClientHaulier.Name;
                 }
@@ -62,6 +65,7 @@ namespace PelraRio.Controllers.Torrinix
                 if (order.VehicleId != 0 && order.VehicleId != null)
                 {
                     var getVehicle = ctx.Vehicles.SingleOrDefault(v => v.Id == order.VehicleId);
+                    if (getVehicle == null) return BadRequest();
                     order.VehicleRefNo = getVehicle.RefNo;
                 }
 
@@ -179,8 +183,8 @@ namespace PelraRio.Controllers.Torrinix
                                     NetWeight = Math.Abs(Convert.ToDecimal(ol.S2Weight - ol.S1Weight - ol.AdjustmentWeight)),
                                     NetPrice = ol.DiscountValue == 0
                                         ? Math.Abs(Convert.ToDecimal(ol.S2Weight - ol.S1Weight - ol.AdjustmentWeight)) * ol.ProductUnitPrice * (1 + ol.Vatpercent / 100)
-                                        : Math.Abs(Convert.ToDecimal(ol.S2Weight - ol.S1Weight - ol.AdjustmentWeight)) * ol.ProductUnitPrice -
-                                            Math.Abs(Convert.ToDecimal(ol.S2Weight - ol.S1Weight - ol.AdjustmentWeight)) * ol.ProductUnitPrice / 100 * ol.DiscountValue * (1 + ol.Vatpercent / 100)
+                                        : (Math.Abs(Convert.ToDecimal(ol.S2Weight - ol.S1Weight - ol.AdjustmentWeight)) * ol.ProductUnitPrice -
+                                            Math.Abs(Convert.ToDecimal(ol.S2Weight - ol.S1Weight - ol.AdjustmentWeight)) * ol.ProductUnitPrice / 100 * ol.DiscountValue) * (1 + ol.Vatpercent / 100)
                                 }
                             }).ToListAsync();
 
