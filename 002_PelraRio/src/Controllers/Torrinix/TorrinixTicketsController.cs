@@ -114,7 +114,6 @@ namespace PelraRio.Controllers.Torrinix
                                          q1.LastModifiedDate,
                                      })
                                      .Where(m => m.EditDate > editedDate )
-                                     .Take(10)
                                      .ToListAsync();
 
                 string aStatus = "";
@@ -153,7 +152,8 @@ namespace PelraRio.Controllers.Torrinix
                 {
                     tickets = tickets.Where(m => m.Id == ticket).ToList();
                 }
-                return Ok(Json(new { data = tickets }));
+                tickets = tickets.Take(10).ToList();
+                return Ok(new { data = tickets });
                
             }
 
@@ -168,7 +168,7 @@ namespace PelraRio.Controllers.Torrinix
                 _context.Orders.Add(orders);
                 await _context.SaveChangesAsync();
                 var orderLines = _context.OrderLines.Where(o => o.OrderId == orders.Id).ToList();
-                return Ok(Json(new {data = orders,dataLines=orderLines }));
+                return Ok(new {data = orders,dataLines=orderLines });
             }
 
                 
@@ -182,7 +182,7 @@ namespace PelraRio.Controllers.Torrinix
             {
                 _context.Orders.Update(order);
                 await _context.SaveChangesAsync();
-                return Ok(Json(new { message = "updated" }));
+                return Ok(new { message = "updated" });
             }
         }
 #endif
