@@ -42,6 +42,10 @@ namespace PelraRio.Controllers.Torrinix.v1
                 {
                     query = query.Where(m => m.Id == id);
                 }
+                if (!string.IsNullOrEmpty(name))
+                {
+                    query = query.Where(m => m.Name == name);
+                }
                 ;
                 var accountGroups = query.ToList();
                 if (accountGroups == null)
@@ -59,7 +63,7 @@ namespace PelraRio.Controllers.Torrinix.v1
 
             using (var db = new DBAccess().GetContext(yardid))
             {
-                refno = db.ClientGroups.OrderBy(m => m.RefNo).Select(m => m.RefNo + 1).Last();
+                refno = db.ClientGroups.OrderBy(m => m.RefNo).Select(m => (int?)(m.RefNo + 1)).LastOrDefault() ?? 1;
             }
             return refno;
 
