@@ -71,6 +71,9 @@ namespace PelraRio.Controllers.Torrinix.v1
                 if (pricelistid != 0)
                     pricelists = pricelists.Where(m=> m.Id == pricelistid).ToList();
 
+                if (!string.IsNullOrEmpty(name))
+                    pricelists = pricelists.Where(m => m.Name == name).ToList();
+
                 if (pricelists == null)
                 {
                     return NotFound();
@@ -89,7 +92,7 @@ namespace PelraRio.Controllers.Torrinix.v1
             var refNo = 0;
             using (var _context = new DBAccess().GetContext(yardid))
             {
-                refNo = _context.PriceLists.OrderBy(m => m.RefNo).Select(m=>m.RefNo + 1).Last();
+                refNo = (_context.PriceLists.Max(m => (int?)m.RefNo) ?? 0) + 1;
             }
             return refNo;
         }
