@@ -36,6 +36,11 @@ namespace PelraRio.Controllers.Torrinix.v1
                     data = data.Where(m => m.Id == id).ToList();
                 }
 
+                if (!string.IsNullOrEmpty(name))
+                {
+                    data = data.Where(m => m.Name == name).ToList();
+                }
+
 
                 if (data == null)
                 {
@@ -52,7 +57,7 @@ namespace PelraRio.Controllers.Torrinix.v1
             int count = 0;
             using (WeighingSystemContext context = new DBAccess().GetContext(yardid))
             {
-                count = (context.ProductTypes.OrderBy(m => m.RefNo).Select(m => (m.RefNo + 1)).Last());
+                count = context.ProductTypes.OrderBy(m => m.RefNo).Select(m => (int?)(m.RefNo + 1)).LastOrDefault() ?? 1;
             }
             return count;
         }
