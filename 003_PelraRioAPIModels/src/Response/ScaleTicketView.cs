@@ -56,8 +56,8 @@ public class ScaleTicketLineView
             // Bushels use the net of both weighings minus the adjustment, made positive, divided
             // by pounds per bushel. Example: S1 40000, S2 12000, adjustment 500 gives 27500 / 56 ≈
             // 491.07. A zero pounds-per-bushel value yields null instead of dividing by zero.
-            NetBushels = ol.Product?.LbsperBushel != 0 ? Math.Abs(Convert.ToDecimal((ol.S2Weight - ol.S1Weight) -
-                                                                                    ol.AdjustmentWeight)) /
+            NetBushels = ol.Product?.LbsperBushel != 0 ? (Math.Abs(Convert.ToDecimal(ol.S2Weight - ol.S1Weight)) -
+                                                                                    Convert.ToDecimal(ol.AdjustmentWeight)) /
                                                          ol.Product?.LbsperBushel : null;
 
             // Product group ref 2 adds 1.25 per 2000 weight units of the unadjusted weight
