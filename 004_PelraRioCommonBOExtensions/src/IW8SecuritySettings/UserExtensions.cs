@@ -65,27 +65,24 @@ namespace PelraRio.Common.BOExtensions.IW8SecuritySettings
             var transaction = ctx.Database.BeginTransaction().GetDbTransaction();
             try
             {
-                // The five statements run at the same time on one context and one transaction, and
-                // the method blocks until all of them finish. A failure in any of them lands in
-                // the catch block, which rolls back the whole transaction.
-                Task.WaitAll(new[]
-                {
-                    ctx.Database.ExecuteSqlCommandAsync(
-                        $"DELETE FROM [IXDERO_Sessions] WHERE [SessionAccountType] = {1} AND [SessionAccountId] = {self.Id}",
-                        transaction),
-                    ctx.Database.ExecuteSqlCommandAsync(
-                        $"DELETE FROM [IXDERO_UserCompanies] WHERE [UserID] = {self.Id}",
-                        transaction),
-                    ctx.Database.ExecuteSqlCommandAsync(
-                        $"DELETE FROM [IXDERO_UserLocations] WHERE [UserID] = {self.Id}",
-                        transaction),
-                    ctx.Database.ExecuteSqlCommandAsync(
-                        $"DELETE FROM [IXDERO_UserSettings] WHERE [UserID] = {self.Id}",
-                        transaction),
-                    ctx.Database.ExecuteSqlCommandAsync(
-                        $"UPDATE [IXDERO_APIErrorLogs] SET [RequestUserID] = NULL WHERE [RequestUserID] = {self.Id}",
-                        transaction),
-                });
+                // The five statements run one after another on one context and one transaction.
+                // A failure in any of them lands in the catch block, which rolls back the whole
+                // transaction.
+                await ctx.Database.ExecuteSqlCommandAsync(
+                    $"DELETE FROM [IXDERO_Sessions] WHERE [SessionAccountType] = {1} AND [SessionAccountId] = {self.Id}",
+                    transaction);
+                await ctx.Database.ExecuteSqlCommandAsync(
+                    $"DELETE FROM [IXDERO_UserCompanies] WHERE [UserID] = {self.Id}",
+                    transaction);
+                await ctx.Database.ExecuteSqlCommandAsync(
+                    $"DELETE FROM [IXDERO_UserLocations] WHERE [UserID] = {self.Id}",
+                    transaction);
+                await ctx.Database.ExecuteSqlCommandAsync(
+                    $"DELETE FROM [IXDERO_UserSettings] WHERE [UserID] = {self.Id}",
+                    transaction);
+                await ctx.Database.ExecuteSqlCommandAsync(
+                    $"UPDATE [IXDERO_APIErrorLogs] SET [RequestUserID] = NULL WHERE [RequestUserID] = {self.Id}",
+                    transaction);
                 // The user row is flagged only after the dependent rows are gone, so a rollback
                 // never leaves a deleted user that still has live links.
                 await ctx.Database.ExecuteSqlCommandAsync(
