@@ -94,7 +94,8 @@ namespace PelraRio.Common.BOExtensions.Managers
 			result = _ctx.AppSettings.FirstOrDefault(
 				opt =>
 					opt.Name == settingName &&
-					opt.CompanyId == companyId && opt.DepartmentId == departmentId && opt.UserId == userId);
+					opt.CompanyId == companyId && opt.DepartmentId == departmentId && opt.UserId == userId &&
+					opt.MachineId == machineName);
 
 			// A miss sets LastError and ErrorStatusCode but never clears them on a hit. Call
 			// ResetStatus before a lookup if the status is to describe only that call.
