@@ -51,9 +51,9 @@ namespace PelraRio.Common.BOExtensions.Managers
         private void SetEntityDefaults()
         {
             PriceList.RecordCreated = PriceList.RecordCreated == DateTime.MinValue ? DateTime.UtcNow : PriceList.RecordCreated;
-            // RecordEdited is always reset to RecordCreated here, so when PutEntity calls this it
-            // overwrites the edit time it just set.
-            PriceList.RecordEdited = PriceList.RecordCreated;
+            // RecordEdited defaults to RecordCreated only when unset, so an edit time set by
+            // PutEntity is kept.
+            PriceList.RecordEdited = PriceList.RecordEdited == DateTime.MinValue ? PriceList.RecordCreated : PriceList.RecordEdited;
             PriceList.RecordDeleted = PriceList.RecordDeleted ?? false;
 
             // RefNo 0 means unset: the next value is the highest RefNo among non-deleted lists of
