@@ -145,7 +145,7 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
 
             if (self.ClientGroupId == 0)
             {
-                self.ClientGroupId = w8Ctx.ClientGroups.Where(group => group.RecordDeleted != true).Min(group => group.Id);
+                self.ClientGroupId = w8Ctx.ClientGroups.Where(group => group.CompanyId == self.CompanyId && group.RecordDeleted != true).Min(group => (int?)group.Id) ?? 0;
             }
 
             // Change credit limit resolution
@@ -197,7 +197,7 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
 
         public static void SetCreditLimit(this Clients self, decimal creditLimit, WeighingSystemContext w8Ctx, bool createIfNotExists = true)
         {
-            var existingCreditLimit = w8Ctx.CreditLimits.FirstOrDefault(opt => opt.Limit == creditLimit)?.Id;
+            var existingCreditLimit = w8Ctx.CreditLimits.FirstOrDefault(opt => opt.CompanyId == self.CompanyId && opt.RecordDeleted != true && opt.Limit == creditLimit)?.Id;
 
             if (!existingCreditLimit.HasValue)
             {
