@@ -225,12 +225,12 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
             {
                 // Each payment type's amount is replaced by the sum of its details; a type with no
                 // details keeps whatever amount the order already held.
-                foreach (var groupedDetail in paymentDetails.GroupBy(p => p.Payment.Type))
+                foreach (var groupedDetail in paymentDetails.GroupBy(p => p.Payment.Type == PaymentTypes.ManualCard ? PaymentTypes.CreditCard : p.Payment.Type))
                 {
                     switch (groupedDetail.Key)
                     {
-                        // Credit and manual card payments share one card amount, and whichever
-                        // group is processed last overwrites it instead of adding to it.
+                        // Credit and manual card payments are grouped together and share one
+                        // card amount.
                         case PaymentTypes.CreditCard:
                         case PaymentTypes.ManualCard:
                             self.PaymentCard = true;
