@@ -66,9 +66,9 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
 
                 foreach (var refund in refunds)
                 {
-                    // The check here is only on entity, so an entity with a null entityId matches
-                    // only detail lines whose ID is null.
-                    if (entity != null)
+                    // Scoping matches the paid side: it needs both entity and entityId, otherwise
+                    // every refund detail line counts.
+                    if (entity != null && entityId != null)
                     {
                         switch (entity)
                         {
