@@ -170,10 +170,10 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
             else
             {
                 // New RefNo is the highest active RefNo + 1, e.g. 41 when the top one is 40. Two
-                // concurrent creates can pick the same number. When no active product exists, Max
-                // on the empty sequence fails.
+                // concurrent creates can pick the same number. When no active product exists, the
+                // new RefNo is 1.
                 request.RefNo = w8Ctx.Products.Where(opt => opt.RecordDeleted == false)
-                    .Select(opt => opt.RefNo).Max() + 1;
+                    .OrderByDescending(opt => opt.RefNo).Select(opt => opt.RefNo).FirstOrDefault() + 1;
             }
 
             // CompanyId is set before the group lookup because that lookup filters by company.
