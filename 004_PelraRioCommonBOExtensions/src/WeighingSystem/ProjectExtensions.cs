@@ -124,12 +124,12 @@ public static class ProjectExtensions
         self.TaxExempt = request.TaxExempt != null ? (bool)request.TaxExempt : false; 
         self.AutoAddScheduledProducts = request.AutoAddScheduledProducts != null ? (bool)request.AutoAddScheduledProducts : false;
 
-        // If no post code matches the text, FirstOrDefault gives the default id rather than null.
+        // If no post code matches the text, the post code id is set to null.
         if (request.PostCodeText != null && request.PostCodeText != string.Empty)
         {
             self.PostCodeId = w8Ctx.PostCodes
                 .Where(postcode => postcode.PostCode == request.PostCodeText)
-                .Select(pc => pc.Id).FirstOrDefault();
+                .Select(pc => (int?)pc.Id).FirstOrDefault();
 
         }
 
