@@ -46,12 +46,13 @@ namespace PelraRio.Common.Helpers.Managers
         /// </summary>
         public bool SetOrderline(int orderLineId)
         {
-            orderline = _ctx.OrderLines.AsNoTracking().Include(o => o.Product.Unit).Include(o => o.Product.Unit2).Include(o => o.Order.ProductLimit).Include(o => o.Order.Department)
+            var line = _ctx.OrderLines.AsNoTracking().Include(o => o.Product.Unit).Include(o => o.Product.Unit2).Include(o => o.Order.ProductLimit).Include(o => o.Order.Department)
                 .FirstOrDefault(opt => opt.Id == orderLineId);
-            if (orderline == null)
+            if (line == null)
             {
                 return false;
             }
+            orderline = line;
             PriceDetail = new PriceDetails();
             CreatePricingFunctions();
             return true;
@@ -85,7 +86,7 @@ namespace PelraRio.Common.Helpers.Managers
                 // A from-time later than the to-time means the window crosses midnight.
                 if (dNow.Date.Add(dFrom.TimeOfDay) > dNow.Date.Add(dTo.TimeOfDay))
                 {
-                    if (dNow >= dNow.Date.Add(dFrom.TimeOfDay) && dNow <= dNow.Date.AddDays(1) || dNow >= dNow.Date.AddDays(1) && dNow <= dNow.Date.Add(dFrom.TimeOfDay))
+                    if (dNow >= dNow.Date.Add(dFrom.TimeOfDay) && dNow <= dNow.Date.AddDays(1) || dNow >= dNow.Date && dNow <= dNow.Date.Add(dTo.TimeOfDay))
                     {
                         // Continue with other fields
                     }
@@ -175,7 +176,7 @@ namespace PelraRio.Common.Helpers.Managers
                 //Look for a price referencing the product or product group
                 return _ctx.PriceListDetails.Where(opt =>
                         opt.PriceListId == dept.Campaign.Id
-                        && (opt.ProductId == product.Id || (opt.ProductId == null && opt.ProductGroupId == product.ProductGroup.Id))
+                        && (opt.ProductId == product.Id || (opt.ProductId == null && opt.ProductGroupId == product.ProductGroupId))
                         && (opt.Type == (int)PriceListDetailType.ProductPrice || opt.Type == (int)PriceListDetailType.ProductGroupPrice)
                     )
                     .OrderByDescending(opt => opt.ProductId)
@@ -468,7 +469,7 @@ namespace PelraRio.Common.Helpers.Managers
                     {
                         if (orderline.Product.Unit.Category == (int)UnitCategory.Weight)
                         {
-                            standardPrice = converter.PriceToDefaultMU(unitPrice, orderline.Product.Unit2);
+                            standardPrice = converter.PriceToDefaultMU(unitPrice, orderline.Product.Unit);
                         }
                         else
                         {
@@ -487,12 +488,12 @@ namespace PelraRio.Common.Helpers.Managers
                 {
                     // A percentage discount is rounded to 8 places. Example: 100 at 15 percent
                     // gives 85.
-                    unitPrice = pld == null ? unitPrice = Math.Round((decimal)orderline.ProductUnitPrice - ((decimal)orderline.ProductUnitPrice * (decimal)orderline.DiscountValue / 100), 8) : unitPrice = Math.Round(standardPrice - (standardPrice * (decimal)orderline.DiscountValue / 100), 8);
+                    unitPrice = pld == null ? unitPrice = Math.Round((orderline.ProductUnitPrice ?? 0) - ((orderline.ProductUnitPrice ?? 0) * (decimal)orderline.DiscountValue / 100), 8) : unitPrice = Math.Round(standardPrice - (standardPrice * (decimal)orderline.DiscountValue / 100), 8);
                 }
                 else
                 {
                     // A fixed discount is taken off the unit price as is, with no rounding.
-                    unitPrice = pld == null ? unitPrice = ((decimal)orderline.ProductUnitPrice - (orderline.DiscountValue ?? 0)) : unitPrice = standardPrice - (orderline.DiscountValue ?? 0);
+                    unitPrice = pld == null ? unitPrice = ((orderline.ProductUnitPrice ?? 0) - (orderline.DiscountValue ?? 0)) : unitPrice = standardPrice - (orderline.DiscountValue ?? 0);
                 }
             }
             // A manual line keeping its own unit price is converted from the product's base price
