@@ -139,7 +139,7 @@ namespace PelraRio.ErrorHandling.Middleware
             }
 
             //Delete old records
-            var task = DeleteOldRequestsAsync(iw8Ctx);
+            await DeleteOldRequestsAsync(iw8Ctx);
 
             //Get LocationId
             var locationId = GetLocationIdFromRequest(httpContext.Request, iw8Ctx);
@@ -160,9 +160,6 @@ namespace PelraRio.ErrorHandling.Middleware
                 ResponseBody = responseBody
             };
 
-            // The purge is awaited before adding the entry, so the context is never used by two
-            // operations at once.
-            await task;
             iw8Ctx.IW8APIErrorLogs.Add(errorLog);
             await iw8Ctx.SaveChangesAsync();
         }
