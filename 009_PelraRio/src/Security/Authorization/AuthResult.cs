@@ -187,7 +187,7 @@ public class AuthResult
                         new()
                         {
                             TableName = "Departments",
-                            Permissions = (int)AuthTablePermissions.Delete
+                            Permissions = (int)AuthTablePermissions.Read
                         },
                         new()
                         {
@@ -240,6 +240,12 @@ public class AuthResult
                 break;
             
             case AccountType.PortalAccount:
+                role = new AccountRole()
+                {
+                    PermissionName = "Portal Account",
+                    DefaultPermission = (int)AuthTablePermissions.None,
+                    TableOverrides = new List<TablePermissions>()
+                };
                 break;
             case AccountType.TelretiaEmployee:
                 role = new AccountRole()
@@ -363,6 +369,8 @@ public class AuthResult
                 
                 if (AccountTemplate.UserSettings?.CustomerPortalVehicleID != null)
                 {
+                    role.PermissionName = "Portal Account";
+                    role.DefaultPermission = (int)AuthTablePermissions.None;
                     var portalVehicleFilter = new AccessFilters("VehicleID", new object[] { "{{UserSettings.CustomerPortalVehicleID}}" });
                     var portalVehiclePerms = role.TableOverrides.FirstOrDefault(opt => opt.TableName.ToUpper() == "ORDERS");
                     if (portalVehiclePerms != null)
@@ -735,7 +743,7 @@ public class AuthResult
             }
             catch
             {
-                continue;
+                outObjects.Add(obj);
             }
         }
         return outObjects.ToArray();
