@@ -439,6 +439,11 @@ namespace PelraRio.Security.Authorization
         {
             var authResult = await AuthenticateRequestAsync(request, validateSessionType);
 
+            if (authResult == null)
+            {
+                throw new SessionInvalidException();
+            }
+
             if (authResult.ErrorCode != null)
             {
                 return authResult;
