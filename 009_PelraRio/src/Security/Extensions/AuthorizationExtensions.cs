@@ -119,7 +119,12 @@ namespace PelraRio.Security.Extensions
                         List<Expression> deniedMembers = new List<Expression>();
                         if (filter.AllowedValues != null && filter.AllowedValues.Length > 0)
                         {
-                            filter.AllowedValues = CastValuesToType(filter.AllowedValues, prop.PropertyType);
+                            var allowedValues = CastValuesToType(filter.AllowedValues, prop.PropertyType);
+                            if (allowedValues.Length == 0)
+                            {
+                                return new List<T>().AsQueryable();
+                            }
+                            filter.AllowedValues = allowedValues;
                             for (int i = 0; i < filter.AllowedValues.Length; i++)
                             {
                                 Expression valueExpression = null;
@@ -142,7 +147,7 @@ namespace PelraRio.Security.Extensions
                             filter.DeniedValues = CastValuesToType(filter.DeniedValues, prop.PropertyType);
                             for (int i = 0; i < filter.DeniedValues.Length; i++)
                             {
-                                var valueExp = Expression.Convert(Expression.Constant(converter.ConvertFrom(filter.DeniedValues[i])), prop.PropertyType);
+                                var valueExp = Expression.Convert(Expression.Constant(filter.DeniedValues[i]), prop.PropertyType);
                                 deniedMembers.Add(Expression.NotEqual(expProperty, valueExp));
                             }
                         }
