@@ -7,6 +7,7 @@ using System.Data;
 using System.Data.Common;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Web;
 
 namespace PelraRio.SQL
@@ -182,12 +183,9 @@ namespace PelraRio.SQL
                 // closed on entry or Open throws.
                 connection.Open();
                 cmd.Connection = connection;
-                // Any exception is swallowed, so the caller cannot tell a failed command from a
-                // successful one.
+                // Any exception is passed on to the caller once the connection is closed.
                 cmd.ExecuteScalar();
             }
-            catch (Exception)
-            { }
             finally
             {
                 connection.Close();
@@ -210,12 +208,9 @@ namespace PelraRio.SQL
                 cmd.Connection = connection;
                 cmd.CommandType = System.Data.CommandType.Text;
                 cmd.CommandText = queryText;
-                // A failed query and a null or DBNull-free empty result both come back as
-                // string.Empty.
+                // A null result comes back as string.Empty; a failed query throws to the caller.
                 result = cmd.ExecuteScalar();
             }
-            catch (Exception)
-            { }
             finally
             {
                 connection.Close();
@@ -240,12 +235,10 @@ namespace PelraRio.SQL
                 cmd.Connection = connection;
                 cmd.CommandType = System.Data.CommandType.Text;
                 cmd.CommandText = queryText;
-                // On failure the returned table is empty or partly filled, with no error reported.
+                // On failure the error is passed on to the caller once the connection is closed.
                 adapter.Fill(resultTable);
                 adapter.Dispose();
             }
-            catch (Exception)
-            { }
             finally
             {
                 connection.Close();
@@ -275,9 +268,10 @@ namespace PelraRio.SQL
                 return false;
             }
 
-            // Splits on every occurrence of "GO", case-sensitive, including inside identifiers or
-            // strings, not just on batch-separator lines. Empty pieces are still executed.
-            var commandList = query.Split("GO").ToList();
+            // Splits only on lines holding nothing but the "GO" batch separator. Blank pieces are
+            // skipped.
+            var commandList = Regex.Split(query, @"^[ \t]*GO[ \t]*\r?$", RegexOptions.Multiline | RegexOptions.IgnoreCase)
+                .Where(c => !string.IsNullOrWhiteSpace(c)).ToList();
 
             // An already-open connection, such as one owned by an EF context, is reused and left
             // open afterwards.
