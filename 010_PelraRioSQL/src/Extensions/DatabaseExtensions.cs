@@ -1,4 +1,5 @@
 using System.Data.Common;
+using System.Text.RegularExpressions;
 
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -111,9 +112,9 @@ namespace PelraRio.SQL.Extensions
                 return false;
             }
 
-            string[] sqlCommands = sqlToExec.Split("GO");
+            string[] sqlCommands = Regex.Split(sqlToExec, @"^\s*GO\s*$", RegexOptions.Multiline);
 
-            foreach (string sqlCommand in sqlCommands.ToArray())
+            foreach (string sqlCommand in sqlCommands.Where(c => !string.IsNullOrWhiteSpace(c)).ToArray())
             {
                 var task = database.ExecuteSqlCommandAsync(sqlCommand);
                 task.Wait();
@@ -134,9 +135,9 @@ namespace PelraRio.SQL.Extensions
                 return false;
             }
 
-            string[] sqlCommands = sqlToExec.Split("GO");
+            string[] sqlCommands = Regex.Split(sqlToExec, @"^\s*GO\s*$", RegexOptions.Multiline);
 
-            foreach (string sqlCommand in sqlCommands.ToArray())
+            foreach (string sqlCommand in sqlCommands.Where(c => !string.IsNullOrWhiteSpace(c)).ToArray())
             {
                 await database.ExecuteSqlCommandAsync(sqlCommand);
             }
