@@ -104,7 +104,7 @@ namespace PelraRio.Controllers.Torrinix
                 var options = new DBAccess().GetContext(yardid);
                 using (WeighingSystemContext _context = options)
                 {
-                    iresult = _context.Clients.OrderBy(m => m.RefNo).Select(m => m.RefNo + 1).Last();
+                    iresult = _context.Clients.OrderBy(m => m.RefNo).Select(m => (int?)(m.RefNo + 1)).LastOrDefault() ?? 1;
                 }
 
             return iresult;

@@ -117,7 +117,7 @@ namespace PelraRio.Controllers.Torrinix
             int result = 0;
             using (var _context = new DBAccess().GetContext(yardid))
             {
-                result = _context.Products.OrderBy(m => m.RefNo).Select(m => m.RefNo + 1).Last();
+                result = _context.Products.OrderBy(m => m.RefNo).Select(m => (int?)(m.RefNo + 1)).LastOrDefault() ?? 1;
             }
             return result;
         }

@@ -217,7 +217,7 @@ namespace PelraRio.Controllers.Torrinix
             int m = 0;
             using (var context = new DBAccess().GetContext(yardid))
             {
-                m = context.Projects.OrderBy(p => p.RefNo).Select(p => p.RefNo + 1).Last();
+                m = context.Projects.OrderBy(p => p.RefNo).Select(p => (int?)(p.RefNo + 1)).LastOrDefault() ?? 1;
             }
             return m;
         }

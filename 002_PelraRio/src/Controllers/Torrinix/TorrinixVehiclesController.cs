@@ -171,7 +171,7 @@ namespace PelraRio.Controllers.Torrinix
             int i = 0;
             using (var _context = new DBAccess().GetContext(yardid))
             {
-                i = _context.Vehicles.OrderBy(m => m.RefNo).Select(m => m.RefNo + 1).Last();
+                i = _context.Vehicles.OrderBy(m => m.RefNo).Select(m => (int?)(m.RefNo + 1)).LastOrDefault() ?? 1;
             }
             return i;
         }
