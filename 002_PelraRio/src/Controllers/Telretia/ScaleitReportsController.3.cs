@@ -25,7 +25,7 @@ namespace PelraRio.Controllers.Telretia
     [Route("api/scaleit/v1/reports")]
     [ApiExplorerSettings(GroupName = "ScaleitV1")]
     [Produces("application/json")]
-    public class ScaleitReportsController : Controller
+    public partial class ScaleitReportsController : Controller
     {
 
         /// <summary>

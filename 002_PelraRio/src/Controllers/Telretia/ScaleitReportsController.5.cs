@@ -23,7 +23,7 @@ namespace PelraRio.Controllers.Telretia
     [ApiExplorerSettings(GroupName = "ScaleitV1")]
     [FormatFilter]
     [Produces("application/json")]
-    public class ScaleitReportsController : Controller
+    public partial class ScaleitReportsController : Controller
     {
         /// <summary>
         /// Returns total revenue with and without tax for the range, filtered by the invoice flag.

@@ -8,7 +8,7 @@ namespace PelraRio.Controllers.Torrinix
     [FormatFilter]
     [Route("api/torrinix/v1/tickets")]
     [ApiExplorerSettings(IgnoreApi = true)]
-    public class TorrinixTicketsController : Controller
+    public partial class TorrinixTicketsController : Controller
     {
     }
 }
