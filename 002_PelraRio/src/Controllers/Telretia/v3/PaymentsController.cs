@@ -363,67 +363,79 @@ namespace PelraRio.Controllers.Telretia.v3
 
                 foreach (var refundRequest in refundRequests)
                 {
-                    var refundPayments = await paymentManager.ProcessRefundRequestAsync(
-                        refundRequest,
-                        demoMode);
-
-                    var affectedOrderIds = refundPayments.SelectMany(payment =>
-                        payment.PaymentDetails).Where(pd => pd.OrderID != null)
-                        .Select(pd => pd.OrderID.Value).Distinct().ToList();
-
-                    var affectedInvoiceIds = refundPayments.SelectMany(pd => pd.PaymentDetails)
-                        .Where(pd => pd.InvoiceID != null).Select(pd => pd.InvoiceID.Value).Distinct()
-                        .ToList();
-
-                    using (var sqlTransaction = w8Ctx.Database.BeginTransaction())
+                    try
                     {
-                        w8Ctx.Payments.AddRange(refundPayments);
-                        await w8Ctx.SaveChangesAsync();
+                        var refundPayments = await paymentManager.ProcessRefundRequestAsync(
+                            refundRequest,
+                            demoMode);
 
-                        if (refundRequest.UpdateOrderPaidStatus == true)
+                        var affectedOrderIds = refundPayments.SelectMany(payment =>
+                            payment.PaymentDetails).Where(pd => pd.OrderID != null)
+                            .Select(pd => pd.OrderID.Value).Distinct().ToList();
+
+                        var affectedInvoiceIds = refundPayments.SelectMany(pd => pd.PaymentDetails)
+                            .Where(pd => pd.InvoiceID != null).Select(pd => pd.InvoiceID.Value).Distinct()
+                            .ToList();
+
+                        using (var sqlTransaction = w8Ctx.Database.BeginTransaction())
                         {
-                            var affectedOrders = w8Ctx.Orders.Include(order => order.OrderLines)
-                                .Include(order => order.Project).Where(
-                                order => affectedOrderIds.Contains(order.Id)).ToList();
+                            w8Ctx.Payments.AddRange(refundPayments);
+                            await w8Ctx.SaveChangesAsync();
 
-                            if (affectedOrderIds.Count > 0)
+                            if (refundRequest.UpdateOrderPaidStatus == true)
                             {
-                                if (refundRequest.UpdateOrderPaidStatus == true)
+                                var affectedOrders = w8Ctx.Orders.Include(order => order.OrderLines)
+                                    .Include(order => order.Project).Where(
+                                    order => affectedOrderIds.Contains(order.Id)).ToList();
+
+                                if (affectedOrderIds.Count > 0)
                                 {
-                                    foreach (var order in affectedOrders)
+                                    if (refundRequest.UpdateOrderPaidStatus == true)
                                     {
-                                        order.UpdatePaymentStatus(
-                                            w8Ctx,
-                                            true,
-                                            appSettings.GetPriceCalcSettings(
-                                                order.DepartmentId,
-                                                true
-                                            )
-                                        );
+                                        foreach (var order in affectedOrders)
+                                        {
+                                            order.UpdatePaymentStatus(
+                                                w8Ctx,
+                                                true,
+                                                appSettings.GetPriceCalcSettings(
+                                                    order.DepartmentId,
+                                                    true
+                                                )
+                                            );
+                                        }
+                                    }
+                                }
+
+                                if (affectedInvoiceIds.Count > 0)
+                                {
+                                    if (refundRequest.UpdateOrderPaidStatus == true)
+                                    {
+                                        var affectedInvoices = w8Ctx.Invoices.Where(
+                                           invoice => affectedInvoiceIds.Contains(invoice.Id)).ToList();
+
+                                        foreach (var invoice in affectedInvoices)
+                                        {
+                                            await invoice.UpdatePaymentStatusAsync(w8Ctx);
+                                        }
                                     }
                                 }
                             }
 
-                            if (affectedInvoiceIds.Count > 0)
-                            {
-                                if (refundRequest.UpdateOrderPaidStatus == true)
-                                {
-                                    var affectedInvoices = w8Ctx.Invoices.Where(
-                                       invoice => affectedInvoiceIds.Contains(invoice.Id)).ToList();
-
-                                    foreach (var invoice in affectedInvoices)
-                                    {
-                                        await invoice.UpdatePaymentStatusAsync(w8Ctx);
-                                    }
-                                }
-                            }
+                            w8Ctx.SaveChanges();
+                            sqlTransaction.Commit();
                         }
 
-                        w8Ctx.SaveChanges();
-                        sqlTransaction.Commit();
+                        paymentResults.AddRange(refundPayments.Select(refund => new PaymentResultView(refund)));
                     }
-
-                    paymentResults.AddRange(refundPayments.Select(refund => new PaymentResultView(refund)));
+                    catch (Exception ex)
+                    {
+                        // Nothing has been committed yet, so the error goes straight back to the caller.
+                        if (paymentResults.Count == 0) throw;
+                        // Earlier refunds are already committed, so stop here and report those and this
+                        // request's error to the caller.
+                        paymentResults.Add(new PaymentResultView((CreatePaymentRequest)null, new ErrorResultView("Unable to process refund", "Exception thrown while attempting to process refund request", ex)));
+                        break;
+                    }
                 }
             }
 
