@@ -103,7 +103,7 @@ namespace PelraRio.Controllers.Telretia.v2
                         TotalResults = payments.Count()
                     },
                     //Just get the payment records, no related (like details) records are needed
-                    Results = payments.Skip(pageSize * (page - 1)).Take(pageSize)
+                    Results = payments.OrderBy(payment => payment.Id).Skip(pageSize * (page - 1)).Take(pageSize)
                         .Select(payment => new PaymentSlimView(payment, netEntity, entityId)).ToArray()
                 };
             }
@@ -199,7 +199,7 @@ namespace PelraRio.Controllers.Telretia.v2
                         TotalResults = payments.Count()
                     },
                     //Just get the payment records, no related (like details) records are needed
-                    Results = payments.Skip(pageSize * (page - 1)).Take(pageSize)
+                    Results = payments.OrderBy(payment => payment.Id).Skip(pageSize * (page - 1)).Take(pageSize)
                         .Select(payment => new PaymentView(payment, netEntity, entityId)).ToArray()
                 };
             }

@@ -111,7 +111,7 @@ namespace PelraRio.Controllers.Telretia.v3
                         PageSize = pageSize,
                         TotalResults = queryPaymentList.Count()
                     },
-                    Results = queryPaymentList.Skip(pageSize * (page - 1)).Take(pageSize).Select(
+                    Results = queryPaymentList.OrderBy(payment => payment.Id).Skip(pageSize * (page - 1)).Take(pageSize).Select(
                         payment => new PaymentSlimView(payment, netEntity, entityId)
                     ).ToArray()
                 };
@@ -235,7 +235,7 @@ namespace PelraRio.Controllers.Telretia.v3
                         PageSize = pageSize,
                         TotalResults = queryRefundList.Count()
                     },
-                    Results = queryRefundList.Skip(pageSize * (page - 1)).Take(pageSize).Select(
+                    Results = queryRefundList.OrderBy(payment => payment.Id).Skip(pageSize * (page - 1)).Take(pageSize).Select(
                         payment => new PaymentView(payment, netEntity, entityId)
                     ).ToArray()
                 };
