@@ -143,9 +143,8 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 throw new ScaleitHandlebarsException("{{#Where.HasValue}} propertyName argument is null");
             }
 
-            // The collection must be an array of objects; any other collection type yields null
-            // here and fails when filtered below.
-            var collection = arguments[0] as dynamic[];
+            // An array of objects is used as it is; any other collection is copied into one.
+            var collection = arguments[0] as dynamic[] ?? (arguments[0] as System.Collections.IEnumerable)?.Cast<object>().ToArray();
             var targetPropertyName = arguments[1].ToString();
             var zeroReturnsFalse = false;
 

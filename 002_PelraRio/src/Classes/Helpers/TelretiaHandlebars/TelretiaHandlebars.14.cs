@@ -42,7 +42,10 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 							uniqueSuppliers.Add(order.Supplier);
 						}
 						else {
-							uniqueSuppliers.Add(w8Context.Clients.Find(order.SupplierId));
+							var found = w8Context.Clients.Find(order.SupplierId);
+							if (found != null) {
+								uniqueSuppliers.Add(found);
+							}
 						}
 					}
 				}
@@ -72,7 +75,10 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 							uniqueHaulers.Add(order.Haulier);
 						}
 						else {
-							uniqueHaulers.Add(w8Context.Clients.Find(order.HaulierId));
+							var found = w8Context.Clients.Find(order.HaulierId);
+							if (found != null) {
+								uniqueHaulers.Add(found);
+							}
 						}
 					}
 				}
@@ -101,7 +107,10 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 							uniqueVehicles.Add(order.Vehicle);
 						}
 						else {
-							uniqueVehicles.Add(w8Context.Vehicles.Find(order.VehicleId));
+							var found = w8Context.Vehicles.Find(order.VehicleId);
+							if (found != null) {
+								uniqueVehicles.Add(found);
+							}
 						}
 					}
 				}
@@ -130,7 +139,10 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 							uniqueProjects.Add(order.Project);
 						}
 						else {
-							uniqueProjects.Add(w8Context.Projects.Find(order.ProjectId));
+							var found = w8Context.Projects.Find(order.ProjectId);
+							if (found != null) {
+								uniqueProjects.Add(found);
+							}
 						}
 					}
 				}
