@@ -393,11 +393,12 @@ public class DriversController : Controller
         List<Task<List<Tuple<bool, IW8DriverVehicleRequest>>>> driverValidationTasks = new List<Task<List<Tuple<bool, IW8DriverVehicleRequest>>>>();
         foreach (var locationGroup in vehicleRequests.GroupBy(vehicleRequest => vehicleRequest.IXDERO_LocationID))
         {
+            var groupContext = new DBAccess(_context).GetContext(locationGroup.Key);
             driverValidationTasks.Add(Task.Run(() =>
             {
                 List<Tuple<bool, IW8DriverVehicleRequest>> locationValidationResults = new List<Tuple<bool, IW8DriverVehicleRequest>>();
 
-                using (WeighingSystemContext winauthDb = new DBAccess(_context).GetContext(locationGroup.Key))
+                using (WeighingSystemContext winauthDb = groupContext)
                 {
                     foreach (IW8DriverVehicleRequest vehicleRequest in locationGroup)
                     {
