@@ -78,7 +78,7 @@ namespace PelraRio.Controllers.Gallera
                             clientIds = clientIds.Take(limit).ToList();
                         }
                         var temp = clientIds.Select(i => i.ID).ToList();
-                        clients = clients.Where(v => temp.Contains(v.id)).ToList();
+                        clients = clients.Where(v => temp.Contains(v.id)).OrderBy(v => temp.IndexOf(v.id)).ToList();
                         break;
                 }
             }

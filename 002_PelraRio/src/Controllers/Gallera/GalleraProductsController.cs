@@ -81,7 +81,7 @@ namespace PelraRio.Controllers.Gallera
 
                                     var temp2 = orderlines.Select(i => i.ID).ToList();
 
-                                    temp = temp.Where(v => (temp2.Contains(v.Id))).ToList();
+                                    temp = temp.Where(v => (temp2.Contains(v.Id))).OrderBy(v => temp2.IndexOf(v.Id)).ToList();
                                    
                                     break;
 

@@ -151,7 +151,7 @@ namespace PelraRio.Controllers.Gallera
                                 orders = orders.Take(limit).ToList();
                             }
                             var temp = orders.Select(i => i.ID).ToList();
-                            records = records.Where(v => temp.Contains(v.Id)).ToList();
+                            records = records.Where(v => temp.Contains(v.Id)).OrderBy(v => temp.IndexOf(v.Id)).ToList();
                             break;
                     }
                 }
