@@ -45,7 +45,7 @@ namespace PelraRio.Common.Utilities
         {
             // The line is loaded untracked, so changes made here, such as a defaulted
             // PriceStructure, are not saved by the context.
-            orderline = _ctx.OrderLines.AsNoTrackingWithIdentityResolution()
+            var line = _ctx.OrderLines.AsNoTrackingWithIdentityResolution()
                 .Include(opt => opt.Product.Unit)
                 .Include(opt => opt.Product.Unit2)
                 .Include(opt => opt.Order.ProductLimit)
@@ -54,10 +54,11 @@ namespace PelraRio.Common.Utilities
                 .Include(opt => opt.Order.OrderLines)
                 .FirstOrDefault(opt => opt.Id == orderLineId);
             // On a missing id, the previous order line and pricing functions stay in place.
-            if (orderline == null)
+            if (line == null)
             {
                 return false;
             }
+            orderline = line;
 
             PriceDetail = new PriceDetails();
             CreatePricingFunctions();
@@ -167,9 +168,8 @@ namespace PelraRio.Common.Utilities
             if (UseCampaignPrices(product, dept))
             {
                 // Campaign rows are matched by product or product group and ignore deletion flags
-                // and the price list's own validity. A product with no ProductGroup loaded throws
-                // here.
-                return _ctx.PriceListDetails.Where(opt => opt.PriceListId == dept.Campaign.Id && (opt.ProductId == product.Id || opt.ProductId == null && opt.ProductGroupId == product.ProductGroup.Id) && (opt.Type == (int)PriceListType.OrdinaryPrice || opt.Type == (int)PriceListType.DiscountedPrice)).OrderByDescending(opt => opt.ProductId).ThenByDescending(opt => opt.ProductGroupId).FirstOrDefault();
+                // and the price list's own validity.
+                return _ctx.PriceListDetails.Where(opt => opt.PriceListId == dept.Campaign.Id && (opt.ProductId == product.Id || opt.ProductId == null && opt.ProductGroupId == product.ProductGroupId) && (opt.Type == (int)PriceListType.OrdinaryPrice || opt.Type == (int)PriceListType.DiscountedPrice)).OrderByDescending(opt => opt.ProductId).ThenByDescending(opt => opt.ProductGroupId).FirstOrDefault();
             }
             // This is the shared filter for every source below. A row needs at least one of
             // department, group or product set, or a non-zero value.
@@ -429,23 +429,23 @@ namespace PelraRio.Common.Utilities
                 }
                 else
                 {
-                    // With no list row, the line's stored unit price is used, and the discount
-                    // below reads it with .Value, which throws when it is null.
+                    // With no list row, the line's stored unit price is used, and a null price
+                    // counts as 0.
                     PriceDetail.ProductUnitPrice = orderline.ProductUnitPrice.GetValueOrDefault();
                 }
                 if (orderline.DiscountType == (int)TypeOfDiscount.PercentageDiscount)
                 {
                     // Example: a unit price of 200 with a 10% discount gives 180, rounded to 8
                     // places. Other discount types subtract DiscountValue as a fixed amount.
-                    price = item == null ? Math.Round(orderline.ProductUnitPrice.Value - 
-                                                      orderline.ProductUnitPrice.Value * 
+                    price = item == null ? Math.Round(orderline.ProductUnitPrice.GetValueOrDefault() - 
+                                                      orderline.ProductUnitPrice.GetValueOrDefault() * 
                                                       orderline.DiscountValue.Value / 100, 8) : Math.Round(taxAmount - 
                                                                                                            taxAmount *
                                                                                                            orderline.DiscountValue.Value / 100, 8);
                 }
                 else
                 {
-                    price = item == null ? orderline.ProductUnitPrice.Value - 
+                    price = item == null ? orderline.ProductUnitPrice.GetValueOrDefault() - 
                                            orderline.DiscountValue.GetValueOrDefault() : taxAmount - 
                                                                                          orderline.DiscountValue.GetValueOrDefault();
                 }
