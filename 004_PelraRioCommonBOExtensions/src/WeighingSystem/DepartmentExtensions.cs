@@ -95,7 +95,7 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
             }
             else
             {
-                request.RefNo = w8Ctx.Departments.Max(opt => opt.RefNo) + 1;
+                request.RefNo = (w8Ctx.Departments.Max(opt => (int?)opt.RefNo) ?? 0) + 1;
             }
 
             self = self.CopyLikeFields(request);
