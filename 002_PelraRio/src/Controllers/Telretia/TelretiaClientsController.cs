@@ -196,25 +196,26 @@ namespace PelraRio.Controllers.Telretia
 
                                 var temp = orders.Select(i => i.ID).ToList();
 
-                                // This only narrows the clients to the ids picked above; it does
-                                // not order them by order count.
-                                query = query.Where(v => temp.Contains(v.Id));
+                                // This narrows the clients to the ids picked above and orders
+                                // them by order count, busiest first.
+                                query = query.Where(v => temp.Contains(v.Id))
+                                    .OrderByDescending(v => _context.Orders.Count(o => o.ClientId == v.Id && o.RecordCreated >= searchDate));
                                 break;
                         }
-                    }
-
-                    // Take runs before the RecordDeleted filter at the end of the projection.
-                    // Deleted rows therefore count toward the limit, and a request for 10 can
-                    // return fewer than 10 live clients.
-                    if (limit != 0)
-                    {
-                        query = query.Take(limit);
                     }
                 }
 
                 // The permission filter is applied after all request filters and in both branches,
                 // so a lookup by id still cannot return a client outside the caller's allowed set.
                 query = authResult.FilterQuery(query, yardid);
+
+                // Take runs after the permission filter but before the RecordDeleted filter at the
+                // end of the projection. Deleted rows therefore count toward the limit, and a
+                // request for 10 can return fewer than 10 live clients.
+                if (limit != 0)
+                {
+                    query = query.Take(limit);
+                }
 
                 var clients = query.Select(m => new ClientView
                 {

@@ -180,23 +180,24 @@ namespace PelraRio.Controllers.Telretia
                                 if (limit != 0) ol = ol.Take(limit).ToList();
 
                                 var temp = ol.Select(i => i.ID).ToList();
-                                // This filter only narrows the set to the top ids. It does not
-                                // reorder products by their count.
-                                productQuery = productQuery.Where(v => temp.Contains(v.Id));
+                                // This narrows the set to the top ids and orders the products by
+                                // their count, most sold first.
+                                productQuery = productQuery.Where(v => temp.Contains(v.Id))
+                                    .OrderByDescending(v => _context.OrderLines.Count(o => o.ProductId == v.Id && o.RecordCreated >= searchDate));
                                 break;                                                  
                         }                             
                     }
 
-                    // A limit of 0 means no limit.
-                    if (limit != 0)
-                    {
-                        productQuery = productQuery.Take(limit);
-                    }
                 }
 
-                // The per-yard authorization filter runs after the limit, so it can return fewer
-                // rows than limit.
-                var products = _authResult.FilterQuery(productQuery, yardid)
+                // The per-yard authorization filter runs before the limit, so the limit counts
+                // only rows the caller may read. A limit of 0 means no limit.
+                productQuery = _authResult.FilterQuery(productQuery, yardid);
+                if (limit != 0)
+                {
+                    productQuery = productQuery.Take(limit);
+                }
+                var products = productQuery
                     .Select(product => new ProductSearchView
                     {
                         Id = product.Id,

@@ -189,10 +189,11 @@ namespace PelraRio.Controllers.Telretia
                     }
 
                 data = reverse ? data.OrderBy(opt => opt.RecordCreated) : data.OrderByDescending(opt => opt.RecordCreated);
-                if (limit != 0) { data = data.Take(limit); }
 
                 //Filter to see what this user has access to
-                List<Orders> results = authedUser.FilterQuery(data, yardid).ToList();
+                data = authedUser.FilterQuery(data, yardid);
+                if (limit != 0) { data = data.Take(limit); }
+                List<Orders> results = data.ToList();
 
                 if (page != null && pageSize != null)
                 {

@@ -132,13 +132,13 @@ public class TelretiaVehiclesController : Controller
                 }
             }
 
+            // The caller's yard rights are applied to the query before it runs and before the
+            // limit, so only rows the caller may read are returned and counted.
+            vehicleQuery = auth.FilterQuery<Vehicles>(vehicleQuery, yardid);
             if (limit != 0)
             {
                 vehicleQuery = vehicleQuery.Take(limit);
             }        
-            // The caller's yard rights are applied to the query before it runs, so only rows the
-            // caller may read are returned.
-            vehicleQuery = auth.FilterQuery<Vehicles>(vehicleQuery, yardid);
             
             // ToList runs the SQL first, so the projection below runs in memory. That is why the
             // null checks and the date formatting are ordinary C# here rather than translated SQL.
