@@ -78,7 +78,7 @@ namespace PelraRio.Controllers.Telretia.v2 {
             // companies they belong to.
             if (authResult.IsTelretiaEmployee == false && authResult.IsIW8Administrator == true && showAll == true) {
                 int sessionUserId = (authResult.AuthedAccount.Account as IW8Users).Id;
-                List<int> sessionCompanyIds = _iw8Ctx.IW8UserCompanies.Where(userCompany => userCompany.UserId == sessionUserId).Select(userCompany => userCompany.CompanyId).Distinct().ToList();
+                List<int> sessionCompanyIds = _iw8Ctx.IW8UserCompanies.Where(userCompany => userCompany.UserId == sessionUserId && userCompany.RecordDeleted == false).Select(userCompany => userCompany.CompanyId).Distinct().ToList();
                 prelimQuery = prelimQuery.Where(location => sessionCompanyIds.Contains(location.CompanyId));
             } else if (authResult.IsTelretiaEmployee == false || showAll == false) {
                 List<int> sessionLocationIds = authResult.AuthedAccount.Locations.Select(location => location.Id).ToList();
