@@ -174,6 +174,7 @@ public class CompaniesLocationsScalesTests : IClassFixture<PelraRioApp>
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/1/scales", new { IW8CompanyId = 1, IW8LocationId = 1, ScaleId = "WEST", Name = "West bridge", Unit = "kg", Weight = 10.5 })).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/1/scales", new { IW8CompanyId = 1, W8LocationId = 1, ScaleId = "EAST", Name = "East bridge", Unit = "kg" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/api/1/scales", new { IW8CompanyId = 1, W8LocationId = 99, ScaleId = "LOST" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _app.CreateClient().DeleteAsync("/api/1/scales/WEST")).StatusCode);
 
         Assert.Equal("West bridge", Assert.Single(await GetAsync(client, "/api/1/scales?scaleid=WEST"))["name"]!.ToString());
         var page = await GetAsync(client, "/api/1/scales?locationId=1&page=1&pageSize=1");

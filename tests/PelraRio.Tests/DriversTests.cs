@@ -119,6 +119,7 @@ public class DriversTests : IClassFixture<PelraRioApp>
         var uri = $"/api/1/Drivers/{id}/Locations";
 
         await Is(NoContent, admin.PostAsync($"{uri}/{second.Id}", null));
+        await Is(NoContent, admin.PostAsync($"{uri}/{second.Id}", null));
         Assert.Equal(2, (int)(await OkAsync(admin, uri))["metaData"]!["totalResults"]!);
         Assert.Equal(second.Id, (int)(await OkAsync(admin, $"{uri}/{second.Id}"))["id"]!);
         await Is(BadRequest, admin.PostAsync($"{uri}/{foreign.Id}", null));

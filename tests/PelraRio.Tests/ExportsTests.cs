@@ -72,21 +72,21 @@ public class ExportsTests : IClassFixture<PelraRioApp>
     }
 
     [Fact]
-    public async Task Create_skips_unexportable_clients_unless_told_and_numbers_from_the_last_first_invoice()
+    public async Task Create_skips_unexportable_clients_unless_told_and_numbers_on_from_the_last_export()
     {
         var day = new DateTime(2021, 2, 5);
         var client = await _app.LoginAsync();
-        AddTickets(day, "Numbered Ltd", true, (0, 100, 1));
+        AddTickets(day, "Numbered Ltd", true, (0, 100, 1), (0, 200, 1));
         var hidden = AddTickets(day, "Hidden Ltd", false, (0, 100, 1));
 
         var noProduct = await client.PostAsJsonAsync(Url, new { StartDate = day, EndDate = day.AddDays(1), ProductId = 99999 });
         Assert.Equal(HttpStatusCode.BadRequest, noProduct.StatusCode);
         var first = await PelraRioApp.ReadAsync(await client.PostAsJsonAsync(Url, new { StartDate = day, EndDate = day.AddDays(1), FirstInvoiceNumber = 5000 }));
-        Assert.Single(first["data"]!);
+        Assert.Equal(2, first["data"]!.Count());
         Assert.Null(ExportedIds(hidden)[0]);
 
         var skipped = await PelraRioApp.ReadAsync(await client.PostAsJsonAsync(Url, new { StartDate = day, EndDate = day.AddDays(1), SkipExportableChecks = true }));
-        Assert.Equal(5001, (int)skipped["firstInvoiceNumber"]!);
+        Assert.Equal(5002, (int)skipped["firstInvoiceNumber"]!);
         Assert.Equal((int)skipped["id"]!, ExportedIds(hidden)[0]);
     }
 

@@ -33,6 +33,15 @@ public class LoginTests : IClassFixture<PelraRioApp>
         tokenClient.DefaultRequestHeaders.Add("X-API-TOKEN", token);
         var tokenVerify = await PelraRioApp.Json(await tokenClient.GetAsync("/api/telretia/v2/Session/Verify"), HttpStatusCode.OK);
         Assert.Equal(token, tokenVerify["sessionKey"]!.ToString());
+
+        // A user without a settings row logs in too.
+        using (var ctx = ContextBuilder.CreateIW8Context())
+        {
+            ctx.IW8Users.Add(new IW8Users { Email = "nosettings@login.test", Password = "pw", CompanyId = 1, RecordCreated = DateTime.UtcNow,
+                Locations = new List<IW8UserLocations> { new() { LocationId = 1, RecordCreated = DateTime.UtcNow } } });
+            ctx.SaveChanges();
+        }
+        Assert.Equal(HttpStatusCode.OK, (await _app.CreateClient().PostAsJsonAsync("/api/login", new { Username = "nosettings@login.test", Password = "pw" })).StatusCode);
     }
 
     [Fact]

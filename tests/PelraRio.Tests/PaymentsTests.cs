@@ -134,6 +134,10 @@ public class PaymentsTests : IClassFixture<PelraRioApp>
         Assert.Equal(-120m, (decimal)Assert.Single(refunds["results"]!)["netAmount"]!);
         await Json(await admin.PostAsJsonAsync($"{url}/{first}/Refund", new[] { new { PaymentId = first + 1, EntityType = Invoice, EntityId = invoice } }), BadRequest);
 
+        // A batch whose later refund fails keeps the earlier one and reports both.
+        var batch = (JArray)(await Json(await admin.PostAsJsonAsync($"{url}/{second}/Refund", new[] { new { EntityType = Invoice, EntityId = invoice, Amount = 10m }, new { EntityType = Invoice, EntityId = invoice, Amount = 100m } }), OK))["results"]!;
+        Assert.Equal((true, false), ((bool)batch[0]!["isSuccessful"]!, (bool)batch[1]!["isSuccessful"]!));
+
         // Refunded in full, the invoice has no payment balance left and is deleted without refundAllPayments.
         await Refund(admin, url, second, new { EntityType = Invoice, EntityId = invoice });
         await Json(await admin.DeleteAsync($"/api/telretia/v3/1/Invoices/{invoice}"), NoContent);
