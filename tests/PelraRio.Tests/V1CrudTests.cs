@@ -34,6 +34,21 @@ public class V1CrudTests : IClassFixture<PelraRioApp>
 
     private static int[] Ids(JToken list) => list.Select(row => (int)row["id"]!).ToArray();
 
+    /// <summary>A user of yard 1 whose role lets it see and change only the client with the given id.</summary>
+    private async Task<HttpClient> ClerkAsync(string email, string clientId)
+    {
+        var role = "{\"PermissionName\":\"One client\",\"DefaultPermission\":15,\"TableOverrides\":[{\"TableName\":\"Clients\",\"Permissions\":15,\"Filters\":[{\"Column\":\"Id\",\"AllowedValues\":[\"" + clientId + "\"]}]}]}";
+        using (var ctx = ContextBuilder.CreateIW8Context())
+        {
+            ctx.IW8Users.Add(new IW8Users { Email = email, Password = "pw", CompanyId = 9999, RecordCreated = DateTime.UtcNow,
+                UserSettings = new List<IW8UserSettings> { new() { RecordCreated = DateTime.UtcNow } },
+                Locations = new List<IW8UserLocations> { new() { LocationId = 1, AccountPermissions = role, RecordCreated = DateTime.UtcNow } },
+                Companies = new List<IW8UserCompanies> { new() { CompanyId = 1, RecordCreated = DateTime.UtcNow } } });
+            ctx.SaveChanges();
+        }
+        return await _app.LoginAsync(email, "pw");
+    }
+
     [Fact]
     public async Task Clients_are_numbered_created_listed_updated_and_deleted()
     {
@@ -46,6 +61,14 @@ public class V1CrudTests : IClassFixture<PelraRioApp>
 
         var updated = await Json(Send(admin, HttpMethod.Put, Clients, new { Id = a, Name = "Acme 2", RefNo = 500, ClientGroupId = 1 }), Created);
         Assert.Equal("Acme 2", updated["name"]!.ToString());
+
+        // A user whose yard role shows only Bravo can neither replace nor delete Acme, only Bravo;
+        // one whose allowed client id is no number sees no client at all.
+        Assert.Empty(await Json((await ClerkAsync("nobody@v1crud.test", "none")).GetAsync(Clients), OK));
+        var clerk = await ClerkAsync("bravo@v1crud.test", b["id"]!.ToString());
+        await Json(Send(clerk, HttpMethod.Put, Clients, new { Id = a, Name = "Taken over", RefNo = 500, ClientGroupId = 1 }), NotFound);
+        await Json(Send(clerk, HttpMethod.Delete, Clients, new { Id = a }), NotFound);
+        Assert.True((bool)(await Json(Send(clerk, HttpMethod.Delete, Clients, new { Id = (int)b["id"]! }), OK))["recordDeleted"]!);
         Assert.True((bool)(await Json(Send(admin, HttpMethod.Delete, Clients, new { Id = a }), OK))["recordDeleted"]!);
         Assert.DoesNotContain(a, Ids(await Json(admin.GetAsync(Clients), OK)));
     }
