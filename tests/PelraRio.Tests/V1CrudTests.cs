@@ -34,6 +34,21 @@ public class V1CrudTests : IClassFixture<PelraRioApp>
 
     private static int[] Ids(JToken list) => list.Select(row => (int)row["id"]!).ToArray();
 
+    /// <summary>A user of yard 1 whose role lets it see and change only the client with the given id.</summary>
+    private async Task<HttpClient> ClerkAsync(string email, string clientId)
+    {
+        var role = "{\"PermissionName\":\"One client\",\"DefaultPermission\":15,\"TableOverrides\":[{\"TableName\":\"Clients\",\"Permissions\":15,\"Filters\":[{\"Column\":\"Id\",\"AllowedValues\":[\"" + clientId + "\"]}]}]}";
+        using (var ctx = ContextBuilder.CreateIW8Context())
+        {
+            ctx.IW8Users.Add(new IW8Users { Email = email, Password = "pw", CompanyId = 9999, RecordCreated = DateTime.UtcNow,
+                UserSettings = new List<IW8UserSettings> { new() { RecordCreated = DateTime.UtcNow } },
+                Locations = new List<IW8UserLocations> { new() { LocationId = 1, AccountPermissions = role, RecordCreated = DateTime.UtcNow } },
+                Companies = new List<IW8UserCompanies> { new() { CompanyId = 1, RecordCreated = DateTime.UtcNow } } });
+            ctx.SaveChanges();
+        }
+        return await _app.LoginAsync(email, "pw");
+    }
+
     [Fact]
     public async Task Clients_are_numbered_created_listed_updated_and_deleted()
     {
@@ -46,6 +61,14 @@ public class V1CrudTests : IClassFixture<PelraRioApp>
 
         var updated = await Json(Send(admin, HttpMethod.Put, Clients, new { Id = a, Name = "Acme 2", RefNo = 500, ClientGroupId = 1 }), Created);
         Assert.Equal("Acme 2", updated["name"]!.ToString());
+
+        // A user whose yard role shows only Bravo can neither replace nor delete Acme, only Bravo;
+        // one whose allowed client id is no number sees no client at all.
+        Assert.Empty(await Json((await ClerkAsync("nobody@v1crud.test", "none")).GetAsync(Clients), OK));
+        var clerk = await ClerkAsync("bravo@v1crud.test", b["id"]!.ToString());
+        await Json(Send(clerk, HttpMethod.Put, Clients, new { Id = a, Name = "Taken over", RefNo = 500, ClientGroupId = 1 }), NotFound);
+        await Json(Send(clerk, HttpMethod.Delete, Clients, new { Id = a }), NotFound);
+        Assert.True((bool)(await Json(Send(clerk, HttpMethod.Delete, Clients, new { Id = (int)b["id"]! }), OK))["recordDeleted"]!);
         Assert.True((bool)(await Json(Send(admin, HttpMethod.Delete, Clients, new { Id = a }), OK))["recordDeleted"]!);
         Assert.DoesNotContain(a, Ids(await Json(admin.GetAsync(Clients), OK)));
     }
@@ -67,8 +90,8 @@ public class V1CrudTests : IClassFixture<PelraRioApp>
     public async Task Products_are_numbered_created_listed_updated_and_deleted()
     {
         var admin = await _app.LoginAsync();
-        // A yard without products has no highest number: the code's own error.
-        await Json(admin.GetAsync($"{Products}/nextrefno"), BadRequest);
+        // A yard without products starts at 1.
+        Assert.Equal(1, await NextRefNo(admin, Products));
         var a = (int)(await Post(admin, Products, new { Name = "Gravel", RefNo = 300, UnitId = 2 }))["id"]!;
         Assert.Equal(301, await NextRefNo(admin, Products));
         var b = await Post(admin, Products, new { Name = "Sand", UnitId = 1 });
@@ -113,7 +136,7 @@ public class V1CrudTests : IClassFixture<PelraRioApp>
         int clientId;
         using (var ctx = ContextBuilder.CreateW8Context(1))
         {
-            // Client 1 is numbered like no client (ClientId > 1), so the test's client comes second.
+            // The yard's first client is Cash; the test's client comes second.
             ctx.Clients.AddRange(new Clients { RefNo = 1, Name = "Cash", CompanyId = 1, ClientGroupId = 1 }, new Clients { RefNo = 2, Name = "Builder", CompanyId = 1, ClientGroupId = 1 });
             ctx.SaveChanges();
             clientId = ctx.Clients.Max(c => c.Id);

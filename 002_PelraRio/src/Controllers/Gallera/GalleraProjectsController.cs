@@ -96,7 +96,7 @@ namespace PelraRio.Controllers.Gallera
                            m.ProductId,
                            product_name = m.Product.Name,
                            m.OrderedQuantity
-                       }).Where(m => m.ClientId == clientid && m.RecordCreated >= startDate && m.RecordCreated <= endDate
+                       }).Where(m => m.ClientId == clientid && m.RecordCreated >= startDate && m.RecordCreated <= endDate && m.RecordDeleted == false
                        ).ToListAsync();
                 }
                 else if (clientid != 0)
@@ -117,7 +117,7 @@ namespace PelraRio.Controllers.Gallera
                         product_name = m.Product.Name,
                         m.OrderedQuantity
 
-                    }).Where(m => m.ClientId == clientid && m.RecordCreated >= startDate && m.RecordCreated <= endDate).ToListAsync();
+                    }).Where(m => m.ClientId == clientid && m.RecordCreated >= startDate && m.RecordCreated <= endDate && m.RecordDeleted == false).ToListAsync();
                 }
 
                 if (!string.IsNullOrEmpty(search))
@@ -151,7 +151,7 @@ namespace PelraRio.Controllers.Gallera
                                 orders = orders.Take(limit).ToList();
                             }
                             var temp = orders.Select(i => i.ID).ToList();
-                            records = records.Where(v => temp.Contains(v.Id)).ToList();
+                            records = records.Where(v => temp.Contains(v.Id)).OrderBy(v => temp.IndexOf(v.Id)).ToList();
                             break;
                     }
                 }

@@ -23,7 +23,7 @@ namespace PelraRio.Controllers.Telretia
     [ApiExplorerSettings(GroupName = "ScaleitV1")]
     [FormatFilter]
     [Produces("application/json")]
-    public class ScaleitReportsController : Controller
+    public partial class ScaleitReportsController : Controller
     {
         /// <summary>
         /// Returns total revenue with and without tax for the range, filtered by the invoice flag.
@@ -207,6 +207,7 @@ namespace PelraRio.Controllers.Telretia
             // Each group's tickets list is rebuilt by scanning the whole result again, so cost
             // grows with tickets times clients.
             var reportList = reportTicketsList
+                .Where(m => m.ClientId != null)
                 .GroupBy(m => m.ClientId)
                 .Select(cgr => new
                 {

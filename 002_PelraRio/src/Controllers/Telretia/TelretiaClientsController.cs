@@ -41,9 +41,8 @@ namespace PelraRio.Controllers.Telretia
         private int NextRefNo(int yardId, WeighingSystemContext _context)
         {
             // Takes the highest RefNo in this context's Clients table and adds one, e.g. a maximum
-            // of 120 gives 121. Max over an empty table of non-nullable ints throws rather than
-            // returning 0, so there must be at least one client.
-            return _context.Clients.Max(m => m.RefNo) + 1;
+            // of 120 gives 121. A yard with no clients gets 1.
+            return (_context.Clients.Max(m => (int?)m.RefNo) ?? 0) + 1;
         }
 
         /// <summary>
@@ -197,25 +196,26 @@ namespace PelraRio.Controllers.Telretia
 
                                 var temp = orders.Select(i => i.ID).ToList();
 
-                                // This only narrows the clients to the ids picked above; it does
-                                // not order them by order count.
-                                query = query.Where(v => temp.Contains(v.Id));
+                                // This narrows the clients to the ids picked above and orders
+                                // them by order count, busiest first.
+                                query = query.Where(v => temp.Contains(v.Id))
+                                    .OrderByDescending(v => _context.Orders.Count(o => o.ClientId == v.Id && o.RecordCreated >= searchDate));
                                 break;
                         }
-                    }
-
-                    // Take runs before the RecordDeleted filter at the end of the projection.
-                    // Deleted rows therefore count toward the limit, and a request for 10 can
-                    // return fewer than 10 live clients.
-                    if (limit != 0)
-                    {
-                        query = query.Take(limit);
                     }
                 }
 
                 // The permission filter is applied after all request filters and in both branches,
                 // so a lookup by id still cannot return a client outside the caller's allowed set.
                 query = authResult.FilterQuery(query, yardid);
+
+                // Take runs after the permission filter but before the RecordDeleted filter at the
+                // end of the projection. Deleted rows therefore count toward the limit, and a
+                // request for 10 can return fewer than 10 live clients.
+                if (limit != 0)
+                {
+                    query = query.Take(limit);
+                }
 
                 var clients = query.Select(m => new ClientView
                 {
@@ -328,9 +328,9 @@ namespace PelraRio.Controllers.Telretia
 
             using (var _context = new DBAccess().GetContext(yardid))
             {
-                // Same rule as NextRefNo: highest existing RefNo plus one, and this throws when
-                // the yard has no clients. Deleted clients still count toward the maximum.
-                next = _context.Clients.Max(m => m.RefNo) + 1;
+                // Same rule as NextRefNo: highest existing RefNo plus one, and a yard with no
+                // clients gets 1. Deleted clients still count toward the maximum.
+                next = (_context.Clients.Max(m => (int?)m.RefNo) ?? 0) + 1;
             }
 
             return next;
@@ -371,7 +371,7 @@ namespace PelraRio.Controllers.Telretia
                     });
                 }
 
-                var client = _context.Clients.FirstOrDefault(account => account.Id == clientRequest.Id);
+                var client = authResult.FilterQuery(_context.Clients.Where(account => account.Id == clientRequest.Id), yardid).FirstOrDefault();
 
                 if (client == null)
                 {
@@ -464,7 +464,7 @@ namespace PelraRio.Controllers.Telretia
             {
                 // Only the Id of the posted ClientView is used; all other fields in the body are
                 // ignored.
-                var client = await _context.Clients.SingleOrDefaultAsync(m => m.Id == clients.Id);
+                var client = authResult.FilterQuery(_context.Clients.Where(m => m.Id == clients.Id), yardid).SingleOrDefault();
                 if (client == null)
                 {
                     throw new EntityNotFoundException();

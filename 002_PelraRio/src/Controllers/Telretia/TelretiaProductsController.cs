@@ -37,7 +37,7 @@ namespace PelraRio.Controllers.Telretia
         {
             // The next reference number is the highest RefNo plus one, deleted rows included. For
             // example, a maximum of 57 gives 58.
-            return _context.Products.Max(m => m.RefNo) + 1;
+            return (_context.Products.Max(m => (int?)m.RefNo) ?? 0) + 1;
         }
 
         /// <summary>
@@ -180,23 +180,24 @@ namespace PelraRio.Controllers.Telretia
                                 if (limit != 0) ol = ol.Take(limit).ToList();
 
                                 var temp = ol.Select(i => i.ID).ToList();
-                                // This filter only narrows the set to the top ids. It does not
-                                // reorder products by their count.
-                                productQuery = productQuery.Where(v => temp.Contains(v.Id));
+                                // This narrows the set to the top ids and orders the products by
+                                // their count, most sold first.
+                                productQuery = productQuery.Where(v => temp.Contains(v.Id))
+                                    .OrderByDescending(v => _context.OrderLines.Count(o => o.ProductId == v.Id && o.RecordCreated >= searchDate));
                                 break;                                                  
                         }                             
                     }
 
-                    // A limit of 0 means no limit.
-                    if (limit != 0)
-                    {
-                        productQuery = productQuery.Take(limit);
-                    }
                 }
 
-                // The per-yard authorization filter runs after the limit, so it can return fewer
-                // rows than limit.
-                var products = _authResult.FilterQuery(productQuery, yardid)
+                // The per-yard authorization filter runs before the limit, so the limit counts
+                // only rows the caller may read. A limit of 0 means no limit.
+                productQuery = _authResult.FilterQuery(productQuery, yardid);
+                if (limit != 0)
+                {
+                    productQuery = productQuery.Take(limit);
+                }
+                var products = productQuery
                     .Select(product => new ProductSearchView
                     {
                         Id = product.Id,
@@ -271,7 +272,7 @@ namespace PelraRio.Controllers.Telretia
             {
                 // This uses the same rule as NextRefNo: the highest RefNo, deleted rows included,
                 // plus one.
-                return Ok(_context.Products.Max(m => m.RefNo) + 1);
+                return Ok((_context.Products.Max(m => (int?)m.RefNo) ?? 0) + 1);
             }
         }
 
