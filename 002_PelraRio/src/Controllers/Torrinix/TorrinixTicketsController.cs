@@ -20,7 +20,7 @@ namespace PelraRio.Controllers.Torrinix
         {
         }
         // Left out of the build (see README): GetTickets and PostOrders read another weighing model
-        // (Dispatch, Commodities, Locations, Orders.Environment); PutTicket stands fuller in .5 (Update).
+        // (Dispatch, Commodities, Locations, Orders.Environment); PutTicket stands fuller in .Update.
 #if TORRINIX_FOREIGN_MODEL
         [HttpGet("{yardid}", Name = "GetTickets")]
         public async Task<IActionResult> GetTickets(int yardid, [FromQuery] string regno, [FromQuery] int[] status, [FromQuery] int ticket, [FromQuery] DateTime startDate, [FromQuery] DateTime endDate, [FromQuery] DateTime editedDate)

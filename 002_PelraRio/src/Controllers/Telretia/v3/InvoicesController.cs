@@ -28,7 +28,7 @@ public partial class InvoicesController : ControllerBase
 
 	// Left out of the build (see README): these three and SearchOrdersAsync call services the
 	// iW8Bundle lacks (InvoiceSvc, ClientSvc, OrderSvc, Search); the fuller inline copies stand in
-	// .6 (GET ""), .5 (GET {id}), .8 (POST) and .9 (GET SearchOrders).
+	// .GetList (GET ""), .GetById (GET {id}), .Create (POST) and .SearchOrders (GET SearchOrders).
 #if INVOICES_V3_SERVICES
 	[HttpGet]
 	[ProducesResponseType(typeof(SearchResultsView<InvoiceSlimView>), 200)]
