@@ -360,9 +360,9 @@ public class DriversController : Controller
                 List<IW8DriverVehicleRequest> batchVehicles = new List<IW8DriverVehicleRequest>();
                 try
                 {
-                    using (WeighingSystemContext winauthDb = new DBAccess().GetContext(locId))
+                    using (WeighingSystemContext w8Ctx = new DBAccess().GetContext(locId))
                     {
-                        List<int> matchingVehicles = winauthDb.Vehicles
+                        List<int> matchingVehicles = w8Ctx.Vehicles
                         .Where(opt => opt.RegNo.ToUpper() == regNo.ToUpper())
                         .Select(opt => opt.Id)
                         .ToList();
@@ -398,11 +398,11 @@ public class DriversController : Controller
             {
                 List<Tuple<bool, IW8DriverVehicleRequest>> locationValidationResults = new List<Tuple<bool, IW8DriverVehicleRequest>>();
 
-                using (WeighingSystemContext winauthDb = groupContext)
+                using (WeighingSystemContext w8Ctx = groupContext)
                 {
                     foreach (IW8DriverVehicleRequest vehicleRequest in locationGroup)
                     {
-                        locationValidationResults.Add(new Tuple<bool, IW8DriverVehicleRequest>(winauthDb.Vehicles.Any(v => v.Id == vehicleRequest.W8_VehicleID), vehicleRequest));
+                        locationValidationResults.Add(new Tuple<bool, IW8DriverVehicleRequest>(w8Ctx.Vehicles.Any(v => v.Id == vehicleRequest.W8_VehicleID), vehicleRequest));
                     }
                 }
 

@@ -80,16 +80,16 @@ namespace PelraRio.Controllers
             if (page != null && pageSize != null)
             {
                 SearchResultsView<object> results = new SearchResultsView<object>();
-                var a = scales.Skip((int)((page - 1) * pageSize)).Take((int)(pageSize));
+                var pageQuery = scales.Skip((int)((page - 1) * pageSize)).Take((int)(pageSize));
                 results.MetaData = new ResultsMetaView
                 {
                     PageNumber = (int)page,
                     PageSize = (int)pageSize,
                     TotalResults = scales.Count()
                 };
-                var scalesa = await a.ToListAsync();
-                results.MetaData.RecordsReturned = scalesa.Count();
-                results.Results = scalesa.ToArray();
+                var pageOfScales = await pageQuery.ToListAsync();
+                results.MetaData.RecordsReturned = pageOfScales.Count();
+                results.Results = pageOfScales.ToArray();
                 return Ok(results);
             }
 

@@ -28,16 +28,16 @@ namespace PelraRio.Controllers.Gallera
                 using (var context = new DBAccess().GetContext(yardid))
                 {
 
-                        var temp =await  context.Products.Select(m => new { m.Id, m.RecordCreated, m.RecordDeleted, m.Name, unit = m.Unit.Name   }).Where(m=>m.RecordDeleted==false).ToListAsync();
+                        var products =await  context.Products.Select(m => new { m.Id, m.RecordCreated, m.RecordDeleted, m.Name, unit = m.Unit.Name   }).Where(m=>m.RecordDeleted==false).ToListAsync();
                         
 
                         if(productid!=0)
                         {
-                            temp = temp.Where(m => m.Id == productid).ToList();
+                            products = products.Where(m => m.Id == productid).ToList();
                         }
                         if (!string.IsNullOrEmpty(search))
                         {
-                            temp = temp.Where(m => m.Name.ToLower().Contains(search.ToLower())).ToList();
+                            products = products.Where(m => m.Name.ToLower().Contains(search.ToLower())).ToList();
                         }
 
                         if (!string.IsNullOrEmpty(order))
@@ -45,9 +45,9 @@ namespace PelraRio.Controllers.Gallera
                             
                             switch (order.ToLower())
                             {
-                                case "desc": temp = temp.OrderByDescending(m => m.RecordCreated).ToList();
+                                case "desc": products = products.OrderByDescending(m => m.RecordCreated).ToList();
                                     break;
-                                case "asc": temp = temp.OrderBy(m => m.RecordCreated).ToList();
+                                case "asc": products = products.OrderBy(m => m.RecordCreated).ToList();
                                     break;
                                 case "top":
                                     var searchDate = DateTime.Now;
@@ -79,9 +79,9 @@ namespace PelraRio.Controllers.Gallera
 
                                     }
 
-                                    var temp2 = orderlines.Select(i => i.ID).ToList();
+                                    var topProductIds = orderlines.Select(i => i.ID).ToList();
 
-                                    temp = temp.Where(v => (temp2.Contains(v.Id))).OrderBy(v => temp2.IndexOf(v.Id)).ToList();
+                                    products = products.Where(v => (topProductIds.Contains(v.Id))).OrderBy(v => topProductIds.IndexOf(v.Id)).ToList();
                                    
                                     break;
 
@@ -89,16 +89,16 @@ namespace PelraRio.Controllers.Gallera
                         }
                         if (limit != 0)
                         {
-                            temp = temp.Take(limit).ToList();
+                            products = products.Take(limit).ToList();
                         }
 
-                        if (temp == null)
+                        if (products == null)
                         {
                             return NotFound();
                         }
                         else
                         {
-                            return Ok(temp);
+                            return Ok(products);
                         }
                 }
             }

@@ -304,18 +304,18 @@ namespace PelraRio.Controllers.Gallera
             using (WeighingSystemContext context = new DBAccess().GetContext(yardid))
             {
                 var orig = context.Entry(order).GetDatabaseValues();
-                Orders _o = null;
+                Orders originalOrder = null;
 
-                var _ols = context.OrderLines.AsNoTracking().Where(ol => ol.OrderId == order.Id).ToList();
+                var originalLines = context.OrderLines.AsNoTracking().Where(ol => ol.OrderId == order.Id).ToList();
                               
                 if (orig!=null)
                 {
                     
-                    _o = (Orders)orig.ToObject();
-                    order.HostName = _o.HostName;
-                    order.DepRunningNo = _o.DepRunningNo;
-                    order.RecordVersion = _o.RecordVersion;
-                    order.RecordCreated = _o.RecordCreated;
+                    originalOrder = (Orders)orig.ToObject();
+                    order.HostName = originalOrder.HostName;
+                    order.DepRunningNo = originalOrder.DepRunningNo;
+                    order.RecordVersion = originalOrder.RecordVersion;
+                    order.RecordCreated = originalOrder.RecordCreated;
                 }
 
                 #region Set load and ship captains
@@ -386,7 +386,7 @@ namespace PelraRio.Controllers.Gallera
                 foreach (var ol in order.OrderLines)
                 {
                     var item = context.Products.SingleOrDefault(p => ol.ProductId == p.Id);
-                    var itemDb = _ols.Single(o => o.Id == ol.Id);
+                    var itemDb = originalLines.Single(o => o.Id == ol.Id);
                    
                     if (item != null && itemDb != null)
                     {
@@ -444,11 +444,11 @@ namespace PelraRio.Controllers.Gallera
                 {
                     if (order.ExternalOrderId != 0)
                     {
-                        var _eo = context.ExternalOrders.SingleOrDefault(e => e.Id == order.ExternalOrderId);
-                        _eo.Processed = ExternalOrderStatus.HasTicket;
-                        _eo.TimeIn = order.S1DateTime;
-                        _eo.TimOut = order.S2DateTime;
-                        context.ExternalOrders.Update(_eo);
+                        var externalOrder = context.ExternalOrders.SingleOrDefault(e => e.Id == order.ExternalOrderId);
+                        externalOrder.Processed = ExternalOrderStatus.HasTicket;
+                        externalOrder.TimeIn = order.S1DateTime;
+                        externalOrder.TimOut = order.S2DateTime;
+                        context.ExternalOrders.Update(externalOrder);
                     }
                 }
             

@@ -29,7 +29,7 @@ namespace PelraRio.Controllers.Gallera
                 // Left join, so a vehicle with several weight rows appears once per row, and one
                 // with none gets tare 0 and empty date and remarks. Everything is loaded into
                 // memory here, so every later filter runs in memory.
-                var x = _context.Vehicles.GroupJoin(_context.VehicleWeights, v => v.Id, vw => vw.VehicleId,
+                var vehicleRows = _context.Vehicles.GroupJoin(_context.VehicleWeights, v => v.Id, vw => vw.VehicleId,
                               (v, vvw) => new
                               {
                                   v = v,
@@ -54,13 +54,13 @@ namespace PelraRio.Controllers.Gallera
 
                 if (!string.IsNullOrEmpty(regno))
                 {
-                    x = x.Where(m => m.RegNo == regno).ToList();
+                    vehicleRows = vehicleRows.Where(m => m.RegNo == regno).ToList();
                 }
                 if (!string.IsNullOrEmpty(search))
                 {
                     // RegNo and Name were turned from null into empty strings above, which keeps
                     // ToLower from throwing here.
-                    x = x.Where(m => m.RegNo.ToLower().Contains(search.ToLower()) || m.Name.ToLower().Contains(search.ToLower())).ToList();
+                    vehicleRows = vehicleRows.Where(m => m.RegNo.ToLower().Contains(search.ToLower()) || m.Name.ToLower().Contains(search.ToLower())).ToList();
                 }
                 if (!string.IsNullOrEmpty(order))
                 {
@@ -68,10 +68,10 @@ namespace PelraRio.Controllers.Gallera
                     switch (order.ToLower())
                     {
                         case "desc":
-                            x = x.OrderByDescending(m => m.RecordCreated).ToList();
+                            vehicleRows = vehicleRows.OrderByDescending(m => m.RecordCreated).ToList();
                             break;
                         case "asc":
-                            x = x.OrderBy(m => m.RecordCreated).ToList();
+                            vehicleRows = vehicleRows.OrderBy(m => m.RecordCreated).ToList();
                             break;
                         case "top":
                             DateTime searchDate = DateTime.Now;
@@ -86,22 +86,22 @@ namespace PelraRio.Controllers.Gallera
                             // not applied again below to the joined rows.
                             if (limit != 0)
                                 tops = tops.Take(limit).ToList();
-                            var temp = tops.Select(i => i.RegNo).ToList();
+                            var topVehicleIds = tops.Select(i => i.RegNo).ToList();
                             // The group key is the order's VehicleId and is matched against the
                             // vehicle Id. The rows are ranked by their vehicle's order count.
-                            x = x.Where(v => temp.Contains(v.Id)).OrderBy(v => temp.IndexOf(v.Id)).ToList();
+                            vehicleRows = vehicleRows.Where(v => topVehicleIds.Contains(v.Id)).OrderBy(v => topVehicleIds.IndexOf(v.Id)).ToList();
                             break;
                     }
                 }
                 if (limit != 0 && order?.ToLower() != "top")
                 {
-                    x = x.Take(limit).ToList();
+                    vehicleRows = vehicleRows.Take(limit).ToList();
                 }
                 // An empty result gives 404 rather than an empty list.
-                if (x.Count() == 0)
+                if (vehicleRows.Count() == 0)
                     return NotFound();
 
-                return Ok(x);
+                return Ok(vehicleRows);
             }
             finally
             {

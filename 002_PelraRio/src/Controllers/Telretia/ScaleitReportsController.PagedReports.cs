@@ -170,10 +170,6 @@ namespace PelraRio.Controllers.Telretia
                 // lines therefore appears once per line.
                 var createReportRow = (Orders m, OrderLines ol) =>
                 {
-                    // These two values form the factor (1 + Vatpercent / 100) used in the amounts
-                    // below.
-                    var VAT = 100;
-                    var base100 = 1;
                     // S1Weight always holds the larger of the two line weights and S2Weight the
                     // smaller, whatever order they were recorded in. For example, S1 = 12000 and
                     // S2 = 18000 give S1Weight 18000 and S2Weight 12000.
@@ -215,8 +211,8 @@ namespace PelraRio.Controllers.Telretia
                         S2Weight = ol.S1Weight > ol.S2Weight ? ol.S2Weight : ol.S1Weight,
                         NetWeight = (decimal)Math.Abs(Convert.ToDecimal(ol.S2Weight - ol.S1Weight - ol.AdjustmentWeight)),
                         BaseAmount = ol.BaseAmount,
-                        Adjustment = ol.BaseAmount * (base100 + ol.Vatpercent / VAT),
-                        ProductGroupRefNo = ol.Product != null && ol.Product.ProductGroup != null && ol.Product.ProductGroup.RefNo == 2 ? Math.Abs(Convert.ToDecimal(ol.S2Weight - ol.S1Weight)) / 2000 * 1.25M + ol.BaseAmount * (base100 + ol.Vatpercent / VAT) : ol.BaseAmount * (base100 + ol.Vatpercent / VAT),
+                        Adjustment = ol.BaseAmount * (1 + ol.Vatpercent / 100),
+                        ProductGroupRefNo = ol.Product != null && ol.Product.ProductGroup != null && ol.Product.ProductGroup.RefNo == 2 ? Math.Abs(Convert.ToDecimal(ol.S2Weight - ol.S1Weight)) / 2000 * 1.25M + ol.BaseAmount * (1 + ol.Vatpercent / 100) : ol.BaseAmount * (1 + ol.Vatpercent / 100),
                         ProductName = ol.ProductName == null ? string.Empty : ol.ProductName,
                         ProductId = ol.ProductId == null ? 0 : ol.ProductId,
                         ProductUnitPrice = ol.ProductUnitPrice == null ? 0 : conversions.PriceFromDefaultMU((decimal)ol.ProductUnitPrice, ol.Product?.Unit),

@@ -49,7 +49,7 @@ namespace PelraRio.Controllers.Telretia
             var productAvgPriceGroupArrays = from p in reportTicketsList
                                              group p by p.ProductId;
 
-            var cgu = productAvgPriceGroupArrays.Select(p => new
+            var productSummaries = productAvgPriceGroupArrays.Select(p => new
             {
                 ProductId = p.Select(opt => opt.ProductId).First(),
                 ProductName = p.Select(opt => opt.ProductName).First(),

@@ -109,22 +109,22 @@ public class TelretiaVehiclesController : Controller
                             // Each group key is a VehicleId, even though the projected field is
                             // called RegNo. Counting orders per key and sorting by count puts the
                             // busiest vehicles first.
-                            var qe = orderQuery
+                            var vehicleOrderCounts = orderQuery
                                 .Select(vi => new {RegNo = vi.Key, count = vi.Count()})
                                 .OrderByDescending(or => or.count).ToList();
                             // The limit is applied here so that only the top N vehicle ids are
                             // kept. It is applied again to the vehicle query further down.
                             if (limit != 0)
                             {
-                                qe = qe.Take(limit).ToList();
+                                vehicleOrderCounts = vehicleOrderCounts.Take(limit).ToList();
                             }
 
                             // The ids go into a local list so that EF Core can turn the Contains
                             // call into an IN clause against Vehicles.
-                            List<int?> temp = qe.Select(i => i.RegNo).ToList();
+                            List<int?> topVehicleIds = vehicleOrderCounts.Select(i => i.RegNo).ToList();
                             // This keeps only vehicles whose Id is among the ranked ids and sorts
                             // them by their order count within the date range, busiest first.
-                            vehicleQuery = vehicleQuery.Where(v => temp.Contains(v.Id))
+                            vehicleQuery = vehicleQuery.Where(v => topVehicleIds.Contains(v.Id))
                                 .OrderByDescending(v => _context.Orders.Count(o => o.VehicleId == v.Id && o.RecordCreated >= searchDate));
                         
                             break;

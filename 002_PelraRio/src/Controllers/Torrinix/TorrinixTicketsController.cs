@@ -197,7 +197,7 @@ namespace PelraRio.Controllers.Torrinix
             using (var _curWeightContext = new DBAccess().GetContext(yardid))
             {
                 var orders = _curWeightContext.Orders.ToList();
-                var orderl = _curWeightContext.OrderLines.ToList();
+                var orderLines = _curWeightContext.OrderLines.ToList();
                 var medias = _curWeightContext.OrderLineMedia.ToList();
 
                 foreach (var media in medias) 
@@ -205,7 +205,7 @@ namespace PelraRio.Controllers.Torrinix
                     media.RecordDeleted = true;
                 }
 
-                foreach (var ol in orderl ) 
+                foreach (var ol in orderLines ) 
                 {
                     ol.RecordDeleted = true;
                 }

@@ -11,10 +11,10 @@ public partial class TelretiaHandlebars
     if (lparam == null || rparam == null) return false;
 
     // Try to convert these both to numbers
-    if (!decimal.TryParse(lparam.ToString(), out decimal num1)) throw new InvalidCastException($"Failed to parse lparam value of {lparam} as decimal");
+    if (!decimal.TryParse(lparam.ToString(), out decimal left)) throw new InvalidCastException($"Failed to parse lparam value of {lparam} as decimal");
     // Parsing uses the current culture, so "1,5" differs by locale.
-    if (!decimal.TryParse(rparam.ToString(), out decimal num2)) throw new InvalidCastException($"Failed to parse rparam value of {rparam} as decimal");
+    if (!decimal.TryParse(rparam.ToString(), out decimal right)) throw new InvalidCastException($"Failed to parse rparam value of {rparam} as decimal");
 
-    return num1 < num2;
+    return left < right;
   }
 }

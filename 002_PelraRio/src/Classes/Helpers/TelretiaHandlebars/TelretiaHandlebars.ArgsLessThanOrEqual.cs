@@ -23,20 +23,20 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 return false;
             }
 
-            decimal l = 0;
-            decimal r = 0;
+            decimal left = 0;
+            decimal right = 0;
 
-            if (decimal.TryParse(lparam.ToString(), out l) == false)
+            if (decimal.TryParse(lparam.ToString(), out left) == false)
             {
                 // Cast to object so the dynamic argument formats as plain text.
                 throw new InvalidCastException(string.Format("Failed to parse {0} as decimal", (object)lparam));
             }
-            if (decimal.TryParse(rparam.ToString(), out r) == false)
+            if (decimal.TryParse(rparam.ToString(), out right) == false)
             {
                 throw new InvalidCastException(string.Format("Failed to parse {0} as decimal", (object)rparam));
             }
 
-            return l <= r;
+            return left <= right;
         }
     }
 }

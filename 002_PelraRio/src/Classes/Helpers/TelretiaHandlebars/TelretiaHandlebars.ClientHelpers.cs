@@ -183,8 +183,8 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             // client with no contacts costs a query on every call.
             if (client!.ClientContacts == null || client.ClientContacts.Count == 0)
             {
-                var context2 = GetW8Context(options);
-                hasContacts = context2.ClientContacts.Any(contact => contact.ClientId == client.Id && contact.RecordDeleted == false);
+                var w8Ctx = GetW8Context(options);
+                hasContacts = w8Ctx.ClientContacts.Any(contact => contact.ClientId == client.Id && contact.RecordDeleted == false);
             }
             else
                 hasContacts = client.ClientContacts.Any(contact => contact.RecordDeleted == false);
@@ -216,8 +216,8 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 
             if (client!.ClientContacts == null || client.ClientContacts.Count == 0)
             {
-                var context2 = GetW8Context(options);
-                clientContacts = context2.ClientContacts.Where(contact => contact.ClientId == client.Id && contact.RecordDeleted == false).ToList();
+                var w8Ctx = GetW8Context(options);
+                clientContacts = w8Ctx.ClientContacts.Where(contact => contact.ClientId == client.Id && contact.RecordDeleted == false).ToList();
             }
             else
                 clientContacts = client.ClientContacts.Where(contact => contact.RecordDeleted == false).ToList();

@@ -17,7 +17,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
         {
 
             var dataSource = GetDataSource(options);
-            var W8dbCtxt = GetW8Context(options);
+            var w8Ctx = GetW8Context(options);
 
             // An empty or missing source is an error here, whereas the Where helpers just render
             // nothing for an empty collection.
@@ -55,7 +55,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                         // Find checks entities already tracked by the context before querying the
                         // database; if no row matches it returns null, and nothing is added to
                         // the list.
-                        var foundClient = W8dbCtxt.Clients.Find(order.ClientId);
+                        var foundClient = w8Ctx.Clients.Find(order.ClientId);
                         if (foundClient != null)
                         {
                             clients.Add(foundClient);

@@ -89,9 +89,9 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 throw new ScaleitHandlebarsException($"{{{{#BO.LineUnitPrice}}}} must have at least 1 argument. Usage {{{{#BO.LineUnitPrice orderLine [roundTo:int]}}}}");
 
             var orderLine = GetTypeFromArgument<OrderLines>(args[0])!;
-            var context2 = GetW8Context(options);
+            var w8Ctx = GetW8Context(options);
             var cache = GetCacheManager(options);
-            var conversionHelper = new TelretiaConversions(context2, GetDbUnit(options), GetCurrentUnit(options));
+            var conversionHelper = new TelretiaConversions(w8Ctx, GetDbUnit(options), GetCurrentUnit(options));
             // Uses the line's loaded Unit when present, otherwise looks the unit up in the cache
             // by UnitId.
             var unit = orderLine.Unit ?? cache.Find<Units>(nameof(Units.Id), orderLine.UnitId)!;

@@ -308,8 +308,8 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 			}
 
 			decimal valueToConvert = default;
-			Units toUnit = null;
 			Units fromUnit = null;
+			Units toUnit = null;
 			int roundTo = -1;
 			WeighingSystemContext w8Context = GetW8Context(options);
 
@@ -317,14 +317,14 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 				valueToConvert = Convert.ToDecimal(arguments[0]);
 				// Per the usage text, arguments[1] is the target unit and arguments[2] the
 				// optional source unit.
-				fromUnit = GetMUFromArgument(arguments[1], options);
+				toUnit = GetMUFromArgument(arguments[1], options);
 				if (arguments.Length > 2 && arguments[2] != null) {
-					toUnit = GetMUFromArgument(arguments[2], options);
+					fromUnit = GetMUFromArgument(arguments[2], options);
 				}
 				else {
-					// With no third argument, the target unit is looked up in the cache by Id,
+					// With no third argument, the source unit is looked up in the cache by Id,
 					// using the "AppDBUnit" app setting (with 8 passed as its default).
-					toUnit = GetCacheManager(options).Find<Units>("Id", Convert.ToInt32(GetAppSettingsManager(options).GetAppSetting("AppDBUnit", 8).Value));
+					fromUnit = GetCacheManager(options).Find<Units>("Id", Convert.ToInt32(GetAppSettingsManager(options).GetAppSetting("AppDBUnit", 8).Value));
 				}
 				if (arguments.Length > 3 && arguments[3] != null) {
 					roundTo = int.Parse(arguments[3].ToString());
@@ -343,7 +343,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
 				throw new ScaleitHandlebarsException("{{#Convert.WeightTo}} -> Exception thrown while parsing arguments", ex);
 			}
 
-			decimal convertedValue = TelretiaConversions.ConvertValue(valueToConvert, toUnit, fromUnit);
+			decimal convertedValue = TelretiaConversions.ConvertValue(valueToConvert, fromUnit, toUnit);
 
 			if (roundTo >= 0) {
 				// roundTo stays at its -1 sentinel unless a fourth argument is given, so negative

@@ -39,12 +39,12 @@ namespace PelraRio.Controllers.Telretia.v1
             var checkAccess = _authSvc.Authorize(Request, yardid, typeof(SQL.Databases.WeighingSystem.Profiles), AuthTablePermissions.Read);
 
             //now get the actual records
-            using (SQL.Databases.WeighingSystem.WeighingSystemContext pp = ctx.GetContext(yardid))
+            using (SQL.Databases.WeighingSystem.WeighingSystemContext w8Ctx = ctx.GetContext(yardid))
             {
 
                 // FilterQuery narrows Profiles to the rows this caller may see in this yard. The
                 // results are loaded before the context is disposed so they can still be returned.
-                var res = checkAccess.FilterQuery(pp.Profiles, yardid).ToList();
+                var res = checkAccess.FilterQuery(w8Ctx.Profiles, yardid).ToList();
 
                 return Ok(res);
 

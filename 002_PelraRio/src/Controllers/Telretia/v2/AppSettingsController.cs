@@ -76,7 +76,7 @@ namespace PelraRio.Controllers.Telretia.v2
 
             // The result is never paged, so the page size and all counts equal the number of rows
             // returned, and the page number is always 1.
-            var _r = new SearchResultsView<AppSettingView>
+            var results = new SearchResultsView<AppSettingView>
             {
                 MetaData = new ResultsMetaView
                 {
@@ -88,7 +88,7 @@ namespace PelraRio.Controllers.Telretia.v2
                 Results = _appSettings.ToArray()
             };
 
-            return Ok(_r);
+            return Ok(results);
         }
     }
 }

@@ -36,16 +36,16 @@ public class CompaniesController : ControllerBase
 
         var results = new SearchResultsView<CompanyView>();
 
-        using (var yd = new DBAccess(_iw8Ctx).GetContext(yardId))
+        using (var w8Ctx = new DBAccess(_iw8Ctx).GetContext(yardId))
         {
-            var qEx = yd.Companies.AsQueryable();
+            var companies = w8Ctx.Companies.AsQueryable();
             if (!showDeleted)
-                qEx = qEx.Where(company => company.RecordDeleted == false);
+                companies = companies.Where(company => company.RecordDeleted == false);
 
             if (!string.IsNullOrEmpty(search))
             {
                 search = search.ToUpper();
-                qEx = qEx.Where(company => company.RefNo.ToString().Contains(search) || company.Name.ToUpper().Contains(search));
+                companies = companies.Where(company => company.RefNo.ToString().Contains(search) || company.Name.ToUpper().Contains(search));
             }
 
             results = new SearchResultsView<CompanyView>
@@ -54,9 +54,9 @@ public class CompaniesController : ControllerBase
                 {
                     PageNumber = page,
                     PageSize = pageSize,
-                    TotalResults = qEx.Count()
+                    TotalResults = companies.Count()
                 },
-                Results = qEx.Skip(((page - 1) * pageSize)).Take(pageSize).Select(company => new CompanyView(company)).ToArray()
+                Results = companies.Skip(((page - 1) * pageSize)).Take(pageSize).Select(company => new CompanyView(company)).ToArray()
             };
         }
 

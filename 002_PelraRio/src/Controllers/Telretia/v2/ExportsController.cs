@@ -51,9 +51,9 @@ namespace PelraRio.Controllers.Telretia.v2
 			};
 
 			List<ExportedDataView> exports = new List<ExportedDataView>();
-			using (WeighingSystemContext ySCtx = new DBAccess().GetContext(yardId))
+			using (WeighingSystemContext wsCtx = new DBAccess().GetContext(yardId))
 			{
-				var exportQuery = ySCtx.ExportedData
+				var exportQuery = wsCtx.ExportedData
 					.AsQueryable();
 
 				// Undone exports are hidden unless showUndone is true; the filter only ever
