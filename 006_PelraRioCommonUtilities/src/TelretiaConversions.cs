@@ -47,13 +47,11 @@ namespace PelraRio.Common.Utilities
       {
         // Single throws if the 'AppDBUnit' setting or its unit row is missing, so construction
         // fails rather than returning a null unit.
-        var Units = _ctx.Units.FromSqlRaw(@"SELECT TOP(1) * FROM [Units] AS [_unit] WHERE [_unit].[ID] = ( SELECT [_setting].[Value] FROM [AppSettings] AS [_setting] WHERE [_setting].[Name] = 'AppDBUnit')").Single();
-        return Units;
+        return _ctx.Units.FromSqlRaw(@"SELECT TOP(1) * FROM [Units] AS [_unit] WHERE [_unit].[ID] = ( SELECT [_setting].[Value] FROM [AppSettings] AS [_setting] WHERE [_setting].[Name] = 'AppDBUnit')").Single();
       }
       private Units FetchCurrentUnit()
       {
-        var Units = _ctx.Units.FromSqlRaw(@"SELECT TOP(1) * FROM [Units] AS [_unit] WHERE [_unit].[ID] = ( SELECT [_setting].[Value] FROM [AppSettings] AS [_setting] WHERE [_setting].[Name] = 'AppUnit')").Single();
-        return Units;
+        return _ctx.Units.FromSqlRaw(@"SELECT TOP(1) * FROM [Units] AS [_unit] WHERE [_unit].[ID] = ( SELECT [_setting].[Value] FROM [AppSettings] AS [_setting] WHERE [_setting].[Name] = 'AppUnit')").Single();
       }
     #endregion
 

@@ -486,7 +486,7 @@ namespace PelraRio.Common.BOExtensions.Managers
 				new("BusinessType", 0),
 				new("UseAdvancedPriceLists", 0)
 			};
-			List<AppSettings> dbSettings = GetBulkAppSettings(settings, null, (int)departmentId, null);
+			List<AppSettings> dbSettings = GetBulkAppSettings(settings, null, departmentId, null);
 
 			return new PriceManagerSettings
 			{

@@ -73,15 +73,13 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
                 percentageFee = self.CardProcessingFee;
             }
 
-            var result = new ProcessingFeeSettings
+            return new ProcessingFeeSettings
             {
                 Enabled = (self.CardProcessingFeeType == ProcessingFeeType.FlatFee) && ((self.CardProcessingFee ?? 0) == 0),
                 FeeType = self.CardProcessingFeeType,
                 FlatFee = flatFee,
                 Rate = percentageFee
             };
-
-            return result;
         }
 
         public static Departments CreateFromRequest(this Departments self, ModifyDepartmentRequest request, WeighingSystemContext w8Ctx)

@@ -141,12 +141,10 @@ public static class InvoiceExtensions
             $"SELECT PaymentID FROM PaymentDetails WHERE InvoiceId = {self.Id}",
             sqlTransaction?.GetDbTransaction()); // GetAll PaymentIds connected to this invoice
 
-        var result = w8Ctx.Payments
+        return w8Ctx.Payments
             .Include(payment => payment.PaymentDetails)
             .Include(payment => payment.Client)
             .Where(payment => paymentIds.Contains(payment.Id));
-
-        return result;
     }
 
     public static PaymentTypes[] GetPaymentTypes(this Invoices self)

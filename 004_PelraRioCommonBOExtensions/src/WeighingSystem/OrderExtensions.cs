@@ -31,9 +31,7 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
                 throw new NullReferenceException("HasTransportLine() => OrderLines not included with Order object");
             }
 
-            var result = self.OrderLines.Any(ol => ol.ProductCategory == 1);
-
-            return result;
+            return self.OrderLines.Any(ol => ol.ProductCategory == 1);
         }
 
         /// <summary>

@@ -116,13 +116,13 @@ public static class ProjectExtensions
         // defaults below.
         self.CopyLikeFields(request);
 
-        self.RecordCreated = request.RecordCreated != null ? (DateTime)request.RecordCreated : DateTime.UtcNow;
-        self.RecordDeleted = request.RecordDeleted != null ? (bool)request.RecordDeleted : false;
-        self.OrderedQuantity = request.OrderedQuantity != null ? (decimal)request.OrderedQuantity : decimal.Zero;
-        self.IncludeTransport = request.IncludeTransport != null? (bool) request.IncludeTransport : false;
-        self.IsGeneric = request.IsGeneric != null ? (bool)request.IsGeneric : false;
-        self.TaxExempt = request.TaxExempt != null ? (bool)request.TaxExempt : false; 
-        self.AutoAddScheduledProducts = request.AutoAddScheduledProducts != null ? (bool)request.AutoAddScheduledProducts : false;
+        self.RecordCreated = request.RecordCreated ?? DateTime.UtcNow;
+        self.RecordDeleted = request.RecordDeleted ?? false;
+        self.OrderedQuantity = request.OrderedQuantity ?? decimal.Zero;
+        self.IncludeTransport = request.IncludeTransport ?? false;
+        self.IsGeneric = request.IsGeneric ?? false;
+        self.TaxExempt = request.TaxExempt ?? false; 
+        self.AutoAddScheduledProducts = request.AutoAddScheduledProducts ?? false;
 
         // If no post code matches the text, the post code id is set to null.
         if (request.PostCodeText != null && request.PostCodeText != string.Empty)

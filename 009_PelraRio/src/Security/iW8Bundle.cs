@@ -45,12 +45,10 @@ namespace PelraRio.Security
             }
 
             // create new context
-            var context = ContextBuilder.CreateW8Context(
+            return ContextBuilder.CreateW8Context(
                 locationId,
                 connString,
                 disableDefaultTracking);
-
-            return context;
         }
 
         public WeighingSystemContext CreateW8Context(IW8Locations location, bool disableDefaultTracking = false)

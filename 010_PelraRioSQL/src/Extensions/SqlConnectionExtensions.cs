@@ -125,7 +125,7 @@ namespace PelraRio.SQL.Extensions
             for (int i = 0; i < values.Length; i++)
             {
                 string parameterName = "@" + prefix + i;
-                cmd.Parameters.AddWithValue(parameterName, (object)values[i] ?? string.Empty);
+                cmd.Parameters.AddWithValue(parameterName, values[i] ?? string.Empty);
                 parameterNames.Add(parameterName);
             }
 

@@ -52,11 +52,7 @@ namespace PelraRio.Controllers.Telretia
                 // Paging, filtering and the shape of the On Site rows are decided in the
                 // representation helper. This handler only wraps the helper's result in a 200
                 // response.
-                var res = Ok(ExternalXMLRepresentations.GetOnSiteReport(graphArgs, appSecurityCon.Context));
-
-
-
-                return res;
+                return Ok(ExternalXMLRepresentations.GetOnSiteReport(graphArgs, appSecurityCon.Context));
             });
         }
         #endregion
@@ -81,9 +77,7 @@ namespace PelraRio.Controllers.Telretia
 
                 // Incoming approved loads come from the representation helper, with the request's
                 // paging arguments and this request's database context.
-                var res = Ok(ExternalXMLRepresentations.GetIncomingSiteApproved(graphArgs, appSecurityCon.Context));
-
-                return res;
+                return Ok(ExternalXMLRepresentations.GetIncomingSiteApproved(graphArgs, appSecurityCon.Context));
             });
         }
         #endregion
@@ -108,9 +102,7 @@ namespace PelraRio.Controllers.Telretia
 
                 // Outgoing approved loads come from the representation helper in the same way as
                 // the incoming ones.
-                var res = Ok(ExternalXMLRepresentations.OutGoingSiteApproved(graphArgs, appSecurityCon.Context));
-
-                return res;
+                return Ok(ExternalXMLRepresentations.OutGoingSiteApproved(graphArgs, appSecurityCon.Context));
             });
         }
         #endregion
@@ -136,9 +128,7 @@ namespace PelraRio.Controllers.Telretia
 
                 // Manual weighing rows come from the representation helper, with the request's
                 // paging arguments.
-                var res = Ok(ExternalXMLRepresentations.ManualWeightReport(graphArgs, appSecurityCon.Context));
-
-                return res;
+                return Ok(ExternalXMLRepresentations.ManualWeightReport(graphArgs, appSecurityCon.Context));
             });
         }
         #endregion
@@ -209,7 +199,7 @@ namespace PelraRio.Controllers.Telretia
                         TicketNo = "Ticket_" + m.Id + ".pdf",
                         S1Weight = ol.S1Weight >= ol.S2Weight ? ol.S1Weight : ol.S2Weight,
                         S2Weight = ol.S1Weight > ol.S2Weight ? ol.S2Weight : ol.S1Weight,
-                        NetWeight = (decimal)Math.Abs(Convert.ToDecimal(ol.S2Weight - ol.S1Weight - ol.AdjustmentWeight)),
+                        NetWeight = Math.Abs(Convert.ToDecimal(ol.S2Weight - ol.S1Weight - ol.AdjustmentWeight)),
                         BaseAmount = ol.BaseAmount,
                         Adjustment = ol.BaseAmount * (1 + ol.Vatpercent / 100),
                         ProductGroupRefNo = ol.Product != null && ol.Product.ProductGroup != null && ol.Product.ProductGroup.RefNo == 2 ? Math.Abs(Convert.ToDecimal(ol.S2Weight - ol.S1Weight)) / 2000 * 1.25M + ol.BaseAmount * (1 + ol.Vatpercent / 100) : ol.BaseAmount * (1 + ol.Vatpercent / 100),
@@ -326,9 +316,7 @@ namespace PelraRio.Controllers.Telretia
 
                 // Connected device rows come from the representation helper, with the request's
                 // paging arguments.
-                var res = Ok(ExternalXMLRepresentations.ConnectedDevices(graphArgs, appSecurityCon.Context));
-
-                return res;
+                return Ok(ExternalXMLRepresentations.ConnectedDevices(graphArgs, appSecurityCon.Context));
             });
         }
         #endregion
@@ -355,9 +343,7 @@ namespace PelraRio.Controllers.Telretia
 
                 // Duplicate weighing rows come from the representation helper, with the request's
                 // paging arguments.
-                var res = Ok(ExternalXMLRepresentations.DuplicationWeighing(graphArgs, appSecurityCon.Context));
-
-                return res;
+                return Ok(ExternalXMLRepresentations.DuplicationWeighing(graphArgs, appSecurityCon.Context));
             });
         }
         #endregion
@@ -385,9 +371,7 @@ namespace PelraRio.Controllers.Telretia
 
                 // Failed weighing rows come from the representation helper, with the request's
                 // paging arguments.
-                var res = Ok(ExternalXMLRepresentations.FailedOrdersError(graphArgs, appSecurityCon.Context));
-
-                return res;
+                return Ok(ExternalXMLRepresentations.FailedOrdersError(graphArgs, appSecurityCon.Context));
             });
         }
         #endregion
@@ -415,9 +399,7 @@ namespace PelraRio.Controllers.Telretia
 
                 // Queue error rows come from the representation helper, with the request's paging
                 // arguments.
-                var res = Ok(ExternalXMLRepresentations.QueueErrorsReport(graphArgs, appSecurityCon.Context));
-
-                return res;
+                return Ok(ExternalXMLRepresentations.QueueErrorsReport(graphArgs, appSecurityCon.Context));
             });
         }
         #endregion

@@ -49,9 +49,7 @@ namespace PelraRio.Controllers.Telretia
             {
                 // The list is read in full before the context is disposed, since the lazy query
                 // cannot run after disposal.
-                List<ProjectTypes> ProjectDB = await authResult.FilterQuery(ctx.ProjectTypes, yardid).ToListAsync();
-
-                return ProjectDB;
+                return await authResult.FilterQuery(ctx.ProjectTypes, yardid).ToListAsync();
             }
         }
     }

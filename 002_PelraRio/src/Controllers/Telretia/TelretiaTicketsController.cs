@@ -1260,7 +1260,7 @@ namespace PelraRio.Controllers.Telretia
                 new BulkAppSettingRequest("UseAdvancedPriceLists",false),
             };
 
-            var appsettings = amMgr.GetBulkAppSettings(appsettingsreqs, departmentId: Convert.ToInt32(departmentId));
+            var appsettings = amMgr.GetBulkAppSettings(appsettingsreqs, departmentId: departmentId);
 
             return new PriceManagerSettings()
             {

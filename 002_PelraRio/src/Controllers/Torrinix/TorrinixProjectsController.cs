@@ -177,12 +177,9 @@ namespace PelraRio.Controllers.Torrinix
 
         private decimal? PriceToDefaultMU(decimal unitPrice, int? ID, int yardid)
         {
-            decimal d = unitPrice;
-            decimal m;
             if (!ID.HasValue)
             {
-                m = default(decimal);
-                return m;
+                return 0;
             }
 
             using (var context = new DBAccess().GetContext(yardid))
@@ -191,35 +188,29 @@ namespace PelraRio.Controllers.Torrinix
                 decimal? appUnitFactor =  context.Units.Where(ap => ap.Id == Convert.ToInt32(UnitID)).Select(app => app.BaseFactor).SingleOrDefault();
                 decimal? unitFactor =  context.Units.Where(ap => ap.Id == Convert.ToInt32(ID)).Select(app => app.BaseFactor).SingleOrDefault();
                 int? unitCategory =  context.Units.Where(ap => ap.Id == Convert.ToInt32(ID)).Select(app => app.Category).SingleOrDefault();
-                int? category = unitCategory;
                 int baseCategory = 0;
-                if (category.GetValueOrDefault() == baseCategory & category.HasValue)
+                if (unitCategory.GetValueOrDefault() == baseCategory & unitCategory.HasValue)
                 {
-                    m = d;
-                    decimal? converted = m / unitFactor;
-                    decimal? factor = appUnitFactor;
-                    if (!(converted.HasValue & factor.HasValue))
+                    decimal? converted = unitPrice / unitFactor;
+                    if (!(converted.HasValue & appUnitFactor.HasValue))
                     {
-                        unitFactor = new decimal?();
-                        return unitFactor;
+                        return null;
                     }
                     else
-                        return converted.GetValueOrDefault() * factor.GetValueOrDefault();
+                        return converted.GetValueOrDefault() * appUnitFactor.GetValueOrDefault();
                 }
             }
                        
-            return new decimal?(d);
+            return unitPrice;
         }
 
         [HttpGet("{yardid}/nextrefno")]
         public int GetNextRefNo(int yardid)
         {
-            int m = 0;
             using (var context = new DBAccess().GetContext(yardid))
             {
-                m = context.Projects.OrderBy(p => p.RefNo).Select(p => (int?)(p.RefNo + 1)).LastOrDefault() ?? 1;
+                return context.Projects.OrderBy(p => p.RefNo).Select(p => (int?)(p.RefNo + 1)).LastOrDefault() ?? 1;
             }
-            return m;
         }
 
         [HttpPut("{yardid}/{id}")]

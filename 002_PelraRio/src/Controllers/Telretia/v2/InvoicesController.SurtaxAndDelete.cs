@@ -209,7 +209,7 @@ namespace PelraRio.Controllers.Telretia.v2
         /// </summary>
         private EmailMessage BuildNotificationEmail(ExternalOrders exOrder)
         {
-            EmailMessage ret = new EmailMessage
+            return new EmailMessage
             {
                 SendTo = new List<EmailAddress>() { new EmailAddress(exOrder.ClientEmail, exOrder.ClientName) },
                 Subject = $"Quote Request #{exOrder.OrderNo}",
@@ -222,8 +222,6 @@ namespace PelraRio.Controllers.Telretia.v2
                         +"</body></html>",
                 IsHTML = true
             };
-
-            return ret;
         }
 
         /// <summary>

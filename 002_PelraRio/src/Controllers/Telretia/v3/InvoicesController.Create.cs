@@ -202,7 +202,7 @@ namespace PelraRio.Controllers.Telretia.v3
                         // group by project PO numbers
                         var ordersForProjectsPOs = await orderQuery
                             .Include(order => order.Project)  // include project to use in invoice defaults
-                            .Where(order => order.ProjectId.HasValue && invoiceRequest.PONumbers.Contains((string)order.Project.Address2))
+                            .Where(order => order.ProjectId.HasValue && invoiceRequest.PONumbers.Contains(order.Project.Address2))
                             .ToListAsync();
 
                         // Grouping is by the PO text in Project.Address2, so orders from different

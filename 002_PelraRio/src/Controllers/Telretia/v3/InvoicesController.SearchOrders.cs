@@ -86,14 +86,10 @@ namespace PelraRio.Controllers.Telretia.v3
                 // searches filter the orders by the caller's permissions instead.
                 if (!string.IsNullOrEmpty(invoiceNumber))
                 {
-                    var _authResult = authResult;
-
                     var invoice = await w8Context.Invoices.FirstOrDefaultAsync(inv => inv.InvoiceNumber == invoiceNumber && inv.RecordDeleted != true);
 
-                    if (!_authResult.HasObjectPermission(invoice, AuthTablePermissions.Read, locationId))
+                    if (!authResult.HasObjectPermission(invoice, AuthTablePermissions.Read, locationId))
                     {
-                        _authResult = null;
-
                         throw new InsufficientPermissionsException();
                     }
                 }

@@ -141,9 +141,8 @@ namespace PelraRio.Classes.Security.Session
         /// <returns>true if last contact was updated correctly - false if not</returns>
         public async Task<bool> SetLastContactAsync(Guid token, DateTime contactTime)
         {
-            var updateValues = 1 == await _iw8Ctx.Database.ExecuteSqlInterpolatedAsync(
+            return 1 == await _iw8Ctx.Database.ExecuteSqlInterpolatedAsync(
                 $"UPDATE [ixdeRo_APITokens] SET [LastContact]={contactTime} WHERE [Id]={token}");
-            return updateValues;
         }
 
         /// <summary>
