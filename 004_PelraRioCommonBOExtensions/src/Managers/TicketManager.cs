@@ -586,7 +586,7 @@ namespace PelraRio.Common.BOExtensions.Managers
             orderRequest.PaymentACH ??= false;
             orderRequest.AmountPaidACH ??= 0.0m;
             orderRequest.RecordEdited = orderRequest.RecordCreated;
-            if (orderRequest.Status == 2) orderRequest.FinishedDateTime ??= DateTime.UtcNow;
+            if (orderRequest.Status == (int)OrderStatuses.FINISHED) orderRequest.FinishedDateTime ??= DateTime.UtcNow;
             if (orderRequest.VehicleId.HasValue) orderRequest.VehicleRegNo = null;
             var department = _ctx.Departments.Find(orderRequest.DepartmentId);
             if (department == null) throw new KeyNotFoundException($"Department Id {orderRequest.DepartmentId} does not exist");
@@ -657,7 +657,7 @@ namespace PelraRio.Common.BOExtensions.Managers
 
             if (orderRequest.VehicleId.HasValue) orderRequest.VehicleRegNo = null;
 
-            if (orderRequest.Status == 2 && this.Ticket.Status != 2)
+            if (orderRequest.Status == (int)OrderStatuses.FINISHED && this.Ticket.Status != (int)OrderStatuses.FINISHED)
             {
                 orderRequest.FinishedDateTime ??= DateTime.UtcNow;
             }

@@ -280,7 +280,7 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
                 // finished immediately; FinishedDateTime is kept if already set.
                 if (self.GetPaymentTypes().Count == 0)
                 {
-                    self.Status = 2;
+                    self.Status = (int)OrderStatuses.FINISHED;
                     self.FinishedDateTime ??= DateTime.UtcNow;
 
                     if (self.ExportedId > 0)
@@ -294,7 +294,7 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
                 }
 
                 //here make sure status == finished
-                if (self.Status == 2 && self.InvoiceNumber.ToInt(0) == 0)
+                if (self.Status == (int)OrderStatuses.FINISHED && self.InvoiceNumber.ToInt(0) == 0)
                 {
                     self.Status = 10;
                 }
@@ -309,7 +309,7 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
             var orderTotal = self.TotalPrice(priceCalcSettings);
             if (paymentDetails.Sum(p => p.Amount) < orderTotal)
             {
-                if (self.Status == 2 && self.InvoiceNumber.ToInt(0) == 0)
+                if (self.Status == (int)OrderStatuses.FINISHED && self.InvoiceNumber.ToInt(0) == 0)
                 {
                     self.Status = 10;
                 }
@@ -332,7 +332,7 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
             //3: Determine if it's fully paid so total of payments is greater than zero and equal to order total
             if (paymentDetails.Sum(p => p.Amount) == orderTotal)
             {
-                self.Status = 2;
+                self.Status = (int)OrderStatuses.FINISHED;
                 self.FinishedDateTime ??= DateTime.UtcNow;
 
 

@@ -354,7 +354,7 @@ namespace PelraRio.Controllers.Gallera
 
                 }
 
-                if (order.Status == 2) //Completed
+                if (order.Status == (int)OrderStatuses.FINISHED) //Completed
                 {
                     order.FinishedDateTime = DateTime.Now;
                 }

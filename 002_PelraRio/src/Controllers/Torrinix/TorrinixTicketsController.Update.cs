@@ -69,7 +69,7 @@ namespace PelraRio.Controllers.Torrinix
                     order.VehicleRefNo = getVehicle.RefNo;
                 }
 
-                if (order.Status == 2)
+                if (order.Status == (int)OrderStatuses.FINISHED)
                 {
                     order.FinishedDateTime = DateTime.Now;
                 }

@@ -279,7 +279,7 @@ namespace PelraRio.Controllers.Telretia.v2
 				// Only tickets with Status 2 that are not already in an export are candidates, so
 				// no ticket can belong to two exports at once.
 				var query = wsCtx.Orders
-					.Where(order => order.Status == 2 &&
+					.Where(order => order.Status == (int)OrderStatuses.FINISHED &&
 						order.ExportedId == null)
 					.ApplyAuthFilters(authResult, yardId);
 
@@ -713,7 +713,7 @@ namespace PelraRio.Controllers.Telretia.v2
 					throw new EntityNotFoundException($"Export template ({exportRequest.ExportFormatType}) cannot be located");
 
 				List<Orders> orders = wsCtx.Orders
-					.Where(order => order.DepartmentId == exportRequest.DepartmentId && order.Status == 2 &&
+					.Where(order => order.DepartmentId == exportRequest.DepartmentId && order.Status == (int)OrderStatuses.FINISHED &&
 						(exportRequest.EntityIds.Count == 0 || exportRequest.EntityIds.Contains(order.Id)))
 					.Include(order => order.Client)
 					.Include(order => order.Supplier)

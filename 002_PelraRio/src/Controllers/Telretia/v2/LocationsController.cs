@@ -217,7 +217,7 @@ namespace PelraRio.Controllers.Telretia.v2 {
                     } else {
                         ctx.Database.SetCommandTimeout(120);
 
-                        IQueryable<Orders> prelimQuery = ctx.Orders.Include(order => order.OrderLines).Where(order => order.Status == 2);
+                        IQueryable<Orders> prelimQuery = ctx.Orders.Include(order => order.OrderLines).Where(order => order.Status == (int)OrderStatuses.FINISHED);
 
                         if (startDate != null) {
                             prelimQuery = prelimQuery.Where(ticket => (ticket.DeliveryDate != null ? ticket.DeliveryDate >= startDate :
