@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using PelraRio.SQL.Databases.WeighingSystem;
 using System;
 using System.Linq;
+using PelraRio.Common.Enums.Pricing;
 
 namespace PelraRio.Common.Utilities
 {
@@ -65,7 +66,7 @@ namespace PelraRio.Common.Utilities
     public decimal PriceToDefaultMU(decimal price, Units selectedUnit)
     {
       // Only Category 0 units are converted; any other category returns the price unchanged.
-      if (selectedUnit.Category != 0)
+      if (selectedUnit.Category != (int)UnitCategory.Mass)
         return price;
       else
       {

@@ -15,6 +15,7 @@ using PelraRio.Security.Authorization;
 using PelraRio.Security;
 using Newtonsoft.Json;
 using PelraRio.ErrorHandling.Exceptions;
+using PelraRio.Common.Enums.Pricing;
 
 namespace PelraRio.Common.BOExtensions.Managers
 {
@@ -307,7 +308,7 @@ namespace PelraRio.Common.BOExtensions.Managers
                 {
                     if (Conversion == null) Conversion = new TelretiaConversions(_ctx);
                     var unit = _ctx.Units.Find(product.UnitId);
-                    if (unit.Category == 0)
+                    if (unit.Category == (int)UnitCategory.Mass)
                         ol.ProductUnitPrice = Conversion.PriceToDefaultMU(product.UnitPrice, _ctx.Units.Find(product.UnitId));
                     else
                     {

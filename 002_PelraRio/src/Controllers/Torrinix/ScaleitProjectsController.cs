@@ -23,6 +23,7 @@ using System.Data.SqlClient;
 using Newtonsoft.Json;
 using PelraRio.ErrorHandling.Exceptions;
 using PelraRio.ErrorHandling.Models;
+using PelraRio.Common.Enums.Pricing;
 
 namespace PelraRio.Controllers.Torrinix
 {
@@ -78,7 +79,7 @@ namespace PelraRio.Controllers.Torrinix
                                    where ap.Id == Convert.ToInt32(ID)
                                    select ap.Category).SingleOrDefault();
 
-                if (MUCategory == 0) //No conversion for products of other dimensions
+                if (MUCategory == (int)UnitCategory.Mass) //No conversion for products of other dimensions
                 {
                     // Only weight units (category 0) are rescaled to the yard's default unit given
                     // by the "AppUnit" setting. Example: a price of 10 per unit with base factor

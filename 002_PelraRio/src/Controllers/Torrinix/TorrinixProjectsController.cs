@@ -8,6 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using PelraRio.SQL.Databases.WeighingSystem;
 using PelraRio.SQL;
 using PelraRio.Classes;
+using PelraRio.Common.Enums.Pricing;
 
 namespace PelraRio.Controllers.Torrinix
 {
@@ -188,8 +189,7 @@ namespace PelraRio.Controllers.Torrinix
                 decimal? appUnitFactor =  context.Units.Where(ap => ap.Id == Convert.ToInt32(UnitID)).Select(app => app.BaseFactor).SingleOrDefault();
                 decimal? unitFactor =  context.Units.Where(ap => ap.Id == Convert.ToInt32(ID)).Select(app => app.BaseFactor).SingleOrDefault();
                 int? unitCategory =  context.Units.Where(ap => ap.Id == Convert.ToInt32(ID)).Select(app => app.Category).SingleOrDefault();
-                int baseCategory = 0;
-                if (unitCategory.GetValueOrDefault() == baseCategory & unitCategory.HasValue)
+                if (unitCategory.GetValueOrDefault() == (int)UnitCategory.Mass & unitCategory.HasValue)
                 {
                     decimal? converted = unitPrice / unitFactor;
                     if (!(converted.HasValue & appUnitFactor.HasValue))
