@@ -34,7 +34,7 @@ namespace PelraRio.Common.BOExtensions.IW8SecuritySettings
             var existingSessions =
                 ctx.IW8Sessions.Where(
                     session =>
-                        (int)session.SessionAccountType == 1 &&
+                        session.SessionAccountType == AccountType.IW8User &&
                         session.SessionAccountId == self.Id).ToList();
             // Skip RemoveRange when nothing matched so an empty list stages no change.
             if (existingSessions.Count > 0)

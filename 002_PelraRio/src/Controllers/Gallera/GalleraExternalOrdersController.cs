@@ -61,7 +61,7 @@ public class GalleraExternalOrdersController : Controller
                 ProductID = m.ProductId == null ? 0 : m.ProductId,
                 Status = m.Processed
             })
-                .Where(m => m.RecordCreated >= startDate && m.RecordCreated <= endDate && (int)m.Status < 2)
+                .Where(m => m.RecordCreated >= startDate && m.RecordCreated <= endDate && m.Status < DB.ExternalOrderStatus.HasTicket)
                 .ToListAsync();
 
             var filterResult = records;
