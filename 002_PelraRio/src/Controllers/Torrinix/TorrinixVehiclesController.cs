@@ -225,7 +225,7 @@ namespace PelraRio.Controllers.Torrinix
             {
                 var res = _context.Entry(vehicle).GetDatabaseValues();
                 Vehicles vehicleData = null;
-                if (res != null) // Check Database Value, PMSQ-88
+                if (res != null) // Check Database Value
                 {
                     vehicleData = (Vehicles)res.ToObject();
                     vehicle.RecordVersion = (byte[])vehicleData.RecordVersion; // to avoid concurrency check error
