@@ -19,7 +19,7 @@ namespace PelraRio.Controllers.Telretia.v1
 
         private readonly TelretiaAuthorization _authSvc;
 
-        /// <param name="ixdero">FenmeRen Security Database - Passed in by the DI</param>
+        /// <param name="ixdero">iW8SettingsSecurity database - Passed in by the DI</param>
         public ScaleitUserProfilesController(iW8SettingsSecurityContext ixdero)
         {
             _ixdero = ixdero;
