@@ -2,6 +2,7 @@ using Microsoft.EntityFrameworkCore;
 using PelraRio.SQL.Databases.WeighingSystem;
 using System;
 using System.Linq;
+using PelraRio.Common.Enums.Pricing;
 
 namespace PelraRio.Common.Utilities
 {
@@ -47,13 +48,11 @@ namespace PelraRio.Common.Utilities
       {
         // Single throws if the 'AppDBUnit' setting or its unit row is missing, so construction
         // fails rather than returning a null unit.
-        var Units = _ctx.Units.FromSqlRaw(@"SELECT TOP(1) * FROM [Units] AS [_unit] WHERE [_unit].[ID] = ( SELECT [_setting].[Value] FROM [AppSettings] AS [_setting] WHERE [_setting].[Name] = 'AppDBUnit')").Single();
-        return Units;
+        return _ctx.Units.FromSqlRaw(@"SELECT TOP(1) * FROM [Units] AS [_unit] WHERE [_unit].[ID] = ( SELECT [_setting].[Value] FROM [AppSettings] AS [_setting] WHERE [_setting].[Name] = 'AppDBUnit')").Single();
       }
       private Units FetchCurrentUnit()
       {
-        var Units = _ctx.Units.FromSqlRaw(@"SELECT TOP(1) * FROM [Units] AS [_unit] WHERE [_unit].[ID] = ( SELECT [_setting].[Value] FROM [AppSettings] AS [_setting] WHERE [_setting].[Name] = 'AppUnit')").Single();
-        return Units;
+        return _ctx.Units.FromSqlRaw(@"SELECT TOP(1) * FROM [Units] AS [_unit] WHERE [_unit].[ID] = ( SELECT [_setting].[Value] FROM [AppSettings] AS [_setting] WHERE [_setting].[Name] = 'AppUnit')").Single();
       }
     #endregion
 
@@ -67,7 +66,7 @@ namespace PelraRio.Common.Utilities
     public decimal PriceToDefaultMU(decimal price, Units selectedUnit)
     {
       // Only Category 0 units are converted; any other category returns the price unchanged.
-      if (selectedUnit.Category != 0)
+      if (selectedUnit.Category != (int)UnitCategory.Mass)
         return price;
       else
       {

@@ -15,6 +15,7 @@ using PelraRio.Security.Authorization;
 using PelraRio.Security;
 using Newtonsoft.Json;
 using PelraRio.ErrorHandling.Exceptions;
+using PelraRio.Common.Enums.Pricing;
 
 namespace PelraRio.Common.BOExtensions.Managers
 {
@@ -307,7 +308,7 @@ namespace PelraRio.Common.BOExtensions.Managers
                 {
                     if (Conversion == null) Conversion = new TelretiaConversions(_ctx);
                     var unit = _ctx.Units.Find(product.UnitId);
-                    if (unit.Category == 0)
+                    if (unit.Category == (int)UnitCategory.Mass)
                         ol.ProductUnitPrice = Conversion.PriceToDefaultMU(product.UnitPrice, _ctx.Units.Find(product.UnitId));
                     else
                     {
@@ -586,7 +587,7 @@ namespace PelraRio.Common.BOExtensions.Managers
             orderRequest.PaymentACH ??= false;
             orderRequest.AmountPaidACH ??= 0.0m;
             orderRequest.RecordEdited = orderRequest.RecordCreated;
-            if (orderRequest.Status == 2) orderRequest.FinishedDateTime ??= DateTime.UtcNow;
+            if (orderRequest.Status == (int)OrderStatuses.FINISHED) orderRequest.FinishedDateTime ??= DateTime.UtcNow;
             if (orderRequest.VehicleId.HasValue) orderRequest.VehicleRegNo = null;
             var department = _ctx.Departments.Find(orderRequest.DepartmentId);
             if (department == null) throw new KeyNotFoundException($"Department Id {orderRequest.DepartmentId} does not exist");
@@ -657,7 +658,7 @@ namespace PelraRio.Common.BOExtensions.Managers
 
             if (orderRequest.VehicleId.HasValue) orderRequest.VehicleRegNo = null;
 
-            if (orderRequest.Status == 2 && this.Ticket.Status != 2)
+            if (orderRequest.Status == (int)OrderStatuses.FINISHED && this.Ticket.Status != (int)OrderStatuses.FINISHED)
             {
                 orderRequest.FinishedDateTime ??= DateTime.UtcNow;
             }
