@@ -609,6 +609,15 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             return (options.Data["Root"] as DataExportTemplateModel).DataSource;
         }
 
+        /// <summary>
+        /// A collection argument as an object array: an array is used as it is, any other collection is
+        /// copied into one, and anything else gives null.
+        /// </summary>
+        private static object[] ToObjectArray(object collection)
+        {
+            return collection as object[] ?? (collection as System.Collections.IEnumerable)?.Cast<object>().ToArray();
+        }
+
         private static WeighingSystemContext GetW8Context(IHelperOptions options)
         {
             return GetDataTemplate(options).W8Context;

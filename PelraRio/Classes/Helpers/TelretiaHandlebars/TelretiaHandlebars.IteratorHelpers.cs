@@ -144,7 +144,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             }
 
             // An array of objects is used as it is; any other collection is copied into one.
-            var collection = arguments[0] as dynamic[] ?? (arguments[0] as System.Collections.IEnumerable)?.Cast<object>().ToArray();
+            dynamic[] collection = ToObjectArray(arguments[0]);
             var targetPropertyName = arguments[1].ToString();
             var zeroReturnsFalse = false;
 

@@ -41,9 +41,8 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.Equals}}}} propertyName argument is null");
             }
 
-            // The "as" cast yields null when the collection argument is not an object array, so
-            // any other collection is copied into an object array.
-            object[] dataSource = arguments[0] as object[] ?? (arguments[0] as System.Collections.IEnumerable)?.Cast<object>().ToArray(); string subjectName = arguments[1].ToString();
+            // A list or other collection is copied into an object array.
+            object[] dataSource = ToObjectArray(arguments[0]); string subjectName = arguments[1].ToString();
             // The value stays dynamic so the comparison resolves against the runtime type of each
             // property value; a null value is passed through unchanged.
             dynamic expectedValue = arguments[2];

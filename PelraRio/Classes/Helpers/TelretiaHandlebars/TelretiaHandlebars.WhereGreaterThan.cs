@@ -41,9 +41,8 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.GreaterThan}}}} propertyName argument is null");
             }
 
-            // The "as" cast yields null when the collection argument is not an object array, so
-            // any other collection is copied into an object array.
-            object[] dataSource = arguments[0] as object[] ?? (arguments[0] as System.Collections.IEnumerable)?.Cast<object>().ToArray(); string subjectName = arguments[1].ToString();
+            // A list or other collection is copied into an object array.
+            object[] dataSource = ToObjectArray(arguments[0]); string subjectName = arguments[1].ToString();
             // The comparison value stays dynamic, so whether a number and a string compare is
             // decided per item at runtime by ArgsGreaterThan.
             dynamic expectedValue = arguments[2];
@@ -85,9 +84,8 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.GreaterThanOrEqual}}}} propertyName argument is null");
             }
 
-            // The "as" cast yields null when the collection argument is not an object array, so
-            // any other collection is copied into an object array.
-            object[] dataSource = arguments[0] as object[] ?? (arguments[0] as System.Collections.IEnumerable)?.Cast<object>().ToArray(); string subjectName = arguments[1].ToString();
+            // A list or other collection is copied into an object array.
+            object[] dataSource = ToObjectArray(arguments[0]); string subjectName = arguments[1].ToString();
             // The comparison value stays dynamic, so whether a number and a string compare is
             // decided per item at runtime by ArgsGreaterThanOrEqual.
             dynamic expectedValue = arguments[2];

@@ -42,9 +42,8 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.LessThan}}}} propertyName argument is null");
             }
 
-            // An object array is used as-is; any other enumerable collection is copied into an
-            // object array.
-            object[] dataSource = arguments[0] as object[] ?? (arguments[0] as System.Collections.IEnumerable)?.Cast<object>().ToArray(); string subjectName = arguments[1].ToString();
+            // A list or other collection is copied into an object array.
+            object[] dataSource = ToObjectArray(arguments[0]); string subjectName = arguments[1].ToString();
             // The comparison value stays dynamic, so whether a number and a string compare is
             // decided per item at runtime by ArgsLessThan.
             dynamic expectedValue = arguments[2];
@@ -86,9 +85,8 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.LessThanOrEqual}}}} propertyName argument is null");
             }
 
-            // An object array is used as-is; any other enumerable collection is copied into an
-            // object array.
-            object[] dataSource = arguments[0] as object[] ?? (arguments[0] as System.Collections.IEnumerable)?.Cast<object>().ToArray(); string subjectName = arguments[1].ToString();
+            // A list or other collection is copied into an object array.
+            object[] dataSource = ToObjectArray(arguments[0]); string subjectName = arguments[1].ToString();
             // The comparison value stays dynamic, so whether a number and a string compare is
             // decided per item at runtime by ArgsLessThanOrEqual.
             dynamic expectedValue = arguments[2];

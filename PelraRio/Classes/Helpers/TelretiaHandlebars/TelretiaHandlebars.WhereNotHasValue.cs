@@ -37,9 +37,8 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                 throw new PelraRio.ErrorHandling.Exceptions.ScaleitHandlebarsException($"{{{{#Where.NotHasValue}}}} propertyName argument is null");
             }
 
-            // The "as" cast yields null when the collection argument is not an object array, so
-            // any other collection is copied into an object array.
-            object[] dataSource = arguments[0] as object[] ?? (arguments[0] as System.Collections.IEnumerable)?.Cast<object>().ToArray(); string subjectName = arguments[1].ToString();
+            // A list or other collection is copied into an object array.
+            object[] dataSource = ToObjectArray(arguments[0]); string subjectName = arguments[1].ToString();
             // By default zero counts as a value, so items holding zero are not selected unless the
             // flag is turned on.
             var zeroReturnsFalse = false;
