@@ -11,6 +11,7 @@ using PelraRio.Common;
 using PelraRio.Common.Helpers;
 using Newtonsoft.Json;
 using PelraRio.Common.BOExtensions;
+using PelraRio.Security.Authorization;
 
 namespace PelraRio.Controllers
 {
@@ -20,16 +21,19 @@ namespace PelraRio.Controllers
     public class ScriptsController : Controller
     {
         private readonly iW8SettingsSecurityContext _context;
+        private readonly TelretiaAuthorization _authSvc;
 
         public ScriptsController(iW8SettingsSecurityContext context)
         {
             _context = context;
+            _authSvc = new TelretiaAuthorization(context);
         }
 
         // GET: api/script/
         [HttpGet("{key}")]
         public async Task<ActionResult<IW8Scripts>> GetScripts(string key)
         {
+            _authSvc.Authorize(Request);
             var script = await _context.IW8Scripts.Where(m => m.ScriptKey == key && m.RecordDeleted == false).FirstOrDefaultAsync();
              
 
@@ -44,6 +48,7 @@ namespace PelraRio.Controllers
         [HttpPut("{key}")]
         public async Task<IActionResult> PutIW8Scripts([FromRoute] string key, [FromBody] string script)
         {
+            _authSvc.Authorize(Request);
 
             try
             {
@@ -95,6 +100,7 @@ namespace PelraRio.Controllers
         [HttpPost]
         public async Task<ActionResult<IW8Scripts>> PostIW8Scripts(IW8Scripts iW8Scripts)
         {
+            _authSvc.Authorize(Request);
             _context.IW8Scripts.Add(iW8Scripts);
             await _context.SaveChangesAsync();
 
@@ -105,6 +111,7 @@ namespace PelraRio.Controllers
         [HttpDelete("{key}")]
         public async Task<ActionResult<IW8Scripts>> DeleteIW8Scripts(string key)
         {
+            _authSvc.Authorize(Request);
             //set the deleted flag
             var script = await _context.IW8Scripts.SingleOrDefaultAsync(m => m.ScriptKey == key);
               

@@ -6,7 +6,7 @@ using PelraRio.SQL.Databases.iW8SettingsSecurity;
 
 namespace PelraRio.Tests;
 
-/// <summary>UI scripts: api/script by key (no session) and the scoped "adv" scripts of v2.</summary>
+/// <summary>UI scripts: api/script by key and the scoped "adv" scripts of v2.</summary>
 public class ScriptsTests : IClassFixture<PelraRioApp>
 {
     private const string V2 = "/api/Telretia/V2/Scripts";
@@ -27,7 +27,8 @@ public class ScriptsTests : IClassFixture<PelraRioApp>
         var login = await _app.CreateClient().PostAsJsonAsync("/api/login", new { Username = PelraRioApp.Admin, Password = "admin" });
         var key = (await PelraRioApp.ReadAsync(login))[0]!["scriptKey"]!.ToString();
 
-        var client = _app.CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _app.CreateClient().GetAsync($"/api/script/{key}")).StatusCode);
+        var client = await _app.LoginAsync();
         var script = await PelraRioApp.ReadAsync(await client.GetAsync($"/api/script/{key}"));
         Assert.Equal(key, script["scriptKey"]!.ToString());
         Assert.Equal("{}", script["script"]!.ToString());
@@ -39,7 +40,9 @@ public class ScriptsTests : IClassFixture<PelraRioApp>
     [Fact]
     public async Task Post_creates_a_script_under_its_key()
     {
-        var client = _app.CreateClient();
+        var anonymous = await _app.CreateClient().PostAsJsonAsync("/api/script", new { ScriptKey = "menu-key", Script = "{}", RecordCreated = DateTime.UtcNow });
+        Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
+        var client = await _app.LoginAsync();
         var created = await client.PostAsJsonAsync("/api/script", new { ScriptKey = "menu-key", Script = "{\"menu\":1}", RecordCreated = DateTime.UtcNow });
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         Assert.EndsWith("/api/script/menu-key", created.Headers.Location!.ToString());
@@ -49,7 +52,8 @@ public class ScriptsTests : IClassFixture<PelraRioApp>
     [Fact]
     public async Task Put_text_plain_replaces_a_script_or_creates_a_missing_one()
     {
-        var client = _app.CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _app.CreateClient().PutAsync("/api/script/put-key", PlainText("\"x\""))).StatusCode);
+        var client = await _app.LoginAsync();
         var created = await client.PutAsync("/api/script/put-key", PlainText("\"{\\\"v\\\":1}\""));
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
 
@@ -63,8 +67,9 @@ public class ScriptsTests : IClassFixture<PelraRioApp>
     [Fact]
     public async Task Delete_marks_the_script_deleted_and_get_no_longer_finds_it()
     {
-        var client = _app.CreateClient();
+        var client = await _app.LoginAsync();
         await client.PutAsync("/api/script/gone-key", PlainText("\"x\""));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _app.CreateClient().DeleteAsync("/api/script/gone-key")).StatusCode);
         var deleted = await client.DeleteAsync("/api/script/gone-key");
         Assert.Equal(HttpStatusCode.OK, deleted.StatusCode);
         Assert.True((bool)(await PelraRioApp.ReadAsync(deleted))["recordDeleted"]!);
