@@ -13,6 +13,7 @@ using PelraRio.SQL.Databases.iW8SettingsSecurity.ViewModels;
 using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using PelraRio.Common.Models;
 using PelraRio.Security.Extensions;
+using PelraRio.Common.BOExtensions.IW8SecuritySettings;
 using PelraRio.ErrorHandling.Models;
 using PelraRio.APIModels.Request;
 using PelraRio.ErrorHandling.Exceptions;
@@ -247,6 +248,9 @@ namespace PelraRio.Controllers
             if (!ModelState.IsValid)
                 return BadRequest(ModelState);
 
+            if (!new TelretiaAuthorization(_context).Authorize(Request).HasCompanyAccess(companyid))
+                throw new InsufficientPermissionsException($"Session does not have access to company id {companyid}");
+
             if (_context.IW8Users.Any(opt => opt.Email.ToUpper() == user.Username.ToUpper() && opt.RecordDeleted == false))
                 return BadRequest(new ErrorResultView("Duplicate Entry", $"Account with e-mail Address {user.Username} already exists"));
 
@@ -257,7 +261,7 @@ namespace PelraRio.Controllers
                 RecordDeleted = false,
                 RecordEdited = null,
                 Email = user.Username,
-                Password = user.Password,
+                Password = new TelretiaEncrypter().Encrypt(user.Password),
                 RefNo = _context.IW8Users.OrderByDescending(opt => opt.RefNo).FirstOrDefault().RefNo + 1,
                 CompanyId = 99999,
                 Guid = Guid.NewGuid().ToString(),
@@ -385,7 +389,7 @@ namespace PelraRio.Controllers
                 var user = _context.IW8Users.SingleOrDefault(b => b.Email == creds.username);  //select user
                 if (user != null)
                 {
-                    user.Password = creds.newPassword;
+                    user.UpdatePassword(creds.newPassword);
                     _context.SaveChanges();
                 }
                 return Ok(user);
@@ -404,6 +408,8 @@ namespace PelraRio.Controllers
             if (!ModelState.IsValid)
                 return BadRequest(ModelState);
 
+            var auth = new TelretiaAuthorization(_context).Authorize(Request);
+
             var user = _context.IW8Users
                 .Include(opt => opt.Locations)
                 .Include(opt => opt.UserSettings)
@@ -412,6 +418,9 @@ namespace PelraRio.Controllers
 
             if (user == null)
                 return NotFound();
+
+            if (!user.Companies.Any(userCompany => auth.HasCompanyAccess(userCompany.CompanyId)))
+                throw new InsufficientPermissionsException("Session does not have access to this entity");
 
             user.RecordDeleted = true;
 
@@ -464,9 +473,15 @@ namespace PelraRio.Controllers
             if (!ModelState.IsValid)
                 return BadRequest(ModelState);
 
+            if (!new TelretiaAuthorization(_context).Authorize(Request).HasCompanyAccess(companyid))
+                throw new InsufficientPermissionsException($"Session does not have access to company id {companyid}");
+
+            if (_context.IW8Users.Any(opt => opt.Email.ToUpper() == creds.Username.ToUpper() && opt.RecordDeleted == false))
+                return BadRequest(new ErrorResultView("Duplicate Entry", $"Account with e-mail Address {creds.Username} already exists"));
+
             var user = new IW8Users();
             user.Email = creds.Username;
-            user.Password = creds.Password;
+            user.Password = new TelretiaEncrypter().Encrypt(creds.Password);
             var rf = _context.IW8Users.OrderByDescending(o => o.RefNo).FirstOrDefault();
             var refno = rf.RefNo;
             user.RefNo = refno + 1;
@@ -476,7 +491,7 @@ namespace PelraRio.Controllers
             user.Guid = Guid.NewGuid().ToString();
             _context.IW8Users.Add(user);
             _context.SaveChanges();
-            int uid = _context.IW8Users.Where(m => m.Email == creds.Username).FirstOrDefault().Id;
+            int uid = user.Id;
 
             var userSettings = new IW8UserSettings();
             userSettings.UserId = uid;

@@ -65,8 +65,10 @@ public class UsersTests : IClassFixture<PelraRioApp>
     public async Task Legacy_users_are_created_listed_read_and_deleted()
     {
         var admin = await _app.LoginAsync();
+        await CallAsync(_app.CreateClient(), Post, "/api/users/1", Unauthorized, "{\"Username\":\"legacy@pelrario.local\",\"Password\":\"one\"}");
         var created = await CallAsync(admin, Post, "/api/users/1", Created, "{\"Username\":\"legacy@pelrario.local\",\"Password\":\"one\"}");
         var id = (int)created["id"]!;
+        Assert.NotEqual("one", created["password"]!.ToString());
         Assert.Equal(OK, await LoginStatusAsync("legacy@pelrario.local", "one"));
 
         var list = await CallAsync(admin, Get, "/api/users/all?companyId=1&email=legacy", OK);
@@ -74,6 +76,7 @@ public class UsersTests : IClassFixture<PelraRioApp>
         Assert.Equal("legacy@pelrario.local", (await CallAsync(admin, Get, $"/api/users/{id}", OK))["email"]!.ToString());
         Assert.Equal(id, (int)(await CallAsync(admin, Get, "/api/users/legacy@pelrario.local", OK))["id"]!);
 
+        await CallAsync(_app.CreateClient(), Delete, "/api/users/legacy@pelrario.local", Unauthorized);
         await CallAsync(admin, Delete, "/api/users/legacy@pelrario.local", OK);
         Assert.Equal(Unauthorized, await LoginStatusAsync("legacy@pelrario.local", "one"));
     }
@@ -92,9 +95,13 @@ public class UsersTests : IClassFixture<PelraRioApp>
     }
 
     [Fact]
-    public async Task Portal_sign_up_links_the_portal_account_to_the_company_yard()
+    public async Task Portal_user_is_created_once_and_linked_to_the_company_yard()
     {
-        await CallAsync(_app.CreateClient(), Post, "/api/users/1/42/a", OK, "{\"Username\":\"portal@customer.test\",\"Password\":\"p\"}");
+        const string body = "{\"Username\":\"portal@customer.test\",\"Password\":\"p\"}";
+        await CallAsync(_app.CreateClient(), Post, "/api/users/1/42/a", Unauthorized, body);
+        var admin = await _app.LoginAsync();
+        await CallAsync(admin, Post, "/api/users/1/42/a", OK, body);
+        await CallAsync(admin, Post, "/api/users/1/42/a", BadRequest, body);
         using var ctx = ContextBuilder.CreateIW8Context();
         var user = ctx.IW8Users.Single(u => u.Email == "portal@customer.test");
         Assert.Equal(42, ctx.IW8UserSettings.Single(s => s.UserId == user.Id).CustomerPortalAccountID);
