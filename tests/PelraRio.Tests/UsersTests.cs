@@ -85,6 +85,7 @@ public class UsersTests : IClassFixture<PelraRioApp>
     public async Task Legacy_password_change_checks_the_old_password_also_after_a_login()
     {
         AddUser("changer@pelrario.local", 1);
+        Assert.Equal(Unauthorized, await LoginStatusAsync("changer@pelrario.local", "PW"));
         Assert.Equal(OK, await LoginStatusAsync("changer@pelrario.local", "pw")); // stores it encrypted
         var client = _app.CreateClient();
         var body = "{\"username\":\"changer@pelrario.local\",\"oldPassword\":\"OLD\",\"newPassword\":\"new\"}";

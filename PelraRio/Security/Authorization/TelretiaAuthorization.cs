@@ -512,14 +512,14 @@ namespace PelraRio.Security.Authorization
 
                 iW8User = await this._iw8Ctx.IW8Users.Include(usr => usr.UserSettings).Include(usr => usr.Locations)
                     .ThenInclude(userLocation => userLocation.Location.Company).FirstOrDefaultAsync(opt => opt.Email.ToUpper() == credentials.Username.ToUpper()
-                    && opt.Password.ToUpper() == pwEncrypted.ToUpper() && opt.RecordDeleted == false);
+                    && opt.Password == pwEncrypted && opt.RecordDeleted == false);
 
                 //Try fall back to plain old text pasword check for backwards compatability purpouses
                 if (iW8User == null)
                 {
                     iW8User = await this._iw8Ctx.IW8Users.Include(usr => usr.UserSettings).Include(usr => usr.Locations).ThenInclude(opt => opt.Location)
                         .Include(opt => opt.Companies).ThenInclude(opt => opt.Company).FirstOrDefaultAsync(opt => opt.Email.ToUpper() == credentials.Username.ToUpper()
-                    && opt.Password.ToUpper() == credentials.Password.ToUpper() && opt.RecordDeleted == false);
+                    && opt.Password == credentials.Password && opt.RecordDeleted == false);
 
                     if (iW8User != null)
                     {
