@@ -4,6 +4,7 @@ using System.Text;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using PelraRio.SQL;
+using PelraRio.SQL.Databases.iW8SettingsSecurity;
 using PelraRio.SQL.Databases.WeighingSystem;
 using static System.Net.HttpStatusCode;
 
@@ -238,6 +239,20 @@ public class TicketsTests : IClassFixture<PelraRioApp>
         Assert.Equal(NoContent, await Code(_c.DeleteAsync($"{v1}/FRONT")));
         Assert.Equal((1, 3), (Total(await Get($"{v1}?page=1&pageSize=5")), Total(await Get($"{v1}?page=0&pageSize=5&showDeleted=true"))));
         Assert.Equal(NotFound, await Code(_c.DeleteAsync($"{v1}/front")));
+
+        // Deleted media is shown only to a role that may delete media.
+        using (var ctx = ContextBuilder.CreateIW8Context())
+        {
+            var role = "{\"PermissionName\":\"Viewer\",\"DefaultPermission\":15,\"TableOverrides\":[{\"TableName\":\"Media\",\"Permissions\":4}]}";
+            ctx.IW8Users.Add(new IW8Users { Email = $"viewer{id}@tickets.test", Password = "pw", CompanyId = 9999, RecordCreated = DateTime.UtcNow,
+                UserSettings = new List<IW8UserSettings> { new() { RecordCreated = DateTime.UtcNow } },
+                Locations = new List<IW8UserLocations> { new() { LocationId = 1, AccountPermissions = role, RecordCreated = DateTime.UtcNow } } });
+            ctx.SaveChanges();
+        }
+        var viewer = await _app.LoginAsync($"viewer{id}@tickets.test", "pw");
+        Assert.Equal(1, Total(await Read(viewer.GetAsync(v2), OK)));
+        Assert.Equal(Forbidden, await Code(viewer.GetAsync($"{v2}?showDeleted=true")));
+        Assert.Equal(Forbidden, await Code(viewer.GetAsync($"{v1}?showDeleted=true")));
 
         var lineMedia = $"{Lines(id)}/Media";
         Assert.Equal("line.jpg", (await Get(lineMedia))["results"]![0]!["mediaPath"]!.ToString());

@@ -76,7 +76,10 @@ namespace PelraRio.Controllers.Telretia.v1
                     throw new InsufficientPermissionsException("User does not have read permissions for this order");
                 }
 
-
+                if (showDeleted && !authResult.HasTablePermission(nameof(SQL.Databases.WeighingSystem.Media), AuthTablePermissions.Delete, yardId))
+                {
+                    throw new InsufficientPermissionsException("Only users with Manage Images permissions can request deleted media");
+                }
 
                 // Media rows link to an order through a text RelateId, so the numeric order id is
                 // compared as a string. RelateType is upper-cased before the comparison.

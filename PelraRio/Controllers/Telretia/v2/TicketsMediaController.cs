@@ -106,6 +106,9 @@ namespace PelraRio.Controllers.Telretia.v2
                 if (!(authResult.HasObjectPermission(ticket, AuthTablePermissions.Read, yardId)))
                     throw new InsufficientPermissionsException("User does not have read permissions for this order");
 
+                if (showDeleted && !authResult.HasTablePermission(nameof(Media), AuthTablePermissions.Delete, yardId))
+                    throw new InsufficientPermissionsException("Only users with Manage Images permissions can request deleted media");
+
                 //Get media associated with the ticket
                 var queryResults = db.Media.Where(opt => opt.RelateType.ToUpper() == "WEIGHING" && opt.RelateId == ticketId.ToString());
 
