@@ -505,6 +505,8 @@ namespace PelraRio.Common.BOExtensions.Managers
 
                 var fileName = fileNameBldr.ToString();
 
+                if (!IsFileSafe(fileName, mediaRequest.MediaContent)) throw new NotSupportedException($"File {fileName} has been rejected as it was determined to be unsafe. Please remove this media from the request and try again");
+
                 var mimeTypeLength = mediaRequest.MediaContent.IndexOf(",") + 1; //text/plain;base64,
                 mediaRequest.MediaContent = mediaRequest.MediaContent.Substring(mimeTypeLength);
 
