@@ -49,6 +49,8 @@ namespace PelraRio.Controllers.Telretia
         {
             try
             {
+                _authSvc.Authorize(Request, yardId);
+
                 if (string.IsNullOrEmpty(startDate))
                 throw new BadRequestException("Start Date is requiered");
                 if (string.IsNullOrEmpty(endDate))
