@@ -133,7 +133,7 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
                     // applies to every element.
                     if (arr[0] is not Orders)
                     {
-                        throw new ScaleitHandlebarsException("{{#BO.OrderVAT}} collection received for argument 1 is not of type Orders. Collection of " + arr[0].GetType().Name + " was received instead");
+                        throw new ScaleitHandlebarsException("{{#BO.OrderVAT}} collection received for argument 1 is not of type Orders. Collection of " + (arr[0]?.GetType().Name ?? "null") + " was received instead");
                     }
 
                     foreach (Orders order in arr)
@@ -197,9 +197,10 @@ namespace PelraRio.Classes.Helpers.TelretiaHandlebars
             {
                 Orders[] orders = GetTypeFromArgument<Orders[]>(args[0]);
 
-                if (orders[0] == null)
+                // An empty Orders[] sums to 0, as in BO.OrderNetPrice.
+                if (orders.Length > 0 && orders[0] == null)
                 {
-                    throw new ScaleitHandlebarsException("{{#BO.OrderTotalPrice}} argument 1 is not of type Orders or Orders[]. Type of " + orders[0].GetType().Name + "[] was received instead");
+                    throw new ScaleitHandlebarsException("{{#BO.OrderTotalPrice}} argument 1 is not of type Orders or Orders[]. A null order was received instead");
                 }
 
                 foreach (Orders? order in orders)
