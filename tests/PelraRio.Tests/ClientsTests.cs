@@ -57,6 +57,17 @@ public class ClientsTests : IClassFixture<PelraRioApp>
     }
 
     [Fact]
+    public async Task Clients_list_limit_counts_only_clients_that_match_the_filters()
+    {
+        var client = await _app.LoginAsync();
+        await PostClientAsync(client, 150, "Kilo Gravel");
+        var match = await PostAsync(client, $"{Yard}/Clients", new { RefNo = 151, Name = "Lima Sand", CompanyId = 1, AccountId = "LIMA-151" });
+
+        var found = await GetAsync(client, $"{Yard}/Clients?limitRecords=1&accountId=lima-151");
+        Assert.Equal(match, (int)found["results"]!.Single()["id"]!);
+    }
+
+    [Fact]
     public async Task Client_is_replaced_patched_and_marked_deleted()
     {
         var client = await _app.LoginAsync();

@@ -172,11 +172,6 @@ namespace PelraRio.Controllers.Telretia.v2
                     }
                 }
 
-                if (limitRecords.HasValue)
-                {
-                    rslt = rslt.Take(limitRecords.Value);
-                }
-
                 if (clientType.HasValue)
                 {
                     // Status is treated as bit flags. A client matches when it shares any bit with
@@ -190,6 +185,11 @@ namespace PelraRio.Controllers.Telretia.v2
                     // AccountId is matched as an upper-cased substring, so a partial account id
                     // matches too.
                     rslt = rslt.Where(client => client.AccountId.ToUpper().Contains(accountId));
+                }
+
+                if (limitRecords.HasValue)
+                {
+                    rslt = rslt.Take(limitRecords.Value);
                 }
 
                 //filter the clients to what the user is entitled to view
