@@ -204,6 +204,7 @@ public class DriversTests : IClassFixture<PelraRioApp>
 
         var found = await OkAsync(admin, $"{V2}?companyId={foreign.CompanyId}&search=KIM");
         Assert.Equal("kim@v2.test", found["results"]![0]!["email"]!.ToString());
+        Assert.Contains((await OkAsync(admin, $"{V2}?search=KIM"))["results"]!, driver => driver["email"]!.ToString() == "kim@v2.test");
         Assert.Equal("Jo", (await OkAsync(admin, $"{V2}/{id}"))["name"]!.ToString());
 
         var put = await admin.PutAsJsonAsync($"{V2}/{id}", new { Name = "Jo B", Email = "jo@v2.test", Password = "q", IW8LocationsIds = new[] { foreign.Id } });

@@ -91,7 +91,7 @@ namespace PelraRio.Controllers.Telretia.v2
 
                 iw8DriversQuery = iw8DriversQuery.Where(driver => iw8DriverIds.Contains(driver.Id));
             }
-            else
+            else if (!authResult.IsTelretiaEmployee)
             {
                 // Non-telretia employees will by definition only have access to companyIds/locationIds that they are assigned via their account.
                 // DriverLocation roles work off the same principles. We'll do a sub-select here to identify all driverIds that match a location through
