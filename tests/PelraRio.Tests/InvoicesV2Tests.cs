@@ -180,6 +180,29 @@ public class InvoicesV2Tests : IClassFixture<QuotesApp>
     }
 
     [Fact]
+    public async Task Surtax_capped_by_rounding_leaves_later_tickets_at_zero()
+    {
+        // 500.05 and 499.95 round to 50.01 + 50.00, 0.01 over the 100 cap: the second gives it back
+        // (49.99) and the third ticket, past the threshold, gets none.
+        var admin = await _app.LoginAsync();
+        Setting("DepartmentSurtaxType", "1");
+        Setting("DepartmentSurtaxThreshold", "1000");
+        Setting("DepartmentSurtaxRate", "10");
+        Setting("UseDocumentLevelRounding", "0");
+        try
+        {
+            int c = Client("Surtax cap"), t1 = Ticket(c, 10, 500.05m), t2 = Ticket(c, 10, 499.95m), t3 = Ticket(c, 10, 100m);
+            await Create(admin, new { DepartmentId = 1, Type = 2, ClientIds = new[] { c }, RecalculateSurtaxOnInvoice = true,
+                FromDate = Day.AddDays(-1), ToDate = Day.AddDays(1) });
+            Assert.Equal((50.01m, 49.99m, 0m), Yard(ctx => (ctx.Orders.Find(t1)!.Surtax, ctx.Orders.Find(t2)!.Surtax, ctx.Orders.Find(t3)!.Surtax)));
+        }
+        finally
+        {
+            Setting("DepartmentSurtaxRate", "0");
+        }
+    }
+
+    [Fact]
     public async Task Pay_token_carries_the_invoice_and_the_support_check_follows_the_database_version()
     {
         var admin = await _app.LoginAsync();

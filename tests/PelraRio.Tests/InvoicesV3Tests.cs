@@ -143,6 +143,30 @@ public class InvoicesV3Tests : IClassFixture<QuotesApp>
     }
 
     [Fact]
+    public async Task Surtax_capped_by_rounding_leaves_later_tickets_at_zero()
+    {
+        // 500.05 and 499.95 round to 50.01 + 50.00, 0.01 over the 100 cap: the second gives it back
+        // (49.99) and the third ticket, past the threshold, gets none.
+        var admin = await _app.LoginAsync();
+        Setting("DepartmentSurtaxType", "1");
+        Setting("DepartmentSurtaxThreshold", "1000");
+        Setting("DepartmentSurtaxRate", "10");
+        Setting("UseDocumentLevelRounding", "0");
+        try
+        {
+            int c = Client("V3 Surtax cap"), t1 = Ticket(c, null, 500.05m), t2 = Ticket(c, null, 499.95m), t3 = Ticket(c, null, 100m);
+            Yard(ctx => { ctx.OrderLines.Where(l => l.OrderId == t1 || l.OrderId == t2 || l.OrderId == t3).ToList().ForEach(l => l.Vatpercent = 10); return 0; });
+            await Create(admin, new { DepartmentId = 1, Type = 2, ClientIds = new[] { c }, RecalculateSurtaxOnInvoice = true,
+                DueDate = Day.AddDays(30), FromDate = Day.AddDays(-1), ToDate = Day.AddDays(1) });
+            Assert.Equal((50.01m, 49.99m, 0m), Yard(ctx => (ctx.Orders.Find(t1)!.Surtax, ctx.Orders.Find(t2)!.Surtax, ctx.Orders.Find(t3)!.Surtax)));
+        }
+        finally
+        {
+            Setting("DepartmentSurtaxRate", "0");
+        }
+    }
+
+    [Fact]
     public async Task An_older_yard_database_is_refused_and_the_support_check_says_why()
     {
         var admin = await _app.LoginAsync();

@@ -188,8 +188,8 @@ namespace PelraRio.Controllers.Telretia.v2
                                 decimal difference = Math.Abs(evalCounter - (surtaxThreshold * (surtaxRate / 100.0M)));
                                 order.Surtax -= difference;
 
-                                //Due to the nature of how this calculation is done, I need to apply the difference to following orders
-                                surtaxRate -= difference;
+                                // The running total keeps what was actually charged, so later orders are held to the cap too
+                                evalCounter -= difference;
                             }
 
                             break;

@@ -250,7 +250,7 @@ public partial class InvoicesController : ControllerBase
                     {
                         var diff = Math.Abs(finalSurtax - surtaxThreshold * (surtaxRate / 100.0m));
                         order.Surtax -= diff;
-                        surtaxRate -= diff;
+                        finalSurtax -= diff;
                     }
                 }
 
