@@ -137,7 +137,7 @@ public class GalleraTests : IClassFixture<PelraRioApp>
         var line = (int)created.First(row => (decimal)row["ticketDetails"]!["grossWeight"]! == 1000m)["ticketDetails"]!["id"]!;
 
         var put = await client.PutAsJsonAsync($"{Api}/tickets/1", new { Id = id, ClientId = _client, VehicleRegNo = "GT01", Status = 2, S1DateTime = DateTime.Now,
-            ExternalOrderId = externalOrder, OrderLines = new[] { Line(line, 3m, 1.5m) } });
+            ExternalOrderId = externalOrder, OrderLines = new[] { Line(line, 3m, 1.5m), Line(0, 1m, 0.5m) } });
         Assert.Equal(Created, put.StatusCode);
 
         var ticket = (await ListAsync($"tickets/1?ticket={id}")).First(row => row["ticketDetails"]!["grossWeight"]!.Value<decimal>() == 1500m);
@@ -178,5 +178,21 @@ public class GalleraTests : IClassFixture<PelraRioApp>
         Assert.Equal(OK, (await client.DeleteAsync($"{Api}/drivers/{id}")).StatusCode);
         Assert.Equal(NotFound, (await client.GetAsync($"{Api}/drivers/{id}")).StatusCode);
         Assert.Equal(NotFound, (await client.DeleteAsync($"{Api}/drivers/{id}")).StatusCode);
+    }
+}
+
+/// <summary>The first Gallera ticket of a yard, on a yard database of its own that has no ticket yet.</summary>
+public class GalleraFirstTicketTests : IClassFixture<PelraRioApp>
+{
+    private readonly PelraRioApp _app;
+
+    public GalleraFirstTicketTests(PelraRioApp app) => _app = app;
+
+    [Fact]
+    public async Task The_first_ticket_of_the_department_is_number_1()
+    {
+        var post = await _app.CreateClient().PostAsJsonAsync("/api/gallera/v1/tickets/1", new { Status = 1, S1DateTime = DateTime.Now, OrderLines = Array.Empty<object>() });
+        await PelraRioApp.Json(post, Created);
+        Assert.Equal(1, PelraRioApp.Yard(ctx => ctx.Orders.Single().DepRunningNo));
     }
 }

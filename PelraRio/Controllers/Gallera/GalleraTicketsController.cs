@@ -239,7 +239,7 @@ namespace PelraRio.Controllers.Gallera
                 #endregion
 
                 #region Set department running number
-                var _runningNo = context.Orders.OrderByDescending(o=>o.DepRunningNo).Where(o => o.DepartmentId == 1).FirstOrDefault().DepRunningNo;
+                var _runningNo = context.Orders.OrderByDescending(o=>o.DepRunningNo).Where(o => o.DepartmentId == 1).FirstOrDefault()?.DepRunningNo ?? 0;
                 orders.DepRunningNo = _runningNo + 1;
                 orders.RecordCreated = DateTime.Now;
                 orders.DepartmentId = 1;
@@ -386,7 +386,7 @@ namespace PelraRio.Controllers.Gallera
                 foreach (var ol in order.OrderLines)
                 {
                     var item = context.Products.SingleOrDefault(p => ol.ProductId == p.Id);
-                    var itemDb = originalLines.Single(o => o.Id == ol.Id);
+                    var itemDb = originalLines.SingleOrDefault(o => o.Id == ol.Id);
                    
                     if (item != null && itemDb != null)
                     {
