@@ -132,6 +132,15 @@ public class StoragesTests : IClassFixture<PelraRioApp>, IDisposable
         Assert.Equal(new[] { ("IN", 500m, "Weighbridge"), ("OUT", 200m, "Weighbridge"), ("IN", 40m, "Weighbridge") },
             tickets.Select(ticket => (ticket["direction"]!.ToString(), (decimal)ticket["amount"]!, ticket["departmentName"]!.ToString())));
         Assert.Equal((int)tickets[0]["ticketNumber"]! + 1, (int)tickets[1]["ticketNumber"]!);
+
+        // The ticket history starts at the earliest opening or receipt, not at the first row stored.
+        var reopened = AddStorage("REOPENED");
+        AddHistory(reopened, History(new DateTime(2024, 5, 3), MovementType.Receipt, amountIn: 5));
+        AddHistory(reopened, History(new DateTime(2024, 5, 1), MovementType.Opening));
+        AddTicket(reopened, new DateTime(2024, 5, 2, 8, 0, 0), true, 600, 100);
+        var client = await _app.LoginAsync();
+        Assert.Single((await GetAsync(client, $"{V2}/{reopened}?includeTicketHistory=true"))["ticketHistory"]!);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"{V2}/99999")).StatusCode);
     }
 
     [Fact]

@@ -149,6 +149,9 @@ namespace PelraRio.Controllers.Telretia.v2
                     .Include(storage => storage.Unit)
                     .FirstOrDefault(record => record.Id == id);
 
+                if (record == null)
+                    throw new EntityNotFoundException($"Unable to locate storage by id {id}");
+
                 // History is cut in memory after loading; DocumentDate equal to asOfDate is kept.
                 if (asOfDate.HasValue)
                 {
@@ -157,8 +160,7 @@ namespace PelraRio.Controllers.Telretia.v2
                         .ToList();
                 }
 
-                // The permission check comes after the load, so an unknown id reaches it with a
-                // null record.
+                // The permission check needs the loaded record, so it can only run after the lookup.
                 if (!authResult.HasObjectPermission(record, AuthTablePermissions.Read, locationId))
                 {
                     throw new InsufficientPermissionsException();
@@ -189,6 +191,10 @@ namespace PelraRio.Controllers.Telretia.v2
         {
             // A missing endDate defaults to tomorrow so stock up to the end of today is included.
             endDate ??= DateTime.Now.AddDays(1);
+
+            // No storages means nothing to look up, and an empty IN list is not valid SQL.
+            if (storageViews.Count == 0)
+                return storageViews;
 
             // Each stock function is passed endDate formatted as that day at 23:59:59, so an
             // endDate of 2024-03-10 08:15 counts the whole of 10 March. StartDate is the earliest
@@ -239,10 +245,9 @@ namespace PelraRio.Controllers.Telretia.v2
         }
         private async Task<StorageWithHistoryView> GetStorageTicketHistory(StorageWithHistoryView storageView, WeighingSystemContext w8Ctx, DateTime? endDate = null)
         {
-            // The declared @StartDate takes the first matching history row with no ORDER BY, so it
-            // is any opening or receipt date rather than the earliest; if no such row exists it
-            // stays NULL and BETWEEN matches nothing, giving an empty ticket list.
-            var query = $"DECLARE @StartDate DATETIME = (SELECT TOP(1) DocumentDate FROM StorageHistory WHERE StorageID = {storageView.Id} AND DocumentType IN (0, 1)); " +
+            // The declared @StartDate is the earliest opening or receipt date; if no such row exists
+            // it stays NULL and BETWEEN matches nothing, giving an empty ticket list.
+            var query = $"DECLARE @StartDate DATETIME = (SELECT MIN(DocumentDate) FROM StorageHistory WHERE StorageID = {storageView.Id} AND DocumentType IN (0, 1)); " +
                 "SELECT _order.ID AS TicketId " +
                 ",_order.DepRunningNo AS TicketNumber " +
                 ",_order.DepartmentId AS DepartmentID " +
