@@ -75,6 +75,7 @@ namespace PelraRio.Controllers
             }
             catch (Exception e)
             {
+                result = _authSvc.Authorize(Request, locationId);
                 if(result?.AuthedAccount?.Locations?.Any(loc => loc.CompanyId == 1) != true)//This location is directly accessible by the parent company
                     throw e;
 
@@ -83,6 +84,9 @@ namespace PelraRio.Controllers
 
             var userLocationEntry = _iw8Ctx.IW8UserLocations.Include(userLoc => userLoc.User).ThenInclude(user => user.UserSettings)
                 .Where(opt => opt.UserId == userId && opt.LocationId == locationId && opt.RecordDeleted != true).FirstOrDefault();
+
+            if (userLocationEntry == null)
+                throw new EntityNotFoundException($"Unable to locate an the user location entry for UserId {userId} and locationId {locationId}");
 
             if (accessGranted != true && !result.HasObjectPermission(userLocationEntry, AuthTablePermissions.Write, locationId))
                 throw new InsufficientPermissionsException("User does not have write permission to this entry");
@@ -119,6 +123,9 @@ namespace PelraRio.Controllers
 
             var iw8UserLoc = _iw8Ctx.IW8UserLocations.Include(userLoc => userLoc.User).ThenInclude(user => user.UserSettings)
                 .Where(opt => opt.UserId == userId && opt.LocationId == locationId && opt.RecordDeleted != true).FirstOrDefault();
+
+            if (iw8UserLoc == null)
+                throw new EntityNotFoundException($"Unable to locate an the user location entry for UserId {userId} and locationId {locationId}");
 
             if (!result.HasObjectPermission(iw8UserLoc, AuthTablePermissions.Write, locationId))
                 throw new InsufficientPermissionsException("User does not have write permission to this entry");

@@ -161,6 +161,13 @@ public class UsersTests : IClassFixture<PelraRioApp>
         Assert.Equal("Viewer", (await CallAsync(admin, Get, v2, OK))["permissionName"]!.ToString());
         await CallAsync(admin, Put, v2, OK, Reader);
         Assert.Equal("Reader", (await CallAsync(admin, Get, url, OK))["permissionName"]!.ToString());
+
+        // The parent company sets roles at another company's yard too, where a user has a role only with the yard.
+        var yard = SecondYard();
+        var far = AddUser("far@second.test", yard);
+        await CallAsync(admin, Put, $"/api/Users/{far}/Locations/{yard}/Permissions", OK, Reader);
+        await CallAsync(admin, Put, $"/api/Users/{far}/Locations/1/Permissions", NotFound, Reader);
+        await CallAsync(admin, Patch, $"/api/Users/{far}/Locations/1/Permissions", NotFound, "[]");
     }
 
     [Fact]
