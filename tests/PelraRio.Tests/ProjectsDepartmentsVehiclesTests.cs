@@ -164,6 +164,7 @@ public class ProjectsDepartmentsVehiclesTests : IClassFixture<PelraRioApp>
         var result = await Get(admin, $"{Departments}/{percent}/Calculate/ProcessingFee?totalAmount=12.5");
         Assert.Equal(0.31m, (decimal)result["processingFee"]!);
         Assert.Equal(12.81m, (decimal)result["estimatedTotal"]!);
+        Assert.True((bool)result["settings"]!["enabled"]!);
 
         var flatPlus = FeeDepartment(ProcessingFeeType.FlatPlusPercentage, 2.9m, 0.3m);
         result = await Get(admin, $"{Departments}/{flatPlus}/Calculate/ProcessingFee?totalAmount=10");

@@ -75,7 +75,7 @@ namespace PelraRio.Common.BOExtensions.WeighingSystem
 
             return new ProcessingFeeSettings
             {
-                Enabled = (self.CardProcessingFeeType == ProcessingFeeType.FlatFee) && ((self.CardProcessingFee ?? 0) == 0),
+                Enabled = !((self.CardProcessingFeeType == ProcessingFeeType.FlatFee) && ((flatFee ?? 0) == 0)),
                 FeeType = self.CardProcessingFeeType,
                 FlatFee = flatFee,
                 Rate = percentageFee
