@@ -71,6 +71,10 @@ public class V1CrudTests : IClassFixture<PelraRioApp>
         Assert.True((bool)(await Json(Send(clerk, HttpMethod.Delete, Clients, new { Id = (int)b["id"]! }), OK))["recordDeleted"]!);
         Assert.True((bool)(await Json(Send(admin, HttpMethod.Delete, Clients, new { Id = a }), OK))["recordDeleted"]!);
         Assert.DoesNotContain(a, Ids(await Json(admin.GetAsync(Clients), OK)));
+
+        // The limit counts live clients only, not the deleted Acme before them.
+        var c = (int)(await Post(admin, Clients, new { Name = "Acme 3", RefNo = await NextRefNo(admin, Clients), ClientGroupId = 1 }))["id"]!;
+        Assert.Equal(c, (int)Assert.Single(await Json(admin.GetAsync($"{Clients}?search=acme&limit=1"), OK))["id"]!);
     }
 
     [Fact]

@@ -209,9 +209,9 @@ namespace PelraRio.Controllers.Telretia
                 // so a lookup by id still cannot return a client outside the caller's allowed set.
                 query = authResult.FilterQuery(query, yardid);
 
-                // Take runs after the permission filter but before the RecordDeleted filter at the
-                // end of the projection. Deleted rows therefore count toward the limit, and a
-                // request for 10 can return fewer than 10 live clients.
+                // Take runs after the permission filter and the RecordDeleted filter, so only live
+                // clients the caller may see count toward the limit.
+                query = query.Where(m => m.RecordDeleted == false);
                 if (limit != 0)
                 {
                     query = query.Take(limit);
@@ -303,7 +303,7 @@ namespace PelraRio.Controllers.Telretia
                     Ctcnumber = m.Ctcnumber,
                     PayMethod = m.PayMethod,
                     DriversLicenseId = m.DriversLicenseId
-                }).Where(m => m.RecordDeleted == false).ToList();
+                }).ToList();
 
 
                 return Ok(clients);
