@@ -215,6 +215,7 @@ public class PriceListsTests : IClassFixture<PelraRioApp>
         Assert.Equal(BadRequest, await Code(_c.PostAsJsonAsync(url, new { ClientId = rows.client, PriceListId = second })));
         Assert.Equal(BadRequest, await Code(_c.PostAsJsonAsync(url, new { PriceListId = second })));
         Assert.Equal(BadRequest, await Code(_c.PostAsJsonAsync(url, new { ClientId = rows.client })));
+        Assert.Equal(NotFound, await Code(_c.PostAsJsonAsync(url.Replace("/1/PriceLists", "/999/PriceLists"), new { ClientRefNo = rows.refNo, PriceListId = second })));
 
         Assert.Equal($"Client {rows.refNo}", (await Get($"{url}?clientRefNo={rows.refNo}")).Single()["client"]!["name"]!.ToString());
         Assert.Equal(second, (int)(await Get($"{url}?projectId={rows.project}&page=1&pageSize=5"))["results"]!.Single()["priceListId"]!);

@@ -216,6 +216,11 @@ namespace PelraRio.Controllers.Telretia.v1
                 {
                     dept = ctx.Departments.Where(opt => opt.Id == departmentId && opt.RecordDeleted == false)
                         .Select(opt => new Departments{Id = opt.Id, CompanyId = opt.CompanyId}).SingleOrDefault();
+
+                    if (dept == null)
+                    {
+                        throw new EntityNotFoundException($"DepartmentId {departmentId} does not exist");
+                    }
                 }
 
                 if (request.ClientRefNo.HasValue)
@@ -401,6 +406,11 @@ namespace PelraRio.Controllers.Telretia.v1
                 {
                     dept = ctx.Departments.Where(opt => opt.Id == departmentId && opt.RecordDeleted == false)
                         .Select(opt => new Departments{Id = opt.Id, CompanyId = opt.CompanyId}).SingleOrDefault();
+
+                    if (dept == null)
+                    {
+                        throw new EntityNotFoundException($"DepartmentId {departmentId} does not exist");
+                    }
                 }
 
                 if (request.ClientRefNo.HasValue)
