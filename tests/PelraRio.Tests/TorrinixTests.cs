@@ -88,7 +88,7 @@ public class TorrinixTests : IClassFixture<PelraRioApp>
         var id = (int)made["id"]!;
         Assert.Equal(61, (int)await Get("Products/1/nextrefno"));
 
-        await Call(HttpMethod.Put, $"Products/1/{id}", Created, new { Id = id, RefNo = 5, Name = "Fine sand", UnitId = 1, ProductGroupId = 1, ProductTypeId = 1, UnitPrice = 4 }, $"/Products/1?id={id}");
+        await Call(HttpMethod.Put, $"Products/1/{id}", Created, new { RefNo = 5, Name = "Fine sand", UnitId = 1, ProductGroupId = 1, ProductTypeId = 1, UnitPrice = 4 }, $"/Products/1?id={id}");
         var listed = (await Get($"Products/1?name=fine")).Single();
         Assert.Equal(("Fine sand", 4m, "General"), (listed["name"]!.ToString(), (decimal)listed["unitPrice"]!, listed["productGroup"]!.ToString()));
         await Call(HttpMethod.Delete, $"Products/1/{id}", OK);

@@ -119,6 +119,7 @@ namespace PelraRio.Controllers.Torrinix
                 return BadRequest(ModelState);
             }
 
+            clients.Id = id;
             using (WeighingSystemContext _context = new DBAccess().GetContext(yardid))
             {
 

@@ -141,6 +141,7 @@ namespace PelraRio.Controllers.Torrinix
                 return BadRequest(ModelState);
             }
 
+            products.Id = id;
             using (var _context = new DBAccess().GetContext(yardid))
             {
                 Products currentProduct = _context.Entry(products).GetDatabaseValues()?.ToObject() as Products;

@@ -221,6 +221,7 @@ namespace PelraRio.Controllers.Torrinix
                 return BadRequest(ModelState);
             }
 
+            projects.Id = id;
             using (var _context = new DBAccess().GetContext(yardid))
             {
                 var values = _context.Entry(projects).GetDatabaseValues();

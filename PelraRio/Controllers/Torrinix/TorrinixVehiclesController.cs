@@ -221,6 +221,7 @@ namespace PelraRio.Controllers.Torrinix
             {
                 return BadRequest();
             }
+            vehicle.Id = id;
             using (var _context = new DBAccess().GetContext(yardid))
             {
                 var res = _context.Entry(vehicle).GetDatabaseValues();
