@@ -177,6 +177,8 @@ namespace PelraRio.Controllers
                     }
                 }
             }
+            else
+                throw new EntityNotFoundException("Entity does not exist");
             return Ok();
         }
 

@@ -180,6 +180,7 @@ public class CompaniesLocationsScalesTests : IClassFixture<PelraRioApp>
         var page = await GetAsync(client, "/api/1/scales?locationId=1&page=1&pageSize=1");
         Assert.True((int)page["metaData"]!["totalResults"]! >= 2);
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync("/api/1/scales/EAST", new { ScaleId = "EAST", Unit = "t", Weight = 2, Status = "Busy" })).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.PutAsJsonAsync("/api/1/scales/NORTH", new { ScaleId = "NORTH", Unit = "t" })).StatusCode);
         var east = await GetAsync(client, "/api/1/scales/EAST");
         Assert.Equal(("t", "Busy", 1), (east["unit"]!.ToString(), east["status"]!.ToString(), (int)east["yardid"]!));
 
