@@ -108,6 +108,13 @@ public class InvoicesV2Tests : IClassFixture<QuotesApp>
         var search = await Json(await admin.GetAsync(Url), OK);
         Assert.DoesNotContain(search["results"]!, inv => (int)inv["id"]! == id);
         await Json(await admin.DeleteAsync($"{Url}/DeleteInvoice/99999"), NotFound);
+
+        // An invoice paid by two payments of its own takes both with it.
+        var twice = (int)(await Create(admin, new { DepartmentId = 1, Type = 1, OrderIds = new[] { Ticket(Client("Paid twice"), 0, 100m) } }))[0]["id"]!;
+        foreach (var amount in new[] { 40m, 60m })
+            await Json(await admin.PostAsJsonAsync("/api/telretia/v2/1/payments", new[] { new { PaymentType = "Cash", ApplyToEntity = 0, EntityIds = new[] { twice }, Amount = amount } }), Created);
+        await Json(await admin.DeleteAsync($"{Url}/DeleteInvoice/{twice}"), NoContent);
+        Assert.All(Yard(ctx => ctx.PaymentDetails.Where(detail => detail.InvoiceID == twice).Select(detail => detail.Payment.RecordDeleted).ToList()), Assert.True);
     }
 
     [Fact]
