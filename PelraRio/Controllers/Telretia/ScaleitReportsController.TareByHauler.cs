@@ -39,7 +39,7 @@ namespace PelraRio.Controllers.Telretia
         /// Returns results for the TareByHauler Report 
         /// </summary>
         /// <returns>yardtareinreport</returns>
-        [HttpGet("{yardId}", Name = "GetTareByHaulerReport")]
+        [HttpGet("TareByHauler/{yardId}", Name = "GetTareByHaulerReport")]
         [ProducesResponseType(200, Type = typeof(List<Yardtareinreport>))]
         [ProducesResponseType(401, Type = typeof(ErrorResultView))]
         [ProducesResponseType(403, Type = typeof(ErrorResultView))]

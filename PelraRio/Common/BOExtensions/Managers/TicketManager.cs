@@ -55,7 +55,7 @@ namespace PelraRio.Common.BOExtensions.Managers
 
             var urlMimeType = dataUrl.Split(',').First();
 
-            var dataUrlContent = dataUrl.Substring(urlMimeType.Length + 1);
+            var dataUrlContent = dataUrl.Split(',').Last();
 
             if (urlMimeType.ToLower().Contains("application/x-msdownload")) return false;
 
@@ -423,7 +423,7 @@ namespace PelraRio.Common.BOExtensions.Managers
                 var fileNameBldr = new StringBuilder();
                 if (mediaRequest.OrderMediaId.HasValue)
                 {
-                    fileNameBldr.Append(media.Path.Split("/").Last());
+                    fileNameBldr.Append(media.Path.Split('/', '\\').Last());
                 }
                 else
                 {

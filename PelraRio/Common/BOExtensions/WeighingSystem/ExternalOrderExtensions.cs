@@ -327,10 +327,10 @@ public static class ExternalOrderExtensions
         }
         if (string.IsNullOrEmpty(self.OrderNo))
         {
-            // Used when no order number was supplied. It takes the highest order number cast to an
-            // integer and adds one, so a highest value of 41 gives "42" and an empty table gives
+            // Used when no order number was supplied. It takes the highest numeric order number cast
+            // to an integer and adds one, so a highest value of 41 gives "42" and an empty table gives
             // "1". It looks across all companies, and the value is read before the row is saved.
-            self.OrderNo = w8Ctx.Database.ExecuteScalar<string>("SELECT ISNULL(MAX(CAST(OrderNo AS INT)), 0) + 1 FROM ExternalOrders");
+            self.OrderNo = w8Ctx.Database.ExecuteScalar<string>("SELECT ISNULL(MAX(CAST(OrderNo AS INT)), 0) + 1 FROM ExternalOrders WHERE ISNUMERIC(OrderNo) = 1");
         }
     }
 
