@@ -298,19 +298,19 @@ namespace PelraRio.Controllers.Telretia.v2
             if (pDetails.Count > 0)
             {
                 // All loaded details belong to this invoice, which may have been paid by several
-                // payments.
-                List<Payments> payments = pDetails.Select(paymentDetail => paymentDetail.Payment).Distinct().ToList();
+                // payments: the details are grouped by the payment they belong to.
+                var payments = pDetails.GroupBy(paymentDetail => paymentDetail.Payment).ToList();
 
                 // A payment is removed only when this invoice's details of it add up to the whole
                 // payment, net of processing fee. Any shortfall means the same payment also covers
                 // other invoices, so the request is refused and nothing is changed.
-                if (payments.Any(pmnt => pDetails.Where(paymentDetail => paymentDetail.Payment == pmnt).Sum(paymentDetail => paymentDetail.Amount) != pmnt.Value - pmnt.ProcessingFee))
+                if (payments.Any(payment => payment.Sum(paymentDetail => paymentDetail.Amount) != payment.Key.Value - payment.Key.ProcessingFee))
                 {
                     return Conflict(new ErrorResultView("Operation Not Supported", "Unable to complete request as this invoice is paid using batch payment with other invoices", null));
                 }
 
                 //Remove the payments, since this invoice's details are all of them
-                payments.ForEach(pmnt => pmnt.RecordDeleted = true);
+                payments.ForEach(payment => payment.Key.RecordDeleted = true);
 
                 // The payment details are flagged together with their payment so that none of them
                 // points at a deleted payment.
