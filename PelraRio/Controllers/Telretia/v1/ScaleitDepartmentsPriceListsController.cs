@@ -310,11 +310,6 @@ namespace PelraRio.Controllers.Telretia.v1
                     return BadRequest(new ErrorResultView("Invalid Input", "PriceList must be defined by either PriceListId or PriceListRefNo"));
                 }
 
-                if (!ctx.Departments.Any(opt => opt.Id == departmentId))
-                {
-                    throw new EntityNotFoundException($"DepartmentId {departmentId} does not exist");
-                }
-
                 if (request.ClientId == null && request.ProjectId == null)
                 {
                     return BadRequest(new ErrorResultView("Invalid Input", "Either Client or Project must be specified to apply an advanced pricelist"));
@@ -469,11 +464,6 @@ namespace PelraRio.Controllers.Telretia.v1
                     {
                         return BadRequest(new ErrorResultView("Entity Not Found", $"Unable to locate an active pricelist associated with refno {request.PriceListRefNo}"));
                     }
-                }
-
-                if (!ctx.Departments.Any(opt => opt.Id == departmentId))
-                {
-                    throw new EntityNotFoundException($"DepartmentId {departmentId} does not exist");
                 }
 
                 if (request.PriceListId != null)
