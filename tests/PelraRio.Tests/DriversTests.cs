@@ -206,6 +206,9 @@ public class DriversTests : IClassFixture<PelraRioApp>
         Assert.Equal("kim@v2.test", found["results"]![0]!["email"]!.ToString());
         Assert.Contains((await OkAsync(admin, $"{V2}?search=KIM"))["results"]!, driver => driver["email"]!.ToString() == "kim@v2.test");
         Assert.Equal("Jo", (await OkAsync(admin, $"{V2}/{id}"))["name"]!.ToString());
+        // Vehicles alone at a location the driver has keep one location.
+        await Is(OK, admin.PutAsJsonAsync($"{V2}/{id}", new { Name = "Jo", Email = "jo@v2.test", Password = "p", Vehicles = Links(vehicle) }));
+        Assert.Equal(1, (int)(await OkAsync(admin, $"{V2}/{id}"))["locations"]!.Single()["id"]!);
 
         var put = await admin.PutAsJsonAsync($"{V2}/{id}", new { Name = "Jo B", Email = "jo@v2.test", Password = "q", IW8LocationsIds = new[] { foreign.Id } });
         Assert.Equal(OK, put.StatusCode);

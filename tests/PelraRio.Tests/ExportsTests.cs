@@ -166,10 +166,12 @@ public class ExportsTests : IClassFixture<PelraRioApp>
     {
         var day = new DateTime(2021, 6, 5);
         var cash = AddTickets(day, "Acme", true, (1000, 3000, 2));
-        AddTickets(day, "Brick Co", true, (500, 1500, 3));
+        var pieces = AddTickets(day, "Brick Co", true, (500, 1500, 3));
         using (var ctx = ContextBuilder.CreateW8Context(1))
         {
             ctx.Orders.Find(cash[0])!.Payment = true;
+            // A count unit has no base factor; its unit price is printed as it is.
+            ctx.OrderLines.Single(line => line.OrderId == pieces[0]).Unit = new Units { Name = "Piece", Category = 2, RecordCreated = DateTime.UtcNow, RecordEdited = DateTime.UtcNow };
             ctx.SaveChanges();
         }
         SetTemplate("CSV", "{{Exp.SetFileExtension \"csv\"}}{{#each DataSource}}{{BO.ClientName this}};{{#each OrderLines}}{{BO.LineNetWeight this}};{{Convert.ToUnit S2Weight \"t\"}};{{BO.LineUnitPrice this}};{{BO.LineTotalPrice this 2}}{{/each}};{{BO.OrderTotalPrice this}};{{BO.OrderPaymentMethod this \"QB\"}}\n{{/each}}");

@@ -105,7 +105,9 @@ public class InvoicesV2Tests : IClassFixture<QuotesApp>
         await Json(await admin.DeleteAsync($"{Url}/DeleteInvoice/{id}"), NoContent);
         Assert.Null(Yard(ctx => ctx.Orders.Find(t)!.InvoiceNumber));
         Assert.True(Yard(ctx => ctx.Invoices.Find(id)!.RecordDeleted));
-        var search = await Json(await admin.GetAsync(Url), OK);
+        // An invoice number that is not a number doesn't stop the list's numeric sort.
+        Yard(ctx => ctx.Invoices.Add(new Invoices { InvoiceNumber = "Q-1", RefNo = 600, Status = "Unpaid", RecordCreated = Day, RecordEdited = Day, RecordDeleted = false }));
+        var search = await Json(await admin.GetAsync($"{Url}?orderDirection=DESC"), OK);
         Assert.DoesNotContain(search["results"]!, inv => (int)inv["id"]! == id);
         await Json(await admin.DeleteAsync($"{Url}/DeleteInvoice/99999"), NotFound);
 

@@ -60,6 +60,9 @@ public class InvoicesV3Tests : IClassFixture<QuotesApp>
         Assert.Equal(new[] { a1, a2 }, one["orders"]!.Select(o => (int)o["id"]!).Order());
         var list = await Json(await admin.GetAsync($"{Url}?clientId={b}"), OK);
         Assert.Equal("V3 B", (string)list["results"]!.Single()["clientName"]!);
+        // An invoice number that is not a number doesn't stop the list's numeric sort.
+        Yard(ctx => ctx.Invoices.Add(new Invoices { InvoiceNumber = "Q-1", RefNo = 600, Status = "Unpaid", RecordCreated = Day, RecordEdited = Day, RecordDeleted = false }));
+        await Json(await admin.GetAsync($"{Url}?orderDirection=ASC"), OK);
         var byNumber = await Json(await admin.GetAsync($"{Url}/SearchOrders?invoiceNumber={byClient["V3 B"]["invoiceNumber"]}"), OK);
         Assert.Equal(b1, (int)byNumber["results"]!.Single()["ticketId"]!);
 

@@ -81,13 +81,16 @@ public class PaymentsTests : IClassFixture<PelraRioApp>
     {
         var admin = await _app.LoginAsync();
         var (invoice, tickets) = InvoiceOf(Client(), 40m);
+        var other = Client(100m);
         var results = (await Json(await admin.PostAsJsonAsync(V2, new object[]
         {
             new { PaymentType = Cash, ApplyToEntity = Invoice, EntityIds = new[] { invoice }, Amount = 41m },
             new { PaymentType = Cash, ApplyToEntity = Balance, EntityIds = new[] { 99999 }, Amount = 5m },
+            // The balance of a client other than the invoice's.
+            new { PaymentType = ClientBalance, ApplyToEntity = Invoice, EntityIds = new[] { invoice }, Amount = 40m, PaymentTypeEntityId = other },
         }), OK))["results"]!;
         Assert.All(results, r => Assert.False((bool)r["isSuccessful"]!));
-        Assert.Equal("Unpaid ", Statuses(invoice, tickets));
+        Assert.Equal(("Unpaid ", 100m), (Statuses(invoice, tickets), Yard(ctx => ctx.Clients.Find(other)!.Balance)));
     }
 
     [Fact]

@@ -112,8 +112,8 @@ public class TicketsTests : IClassFixture<PelraRioApp>
         Assert.Equal(10m, (decimal)put["orderLines"]![0]!["baseAmount"]!);
         using (var ctx = ContextBuilder.CreateW8Context(1))
         {
-            var stored = ctx.Orders.Include(o => o.OrderLines).Single(o => o.Id == id); // the line is kept, with its new amount
-            Assert.Equal((2, 10m, true), (stored.Status, stored.OrderLines.Single().BaseAmount, stored.FinishedDateTime != null));
+            var stored = ctx.Orders.Include(o => o.OrderLines).Single(o => o.Id == id); // the line is kept, with its new amount; lighter first, out
+            Assert.Equal((2, 10m, true, false), (stored.Status, stored.OrderLines.Single().BaseAmount, stored.FinishedDateTime != null, stored.Direction));
         }
         Assert.Equal(NotFound, await Code(_c.PutAsJsonAsync(V1, new { Id = 99999, DepartmentId = 1 })));
         Assert.Equal(BadRequest, await Code(_c.PutAsJsonAsync(V1, new { Id = id, DepartmentId = 1, OrderLines = new[] { new { Id = 99999 } } })));
@@ -142,9 +142,17 @@ public class TicketsTests : IClassFixture<PelraRioApp>
         // 4000 lb and 2000 lb are 1814.36948 kg and 907.18474 kg; the net 907.18474 kg at 0.02 a kilogram, 18.1436948.
         Assert.Equal((1, runningNo + 1, "4", regNo, rows.client), ((int)ticket["departmentId"]!, (int)ticket["depRunningNo"]!, ticket["priceStructure"]!.ToString(), ticket["vehicle"]!["regNo"]!.ToString(), (int)ticket["client"]!["id"]!));
         Assert.Equal((1814.36948m, 907.18474m, 18.1437m), ((decimal)line["s1Weight"]!, (decimal)line["s2Weight"]!, Math.Round((decimal)line["baseAmount"]!, 4)));
-        // Sent as order lines, the weights are converted alike.
+        // Sent as order lines, the weights are converted alike; the vehicle's last card gives the department and its list's price structure.
+        using (var ctx = ContextBuilder.CreateW8Context(1))
+        {
+            var now = DateTime.UtcNow;
+            var department = new Departments { RefNo = rows.client, Name = "Cards", CompanyId = 1, RecordCreated = now, RecordEdited = now, RecordDeleted = false,
+                PriceList = new PriceLists { RefNo = rows.client, Name = "Cards", CompanyId = 1, PriceStructure = "5", RecordCreated = now, RecordEdited = now, RecordDeleted = false } };
+            ctx.Cards.Add(new Cards { RefNo = rows.client, CompanyId = 1, Department = department, VehicleId = ctx.Vehicles.Single(v => v.RegNo == regNo).Id, RecordCreated = now, RecordEdited = now });
+            ctx.SaveChanges();
+        }
         var listed = await Read(_c.PostAsJsonAsync($"{V1}/mobile", new { VehicleRegNo = regNo, OrderLines = new[] { new { ProductId = rows.perKg } }, S1Weight = 4000, S2Weight = 2000 }), Created);
-        Assert.Equal(1814.36948m, (decimal)listed["orderLines"]![0]!["s1Weight"]!);
+        Assert.Equal((1814.36948m, "5"), ((decimal)listed["orderLines"]![0]!["s1Weight"]!, listed["priceStructure"]!.ToString()));
 
         Assert.Equal(BadRequest, await Code(_c.PostAsJsonAsync($"{V1}/mobile", new { VehicleRegNo = "none", ProductId = rows.perKg })));
     }
@@ -153,7 +161,17 @@ public class TicketsTests : IClassFixture<PelraRioApp>
     public async Task Order_lines_are_listed_added_fetched_replaced_patched_and_deleted_with_prices()
     {
         var rows = await StartAsync();
-        var url = Lines((await Ticket(1, rows.client))["ticketId"]!);
+        var ticketId = (int)(await Ticket(1, rows.client))["ticketId"]!;
+        var url = Lines(ticketId);
+        using (var ctx = ContextBuilder.CreateW8Context(1))
+        {
+            // The ticket's transport route has a stop without a client.
+            var now = DateTime.UtcNow;
+            var route = new TransportRoutes { RefNo = _refNo, Name = "Route", CompanyId = 1, RecordCreated = now, RecordEdited = now };
+            route.TransportRouteDetails.Add(new TransportRouteDetails { RouteOrder = 1, RecordCreated = now, RecordEdited = now });
+            ctx.Orders.Find(ticketId)!.TransportRoute = route;
+            ctx.SaveChanges();
+        }
 
         // A new line takes its product's details and is priced from the client's list: 4000 kg at 0.05.
         var added = await Read(_c.PostAsJsonAsync(url, Line(rows.perTonne, 1000, 5000)), OK);

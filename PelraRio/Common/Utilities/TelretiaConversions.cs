@@ -78,8 +78,9 @@ namespace PelraRio.Common.Utilities
 
     public decimal PriceFromDefaultMU(decimal price, Units selectedUnit)
     {
-        // A null unit means the price is already in the base unit.
-        if (selectedUnit is null)
+        // A null unit means the price is already in the base unit; like PriceToDefaultMU, only
+        // Category 0 units are converted.
+        if (selectedUnit is null || selectedUnit.Category != (int)UnitCategory.Mass)
             return price;
 
         // Inverse of PriceToDefaultMU: with selected factor 2 and db factor 1, a price of 5

@@ -318,13 +318,6 @@ namespace PelraRio.Controllers.Telretia
                     if (taxExempt == false) taxExempt = client.TaxExempt;
                 }
 
-                if (string.IsNullOrEmpty(newOrder.PriceStructure))
-                {
-                    newOrder.PriceStructure = ctx.Departments.Include(opt => opt.PriceList)
-                        .Where(opt => opt.Id == order.DepartmentId)
-                        .Select(opt => opt.PriceList.PriceStructure).FirstOrDefault();
-                }
-
                 if (order.HaulerId != null)
                 {
                     var haulier = ctx.Clients.FirstOrDefault(opt => opt.Id == order.HaulerId);
@@ -409,6 +402,13 @@ namespace PelraRio.Controllers.Telretia
                         "Invalid Input",
                         $"Department id {order.DepartmentId} does not exist"
                     ));
+                }
+
+                if (string.IsNullOrEmpty(newOrder.PriceStructure))
+                {
+                    newOrder.PriceStructure = ctx.Departments.Include(opt => opt.PriceList)
+                        .Where(opt => opt.Id == order.DepartmentId)
+                        .Select(opt => opt.PriceList.PriceStructure).FirstOrDefault();
                 }
 
                 newOrder.RecordDeleted = false;
@@ -1143,6 +1143,7 @@ namespace PelraRio.Controllers.Telretia
                 orderRequest.PrintMedia = orderRequest.PrintMedia ?? origOrder.PrintMedia ?? false;
                 orderRequest.IncludeTransport = orderRequest.IncludeTransport ?? origOrder.IncludeTransport ?? false;
                 orderRequest.CashMachineUsed = orderRequest.CashMachineUsed ?? origOrder.CashMachineUsed ?? false;
+                var sentDirection = orderRequest.Direction;
                 orderRequest.Direction = orderRequest.Direction ?? origOrder.Direction ?? false;
                 orderRequest.BypassCashDrawerUpdate = orderRequest.BypassCashDrawerUpdate ?? origOrder.BypassCashDrawerUpdate ?? false;
                 orderRequest.Dfd = orderRequest.Dfd ?? origOrder.Dfd ?? false;
@@ -1208,8 +1209,8 @@ namespace PelraRio.Controllers.Telretia
                     }
                 }
 
-                //Recalculate the direction
-                origOrder.Direction = orderRequest.OrderLines.Sum(opt => opt.S1Weight) < orderRequest.OrderLines.Sum(opt => opt.S2Weight);
+                //Recalculate the direction, unless one was sent
+                origOrder.Direction = sentDirection ?? orderRequest.OrderLines.Sum(opt => opt.S1Weight) > orderRequest.OrderLines.Sum(opt => opt.S2Weight);
 
                 ctx.SaveChanges(authedUser, yardid);
                 var scaleTicket = new ScaleTicketViewV2(orderRequest);

@@ -134,7 +134,7 @@ namespace PelraRio.Controllers.Torrinix
                     PaymentType = vGroup.First().Owner == null? sPaymentType: vGroup.First().Owner.PayMethod.ToString(),
                     State = vGroup.First().State,
                     UseRetareScehdule = vGroup.First().UseRetareSchedule,
-                    VehicleWeights = vvw.Select(vw => new 
+                    VehicleWeights = vvw.Where(vw => vw.RecordDeleted == false).Select(vw => new 
                     { 
                         UseCount = vw == null ? 0 : vw.UseCount,
                         TareWeight = vw == null ? 0 : vw.TareWeight,

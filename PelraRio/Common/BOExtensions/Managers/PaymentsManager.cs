@@ -569,6 +569,10 @@ namespace PelraRio.Common.BOExtensions.Managers
                     throw new InvalidOperationException(
                         "Client balance payment is not allowed for invoices with more than one unique client association");
 
+                if (clientIds.First() != paymentRequest.PaymentTypeEntityId)
+                    throw new InvalidOperationException(
+                        $"Client balance payment must be drawn from the invoices' client id {clientIds.First()}");
+
                 paymentTypeEntityClient = await _w8Ctx.Clients.FindAsync(paymentRequest.PaymentTypeEntityId);
                 
                 if (paymentTypeEntityClient.Balance < paymentRequest.Amount)

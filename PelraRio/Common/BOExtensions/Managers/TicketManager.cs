@@ -173,7 +173,7 @@ namespace PelraRio.Common.BOExtensions.Managers
 
                     transportRoute.TransportRouteDetails.ToList().ForEach(routeDetail =>
                     {
-                        routeTxtBuilder.Append($"{routeDetail.RouteOrder} - {routeDetail.Client?.Name} ({routeDetail.Client.PostCode?.PostCode} / {routeDetail.Client.Address1})\r\n");
+                        routeTxtBuilder.Append($"{routeDetail.RouteOrder} - {routeDetail.Client?.Name} ({routeDetail.Client?.PostCode?.PostCode} / {routeDetail.Client?.Address1})\r\n");
                     });
 
                     Ticket.TransportRouteTxt = routeTxtBuilder.ToString();

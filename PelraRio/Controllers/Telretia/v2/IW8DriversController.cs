@@ -408,7 +408,8 @@ namespace PelraRio.Controllers.Telretia.v2
                     foreach (var group in vehicleRequests.GroupBy(req => req.IXDERO_LocationID))
                     {
                         // add as many driver locations as the vehicle request array implies
-                        driver.Locations.Add(new IW8DriverLocations() { LocationId = group.Key, CompanyId = group.First().GetCompanyId()!.Value, RecordCreated = DateTime.UtcNow, RecordDeleted = false });
+                        if (!driver.Locations.Any(loc => loc.LocationId == group.Key))
+                            driver.Locations.Add(new IW8DriverLocations() { LocationId = group.Key, CompanyId = group.First().GetCompanyId()!.Value, RecordCreated = DateTime.UtcNow, RecordDeleted = false });
 
                         // driver vehicles request
                         driver.VehicleLocations = driver.VehicleLocations.Concat(group.Select(vehicleRequest =>
@@ -466,7 +467,8 @@ namespace PelraRio.Controllers.Telretia.v2
                         }
 
                         // add as many driver locations as the vehicle request array implies
-                        driver.Locations.Add(new IW8DriverLocations() { LocationId = group.Key, CompanyId = group.First().GetCompanyId()!.Value, RecordCreated = DateTime.UtcNow, RecordDeleted = false });
+                        if (!driver.Locations.Any(loc => loc.LocationId == group.Key))
+                            driver.Locations.Add(new IW8DriverLocations() { LocationId = group.Key, CompanyId = group.First().GetCompanyId()!.Value, RecordCreated = DateTime.UtcNow, RecordDeleted = false });
 
                         // driver vehicles request
                         driver.VehicleLocations = driver.VehicleLocations.Concat(group.Select(vehicleRequest =>

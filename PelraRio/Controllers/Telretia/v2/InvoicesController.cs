@@ -191,14 +191,14 @@ public partial class InvoicesController : ControllerBase
                 {
                     // Sorting happens in memory because InvoiceNumber is text and the order must
                     // be numeric: "10" follows "9" here, not "1". Any InvoiceNumber that is not a
-                    // whole number in long range throws at this point. The ToList loads every row
+                    // whole number in long range sorts as 0. The ToList loads every row
                     // that passed the filters so far, and the paging below then runs over that
                     // list.
-                    query = query.ToList().OrderBy(invoice => long.Parse(invoice.InvoiceNumber)).AsQueryable();
+                    query = query.ToList().OrderBy(invoice => long.TryParse(invoice.InvoiceNumber, out var number) ? number : 0).AsQueryable();
                 }
                 else if (orderDirection == "DESC")
                 {
-                    query = query.ToList().OrderByDescending(invoice => long.Parse(invoice.InvoiceNumber)).AsQueryable();
+                    query = query.ToList().OrderByDescending(invoice => long.TryParse(invoice.InvoiceNumber, out var number) ? number : 0).AsQueryable();
                 }
                 else
                 {

@@ -181,15 +181,14 @@ public partial class InvoicesController : ControllerBase
                 if (orderDirection == "ASC")
                 {
                     // ASC and DESC both materialise every filtered row with ToList() before
-                    // sorting, because the invoice number is stored as text and long.Parse gives
+                    // sorting, because the invoice number is stored as text and long.TryParse gives
                     // numeric order, e.g. "9" before "10", which a string sort would reverse. A
-                    // non-numeric or empty invoice number makes long.Parse throw, failing the
-                    // whole request.
-                    invoices = invoices.ToList().OrderBy(invoice => long.Parse(invoice.InvoiceNumber)).AsQueryable();
+                    // non-numeric or empty invoice number sorts as 0.
+                    invoices = invoices.ToList().OrderBy(invoice => long.TryParse(invoice.InvoiceNumber, out var number) ? number : 0).AsQueryable();
                 }
                 else if (orderDirection == "DESC")
                 {
-                    invoices = invoices.ToList().OrderByDescending(invoice => long.Parse(invoice.InvoiceNumber)).AsQueryable();
+                    invoices = invoices.ToList().OrderByDescending(invoice => long.TryParse(invoice.InvoiceNumber, out var number) ? number : 0).AsQueryable();
                 }
                 else
                 {
